@@ -1,0 +1,27 @@
+using System.Windows;
+using Brireria.Base.Log;
+using Brireria.Base.Network;
+using Config;
+
+namespace Brireria;
+
+public partial class App : Application
+{
+    private readonly DhcpManager _dhcpManager = new();
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        NLogHelper.Init();
+        NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
+        new MainWindow().Show();
+        _dhcpManager.StartTracking();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _dhcpManager.StopTracking();
+        NLogHelper.LogInfo(LogModuleType.AppStartup, "exit");
+        base.OnExit(e);
+    }
+}
