@@ -1,4 +1,5 @@
 using System.Windows;
+using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Log;
 using Brireria.Base.Network;
 using Config;
@@ -14,6 +15,7 @@ public partial class App : Application
         base.OnStartup(e);
         NLogHelper.Init();
         NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
+        SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
         new MainWindow().Show();
         _dhcpManager.StartTracking();
     }

@@ -8,7 +8,6 @@ namespace Brireria.Core.Program
     using Brireria.Core.Program.Models.Enums;
     using Brireria.Core.Program.Models.JsonModel.ColorfulText;
     using Brireria.Core.Program.Models.JsonModel.DataBase;
-    using Brireria.Core.Program.Models.JsonModel.Exl;
     using Brireria.Core.Program.Models.JsonModel.Office;
     using Brireria.Core.Program.Models.JsonModel.RichText;
     using Brireria.Core.Program.Models.JsonModel.RSS;
@@ -543,11 +542,14 @@ namespace Brireria.Core.Program
                             {
                                 // 快速模式：优先使用已保存的 CalculatedDuration，
                                 // 只有当 CalculatedDuration 无效时才调用完整计算
-                                if (item.CalculatedDuration.HasValue && item.CalculatedDuration.Value > 0)
+                                // AI picture-mode pages always take the full path, which is only
+                                // the guard and counts at least one play, so the total is the same
+                                // on every call.
+                                if (!item.IsAiBeautifyPictureMode && item.CalculatedDuration.HasValue && item.CalculatedDuration.Value > 0)
                                 {
                                     // The fast path multiplies the cached per-play value by
                                     // RepeatCount without reading widgets: 15000 × 3 gives 45000.
-                                    // It runs for any non-DURATION rule, and widgets are not
+                                    // It runs for any other non-DURATION page, and widgets are not
                                     // normalized on this path.
                                     pageDuration = item.CalculatedDuration.Value * item.RepeatCount;
                                 }

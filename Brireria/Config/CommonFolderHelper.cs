@@ -16,6 +16,19 @@ public static class CommonFolderHelper
         ? dir
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brireria"));
 
+    /// <summary>
+    /// 程序数据库文件
+    /// </summary>
+    public static string DataBasePath => Path.Combine(ConfigFolder, "Brireria.db");
+
+    /// <summary>
+    /// 节目缩略图路径：数据目录\Thumbnail\节目UUID\文件名
+    /// </summary>
+    public static string GetThumbnailPath(string fileName, string playListUuid)
+    {
+        return Path.Combine(EnsureFolder(Path.Combine(ConfigFolder, "Thumbnail", playListUuid ?? "")), fileName);
+    }
+
     private static string EnsureFolder(string path)
     {
         Directory.CreateDirectory(path);

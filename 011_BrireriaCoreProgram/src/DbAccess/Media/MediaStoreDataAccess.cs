@@ -86,7 +86,7 @@ namespace Brireria.Core.Program.DbAccess.Media
             var recordTime = record.LastWriteTime.ToUniversalTime();
             // A record with a MinValue or MaxValue time skips the time check, so size alone
             // decides.
-            if (recordTime == DateTime.MinValue || recordTime == DateTime.MaxValue)
+            if (record.LastWriteTime == DateTime.MinValue || record.LastWriteTime == DateTime.MaxValue)
             {
                 return true;
             }

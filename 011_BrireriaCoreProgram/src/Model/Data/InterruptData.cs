@@ -77,7 +77,7 @@ namespace Brireria.Core.Program.Model.Data
                 dateTime = dateTime.AddMinutes(30);
                 // Seconds since midnight, 30 minutes from now. Example: at 09:15:00 this is 35100.
                 // It wraps past midnight, so 23:50 gives 00:20, stored as 1200.
-                StarTime = Convert.ToInt64(dateTime.TimeOfDay.TotalSeconds);
+                StarTime = System.Convert.ToInt64(dateTime.TimeOfDay.TotalSeconds);
                 // The flags are set before SpotsType. The explicit assignment below makes the
                 // result IMMEDIATELY whatever the handler did in between.
                 IsImmediateMode = true;
@@ -93,7 +93,7 @@ namespace Brireria.Core.Program.Model.Data
                 DelayTime = interruptData.DelayTime;
                 DateTime dateTime = DateTime.Now;
                 dateTime = dateTime.AddMinutes(30);
-                StarTime = Convert.ToInt64(dateTime.TimeOfDay.TotalSeconds);
+                StarTime = System.Convert.ToInt64(dateTime.TimeOfDay.TotalSeconds);
                 // SpotsType is copied first and the flags follow. Each flag change re-runs the
                 // handler, and once all three are set it maps back to the copied type. If
                 // SpotsType matches none of the three, the flags keep their previous values.

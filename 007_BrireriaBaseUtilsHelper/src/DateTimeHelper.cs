@@ -1,0 +1,33 @@
+using System;
+using System.Globalization;
+
+namespace Brireria.Base.Utils.Helper;
+
+/// <summary>
+/// 协议里的时间字符串，格式 yyyy-MM-ddTHH:mm:ssZ+08:00（本地时间，Z 后为本地的 UTC 偏移）
+/// </summary>
+public static class DateTimeHelper
+{
+    private const string Format = "yyyy-MM-dd'T'HH:mm:ss'Z'zzz";
+
+    public static string GetDateTime(DateTime dateTime)
+    {
+        return dateTime.ToString(Format, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// date 为 yyyy-MM-dd，time 为 HH:mm:ss
+    /// </summary>
+    public static string GetDateTime(string date, string time)
+    {
+        return GetDateTime(DateTime.ParseExact($"{date} {time}", "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
+    /// 解析为本地时间
+    /// </summary>
+    public static DateTime GetTimeFromString(string dateTime)
+    {
+        return DateTime.ParseExact(dateTime, Format, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToLocalTime();
+    }
+}

@@ -1,0 +1,103 @@
+using Newtonsoft.Json;
+using Brireria.Base.Log;
+using Brireria.Base.Uitls.Models;
+using System;
+
+namespace Brireria.Core.Program.Model.Data
+{
+    /// <summary>
+    /// 组件（一个媒体）
+    /// </summary>
+    public class WidgetData : ViewModelBase
+    {
+        private Guid _uuid;
+        /// <summary>
+        /// 组件uuid
+        /// </summary>
+        [JsonProperty("uuid")]
+        public Guid Uuid { get => _uuid; set => SetProperty(ref _uuid, value); }
+
+        private string _name;
+        /// <summary>
+        /// 组件名称
+        /// </summary>
+        [JsonProperty("name")]
+        public string Name { get => _name; set => SetProperty(ref _name, value); }
+
+        private string _type;
+        /// <summary>
+        /// 媒体类型，MediaTypeEnum 的成员名
+        /// </summary>
+        [JsonProperty("type")]
+        public string Type { get => _type; set => SetProperty(ref _type, value); }
+
+        private string _originalType;
+        /// <summary>
+        /// 转换前的媒体类型（如由彩字生成的图片组为 COLORFUL_TEXT）
+        /// </summary>
+        [JsonProperty("originalType")]
+        public string OriginalType { get => _originalType; set => SetProperty(ref _originalType, value); }
+
+        private long _duration;
+        /// <summary>
+        /// 播放时长（毫秒）
+        /// </summary>
+        [JsonProperty("duration")]
+        public long Duration { get => _duration; set => SetProperty(ref _duration, value); }
+
+        private int? _repeatCount;
+        /// <summary>
+        /// 播放次数
+        /// </summary>
+        [JsonProperty("repeatCount")]
+        public int? RepeatCount { get => _repeatCount; set => SetProperty(ref _repeatCount, value); }
+
+        private string _originalDataSource;
+        /// <summary>
+        /// 本地源文件路径
+        /// </summary>
+        [JsonProperty("originalDataSource")]
+        public string OriginalDataSource { get => _originalDataSource; set => SetProperty(ref _originalDataSource, value); }
+
+        private long? _fileSize;
+        /// <summary>
+        /// 源文件大小（字节）
+        /// </summary>
+        [JsonProperty("fileSize")]
+        public long? FileSize { get => _fileSize; set => SetProperty(ref _fileSize, value); }
+
+        private object _metadata;
+        /// <summary>
+        /// 媒体类型自己的数据：类型化对象，或读自 JSON 的原始内容
+        /// </summary>
+        [JsonProperty("metadata")]
+        public object Metadata { get => _metadata; set => SetProperty(ref _metadata, value); }
+
+        /// <summary>
+        /// 取类型化的 Metadata。非 T 时按 JSON 转成 T 并存回 Metadata，之后每次返回同一实例，
+        /// 调用方对它的修改留在组件上。无数据或转换失败时返回 null。
+        /// </summary>
+        public T GetMetadata<T>() where T : class
+        {
+            if (Metadata is T typed)
+            {
+                return typed;
+            }
+            if (Metadata == null)
+            {
+                return null;
+            }
+            try
+            {
+                typed = JsonConvert.DeserializeObject<T>(Metadata as string ?? JsonConvert.SerializeObject(Metadata));
+                Metadata = typed;
+                return typed;
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.Program, $"组件 {Name} 的 Metadata 转换为 {typeof(T).Name} 失败", ex);
+                return null;
+            }
+        }
+    }
+}

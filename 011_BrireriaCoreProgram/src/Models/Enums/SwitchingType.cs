@@ -1,0 +1,17 @@
+namespace Brireria.Core.Program.Models.Enums;
+
+/// <summary>
+/// 文本类媒体的显示方式（DisplayStyle.Type 的名字）
+/// </summary>
+public enum SwitchingType
+{
+    /// <summary>
+    /// 翻页
+    /// </summary>
+    PAGE_SWITCH,
+
+    /// <summary>
+    /// 表格翻页
+    /// </summary>
+    PAGE_SWITCH_TABLE,
+}

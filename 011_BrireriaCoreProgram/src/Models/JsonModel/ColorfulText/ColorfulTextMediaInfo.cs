@@ -1,0 +1,29 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using Brireria.Core.Program.Models.JsonModel.RichText;
+
+namespace Brireria.Core.Program.Models.JsonModel.ColorfulText;
+
+/// <summary>
+/// 彩字的 Metadata
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class ColorfulTextMediaInfo
+{
+    /// <summary>
+    /// 显示方式（SwitchingType 的名字）
+    /// </summary>
+    public string Type { get; set; }
+
+    public ColorfulTextContentInfo ContentInfo { get; set; } = new ColorfulTextContentInfo();
+}
+
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class ColorfulTextContentInfo
+{
+    public string Type { get; set; }
+
+    public TextStyleInfo TextProperty { get; set; } = new TextStyleInfo();
+
+    public PageSwitchAttributes PageSwitchAttributes { get; set; }
+}
