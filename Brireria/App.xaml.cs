@@ -1,6 +1,8 @@
 using System.Windows;
+using System.Windows.Threading;
 using Brireria.Base.Log;
 using Brireria.Base.Network;
+using Brireria.Base.Threading;
 using Config;
 
 namespace Brireria;
@@ -12,6 +14,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        UiDispatcherProvider.Initialize(new UiDispatcher(Dispatcher.CheckAccess,
+            (action, priority) => Dispatcher.InvokeAsync(action, (DispatcherPriority)(int)priority)));
         NLogHelper.Init();
         NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
         new MainWindow().Show();

@@ -47,6 +47,7 @@ public enum LogModuleType
     Proto,
     Publish,
     RemoteSocket,
+    SETTING,
     System,
     TABULAR,
     Table,

@@ -37,4 +37,7 @@ public static class NLogHelper
     public static void LogInfo(LogModuleType module, string message, Exception ex = null) => LogInfo($"[{module}] {message}", ex);
     public static void LogWarn(LogModuleType module, string message, Exception ex = null) => LogWarn($"[{module}] {message}", ex);
     public static void LogError(LogModuleType module, string message, Exception ex = null) => LogError($"[{module}] {message}", ex);
+
+    public static void LogInfo(string message, string method) => LogInfo($"[{method}] {message}");
+    public static void LogError(string message, Exception ex, string method) => LogError($"[{method}] {message}", ex);
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
+using System.IO;
 using Path = System.IO.Path;
 
 namespace Brireria.Base.Utils.Helper.Office.Excel;

@@ -1,0 +1,27 @@
+namespace Brireria.Base.Utils.Helper.Office
+{
+    /// <summary>
+    /// Office 文档转图片的结果
+    /// </summary>
+    public enum OfficeHelperResultCode
+    {
+        Success,
+        /// <summary>
+        /// 创建输出目录失败
+        /// </summary>
+        CreateOutputPathFailed,
+        /// <summary>
+        /// 转换参数与文档类型不符
+        /// </summary>
+        InconsistentRequestParameterTypes,
+        /// <summary>
+        /// 源文件被占用，无法复制
+        /// </summary>
+        FileOccupied,
+        /// <summary>
+        /// 未安装 Office 和 WPS
+        /// </summary>
+        OfflineAndWpsNotInstalled,
+        OtherError,
+    }
+}

@@ -1,0 +1,26 @@
+namespace Base.MessageCenter;
+
+/// <summary>
+/// 消息：Key 为消息键，Data 为本次数据，OldData 为附带的另一份数据（如变化前的值）
+/// </summary>
+public class MessageEventArgs : EventArgs
+{
+    public MessageEventArgs(string key, object? data = null, object? oldData = null, object? tag = null, object? extra = null)
+    {
+        Key = key;
+        Data = data;
+        OldData = oldData;
+        Tag = tag;
+        Extra = extra;
+    }
+
+    public string Key { get; }
+
+    public object? Data { get; }
+
+    public object? OldData { get; }
+
+    public object? Tag { get; }
+
+    public object? Extra { get; }
+}
