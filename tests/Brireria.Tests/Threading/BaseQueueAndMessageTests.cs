@@ -24,8 +24,14 @@ public class BaseQueueAndMessageTests
     public async Task BackgroundTaskQueue_RunsQueuedWorkInTurn_CancelledWorkNeverRuns_ErrorsComeBack()
     {
         var queue = new BackgroundTaskQueue(1);
+        var started = new ManualResetEventSlim();
         var release = new ManualResetEventSlim();
-        var first = queue.RunAsync(_ => release.Wait(TimeSpan.FromSeconds(10)));
+        var first = queue.RunAsync(_ =>
+        {
+            started.Set();
+            return release.Wait(TimeSpan.FromSeconds(10));
+        });
+        Assert.True(started.Wait(TimeSpan.FromSeconds(10)));
         using var cancel = new CancellationTokenSource();
         var ran = false;
         var cancelled = queue.RunAsync(_ => ran = true, TaskPriority.Normal, cancel.Token);
