@@ -1,0 +1,173 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.WebSockets;
+using brireria.Core.Device.Model.Device;
+using Brireria.Base.Log;
+using Brireria.Core.Device.WebSocketChannel.Model;
+using Newtonsoft.Json.Linq;
+
+namespace Brireria.Core.Device.WebSocketChannel;
+
+/// <summary>
+/// 设备推送（WebSocket 16675）的唯一入口：每台设备一条长连接，
+/// 收到的报文按设备 SN 与主题分发给注册的处理者。
+/// </summary>
+public class WebSocketManager
+{
+    /// <summary>
+    /// 推送通道的路径
+    /// </summary>
+    public const string ChannelPath = "/terminal/core/v1/ws";
+
+    private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(3);
+
+    public static WebSocketManager Instance { get; } = new WebSocketManager();
+
+    private readonly ConcurrentDictionary<string, DeviceModel> _devices = new();
+    private readonly Dictionary<string, CancellationTokenSource> _connections = new();
+    private readonly List<TopicHandler> _handlers = new();
+    private readonly object _lock = new();
+
+    private sealed record TopicHandler(string Sn, MessageTopic Topic, Action<string, string, ReadOnlyMemory<byte>> Handler, string Tag);
+
+    /// <summary>
+    /// 记录设备的地址，供按 SN 建立连接
+    /// </summary>
+    public void AddDevice(DeviceModel deviceModel)
+    {
+        if (!string.IsNullOrEmpty(deviceModel?.Sn))
+        {
+            _devices[deviceModel.Sn] = deviceModel;
+        }
+    }
+
+    /// <summary>
+    /// 注册设备某主题的处理者；autoConnect 为 true 时设备尚无连接则建立连接
+    /// </summary>
+    public void RegisterTopicHandler(string sn, MessageTopic topic, bool autoConnect, Action<string, string, ReadOnlyMemory<byte>> handler, string tag)
+    {
+        if (string.IsNullOrEmpty(sn) || handler == null)
+        {
+            return;
+        }
+
+        lock (_lock)
+        {
+            _handlers.Add(new TopicHandler(sn, topic, handler, tag));
+            if (autoConnect && !_connections.ContainsKey(sn) && _devices.TryGetValue(sn, out var deviceModel))
+            {
+                var cts = new CancellationTokenSource();
+                _connections[sn] = cts;
+                _ = RunConnectionAsync(deviceModel, cts.Token);
+            }
+        }
+    }
+
+    /// <summary>
+    /// 注销 SN、主题与标签都相同的处理者；设备不再有处理者时断开连接
+    /// </summary>
+    public void UnregisterTopicHandler(string sn, MessageTopic topic, string tag)
+    {
+        lock (_lock)
+        {
+            _handlers.RemoveAll(x => x.Sn == sn && x.Topic == topic && x.Tag == tag);
+            if (!_handlers.Any(x => x.Sn == sn) && _connections.Remove(sn, out var cts))
+            {
+                cts.Cancel();
+            }
+        }
+    }
+
+    private async Task RunConnectionAsync(DeviceModel deviceModel, CancellationToken token)
+    {
+        var uri = new Uri($"ws://{deviceModel.IpAddress}:{deviceModel.TerminalEntrancePortWebSocket}{ChannelPath}");
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                using var socket = new ClientWebSocket();
+                await socket.ConnectAsync(uri, token).ConfigureAwait(false);
+                NLogHelper.LogInfo(LogModuleType.Device, $"{deviceModel.Sn} WebSocket 已连接 {uri}");
+                await ReceiveAsync(socket, deviceModel.Sn, token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception e)
+            {
+                NLogHelper.LogWarn(LogModuleType.Device, $"{deviceModel.Sn} WebSocket 连接中断 {uri}: {e.Message}");
+            }
+
+            try
+            {
+                await Task.Delay(ReconnectDelay, token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+    }
+
+    private async Task ReceiveAsync(ClientWebSocket socket, string sn, CancellationToken token)
+    {
+        var buffer = new byte[8192];
+        using var message = new MemoryStream();
+        while (socket.State == WebSocketState.Open)
+        {
+            var received = await socket.ReceiveAsync(buffer, token).ConfigureAwait(false);
+            if (received.MessageType == WebSocketMessageType.Close)
+            {
+                return;
+            }
+
+            message.Write(buffer, 0, received.Count);
+            if (received.EndOfMessage)
+            {
+                Dispatch(sn, message.ToArray());
+                message.SetLength(0);
+            }
+        }
+    }
+
+    /// <summary>
+    /// 按报文的 topic 分发；处理者收到的主题名取枚举值的名称
+    /// </summary>
+    private void Dispatch(string sn, byte[] data)
+    {
+        string topicName;
+        try
+        {
+            topicName = JObject.Parse(System.Text.Encoding.UTF8.GetString(data)).Value<string>("topic");
+        }
+        catch (Exception e)
+        {
+            NLogHelper.LogWarn(LogModuleType.Device, $"{sn} WebSocket 报文无法解析: {e.Message}");
+            return;
+        }
+
+        if (!Enum.TryParse(topicName, out MessageTopic topic))
+        {
+            return;
+        }
+
+        List<TopicHandler> handlers;
+        lock (_lock)
+        {
+            handlers = _handlers.Where(x => x.Sn == sn && x.Topic == topic).ToList();
+        }
+
+        foreach (var item in handlers)
+        {
+            try
+            {
+                item.Handler(topic.ToString(), sn, data);
+            }
+            catch (Exception e)
+            {
+                NLogHelper.LogError(LogModuleType.Device, $"{sn} {topic} 处理推送异常", e);
+            }
+        }
+    }
+}

@@ -1,0 +1,308 @@
+// Stand-in for an LED controller (a device): one controller's state in memory, and the answer to
+// each request computed from it. A path ".../get" reads the node at the path before it, ".../set"
+// replaces it, ".../existed" tells whether it is there; the actions below change the state. A node
+// that is missing (a module not fitted) answers code 19.
+using System.Text.Json.Nodes;
+
+namespace DeviceStandIn;
+
+public sealed record Reply(int Code, string Message, JsonNode Data)
+{
+    public static Reply Ok(JsonNode data) => new(0, "success", data);
+}
+
+public sealed class DeviceState
+{
+    public const int NotExistedCode = 19;
+
+    private readonly object _lock = new();
+    private readonly JsonObject _root;
+    private readonly Dictionary<string, Func<JsonNode, IDictionary<string, string>, Reply>> _actions;
+
+    public DeviceState(StandInSettings settings)
+    {
+        _root = JsonNode.Parse(DefaultState.Replace("$ADDRESS", settings.Address)).AsObject();
+        _actions = new()
+        {
+            ["network/wifi/connect"] = (body, _) => Connect(body),
+            ["network/wifi/disconnect"] = (body, _) => SetWifiState(body, from: 1, to: 2),
+            ["network/wifi/forget"] = (body, _) => SetWifiState(body, from: null, to: 0),
+            ["network/detection/check"] = (body, _) => CheckDetection(),
+            ["program/list/get"] = (_, query) => ListPrograms(query),
+            ["program/counts/get"] = (_, _) => Reply.Ok(new JsonObject { ["total"] = Programs.Count }),
+            ["program/delete"] = (body, _) => DeletePrograms(p => body?["ids"]?.AsArray().Any(id => (string)id == (string)p["id"]) == true),
+            ["program/deleteall"] = (_, _) => DeletePrograms(_ => true),
+            ["program/deleteidle"] = (_, _) => DeletePrograms(p => (int)p["statusCode"] == 0),
+            ["program/playstate/get"] = (_, _) => Reply.Ok(Programs.FirstOrDefault(p => (int)p["statusCode"] != 0)?.DeepClone() ?? new JsonObject { ["statusCode"] = 0 }),
+            ["traffic/log/start"] = (body, _) => SetAndAnswerTrue("traffic/log", body),
+            ["traffic/log/stop"] = (_, _) => SetAndAnswerTrue("traffic/log", null),
+            ["sys/log/clear"] = (_, _) => SetAndAnswerTrue("sys/log", new JsonObject { ["lines"] = 0 }),
+            ["tbsdk/start"] = (body, _) => SetTbSdk(body, true),
+            ["tbsdk/stop"] = (_, _) => SetTbSdk(null, false),
+        };
+    }
+
+    /// <summary>Raised after a network setting changed, for the device_net push.</summary>
+    public event Action NetworkChanged;
+
+    private JsonArray Programs => _root["program"]["programInfos"].AsArray();
+
+    /// <summary>A copy of the node at path ("a/b/c"), or null when it is not there.</summary>
+    public JsonNode Get(string path)
+    {
+        lock (_lock)
+        {
+            return Find(path)?.DeepClone();
+        }
+    }
+
+    /// <summary>Puts (or with null removes) the node at path, e.g. to fit or remove a module.</summary>
+    public void Set(string path, JsonNode value)
+    {
+        lock (_lock)
+        {
+            int split = path.LastIndexOf('/');
+            var parent = split < 0 ? _root : Find(path[..split]).AsObject();
+            string name = path[(split + 1)..];
+            if (value == null)
+            {
+                parent.Remove(name);
+            }
+            else
+            {
+                parent[name] = value.DeepClone();
+            }
+        }
+    }
+
+    public Reply Handle(string path, JsonNode body, IDictionary<string, string> query)
+    {
+        Reply reply;
+        lock (_lock)
+        {
+            reply = HandleLocked(path, body, query);
+        }
+
+        bool changesNetwork = path.StartsWith("network/") && (path.EndsWith("/set") || path.StartsWith("network/wifi/") && _actions.ContainsKey(path));
+        if (reply.Code == 0 && changesNetwork)
+        {
+            NetworkChanged?.Invoke();
+        }
+
+        return reply;
+    }
+
+    private Reply HandleLocked(string path, JsonNode body, IDictionary<string, string> query)
+    {
+        if (_actions.TryGetValue(path, out var action))
+        {
+            return action(body, query);
+        }
+
+        int split = path.LastIndexOf('/');
+        string resource = split < 0 ? string.Empty : path[..split];
+        string verb = path[(split + 1)..];
+        switch (verb)
+        {
+            case "existed":
+                return Reply.Ok(new JsonObject { ["isExisted"] = Find(resource) != null });
+            case "get":
+                var node = Find(resource);
+                return node == null ? NotExisted(resource) : Reply.Ok(node.DeepClone());
+            case "set":
+                int parentSplit = resource.LastIndexOf('/');
+                if (parentSplit < 0 || Find(resource[..parentSplit]) is not JsonObject parent)
+                {
+                    return NotExisted(resource);
+                }
+
+                parent[resource[(parentSplit + 1)..]] = body?.DeepClone() ?? new JsonObject();
+                return Reply.Ok(body?.DeepClone());
+            default:
+                return new Reply(404, "unknown request " + path, null);
+        }
+    }
+
+    private JsonNode Find(string path)
+    {
+        JsonNode node = _root;
+        foreach (var name in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            node = node switch
+            {
+                JsonObject obj => obj[name],
+                JsonArray array when int.TryParse(name, out int index) && index < array.Count => array[index],
+                _ => null
+            };
+            if (node == null)
+            {
+                return null;
+            }
+        }
+
+        return node;
+    }
+
+    private static Reply NotExisted(string resource) => new(NotExistedCode, resource + " not existed", null);
+
+    private JsonArray WifiList => Find("network/wifi/list/wifiList")?.AsArray();
+
+    private Reply Connect(JsonNode body)
+    {
+        string ssid = (string)body?["ssid"];
+        var wifi = WifiList?.FirstOrDefault(x => (string)x["ssid"] == ssid);
+        if (wifi == null)
+        {
+            return new Reply(1, "wifi not found: " + ssid, null);
+        }
+
+        // 0 unsaved, 1 connected, 2 saved, 3 connecting: an unsaved network needs its password
+        if ((int)wifi["state"] == 0 && string.IsNullOrEmpty((string)body["password"]))
+        {
+            return new Reply(2, "password required: " + ssid, null);
+        }
+
+        foreach (var other in WifiList.Where(x => (int)x["state"] == 1))
+        {
+            other["state"] = 2;
+        }
+
+        wifi["state"] = 1;
+        return Reply.Ok(null);
+    }
+
+    private Reply SetWifiState(JsonNode body, int? from, int to)
+    {
+        string ssid = (string)body?["ssid"];
+        var wifi = WifiList?.FirstOrDefault(x => (string)x["ssid"] == ssid && (from == null || (int)x["state"] == from));
+        if (wifi == null)
+        {
+            return new Reply(1, "wifi not found: " + ssid, null);
+        }
+
+        wifi["state"] = to;
+        return Reply.Ok(null);
+    }
+
+    private Reply CheckDetection()
+    {
+        // Each enabled detection address counts as reachable when it is this device's own address.
+        var configs = Find("network/detection/networkConfigs")?.AsArray() ?? new JsonArray();
+        var ethernet = (string)Find("network/ethernet/ethernetList/0/ipAddress");
+        var enabled = configs.Where(x => (bool)x["enable"]).ToList();
+        return Reply.Ok(new JsonObject
+        {
+            ["checked"] = enabled.Count,
+            ["reachable"] = enabled.Count(x => (string)x["address"] == ethernet)
+        });
+    }
+
+    private Reply ListPrograms(IDictionary<string, string> query)
+    {
+        int page = query.TryGetValue("page", out var p) && int.TryParse(p, out var pv) ? Math.Max(pv, 1) : 1;
+        int pageSize = query.TryGetValue("pageSize", out var s) && int.TryParse(s, out var sv) ? Math.Max(sv, 1) : 20;
+        query.TryGetValue("completeKeyword", out var keyword);
+        var items = Programs.Where(x => string.IsNullOrEmpty(keyword) || ((string)x["name"]).Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToList();
+        return Reply.Ok(new JsonObject
+        {
+            ["total"] = items.Count,
+            ["programInfos"] = new JsonArray(items.Skip((page - 1) * pageSize).Take(pageSize).Select(x => x.DeepClone()).ToArray())
+        });
+    }
+
+    private Reply DeletePrograms(Func<JsonNode, bool> match)
+    {
+        var programs = Programs;
+        foreach (var item in programs.Where(match).ToList())
+        {
+            programs.Remove(item);
+        }
+
+        return Reply.Ok(null);
+    }
+
+    private Reply SetAndAnswerTrue(string path, JsonNode value)
+    {
+        int split = path.LastIndexOf('/');
+        var parent = Find(path[..split]).AsObject();
+        parent[path[(split + 1)..]] = value?.DeepClone();
+        return Reply.Ok(true);
+    }
+
+    private Reply SetTbSdk(JsonNode config, bool enable)
+    {
+        var tbsdk = _root["tbsdk"].AsObject();
+        if (config is JsonObject values)
+        {
+            foreach (var (name, value) in values)
+            {
+                tbsdk[name] = value?.DeepClone();
+            }
+        }
+
+        tbsdk["enable"] = enable;
+        return Reply.Ok(tbsdk.DeepClone());
+    }
+
+    private const string DefaultState = """
+    {
+      "network": {
+        "netstate": { "networkType": 1 },
+        "ethernet": { "ethernetList": [ { "dhcpEnabled": false, "ipAddress": "$ADDRESS", "subnetMask": "255.0.0.0", "defaultGateway": "", "dns": [ "", "" ] } ] },
+        "ap": {
+          "account": { "aliasName": "StandIn-AP", "password": "12345678", "suffix": "0001", "channelId": 0 },
+          "power": { "value": 0 },
+          "status": { "enable": true },
+          "wall": { "state": false },
+          "channels": { "autoChannel": 0, "result": [ { "apChannel": 1 }, { "apChannel": 6 }, { "apChannel": 11 } ] }
+        },
+        "wifimodule": { "model": "stand-in" },
+        "wifi": {
+          "enabled": { "openState": 1 },
+          "apstate": { "state": 1 },
+          "ipconfig": { "dhcpEnabled": true },
+          "list": { "wifiList": [
+            { "ssid": "StandIn-Office", "security": "WPA2", "level": 80, "state": 1 },
+            { "ssid": "StandIn-Guest", "security": "WPA2", "level": 60, "state": 2 },
+            { "ssid": "StandIn-Lab", "security": "NONE", "level": 40, "state": 0 } ] }
+        },
+        "mobile": {
+          "state": { "state": true },
+          "info": { "moduleType": "EC20", "moduleTypeCode": 3, "imei": "860000000000001" },
+          "devicekey": { "deviceKey": "" },
+          "configuration": {
+            "basicConfiguration": { "mobleDataEnable": true, "dataRoamingEnable": false, "singleLevel": true },
+            "advancedConfiguration": { "networkType": 0 }
+          },
+          "apn": { "apnList": [ { "name": "standin", "isUsed": true } ] },
+          "flightmode": { "flightModeEnable": false },
+          "simmode": { "isEntitySim": true },
+          "status": { "state": 1 }
+        },
+        "gps": { "longitude": 0.0, "latitude": 0.0 },
+        "detection": { "networkConfigs": [ { "address": "$ADDRESS", "enable": true, "type": 1 } ] }
+      },
+      "play": {
+        "syncplay": { "enable": false },
+        "version": { "value": "V2.0" },
+        "foldscreen": { "mode": 0 }
+      },
+      "program": {
+        "programInfos": [
+          { "id": "p1", "identifier": "standin-program-1", "name": "Program 1", "thumbnailUrl": "", "statusCode": 1, "source": 0, "programType": 0, "programBaseInfo": { "duration": 30000 } },
+          { "id": "p2", "identifier": "standin-program-2", "name": "Program 2", "thumbnailUrl": "", "statusCode": 0, "source": 0, "programType": 0, "programBaseInfo": { "duration": 15000 } }
+        ]
+      },
+      "traffic": { "log": null },
+      "sys": {
+        "log": { "lines": 0 },
+        "version": { "systemVersion": "H5V1.0.3", "systemVersionName": "4.8.0", "terminalMainVersion": "2.1.0" }
+      },
+      "upgrade": {
+        "state": { "state": 0, "progress": 0 },
+        "ota": { "state": { "state": 0, "progress": 0 } }
+      },
+      "tbsdk": { "enable": false }
+    }
+    """;
+}

@@ -1,0 +1,108 @@
+using System.Text;
+using brireria.Core.Device;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using brireria.Core.Device.Protocol;
+using Brireria.Core.Device.Control.NetWork.model;
+using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
+using DeviceStandIn;
+using Xunit;
+
+namespace Brireria.Tests.Device;
+
+/// <summary>
+/// The device layer against DeviceStandIn on 127.0.0.1 at the device ports (16674 HTTPS, 16675 WebSocket).
+/// One collection: the stand-ins share those ports.
+/// </summary>
+[Collection(Name)]
+public class DeviceStandInTests
+{
+    public const string Name = "DeviceStandIn";
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private static DeviceModel StandInDeviceModel(StandInSettings settings) => new()
+    {
+        Sn = settings.Sn,
+        ProductName = "T6",
+        IpAddress = settings.Address,
+        TerminalEntrancePortHttps = settings.HttpsPort,
+        TerminalEntrancePortWebSocket = settings.WebSocketPort,
+        SFConfig = new SupportedFunctionConfig
+        {
+            ConfigInfo = new FunctionConfigInfo { Network = new NetworkFunctionConfig { Log4GModule = true } }
+        },
+    };
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task CheckIsSupportFourGLogAsync_AsksTheDeviceForIts4GModule(bool fourGModuleFitted)
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        if (!fourGModuleFitted)
+        {
+            standIn.State.Set("network/mobile", null);
+        }
+
+        var answer = new TaskCompletionSource<bool>();
+        StandInDeviceModel(settings).CheckIsSupportFourGLogAsync(answer.SetResult);
+
+        Assert.Equal(fourGModuleFitted, await answer.Task.WaitAsync(Wait));
+    }
+
+    [Fact]
+    public async Task CheckIsSupportFourGLogAsync_SaysNoForAFiveGModule()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        standIn.State.Set("network/mobile/info/moduleTypeCode", System.Text.Json.Nodes.JsonValue.Create(4));
+
+        var answer = new TaskCompletionSource<bool>();
+        StandInDeviceModel(settings).CheckIsSupportFourGLogAsync(answer.SetResult);
+
+        Assert.False(await answer.Task.WaitAsync(Wait));
+    }
+
+    [Fact]
+    public async Task Requests_ToAStoppedDevice_EndInANoResponseError()
+    {
+        var settings = new StandInSettings();
+        await (await StandInDevice.StartAsync(settings)).DisposeAsync();
+
+        var result = new TaskCompletionSource<ResultData<ModuleInfo>>();
+        new DeviceControlRepositories(StandInDeviceModel(settings)).NetWorkRepository.GetMobileNetInfo(result.SetResult);
+
+        var answer = await result.Task.WaitAsync(Wait);
+        Assert.False(answer.IsSuccess);
+        Assert.Equal(GatewayProtocol.NoResponseCode, answer.Code);
+    }
+
+    [Fact]
+    public async Task Pushes_ReachTheHandlersOfTheirTopic_UnderEachSpellingOfIt()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = StandInDeviceModel(settings);
+        var repositories = new DeviceControlRepositories(device);
+        var gps = new TaskCompletionSource<string>();
+        var net = new TaskCompletionSource<string>();
+        var manager = WebSocketManager.Instance;
+        try
+        {
+            manager.RegisterTopicHandler(device.Sn, MessageTopic.NetWorkGPS_Topic, true,
+                (topic, sn, data) => { if (topic == MessageTopic.NetWorkGPS_Topic.ToString()) gps.TrySetResult(sn); }, "test");
+            manager.RegisterTopicHandler(device.Sn, MessageTopic.device_net, true,
+                (topic, sn, data) => { if (topic == MessageTopic.device_net.ToString()) net.TrySetResult(Encoding.UTF8.GetString(data.Span)); }, "test");
+
+            Assert.Equal(device.Sn, await gps.Task.WaitAsync(Wait));
+            Assert.Contains("\"networkType\":1", await net.Task.WaitAsync(Wait));
+        }
+        finally
+        {
+            manager.UnregisterTopicHandler(device.Sn, MessageTopic.gps, "test");
+            manager.UnregisterTopicHandler(device.Sn, MessageTopic.device_net, "test");
+        }
+    }
+}
