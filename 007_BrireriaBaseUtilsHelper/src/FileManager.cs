@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security.Cryptography;
 
 namespace Brireria.Base.Utils.Helper;
 
@@ -35,5 +36,14 @@ public static class FileManager
         }
 
         return iJsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
+    }
+
+    /// <summary>
+    /// 文件的 MD5（小写十六进制）
+    /// </summary>
+    public static string GetMD5WithFilePath(string filePath)
+    {
+        using var stream = File.OpenRead(filePath);
+        return Convert.ToHexStringLower(MD5.HashData(stream));
     }
 }

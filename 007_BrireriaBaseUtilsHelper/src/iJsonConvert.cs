@@ -8,4 +8,6 @@ namespace Brireria.Base.Utils.Helper;
 public static class iJsonConvert
 {
     public static T? DeserializeObject<T>(string json) => JsonConvert.DeserializeObject<T>(json);
+
+    public static string SerializeObject(object? value) => JsonConvert.SerializeObject(value);
 }

@@ -18,6 +18,11 @@ public interface IJTRepository
     /// 让设备停止发送实时日志
     /// </summary>
     void SendStopLogSocketCommand(Action<ResultData<bool>> onResult);
+
+    /// <summary>
+    /// 设备上的局部更新文件
+    /// </summary>
+    void GetPartialUpdate(Action<ResultData<PartialUpdateInfo>> onResult);
 }
 
 public class JTRepository : DeviceRepositoryBase, IJTRepository
@@ -30,4 +35,6 @@ public class JTRepository : DeviceRepositoryBase, IJTRepository
         => Post("traffic/log/start", new { serverIp, serverPort }, onResult);
 
     public void SendStopLogSocketCommand(Action<ResultData<bool>> onResult) => Post("traffic/log/stop", null, onResult);
+
+    public void GetPartialUpdate(Action<ResultData<PartialUpdateInfo>> onResult) => Post("traffic/partialupdate/get", null, onResult);
 }

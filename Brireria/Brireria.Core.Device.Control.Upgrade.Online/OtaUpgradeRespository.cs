@@ -11,6 +11,11 @@ namespace Brireria.Core.Device.Control.Upgrade.Online;
 public interface IOtaUpgradeRespository : IUpgradeRepository
 {
     void GetUpgradeState(Action<ResultData<OtaUpgradeState>> onResult);
+
+    /// <summary>
+    /// 设备从云端得知的在线升级包
+    /// </summary>
+    Task<ResultData<VersionResult>> GetOtaVersionAsync();
 }
 
 /// <summary>
@@ -19,11 +24,17 @@ public interface IOtaUpgradeRespository : IUpgradeRepository
 public class OtaUpgradeRespository : DeviceRepositoryBase, IOtaUpgradeRespository
 {
     private readonly string _statePath;
+    private readonly string _startPath;
 
     public OtaUpgradeRespository(DeviceModel deviceModel, bool isOnlineOta) : base(deviceModel)
     {
         _statePath = isOnlineOta ? "upgrade/ota/state/get" : "upgrade/state/get";
+        _startPath = isOnlineOta ? "upgrade/ota/start" : "upgrade/start";
     }
 
     public void GetUpgradeState(Action<ResultData<OtaUpgradeState>> onResult) => Post(_statePath, null, onResult);
+
+    public Task<ResultData<object>> StartUpgradeAsync(UpgradeCommand command) => PostTask<object>(_startPath, command);
+
+    public Task<ResultData<VersionResult>> GetOtaVersionAsync() => PostTask<VersionResult>("upgrade/ota/version/get");
 }

@@ -68,6 +68,10 @@ public class DevicePlayListData
 /// </summary>
 public class ProgramCountInfo
 {
+    /// <summary>
+    /// 节目总数
+    /// </summary>
+    public int Total { get; set; }
 }
 
 /// <summary>
@@ -82,4 +86,8 @@ public class DeviceProgramCountRequest
 /// </summary>
 public class SolutionListData
 {
+    /// <summary>
+    /// 要删除的节目 id
+    /// </summary>
+    public List<string> Ids { get; set; } = new List<string>();
 }

@@ -5,4 +5,7 @@ namespace Brireria.Core.Device.WebSocketChannel.Model.Network;
 /// </summary>
 public class WSGpsInfo
 {
+    public double Longitude { get; set; }
+
+    public double Latitude { get; set; }
 }

@@ -30,4 +30,13 @@ public class NetworkCheckInfo
 /// </summary>
 public class NetworkCheckInfoResponse
 {
+    /// <summary>
+    /// 检测的地址数
+    /// </summary>
+    public int Checked { get; set; }
+
+    /// <summary>
+    /// 可达的地址数
+    /// </summary>
+    public int Reachable { get; set; }
 }

@@ -1,3 +1,4 @@
+using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 
@@ -13,6 +14,11 @@ public interface IPlayRepository
     ResultData<SyncPlay> GetSyncPlay();
 
     ResultData<PlayVersion> GetPlayVersion();
+
+    /// <summary>
+    /// 折叠屏配置
+    /// </summary>
+    Task<ResultData<FoldScreenConfig>> GetFoldScreenConfigAsync();
 }
 
 public class PlayRepository : DeviceRepositoryBase, IPlayRepository
@@ -26,4 +32,6 @@ public class PlayRepository : DeviceRepositoryBase, IPlayRepository
     public ResultData<SyncPlay> GetSyncPlay() => PostSync<SyncPlay>("play/syncplay/get");
 
     public ResultData<PlayVersion> GetPlayVersion() => PostSync<PlayVersion>("play/version/get");
+
+    public Task<ResultData<FoldScreenConfig>> GetFoldScreenConfigAsync() => PostTask<FoldScreenConfig>("play/foldscreen/get");
 }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Text;
@@ -40,6 +42,11 @@ public class GatewayProtocol
 
     private readonly HttpClient _httpClient;
 
+    /// <summary>
+    /// 传文件用：大文件的传输不受单次请求的超时限制
+    /// </summary>
+    private readonly HttpClient _uploadClient;
+
     private GatewayProtocol()
     {
         var handler = new HttpClientHandler
@@ -49,6 +56,7 @@ public class GatewayProtocol
                 errors == SslPolicyErrors.None || DeviceModelExtension.ShouldTrustDeviceHttpsCertificate(request.RequestUri)
         };
         _httpClient = new HttpClient(handler) { Timeout = RequestTimeout };
+        _uploadClient = new HttpClient(handler, false) { Timeout = Timeout.InfiniteTimeSpan };
     }
 
     /// <summary>
@@ -82,20 +90,39 @@ public class GatewayProtocol
             return ResultData<T>.Error(LocalErrorCode, "device address is empty");
         }
 
+        var content = new StringContent(body == null ? "{}" : JsonConvert.SerializeObject(body, JsonSettings), Encoding.UTF8, "application/json");
+        return await SendContentAsync<T>(_httpClient, deviceModel, path, content, query).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// 把本地文件传到设备（请求体为文件内容），onProgress 报告已传与总字节数
+    /// </summary>
+    public async Task<ResultData<T>> UploadFileAsync<T>(DeviceModel deviceModel, string path, string filePath, Dictionary<string, string> query, Action<long, long> onProgress)
+    {
+        if (deviceModel == null || string.IsNullOrEmpty(deviceModel.IpAddress))
+        {
+            return ResultData<T>.Error(LocalErrorCode, "device address is empty");
+        }
+
+        return await SendContentAsync<T>(_uploadClient, deviceModel, path, new FileUploadContent(filePath, onProgress), query).ConfigureAwait(false);
+    }
+
+    private async Task<ResultData<T>> SendContentAsync<T>(HttpClient client, DeviceModel deviceModel, string path, HttpContent content, Dictionary<string, string> query)
+    {
         string url = BuildUrl(deviceModel, path, query);
         string text = null;
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, url)
             {
-                Content = new StringContent(body == null ? "{}" : JsonConvert.SerializeObject(body, JsonSettings), Encoding.UTF8, "application/json")
+                Content = content
             };
             if (!string.IsNullOrEmpty(deviceModel.Token))
             {
                 request.Headers.TryAddWithoutValidation("token", deviceModel.Token);
             }
 
-            using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
+            using var response = await client.SendAsync(request).ConfigureAwait(false);
             text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
@@ -141,5 +168,41 @@ public class GatewayProtocol
         }
 
         return url + "?" + string.Join("&", query.Select(x => $"{Uri.EscapeDataString(x.Key)}={Uri.EscapeDataString(x.Value ?? string.Empty)}"));
+    }
+
+    /// <summary>
+    /// 文件内容的请求体，边传边报告进度
+    /// </summary>
+    private sealed class FileUploadContent : HttpContent
+    {
+        private readonly string _filePath;
+        private readonly Action<long, long> _onProgress;
+
+        public FileUploadContent(string filePath, Action<long, long> onProgress)
+        {
+            _filePath = filePath;
+            _onProgress = onProgress;
+            Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+        }
+
+        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
+        {
+            await using var file = File.OpenRead(_filePath);
+            var buffer = new byte[81920];
+            long sent = 0;
+            int read;
+            while ((read = await file.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+            {
+                await stream.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
+                sent += read;
+                _onProgress?.Invoke(sent, file.Length);
+            }
+        }
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = new FileInfo(_filePath).Length;
+            return true;
+        }
     }
 }

@@ -4,7 +4,6 @@ using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Protocol;
-using brireria.Core.Device.Model.Publish;
 using Brireria.Core.Device.Program;
 using Brireria.Core.Device.Program.Model;
 using System;

@@ -236,7 +236,7 @@ namespace Brireria.Bll.Device.Maintenance
         private void CheckUpgradeIsSuccess(UpgradeCallback upgradeCallback,bool isSystemPackage,string version)
         {
             NLogHelper.LogInfo(LogModuleType.Device, $"{_deviceModel.Sn} CheckUpgradeIsSuccess start");
-            bool isOffline = false;
+            Task<bool> previousCheck = Task.FromResult(false);
             // Kept in a field so Unsubscribe can remove the same delegate; a later call replaces
             // it.
             _eventHandler = (sender, message) =>
@@ -244,10 +244,12 @@ namespace Brireria.Bll.Device.Maintenance
                 object? data = message.Data;
                 if (data is DeviceModel device)
                 {
-                    // isOffline is captured, and each event's result is written back to it. The
-                    // first Offline event sets it, so later Online or OnlineLogged events are
-                    // judged as a return from the upgrade restart.
-                    TaskAsyncHelper.RunAsync(new Action(async () => isOffline = await CheckUpgradeIsSuccessByLoginAsync(device, upgradeCallback, isSystemPackage, isOffline, version).ConfigureAwait(false)));
+                    // Each event is judged after the one before it, with the isOffline that one
+                    // returned. The first Offline event sets it, so later Online or OnlineLogged
+                    // events, even one that comes within the second after Offline, are judged as a
+                    // return from the upgrade restart.
+                    var previous = previousCheck;
+                    previousCheck = Task.Run(async () => await CheckUpgradeIsSuccessByLoginAsync(device, upgradeCallback, isSystemPackage, await previous.ConfigureAwait(false), version).ConfigureAwait(false));
                 }
             };
 

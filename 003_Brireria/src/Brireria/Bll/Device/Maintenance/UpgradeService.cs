@@ -4,6 +4,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Upgrade;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Model.Upgrade;
+using System.IO;
 namespace Brireria.Bll.Device.Maintenance
 {
     /// <summary>
@@ -723,6 +724,7 @@ namespace Brireria.Bll.Device.Maintenance
                         case UpgradeState.SendOtaUpgradeCommandFailed:
                         case UpgradeState.GetOTAUpgradeStateFailed:
                         case UpgradeState.UpgradeFailed:
+                        case UpgradeState.UpgradeFail:
                         case UpgradeState.UnknownFailed:
                         case UpgradeState.FailUpgrading:
                         {
