@@ -93,7 +93,7 @@ public class NetWorkRepository : DeviceRepositoryBase, INetWorkRepository
 
     public void GetWifiEnabled(Action<ResultData<WifiState>> onResult, object obj = null) => Post("network/wifi/enabled/get", null, onResult);
 
-    public void SetWifiEnabled(bool enable, Action<ResultData<object>> onResult, object obj = null) => Post("network/wifi/enabled/set", new { enable }, onResult);
+    public void SetWifiEnabled(bool enable, Action<ResultData<object>> onResult, object obj = null) => Post("network/wifi/enabled/set", new WifiState { OpenState = enable ? 1 : 0 }, onResult);
 
     public void SetWifiApState(WiFiAPStationState wiFiApStationState, Action<ResultData<object>> onResult, object obj = null) => Post("network/wifi/apstate/set", wiFiApStationState, onResult);
 

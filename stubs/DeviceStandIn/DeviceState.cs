@@ -1,7 +1,8 @@
 // Stand-in for an LED controller (a device): one controller's state in memory, and the answer to
 // each request computed from it. A path ".../get" reads the node at the path before it, ".../set"
 // replaces it, ".../existed" tells whether it is there; the actions below change the state. A node
-// that is missing (a module not fitted) answers code 19.
+// that is missing (a module not fitted) answers code 19. Starting the live log or an upgrade raises
+// an event; StandInDevice does the connecting and the timed steps.
 using System.Text.Json.Nodes;
 
 namespace DeviceStandIn;
@@ -39,11 +40,24 @@ public sealed class DeviceState
             ["sys/log/clear"] = (_, _) => SetAndAnswerTrue("sys/log", new JsonObject { ["lines"] = 0 }),
             ["tbsdk/start"] = (body, _) => SetTbSdk(body, true),
             ["tbsdk/stop"] = (_, _) => SetTbSdk(null, false),
+            ["sys/login"] = (body, _) => Login(body),
+            ["upgrade/file/upload"] = (body, query) => ReceivePackage(body, query),
+            ["upgrade/start"] = (body, _) => StartUpgrade("upgrade/state", body, needsPackage: true),
+            ["upgrade/ota/start"] = (body, _) => StartUpgrade("upgrade/ota/state", body, needsPackage: false),
         };
     }
 
     /// <summary>Raised after a network setting changed, for the device_net push.</summary>
     public event Action NetworkChanged;
+
+    /// <summary>Raised after the live log was started or stopped (traffic/log holds the PC's server or null).</summary>
+    public event Action LogChanged;
+
+    /// <summary>Raised when an upgrade starts: the state path it reports under, and the upgrade command.</summary>
+    public event Action<string, JsonNode> UpgradeStarted;
+
+    /// <summary>While true the device is restarting and answers nothing.</summary>
+    public bool IsRestarting { get; set; }
 
     private JsonArray Programs => _root["program"]["programInfos"].AsArray();
 
@@ -87,6 +101,16 @@ public sealed class DeviceState
         if (reply.Code == 0 && changesNetwork)
         {
             NetworkChanged?.Invoke();
+        }
+
+        if (reply.Code == 0 && path.StartsWith("traffic/log/"))
+        {
+            LogChanged?.Invoke();
+        }
+
+        if (reply.Code == 0 && path.StartsWith("upgrade/") && path.EndsWith("/start"))
+        {
+            UpgradeStarted?.Invoke(path.Replace("/start", "/state"), body);
         }
 
         return reply;
@@ -229,6 +253,45 @@ public sealed class DeviceState
         return Reply.Ok(true);
     }
 
+    private Reply Login(JsonNode body)
+    {
+        if ((string)body?["password"] != (string)Find("sys/password"))
+        {
+            return new Reply(2001, "wrong password", null);
+        }
+
+        return Reply.Ok(new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["version"] = Find("sys/version").DeepClone() });
+    }
+
+    /// <summary>body holds the received file's md5 and size; the query its name and the md5 the PC sent.</summary>
+    private Reply ReceivePackage(JsonNode body, IDictionary<string, string> query)
+    {
+        query.TryGetValue("md5", out var md5);
+        if (!string.IsNullOrEmpty(md5) && !string.Equals(md5, (string)body["md5"], StringComparison.OrdinalIgnoreCase))
+        {
+            return new Reply(1003, "package md5 mismatch", null);
+        }
+
+        query.TryGetValue("fileName", out var fileName);
+        _root["upgrade"]["package"] = new JsonObject { ["fileName"] = fileName, ["md5"] = body["md5"].DeepClone(), ["size"] = body["size"].DeepClone() };
+        return Reply.Ok(null);
+    }
+
+    private Reply StartUpgrade(string statePath, JsonNode command, bool needsPackage)
+    {
+        if (needsPackage && (string)Find("upgrade/package/fileName") != (string)command?["fileName"])
+        {
+            return new Reply(1002, "package not received: " + command?["fileName"], null);
+        }
+
+        if ((int)Find(statePath + "/state") is 1 or 2 or 3)
+        {
+            return new Reply(1010, "already upgrading", null);
+        }
+
+        return Reply.Ok(null);
+    }
+
     private Reply SetTbSdk(JsonNode config, bool enable)
     {
         var tbsdk = _root["tbsdk"].AsObject();
@@ -285,7 +348,7 @@ public sealed class DeviceState
       "play": {
         "syncplay": { "enable": false },
         "version": { "value": "V2.0" },
-        "foldscreen": { "mode": 0 }
+        "foldscreen": { "foldSpecialMode": 0 }
       },
       "program": {
         "programInfos": [
@@ -293,14 +356,21 @@ public sealed class DeviceState
           { "id": "p2", "identifier": "standin-program-2", "name": "Program 2", "thumbnailUrl": "", "statusCode": 0, "source": 0, "programType": 0, "programBaseInfo": { "duration": 15000 } }
         ]
       },
-      "traffic": { "log": null },
+      "traffic": {
+        "log": null,
+        "logLines": [
+          { "type": 0, "ip": "$ADDRESS", "direct": 1, "obj": [ 1, 171 ] },
+          { "type": 3, "obj": "sensor ready" } ],
+        "partialupdate": { "isSuccess": true, "fileNames": [] }
+      },
       "sys": {
+        "password": "",
         "log": { "lines": 0 },
         "version": { "systemVersion": "H5V1.0.3", "systemVersionName": "4.8.0", "terminalMainVersion": "2.1.0" }
       },
       "upgrade": {
         "state": { "state": 0, "progress": 0 },
-        "ota": { "state": { "state": 0, "progress": 0 } }
+        "ota": { "state": { "state": 0, "progress": 0 }, "version": { "version": "", "url": "" } }
       },
       "tbsdk": { "enable": false }
     }

@@ -1,7 +1,10 @@
 // Stand-in for an LED controller (a device), not the device's software. It listens on the address
 // and ports of its settings: HTTPS (self-signed certificate made at start) for the JSON requests
 // under /terminal/core/v1/, and a plain WebSocket for pushes. Its state lives in memory (DeviceState).
+// When asked, it connects back to the PC's live-log server (loopback only) and sends its log lines,
+// and it runs an upgrade in timed steps: download (OTA), install, restart, back with the new version.
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -22,6 +25,7 @@ public sealed class StandInDevice : IAsyncDisposable
 
     private readonly WebApplication _app;
     private readonly List<WebSocket> _sockets = new();
+    private TcpClient _logClient;
 
     private StandInDevice(StandInSettings settings, WebApplication app)
     {
@@ -29,6 +33,8 @@ public sealed class StandInDevice : IAsyncDisposable
         State = new DeviceState(settings);
         _app = app;
         State.NetworkChanged += () => _ = PushAsync("device_net", State.Get("network/netstate"));
+        State.LogChanged += () => _ = Task.Run(UpdateLogConnectionAsync);
+        State.UpgradeStarted += (statePath, command) => _ = Task.Run(() => RunUpgradeAsync(statePath, command));
     }
 
     public StandInSettings Settings { get; }
@@ -44,6 +50,8 @@ public sealed class StandInDevice : IAsyncDisposable
         var certificate = CreateCertificate(settings.Address);
         builder.WebHost.ConfigureKestrel(options =>
         {
+            // Upgrade packages come as one request body, of any size.
+            options.Limits.MaxRequestBodySize = null;
             options.Listen(address, settings.HttpsPort, listen => listen.UseHttps(certificate));
             options.Listen(address, settings.WebSocketPort);
         });
@@ -61,6 +69,7 @@ public sealed class StandInDevice : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        _logClient?.Dispose();
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
@@ -73,10 +82,32 @@ public sealed class StandInDevice : IAsyncDisposable
             return;
         }
 
+        if (State.IsRestarting)
+        {
+            context.Abort();
+            return;
+        }
+
         string path = (string)context.Request.RouteValues["path"];
         JsonNode body = null;
-        using (var reader = new StreamReader(context.Request.Body))
+        if (context.Request.ContentType == "application/octet-stream")
         {
+            // A file: the state keeps its md5 and size.
+            using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
+            var buffer = new byte[81920];
+            long size = 0;
+            int read;
+            while ((read = await context.Request.Body.ReadAsync(buffer)) > 0)
+            {
+                md5.AppendData(buffer, 0, read);
+                size += read;
+            }
+
+            body = new JsonObject { ["md5"] = Convert.ToHexStringLower(md5.GetHashAndReset()), ["size"] = size };
+        }
+        else
+        {
+            using var reader = new StreamReader(context.Request.Body);
             string text = await reader.ReadToEndAsync();
             if (!string.IsNullOrWhiteSpace(text))
             {
@@ -165,6 +196,97 @@ public sealed class StandInDevice : IAsyncDisposable
         catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException)
         {
         }
+    }
+
+    /// <summary>
+    /// Connects to the PC's live-log server that traffic/log names and sends each of traffic/logLines
+    /// as one line of JSON with the time; without a server, closes the connection.
+    /// </summary>
+    private async Task UpdateLogConnectionAsync()
+    {
+        _logClient?.Dispose();
+        _logClient = null;
+        var target = State.Get("traffic/log");
+        if (target == null || !IPAddress.TryParse((string)target["serverIp"], out var serverIp) || !IPAddress.IsLoopback(serverIp))
+        {
+            return;
+        }
+
+        try
+        {
+            var client = new TcpClient();
+            await client.ConnectAsync(serverIp, (int)target["serverPort"]);
+            _logClient = client;
+            var stream = client.GetStream();
+            foreach (var line in State.Get("traffic/logLines").AsArray())
+            {
+                line["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                await stream.WriteAsync(Encoding.UTF8.GetBytes(line.ToJsonString() + "\n"));
+            }
+        }
+        catch (Exception e) when (e is SocketException || e is IOException || e is ObjectDisposedException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// An upgrade in steps of UpgradeStepMs: an OTA download 0..100, the install 0..100 (failing half
+    /// way with errorCode upgrade/failCode when that is set), installed, then a restart of RestartMs
+    /// after which the device answers with the command's version. An app (packageType 1) installs at once.
+    /// </summary>
+    private async Task RunUpgradeAsync(string statePath, JsonNode command)
+    {
+        if ((int?)command?["packageType"] == 1)
+        {
+            return;
+        }
+
+        async Task Report(int state, int progress, JsonObject more = null)
+        {
+            var node = more ?? new JsonObject();
+            node["state"] = state;
+            node["progress"] = progress;
+            State.Set(statePath, node);
+            await Task.Delay(Settings.UpgradeStepMs);
+        }
+
+        if (statePath.Contains("/ota/"))
+        {
+            for (int progress = 0; progress <= 100; progress += 25)
+            {
+                await Report(1, progress);
+            }
+        }
+
+        var failCode = State.Get("upgrade/failCode");
+        for (int progress = 0; progress <= 100; progress += 25)
+        {
+            if (failCode != null && progress >= 50)
+            {
+                State.Set(statePath, new JsonObject { ["state"] = 4, ["progress"] = progress, ["errorCode"] = failCode.DeepClone(), ["description"] = "install failed" });
+                return;
+            }
+
+            await Report(2, progress);
+        }
+
+        await Report(3, 100);
+        State.Set((bool?)command["isSystemPackage"] == true ? "sys/version/systemVersion" : "sys/version/terminalMainVersion", command["version"]);
+        State.IsRestarting = true;
+        WebSocket[] sockets;
+        lock (_sockets)
+        {
+            sockets = _sockets.ToArray();
+        }
+
+        foreach (var socket in sockets)
+        {
+            socket.Abort();
+        }
+
+        await Task.Delay(Settings.RestartMs);
+        State.Set(statePath, new JsonObject { ["state"] = 0, ["progress"] = 0 });
+        State.IsRestarting = false;
     }
 
     private static X509Certificate2 CreateCertificate(string address)

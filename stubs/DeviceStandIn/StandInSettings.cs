@@ -1,4 +1,4 @@
-// Stand-in for an LED controller (a device): its address, ports and serial number.
+// Stand-in for an LED controller (a device): its address, ports, serial number and upgrade timings.
 namespace DeviceStandIn;
 
 public class StandInSettings
@@ -13,4 +13,10 @@ public class StandInSettings
     public int WebSocketPort { get; set; } = 16675;
 
     public string Sn { get; set; } = "STANDIN00000001";
+
+    /// <summary>Time of each upgrade step (a quarter of the download or install, and the wait before restarting), in ms.</summary>
+    public int UpgradeStepMs { get; set; } = 1000;
+
+    /// <summary>How long a restart takes, in ms.</summary>
+    public int RestartMs { get; set; } = 5000;
 }

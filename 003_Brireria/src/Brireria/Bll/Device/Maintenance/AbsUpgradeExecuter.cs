@@ -68,6 +68,11 @@ namespace Brireria.Bll.Device.Maintenance
         /// </summary>
         private bool _isOnlineOta;
 
+        /// <summary>
+        /// 升级结束时停止跟踪设备状态
+        /// </summary>
+        private readonly CancellationTokenSource _statusWatch = new();
+
         protected AbsUpgradeExecuter(DeviceModel deviceModel, Task<string>? getMd5Task)
         {
             _deviceModel = deviceModel;
@@ -305,10 +310,20 @@ namespace Brireria.Bll.Device.Maintenance
                 return;
             }
 
-            // 安卓应用安装后不重启
+            // 安卓应用安装后不重启；其余跟踪设备的重启，到升级结束为止
             if (command.PackageType != PackageType.Apk)
             {
-                DeviceManager.Instance.WatchDeviceStatus(_deviceModel, TimeSpan.FromSeconds(UPGRADE_TIMEOUT));
+                DeviceManager.Instance.WatchDeviceStatus(_deviceModel, _statusWatch.Token);
+                var callback = upgradeCallback;
+                upgradeCallback = (state, result) =>
+                {
+                    if (state.IsUpgradeComplete())
+                    {
+                        _statusWatch.Cancel();
+                    }
+
+                    callback(state, result);
+                };
             }
 
             GetUpgradeProgress(upgradeCallback, request.IsSystemPackage, request.Version, isOnlineTrigger, !_isOnlineOta);

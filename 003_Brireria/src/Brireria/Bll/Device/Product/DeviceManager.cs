@@ -29,7 +29,6 @@ public enum DeviceAction
 public class DeviceManager : NormalSingleton<DeviceManager>
 {
     private readonly ConcurrentDictionary<string, DeviceAction> _deviceActions = new();
-    private readonly ConcurrentDictionary<string, DeviceModel> _watchedDevices = new();
 
     /// <summary>
     /// 探测设备的间隔
@@ -43,23 +42,19 @@ public class DeviceManager : NormalSingleton<DeviceManager>
     }
 
     /// <summary>
-    /// 跟踪设备的在线状态，直到设备离线后重新上线，或过了 timeout
+    /// 跟踪设备的在线状态，直到设备离线后重新上线，或 token 取消
     /// </summary>
-    public void WatchDeviceStatus(DeviceModel deviceModel, TimeSpan timeout)
+    public void WatchDeviceStatus(DeviceModel deviceModel, CancellationToken token)
     {
-        if (_watchedDevices.TryAdd(deviceModel.Sn, deviceModel))
-        {
-            _ = WatchAsync(deviceModel, timeout);
-        }
+        _ = WatchAsync(deviceModel, token);
     }
 
-    private async Task WatchAsync(DeviceModel deviceModel, TimeSpan timeout)
+    private async Task WatchAsync(DeviceModel deviceModel, CancellationToken token)
     {
-        var deadline = DateTime.UtcNow + timeout;
         bool wasOffline = false;
         try
         {
-            while (DateTime.UtcNow < deadline)
+            while (!token.IsCancellationRequested)
             {
                 var result = await GatewayProtocol.Instance.SendAsync<FirmwareVersionInfo>(deviceModel, "/terminal/core/v1/sys/version/get").ConfigureAwait(false);
                 if (!result.IsSuccess && !wasOffline)
@@ -77,12 +72,12 @@ public class DeviceManager : NormalSingleton<DeviceManager>
                     return;
                 }
 
-                await Task.Delay(ProbeInterval).ConfigureAwait(false);
+                await Task.Delay(ProbeInterval, token).ConfigureAwait(false);
             }
         }
-        finally
+        catch (OperationCanceledException)
         {
-            _watchedDevices.TryRemove(deviceModel.Sn, out _);
+            NLogHelper.LogInfo(LogModuleType.Device, $"{deviceModel.Sn} 停止跟踪设备状态");
         }
     }
 
