@@ -15,13 +15,13 @@ namespace Brireria.Tests.DeviceServices;
 
 /// <summary>
 /// Upgrading a device through the upgrade executer (part 003) against DeviceStandIn, which installs in
-/// 50 ms steps and restarts in 300 ms. UpgradeService hands each state on to the view on the UI
+/// 100 ms steps and restarts in 300 ms. UpgradeService hands each state on to the view on the UI
 /// dispatcher; that part is traced, not run here.
 /// </summary>
 [Collection(DeviceStandInTests.Name)]
 public class UpgradeTests : IDisposable
 {
-    private readonly StandInSettings _settings = new() { UpgradeStepMs = 50, RestartMs = 300 };
+    private readonly StandInSettings _settings = new() { UpgradeStepMs = 100, RestartMs = 300 };
     private readonly string _package = Path.Combine(Path.GetTempPath(), "brireria-upgrade-" + Guid.NewGuid().ToString("N") + ".zip");
     private readonly ConcurrentQueue<(UpgradeState State, BaseUpgradeResult Result)> _states = new();
     private readonly TaskCompletionSource<UpgradeState> _end = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -108,6 +108,10 @@ public class UpgradeTests : IDisposable
         Assert.Equal("H5V1.0.5", device.Version.SystemVersion);
     }
 
+    /// <summary>
+    /// UpgradeService maps this state and code to the failure text and frees the slot; its switch
+    /// lacked UpgradeFail (mended), and it runs on the UI dispatcher, so that part is traced.
+    /// </summary>
     [Fact]
     public async Task FailedInstall_ComesAsUpgradeFail_WithTheDevicesErrorCode()
     {
