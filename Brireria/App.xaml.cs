@@ -1,4 +1,5 @@
 using System.Windows;
+using BLL.Program;
 using Brireria.Base.DB.DAL.DapperData;
 using System.Windows.Threading;
 using Brireria.Base.Log;
@@ -20,8 +21,33 @@ public partial class App : Application
         NLogHelper.Init();
         NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
         SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+        StartPlaylistBackfills();
         new MainWindow().Show();
         _dhcpManager.StartTracking();
+    }
+
+    /// <summary>
+    /// 节目表待回填的列（自身大小、导入任务、JT 节目号）：设置里没记完成的，后台查库仍有待回填行时各跑一次
+    /// </summary>
+    private static void StartPlaylistBackfills()
+    {
+        var fileSize = PlaylistFileSizeBackfillService.Instance;
+        var importTask = PlaylistImportTaskBackfillService.Instance;
+        var jtProgramId = PlaylistJtProgramIdBackfillService.Instance;
+        bool fileSizePending = fileSize.ShouldStartBackfillWithoutDbCount();
+        bool importTaskPending = importTask.ShouldStartBackfillWithoutDbCount();
+        bool jtProgramIdPending = jtProgramId.ShouldStartBackfillWithoutDbCount();
+        if (!fileSizePending && !importTaskPending && !jtProgramIdPending)
+        {
+            return;
+        }
+        _ = BackgroundTaskQueue.Instance.RunAsync(_ =>
+        {
+            if (fileSizePending && fileSize.NeedBackfill()) fileSize.Run();
+            if (importTaskPending && importTask.NeedBackfill()) importTask.Run();
+            if (jtProgramIdPending && jtProgramId.NeedBackfill()) jtProgramId.Run();
+            return true;
+        });
     }
 
     protected override void OnExit(ExitEventArgs e)

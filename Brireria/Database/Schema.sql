@@ -30,6 +30,8 @@ CREATE TABLE IF NOT EXISTS Playlist (
 CREATE TABLE IF NOT EXISTS Schedule (
     Uuid TEXT NOT NULL PRIMARY KEY,
     Name TEXT,
+    Width REAL,
+    Height REAL,
     State INTEGER NOT NULL DEFAULT 0,
     CreatedTime TEXT,
     UpdateTime TEXT
@@ -41,6 +43,11 @@ CREATE TABLE IF NOT EXISTS Schedule2Playlist (
     ScheduleUuid TEXT,
     PlaylistUuid TEXT,
     ConstraintName TEXT,
+    ConstraintPriority INTEGER NOT NULL DEFAULT 0,
+    ConstraintStartTime TEXT,
+    ConstraintEndTime TEXT,
+    ConstraintCron TEXT,
+    ConstraintIsCheckAllDay INTEGER NOT NULL DEFAULT 0,
     State INTEGER NOT NULL DEFAULT 0,
     CreatedTime TEXT,
     UpdateTime TEXT

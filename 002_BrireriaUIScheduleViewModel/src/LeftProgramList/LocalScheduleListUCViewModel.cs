@@ -2322,7 +2322,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
             List<PlayListData>? probePlaylists = new List<PlayListData>();
             List<PlayListData>? playlists = null;
             if (NormalSingleton<ScheduleListService>.Instance.GetPlaylistByScheduleModel(scheduleData, DeviceModel,
-                    ref playlists) && playlists != null)
+                    out playlists) && playlists != null)
             {
                 probePlaylists = playlists;
             }

@@ -336,7 +336,7 @@ namespace BLL.Program
         /// 添加新页面
         /// </summary>
         /// <returns></returns>
-        public bool AddNewPage(string pageName, string uuid, out Guid pageUuid, out int index)
+        public bool AddNewPage(string pageName, string uuid, ref Guid pageUuid, ref int index)
         {
             // The lock is held across the count, the append and the save, so two concurrent adds
             // cannot read the same count and get the same index.
@@ -389,7 +389,7 @@ namespace BLL.Program
         /// <param name="uuid"></param>
         /// <param name="pageGuid"></param>
         /// <returns></returns>
-        public bool CopyPage(Guid oldPageGuid, string newPageName, string uuid, out Guid pageGuid)
+        public bool CopyPage(Guid oldPageGuid, string newPageName, string uuid, ref Guid pageGuid)
         {
             pageGuid = Guid.NewGuid();
 

@@ -64,5 +64,17 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         [JsonProperty("thumbnail")]
         public string Thumbnail { get => _thumbnail; set => SetProperty(ref _thumbnail, value); }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("thumbpath")]
+        public string Thumbpath { get; set; }
+
+        /// <summary>
+        /// 页面在节目里的序号（从 0 起）
+        /// </summary>
+        [JsonProperty("orderNumber")]
+        public int OrderNumber { get; set; }
     }
 }

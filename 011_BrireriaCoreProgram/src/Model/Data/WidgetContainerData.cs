@@ -17,12 +17,24 @@ namespace Brireria.Core.Program.Model.Data
         [JsonProperty("uuid")]
         public Guid Uuid { get => _uuid; set => SetProperty(ref _uuid, value); }
 
-        private SceneContent _contents;
+        private SceneContent _contents = new SceneContent();
         /// <summary>
         /// 区块内容
         /// </summary>
         [JsonProperty("contents")]
         public SceneContent Contents { get => _contents; set => SetProperty(ref _contents, value); }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("layout")]
+        public Layout Layout { get; set; } = new Layout();
+
+        [JsonProperty("zOrder")]
+        public int ZOrder { get; set; }
+
+        [JsonProperty("enable")]
+        public bool Enable { get; set; } = true;
     }
 
     /// <summary>

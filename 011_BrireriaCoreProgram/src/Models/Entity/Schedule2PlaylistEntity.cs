@@ -19,4 +19,14 @@ public class Schedule2PlaylistEntity : DBBaseEntity
     /// 约束名（排期里显示的节目名）
     /// </summary>
     public string ConstraintName { get; set; }
+
+    public int ConstraintPriority { get; set; }
+
+    public string ConstraintStartTime { get; set; }
+
+    public string ConstraintEndTime { get; set; }
+
+    public string ConstraintCron { get; set; }
+
+    public bool ConstraintIsCheckAllDay { get; set; }
 }

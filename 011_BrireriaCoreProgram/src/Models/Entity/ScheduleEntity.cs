@@ -12,4 +12,8 @@ public class ScheduleEntity : DBBaseEntity
     public string Uuid { get; set; }
 
     public string Name { get; set; }
+
+    public double Width { get; set; }
+
+    public double Height { get; set; }
 }

@@ -20,4 +20,5 @@ public enum MediaTypeEnum
     COUNT_TIMER,
     COUNT_DOWNER,
     OfficeControl,
+    Android,
 }

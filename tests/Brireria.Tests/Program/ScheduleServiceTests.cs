@@ -1,0 +1,114 @@
+using BLL.Program;
+using Brireria.Base.DB.DAL.DapperData;
+using Brireria.Bll.Schedule;
+using Brireria.Core.Program.DbAccess.DataAccess;
+using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Entity;
+using Config;
+using Xunit;
+
+namespace Brireria.Tests.Program;
+
+/// <summary>
+/// Schedules through ScheduleListService and Schedule2PlayListService over SQLite, in the DataDir
+/// collection's one folder (the services' singletons keep the database path of their first use).
+/// CreateDefaultScheduleData looks up its name in the resource strings (WPF): traced; a schedule
+/// row is written through ScheduleDataAccess instead.
+/// </summary>
+[Collection(DataDirCollection.Name)]
+public class ScheduleServiceTests
+{
+    private static ScheduleListService Schedules => ScheduleListService.Instance;
+
+    private static Schedule2PlayListService Relations => Schedule2PlayListService.Instance;
+
+    public ScheduleServiceTests()
+    {
+        SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+    }
+
+    private static string AddSchedule()
+    {
+        var uuid = Guid.NewGuid().ToString();
+        new ScheduleDataAccess().Insert(new ScheduleEntity { Uuid = uuid, Name = "s-" + uuid, Width = 1920, Height = 1080 });
+        return uuid;
+    }
+
+    private static PlayListData AddProgram(long fileSize)
+    {
+        var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "p", Width = 1920, Height = 1080, ProgramType = ProgramType.Normal };
+        var page = new SceneData { Uuid = Guid.NewGuid(), Page = new PageData() };
+        page.Page.Widgets.Add(new WidgetData { Uuid = Guid.NewGuid(), Type = "VIDEO", OriginalDataSource = "v" + fileSize, FileSize = fileSize });
+        program.SceneItems.Add(page);
+        Assert.True(PlayListService.Instance.AddPlayList(program));
+        return program;
+    }
+
+    private static Schedule2Playlist Relation(string schedule, string playlist, int priority) => new()
+    {
+        Uuid = Guid.NewGuid().ToString(), ScheduleUuid = schedule, PlaylistUuid = playlist, ConstraintName = "c" + priority,
+        ConstraintPriority = priority, ConstraintStartTime = "2024-05-01T08:00:00Z+08:00", ConstraintEndTime = "2024-05-01T09:59:59Z+08:00",
+        ConstraintCron = "0 0 8 1 5 ? 2024", ConstraintIsCheckAllDay = priority > 1,
+    };
+
+    [Fact]
+    public void Schedule_RelationsSizeCopyAndDelete_AreReadBackFromTheStore()
+    {
+        var uuid = AddSchedule();
+        Assert.True(Schedules.CheckScheduleIsNull(uuid));
+        var (a, b, c) = (AddProgram(1000), AddProgram(3000), AddProgram(500));
+        var first = Relation(uuid, a.Uuid, 1);
+        Assert.True(Relations.AddScheduleRelation(first));
+        Assert.True(Relations.AddScheduleRelation(Relation(uuid, b.Uuid, 2)));
+        Assert.True(Relations.AddScheduleRelation(Relation(uuid, c.Uuid, 3)));
+        first.ConstraintEndTime = "2024-05-01T10:59:59Z+08:00";
+        Assert.True(Relations.UpdateScheduleRelation(first));
+
+        var schedule = Schedules.GetScheduleDataByUuid(uuid);
+        Assert.False(Schedules.CheckScheduleIsNull(uuid));
+        Assert.Equal((1920d, 1080d), (schedule.Width, schedule.Height));
+        Assert.Equal(3, schedule.RelationList.Count);
+        var stored = schedule.RelationList.Single(x => x.Uuid == first.Uuid);
+        Assert.Equal(("2024-05-01T10:59:59Z+08:00", "0 0 8 1 5 ? 2024", false), (stored.ConstraintEndTime, stored.ConstraintCron, stored.ConstraintIsCheckAllDay));
+        Assert.Equal(a.GetOwnFileSize(a) + b.GetOwnFileSize(b) + c.GetOwnFileSize(c), Schedules.GetScheduleTotalFileSize(uuid));
+        Assert.Equal(Schedules.GetScheduleTotalFileSize(uuid), schedule.FileSize);
+
+        Assert.True(Schedules.GetPlaylistByScheduleModel(schedule, null, out var playlists));
+        Assert.Equal(new[] { a.Uuid, b.Uuid, c.Uuid }.Order(), playlists.Select(x => x.Uuid).Order());
+
+        schedule.Name += "-renamed";
+        Assert.True(Schedules.UpdateScheduleData(schedule));
+        Assert.True(Schedules.CheckScheduleNameIsExists(schedule.Name));
+        Assert.False(Schedules.CheckScheduleNameIsExists("s-" + uuid));
+
+        var copy = Schedules.GetScheduleDataByUuid(uuid);
+        copy.Name += "-copy";
+        Assert.True(Schedules.CopyScheduleData(ref copy));
+        var copied = Schedules.GetScheduleDataByUuid(copy.Uuid);
+        Assert.Equal(schedule.Name + "-copy", copied.Name);
+        Assert.Equal(schedule.RelationList.Select(x => x.ConstraintName).OrderBy(x => x), copied.RelationList.Select(x => x.ConstraintName).OrderBy(x => x));
+        Assert.Empty(copied.RelationList.Select(x => x.Uuid).Intersect(schedule.RelationList.Select(x => x.Uuid)));
+
+        Assert.True(Relations.DeleteScheduleRelation(first.Uuid));
+        Assert.Equal(2, Schedules.GetScheduleDataByUuid(uuid).RelationList.Count);
+        Assert.True(Schedules.DeleteScheduleData(uuid));
+        Assert.Null(Schedules.GetScheduleDataByUuid(uuid));
+        Assert.True(Schedules.CheckScheduleIsNull(uuid));
+        Assert.Equal(3, Schedules.GetScheduleDataByUuid(copy.Uuid).RelationList.Count);
+    }
+
+    [Fact]
+    public void PlaylistsOfASchedule_AreRefusedWhenAProgramIsGoneOrThereIsNone()
+    {
+        var uuid = AddSchedule();
+        Assert.False(Schedules.GetPlaylistByScheduleModel(Schedules.GetScheduleDataByUuid(uuid), null, out var none));
+        Assert.Null(none);
+
+        var program = AddProgram(10);
+        Assert.True(Relations.AddScheduleRelation(Relation(uuid, program.Uuid, 1)));
+        Assert.True(PlayListService.Instance.DeletePlayList(program.Uuid));
+
+        Assert.False(Schedules.GetPlaylistByScheduleModel(Schedules.GetScheduleDataByUuid(uuid), null, out var missing));
+        Assert.Null(missing);
+    }
+}
