@@ -1,4 +1,7 @@
 using System.IO;
+using System.Text;
+using Brireria.Base.Log;
+using Newtonsoft.Json;
 
 namespace Brireria.Base.Utils.Helper;
 
@@ -35,5 +38,27 @@ public static class FileManager
         }
 
         return iJsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
+    }
+
+    /// <summary>
+    /// 读取内容为 JSON（UTF-8，可带 BOM）Base64 的文件并反序列化，文件不存在或读不出时返回 default
+    /// </summary>
+    public static T? ObjectFromFileByBase64<T>(string filePath)
+    {
+        if (!File.Exists(filePath))
+        {
+            return default;
+        }
+
+        try
+        {
+            string json = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(filePath))).TrimStart('\uFEFF');
+            return iJsonConvert.DeserializeObject<T>(json);
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException)
+        {
+            NLogHelper.LogWarn(LogModuleType.Program, $"ObjectFromFileByBase64 {filePath}: {ex.Message}");
+            return default;
+        }
     }
 }

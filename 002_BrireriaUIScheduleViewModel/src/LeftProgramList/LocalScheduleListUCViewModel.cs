@@ -2071,7 +2071,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
                             token.ThrowIfCancellationRequested();
 
                             var success = ScheduleExportBLL.ExportSchedule(scheduleData, exportDevice, selectedPath, false,
-                                updateProgress, token, autoPreprocessIfNeeded: true, errorCodeCallback: code => exportErrorCode = code);
+                                updateProgress, token, onFailure: code => exportErrorCode = code);
                             operation.TryComplete(success);
                             return success;
                         }
@@ -2363,7 +2363,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
                         true,
                         param,
                         cts.Token,
-                        autoPreprocessIfNeeded: false);
+                        resetCommandFile: false);
                     // command.json is written into the export folder only after a successful
                     // export. It carries the play mode, the copy mode and the device password.
                     if (success)

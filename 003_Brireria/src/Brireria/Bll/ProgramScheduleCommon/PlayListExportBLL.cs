@@ -82,7 +82,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                         deviceModel,
                         cts,
                         overspecProgress,
-                        out overspecErrorMsg
+                        ref overspecErrorMsg
                     );
 
                     switch (overspecResult)
