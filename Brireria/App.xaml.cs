@@ -4,6 +4,9 @@ using System.Windows.Threading;
 using Brireria.Base.Log;
 using Brireria.Base.Network;
 using Brireria.Base.Threading;
+using Brireria.Base.Utils.Models;
+using Brireria.BLL.Cloud.Login;
+using Brireria.Bll.Impl.AiBeautify;
 using Config;
 
 namespace Brireria;
@@ -20,7 +23,10 @@ public partial class App : Application
         NLogHelper.Init();
         NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
         SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+        AiBeautifyServices.Init();
         new MainWindow().Show();
+        // 以本机用户登录云账号；登录成功后续接上次运行留下的 AI 美化任务
+        _ = NormalSingleton<CloudLoginBLL>.Instance.SignInAsync(Environment.UserName);
         _dhcpManager.StartTracking();
     }
 

@@ -30,4 +30,15 @@ public static class DateTimeHelper
     {
         return DateTime.ParseExact(dateTime, Format, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToLocalTime();
     }
+
+    /// <summary>
+    /// 本机时区的 IANA 名（如 Asia/Shanghai），查不到对应名时为系统时区 Id
+    /// </summary>
+    public static string GetCurrentIanaTimeZoneId()
+    {
+        var local = TimeZoneInfo.Local;
+        if (local.HasIanaId)
+            return local.Id;
+        return TimeZoneInfo.TryConvertWindowsIdToIanaId(local.Id, out var ianaId) ? ianaId : local.Id;
+    }
 }

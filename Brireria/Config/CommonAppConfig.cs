@@ -1,3 +1,5 @@
+using Config.Models;
+
 namespace Config;
 
 /// <summary>
@@ -23,4 +25,9 @@ public static class CommonAppConfig
             AppLanguageChanged?.Invoke(null, value);
         }
     }
+
+    /// <summary>
+    /// 当前登录的云账号，未登录为 null
+    /// </summary>
+    public static CloudUserInfo? CloudUserInfo { get; set; }
 }

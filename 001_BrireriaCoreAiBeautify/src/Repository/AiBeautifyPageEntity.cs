@@ -3,9 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using DB.DAL.DBModels;
 using Dapper;
 using Brireria.Base.DB.DAL.DapperData;
-using Brireria.Base.DB.Models;
 using Brireria.Base.Log;
-using Brireria.Base.Network.HttpHelper.Enum;
 using Brireria.Core.AiBeautify.Model;
 
 namespace Brireria.Core.AiBeautify.Repository

@@ -5,9 +5,7 @@ using System.Linq.Expressions;
 using DB.DAL.DBModels;
 using Dapper;
 using Brireria.Base.DB.DAL.DapperData;
-using Brireria.Base.DB.Models;
 using Brireria.Base.Log;
-using Brireria.Base.Network.HttpHelper.Enum;
 using Brireria.Core.AiBeautify.Model;
 
 namespace Brireria.Core.AiBeautify.Repository
@@ -148,7 +146,7 @@ WHERE PlayListUuid_PageUuid = @RowKey
         /// 允许 Running / Downloading（TaskId 匹配）或 Submitting（TaskId 为空）切回；其它状态不变。
         /// 行不存在 → 返回 0。
         /// </summary>
-        public int RestoreCancelledToReady(string playListUuid, string pageUuid, string taskId, int canRevertToOriginal)
+        public int RestoreCancelledToReady(string playListUuid, string pageUuid, string cloudTaskId, int restoreCanRevert)
         {
             if (string.IsNullOrWhiteSpace(playListUuid) || string.IsNullOrWhiteSpace(pageUuid))
                 return 0;
@@ -172,10 +170,10 @@ WHERE PlayListUuid_PageUuid = @RowKey
                 new
                 {
                     Ready = (int)BeautifyStatus.Ready,
-                    CanRevert = canRevertToOriginal,
+                    CanRevert = restoreCanRevert,
                     UpdateTime = DateTime.Now,
                     RowKey = key,
-                    TaskId = taskId,
+                    TaskId = cloudTaskId,
                     Running = (int)BeautifyStatus.Running,
                     Downloading = (int)BeautifyStatus.Downloading,
                     Submitting = (int)BeautifyStatus.Submitting,

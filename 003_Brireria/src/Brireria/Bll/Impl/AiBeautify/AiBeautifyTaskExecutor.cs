@@ -1,3 +1,4 @@
+using System.IO;
 using Newtonsoft.Json;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
