@@ -138,7 +138,7 @@ namespace Brireria.Core.Program.Overspec
                 WindowInfo windowInfo = new WindowInfo();
                 List<MediaInfo> mediaInfosTemp = new List<MediaInfo>();
 
-                foreach (var widget in item.Contents.Widgets.ToList())
+                foreach (var widget in (item.Contents?.Widgets ?? new ObservableCollection<WidgetData>()).ToList())
                 {
                     if (widget.Type == "VIDEO")
                     {
@@ -325,6 +325,10 @@ namespace Brireria.Core.Program.Overspec
             Error_TransCodeFailed = 3,
             Error_TransCodeCancel = 4,//用户取消转码任务
             Error_RotateFailed = 5,
+            OK = Success,
+            Cancel = Error_TransCodeCancel,
+            NoSelection = Error_TransCodeCancel,
+            NoCheck = Error_RuleFailed,
         }
 
         public enum OverSpecInterfaceErrorCode

@@ -22,7 +22,7 @@ public class ModelTests
             page.Widgets.Add(new WidgetData { OriginalDataSource = file });
             page.Widgets.Add(new WidgetData { OriginalDataSource = "missing.png" });
             page.Widgets.Add(new WidgetData { OriginalDataSource = "" });
-            page.WidgetContainers.Add(new WidgetContainerData { Contents = new SceneContent { Widgets = { new WidgetData { OriginalDataSource = "a.mp4", FileSize = 2000 } } } });
+            page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents { Widgets = { new WidgetData { OriginalDataSource = "a.mp4", FileSize = 2000 } } } });
             var program = new PlayListData { SceneItems = { new SceneData { Page = page } } };
 
             Assert.Equal(5120 + 2000 + 700 + 5 * 1024, program.GetOwnFileSize(program));
@@ -59,10 +59,10 @@ public class ModelTests
         var page = new PageData();
         Assert.True(page.IsExistsBlankPage);
 
-        page.WidgetContainers.Add(new WidgetContainerData { Contents = new SceneContent { Widgets = { new WidgetData() } } });
+        page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents { Widgets = { new WidgetData() } } });
         Assert.False(page.IsExistsBlankPage);
 
-        page.WidgetContainers.Add(new WidgetContainerData { Contents = new SceneContent() });
+        page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents() });
         Assert.True(page.IsExistsBlankPage);
     }
 

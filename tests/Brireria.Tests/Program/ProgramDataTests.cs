@@ -180,7 +180,7 @@ public class ProgramDataTests : IDisposable
             Metadata = new RichTextInfo { Content = { DisplayStyle = { Type = "PAGE_SWITCH", PageSwitchAttributes = new PageSwitchAttributes { RemainDuration = 3000 } } } },
         };
         var page = new PageData { Name = "page 1" };
-        page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Contents = new SceneContent { Widgets = { widget } } });
+        page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Contents = new Contents { Widgets = { widget } } });
         var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "program", Width = 1920, Height = 1080, ProgramType = ProgramType.Normal };
         program.SceneItems.Add(new SceneData { Uuid = Guid.NewGuid(), Page = page, RepeatCount = 2 });
 

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 using Brireria.Base.Uitls.Models;
+using Brireria.Core.Program.Models.JsonModel;
 using System;
+using System.Collections.Generic;
 
 namespace Brireria.Core.Program.Model.Data
 {
@@ -64,5 +66,44 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         [JsonProperty("thumbnail")]
         public string Thumbnail { get => _thumbnail; set => SetProperty(ref _thumbnail, value); }
+
+        /// <summary>
+        /// 页面id（发布时编号）
+        /// </summary>
+        [JsonProperty("id")]
+        public int Id { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+
+        [JsonProperty("enable")]
+        public bool Enable { get; set; } = true;
+
+        [JsonProperty("backgroundColor")]
+        public string BackgroundColor { get; set; }
+
+        [JsonProperty("backgroundDrawable")]
+        public string BackgroundDrawable { get; set; }
+
+        [JsonProperty("backgroundMusic")]
+        public string BackgroundMusic { get; set; }
+
+        /// <summary>
+        /// 背景音乐组文件名
+        /// </summary>
+        [JsonProperty("audioGroup")]
+        public string AudioGroup { get; set; }
+
+        [JsonProperty("thumbpath")]
+        public string Thumbpath { get; set; }
+
+        /// <summary>
+        /// 出播时间段
+        /// </summary>
+        [JsonProperty("constraints")]
+        public List<Constraints> Constraints { get; set; }
     }
 }

@@ -17,5 +17,29 @@ namespace Brireria.Core.Program.Model.Data
         /// 约束名（排期里显示的节目名）
         /// </summary>
         public string ConstraintName { get; set; }
+
+        /// <summary>
+        /// 发布时按优先级编的约束id
+        /// </summary>
+        public int ConstraintId { get; set; }
+
+        public int ConstraintPriority { get; set; }
+
+        /// <summary>
+        /// 起止时间，协议格式 yyyy-MM-ddTHH:mm:ssZ+08:00
+        /// </summary>
+        public string ConstraintStartTime { get; set; }
+
+        public string ConstraintEndTime { get; set; }
+
+        /// <summary>
+        /// 播放日的 cron 表达式
+        /// </summary>
+        public string ConstraintCron { get; set; }
+
+        /// <summary>
+        /// 是否全天
+        /// </summary>
+        public bool ConstraintIsCheckAllDay { get; set; }
     }
 }

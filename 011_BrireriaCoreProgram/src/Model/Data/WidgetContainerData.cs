@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Brireria.Base.Uitls.Models;
+using Brireria.Core.Program.Models.JsonModel;
 using System;
 using System.Collections.ObjectModel;
 
@@ -17,18 +18,66 @@ namespace Brireria.Core.Program.Model.Data
         [JsonProperty("uuid")]
         public Guid Uuid { get => _uuid; set => SetProperty(ref _uuid, value); }
 
-        private SceneContent _contents;
+        private Contents _contents;
         /// <summary>
         /// 区块内容
         /// </summary>
         [JsonProperty("contents")]
-        public SceneContent Contents { get => _contents; set => SetProperty(ref _contents, value); }
+        public Contents Contents { get => _contents; set => SetProperty(ref _contents, value); }
+
+        /// <summary>
+        /// 区块id（发布时编号）
+        /// </summary>
+        [JsonProperty("id")]
+        public int Id { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("layout")]
+        public Layout Layout { get; set; } = new Layout();
+
+        [JsonProperty("border")]
+        public Border Border { get; set; } = new Border();
+
+        [JsonProperty("zOrder")]
+        public int ZOrder { get; set; }
+
+        [JsonProperty("enable")]
+        public bool Enable { get; set; } = true;
+
+        [JsonProperty("pickPolicy")]
+        public string PickPolicy { get; set; }
+
+        /// <summary>
+        /// 1：父容器（组装用），0：由组件转出的子容器
+        /// </summary>
+        [JsonProperty("pcType")]
+        public int PCType { get; set; }
+
+        /// <summary>
+        /// 背景音乐组文件名
+        /// </summary>
+        [JsonProperty("audioGroup")]
+        public string AudioGroup { get; set; }
+
+        /// <summary>
+        /// 区块类型
+        /// </summary>
+        [JsonProperty("wcType")]
+        public string WCtype { get; set; }
+
+        /// <summary>
+        /// 长屏折叠
+        /// </summary>
+        [JsonProperty("fold")]
+        public FoldModel Fold { get; set; }
     }
 
     /// <summary>
     /// 区块内容：组件列表
     /// </summary>
-    public class SceneContent : ViewModelBase
+    public class Contents : ViewModelBase
     {
         private ObservableCollection<WidgetData> _widgets = new ObservableCollection<WidgetData>();
         /// <summary>

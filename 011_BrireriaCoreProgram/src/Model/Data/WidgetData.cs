@@ -1,7 +1,9 @@
 using Newtonsoft.Json;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls.Models;
+using Brireria.Core.Program.Models.JsonModel;
 using System;
+using System.Collections.Generic;
 
 namespace Brireria.Core.Program.Model.Data
 {
@@ -72,6 +74,96 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         [JsonProperty("metadata")]
         public object Metadata { get => _metadata; set => SetProperty(ref _metadata, value); }
+
+        /// <summary>
+        /// 组件id（发布时编号）
+        /// </summary>
+        [JsonProperty("id")]
+        public int Id { get; set; }
+
+        /// <summary>
+        /// 下发文件名（md5 + 扩展名）
+        /// </summary>
+        [JsonProperty("dataSource")]
+        public string DataSource { get; set; }
+
+        /// <summary>
+        /// 转码后的下发文件名，转码成功后成为 DataSource
+        /// </summary>
+        [JsonIgnore]
+        public string TemporiginalDataSource { get; set; }
+
+        /// <summary>
+        /// 转码参数
+        /// </summary>
+        [JsonIgnore]
+        public SpecMediaTranscodingReJson specMediaTranscodingReJson { get; set; }
+
+        /// <summary>
+        /// 预览图路径
+        /// </summary>
+        [JsonProperty("showPic")]
+        public string ShowPic { get; set; }
+
+        [JsonProperty("layout")]
+        public Layout Layout { get; set; } = new Layout();
+
+        [JsonProperty("border")]
+        public Border Border { get; set; } = new Border();
+
+        [JsonProperty("zOrder")]
+        public int ZOrder { get; set; }
+
+        [JsonProperty("enable")]
+        public bool Enable { get; set; } = true;
+
+        [JsonProperty("backgroundColor")]
+        public string BackgroundColor { get; set; }
+
+        [JsonProperty("backgroundDrawable")]
+        public string BackgroundDrawable { get; set; }
+
+        [JsonProperty("backgroundMusic")]
+        public string BackgroundMusic { get; set; }
+
+        /// <summary>
+        /// 显示比例：DisplayRatioEnum 的名字
+        /// </summary>
+        [JsonProperty("displayRatio")]
+        public string DisplayRatio { get; set; }
+
+        [JsonProperty("outAnimation")]
+        public OutAnimation OutAnimation { get; set; }
+
+        /// <summary>
+        /// 出播时间段
+        /// </summary>
+        [JsonProperty("constraints")]
+        public List<Constraints> Constraints { get; set; }
+
+        /// <summary>
+        /// 长屏折叠
+        /// </summary>
+        [JsonProperty("fold")]
+        public FoldModel Fold { get; set; }
+
+        /// <summary>
+        /// 视频切分后的片段，非空时代替源视频下发
+        /// </summary>
+        [JsonProperty("segments")]
+        public List<VideoSegment> Segments { get; set; }
+
+        /// <summary>
+        /// 是否为 AI 生成的素材
+        /// </summary>
+        [JsonProperty("aiGenerated")]
+        public bool AiGenerated { get; set; }
+
+        /// <summary>
+        /// 视频播放旋转角度
+        /// </summary>
+        [JsonProperty("rotationAngle")]
+        public int RotationAngle { get; set; }
 
         /// <summary>
         /// 取类型化的 Metadata。非 T 时按 JSON 转成 T 并存回 Metadata，之后每次返回同一实例，

@@ -20,4 +20,11 @@ public enum MediaTypeEnum
     COUNT_TIMER,
     COUNT_DOWNER,
     OfficeControl,
+    PICTURE,
+    GIF,
+    AUDIO,
+    FONT,
+    HDMI,
+    STREAM_MEDIA,
+    HTML,
 }

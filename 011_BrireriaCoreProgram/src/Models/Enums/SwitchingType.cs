@@ -1,8 +1,12 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
 namespace Brireria.Core.Program.Models.Enums;
 
 /// <summary>
 /// 文本类媒体的显示方式（DisplayStyle.Type 的名字）
 /// </summary>
+[JsonConverter(typeof(StringEnumConverter))]
 public enum SwitchingType
 {
     /// <summary>
@@ -14,4 +18,14 @@ public enum SwitchingType
     /// 表格翻页
     /// </summary>
     PAGE_SWITCH_TABLE,
+
+    /// <summary>
+    /// 静止
+    /// </summary>
+    STATIC,
+
+    /// <summary>
+    /// 滚动
+    /// </summary>
+    SCROLL,
 }

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel.RichText;
+using System.Collections.ObjectModel;
 
 namespace Brireria.Core.Program.Models.JsonModel.ColorfulText;
 
@@ -16,6 +18,13 @@ public class ColorfulTextMediaInfo
     public string Type { get; set; }
 
     public ColorfulTextContentInfo ContentInfo { get; set; } = new ColorfulTextContentInfo();
+
+    /// <summary>
+    /// 彩字转成的图片（点对点发布）
+    /// </summary>
+    public ObservableCollection<PictureItem> PictureListSource { get; set; }
+
+    public TwinkleAttributes TwinkleAttributes { get; set; }
 }
 
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
@@ -26,4 +35,6 @@ public class ColorfulTextContentInfo
     public TextStyleInfo TextProperty { get; set; } = new TextStyleInfo();
 
     public PageSwitchAttributes PageSwitchAttributes { get; set; }
+
+    public TwinkleAttributes TwinkleAttributes { get; set; }
 }

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel.Table;
+using System.Collections.ObjectModel;
 
 namespace Brireria.Core.Program.Models.JsonModel.RichText;
 
@@ -11,6 +13,21 @@ namespace Brireria.Core.Program.Models.JsonModel.RichText;
 public class RichTextInfo
 {
     public RichTextContent Content { get; set; } = new RichTextContent();
+
+    /// <summary>
+    /// 下发的显示方式
+    /// </summary>
+    public SwitchingType Type { get; set; }
+
+    /// <summary>
+    /// 文字转成的图片（点对点发布）
+    /// </summary>
+    public ObservableCollection<PictureItem> PictureListSource { get; set; }
+
+    /// <summary>
+    /// 锐利化：开启时设备自己绘制文字
+    /// </summary>
+    public bool TextAntialiasing { get; set; }
 }
 
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
@@ -22,6 +39,45 @@ public class RichTextContent
     /// 各段文字的属性
     /// </summary>
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
+
+    /// <summary>
+    /// 按行的文字段
+    /// </summary>
+    public List<Line> Lines { get; set; } = new List<Line>();
+
+    /// <summary>
+    /// 背景音乐，Duration 编辑时为秒
+    /// </summary>
+    public BackgroundMusic BackgroundMusic { get; set; }
+}
+
+/// <summary>
+/// 一行文字
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class Line
+{
+    public List<Seg> Segs { get; set; } = new List<Seg>();
+}
+
+/// <summary>
+/// 一段文字与其属性（TextAttribute.Key）
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class Seg
+{
+    public string Content { get; set; }
+
+    public int AttributeKey { get; set; }
+}
+
+/// <summary>
+/// 文本的背景音乐
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class BackgroundMusic
+{
+    public long Duration { get; set; }
 }
 
 /// <summary>
@@ -31,9 +87,9 @@ public class RichTextContent
 public class DisplayStyle
 {
     /// <summary>
-    /// SwitchingType 的名字，如 PAGE_SWITCH
+    /// 显示方式，JSON 里为名字，如 PAGE_SWITCH
     /// </summary>
-    public string Type { get; set; }
+    public SwitchingType Type { get; set; }
 
     public PageSwitchAttributes PageSwitchAttributes { get; set; }
 }
@@ -48,4 +104,9 @@ public class PageSwitchAttributes
     /// 每页停留时长（毫秒；旧数据为秒）
     /// </summary>
     public int RemainDuration { get; set; }
+
+    /// <summary>
+    /// 每页的入场动画
+    /// </summary>
+    public Animation InAnimation { get; set; } = new Animation();
 }

@@ -28,9 +28,14 @@ public class TableContent
 public class TextAttribute
 {
     /// <summary>
+    /// 属性编号（Seg.AttributeKey）
+    /// </summary>
+    public int Key { get; set; }
+
+    /// <summary>
     /// 单元格字体（表格）
     /// </summary>
-    public FontInfo Font { get; set; }
+    public CustomFont Font { get; set; }
 
     /// <summary>
     /// 文字样式（富文本）

@@ -1,0 +1,21 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Brireria.Core.Program.Models.Enums;
+
+/// <summary>
+/// 滚动方向
+/// </summary>
+[JsonConverter(typeof(StringEnumConverter))]
+public enum MoveType
+{
+    /// <summary>
+    /// 顺时针（边框流水）
+    /// </summary>
+    CLOCK_WISE,
+
+    /// <summary>
+    /// 向上滚动
+    /// </summary>
+    MARQUEE_UP,
+}

@@ -1,0 +1,12 @@
+namespace Brireria.Core.Program.Models.Enums;
+
+/// <summary>
+/// 文档类型
+/// </summary>
+public enum OfficeDataType
+{
+    Word,
+    Excel,
+    PPT,
+    PDF,
+}

@@ -1,0 +1,29 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace Brireria.Core.Program.Models.JsonModel;
+
+/// <summary>
+/// 背景音乐列表，发布时成为 audioList{n}.json
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class AudioListData
+{
+    public List<AudioDetail> audioList { get; set; } = new List<AudioDetail>();
+
+    /// <summary>
+    /// 下发的音乐组文件名
+    /// </summary>
+    public string AudioGroup { get; set; }
+}
+
+/// <summary>
+/// 一首背景音乐：dataSource 为音频目录下的文件名，originalDataSource 为导入时的源文件
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class AudioDetail
+{
+    public string dataSource { get; set; }
+
+    public string originalDataSource { get; set; }
+}

@@ -1,0 +1,65 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using Brireria.Core.Program.Models.Enums;
+using System.Collections.ObjectModel;
+
+namespace Brireria.Core.Program.Models.JsonModel;
+
+/// <summary>
+/// 字体
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class CustomFont
+{
+    /// <summary>
+    /// 字体族，首个为所用字体
+    /// </summary>
+    public ObservableCollection<string> Family { get; set; } = new ObservableCollection<string>();
+
+    public int Size { get; set; }
+
+    public CustomFontStyle Style { get; set; }
+
+    public bool? IsUnderline { get; set; }
+}
+
+/// <summary>
+/// 文字样式
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class TextStyleInfo
+{
+    public CustomFont Font { get; set; } = new CustomFont();
+
+    public string TextColor { get; set; }
+
+    public string BackgroundColor { get; set; }
+
+    public bool ShadowEnable { get; set; }
+
+    public string ShadowColor { get; set; }
+
+    public int ShadowRadius { get; set; }
+
+    public int ShadowDx { get; set; }
+
+    public int ShadowDy { get; set; }
+
+    /// <summary>
+    /// 彩字效果
+    /// </summary>
+    public EffectTypeInfo EffectTypeInfo { get; set; } = new EffectTypeInfo();
+}
+
+/// <summary>
+/// 彩字效果：纹理效果时 TempTexturePath 为编辑时生成的纹理图片
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class EffectTypeInfo
+{
+    public ColorfulTextEffectType? EffectType { get; set; }
+
+    public string TempTexturePath { get; set; }
+
+    public string TexturePath { get; set; }
+}
