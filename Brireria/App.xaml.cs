@@ -1,7 +1,9 @@
 using System.Windows;
 using Brireria.Base.DB.DAL.DapperData;
+using System.Windows.Threading;
 using Brireria.Base.Log;
 using Brireria.Base.Network;
+using Brireria.Base.Threading;
 using Config;
 
 namespace Brireria;
@@ -13,6 +15,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        UiDispatcherProvider.Initialize(new UiDispatcher(Dispatcher.CheckAccess,
+            (action, priority) => Dispatcher.InvokeAsync(action, (DispatcherPriority)(int)priority)));
         NLogHelper.Init();
         NLogHelper.LogInfo(LogModuleType.AppStartup, $"start, data folder {CommonFolderHelper.ConfigFolder}");
         SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
