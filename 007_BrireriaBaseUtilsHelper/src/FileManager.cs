@@ -1,4 +1,6 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Brireria.Base.Utils.Helper;
 
@@ -35,5 +37,54 @@ public static class FileManager
         }
 
         return iJsonConvert.DeserializeObject<T>(File.ReadAllText(filePath));
+    }
+
+    /// <summary>
+    /// 文件的 MD5（小写十六进制），路径为空或读取失败时返回 null。
+    /// isFullFile 为 false 且文件超过 64 MB 时只取首尾各 4 MB 与长度计算，用作缓存文件名。
+    /// </summary>
+    public static string? GetMD5WithFilePath(string filePath, bool isFullFile = true)
+    {
+        if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+        {
+            return null;
+        }
+
+        try
+        {
+            using var stream = File.OpenRead(filePath);
+            const int part = 4 * 1024 * 1024;
+            if (isFullFile || stream.Length <= 16L * part)
+            {
+                return Convert.ToHexStringLower(MD5.HashData(stream));
+            }
+
+            var buffer = new byte[2 * part + sizeof(long)];
+            stream.ReadExactly(buffer, 0, part);
+            stream.Seek(-part, SeekOrigin.End);
+            stream.ReadExactly(buffer, part, part);
+            BitConverter.TryWriteBytes(buffer.AsSpan(2 * part), stream.Length);
+            return Convert.ToHexStringLower(MD5.HashData(buffer));
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// 文本（UTF-8）的 MD5，小写十六进制
+    /// </summary>
+    public static string GetMD5WithString(string text)
+    {
+        return Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text ?? string.Empty)));
+    }
+
+    /// <summary>
+    /// 文件大小（字节），文件不存在时为 0
+    /// </summary>
+    public static long GetFileSizeByFilePath(string filePath)
+    {
+        return File.Exists(filePath) ? new FileInfo(filePath).Length : 0;
     }
 }

@@ -8,6 +8,16 @@ public static class CommonAppConfig
     private static LanguageType _appCurrentLanguage = LanguageType.zh_CN;
 
     /// <summary>
+    /// AI 生成的素材发布时是否带 AI 水印
+    /// </summary>
+    public static bool AiWatermarkEnabled { get; set; } = true;
+
+    /// <summary>
+    /// AI 水印位置：0 左上，1 右上，2 左下，3 右下
+    /// </summary>
+    public static int AiWatermarkPosition { get; set; } = 3;
+
+    /// <summary>
     /// 当前界面语言变化时通知
     /// </summary>
     public static event EventHandler<LanguageType>? AppLanguageChanged;

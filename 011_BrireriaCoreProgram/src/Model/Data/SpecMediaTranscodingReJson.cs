@@ -15,6 +15,12 @@ namespace Brireria.Core.Program.Model.Data
 
         [JsonProperty("outputFilePath")]
         public string OutputFilePath { get; set; }
+
+        /// <summary>
+        /// 只取源画面从此横坐标起、宽为 mediaInfo.Width 的一段（视频拆分），为空时取整幅画面
+        /// </summary>
+        [JsonProperty("cropX", NullValueHandling = NullValueHandling.Ignore)]
+        public int? CropX { get; set; }
     }
 
     /// <summary>

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+
+namespace Brireria.Core.Program.Helper;
+
+/// <summary>
+/// 字体文件管理：界面层登记的字体（名字、文件、WPF 字体），以及按名字找字体文件
+/// </summary>
+public class CustomFontManager
+{
+    private static readonly string[] FontExtensions = { ".ttf", ".otf", ".ttc" };
+
+    public static CustomFontManager Instance { get; } = new CustomFontManager();
+
+    /// <summary>
+    /// 一个已登记的字体
+    /// </summary>
+    public class CustomFontInfo
+    {
+        public string FontFamilyName { get; set; }
+
+        public string FontPath { get; set; }
+
+        public FontFamily FontFamily { get; set; }
+    }
+
+    /// <summary>
+    /// 界面层登记的字体（系统字体与导入的字体）
+    /// </summary>
+    public List<CustomFontInfo> DefaultFontInfoList { get; } = new List<CustomFontInfo>();
+
+    public bool TryGetRegisteredFont(string fontName, out CustomFontInfo fontInfo)
+    {
+        fontInfo = DefaultFontInfoList.FirstOrDefault(x => x.FontFamilyName == fontName);
+        return fontInfo != null;
+    }
+
+    /// <summary>
+    /// 按名字在系统字体目录与用户字体目录里找文件名相同的字体文件，找不到时为 null
+    /// </summary>
+    public string GetFontPath(string fontFamily)
+    {
+        string name = ProtocolFontNameMapper.ToProtocolName(fontFamily);
+        if (string.IsNullOrEmpty(name))
+        {
+            return null;
+        }
+        string[] folders =
+        {
+            Environment.GetFolderPath(Environment.SpecialFolder.Fonts),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts"),
+        };
+        return folders.Where(f => !string.IsNullOrEmpty(f))
+            .SelectMany(f => FontExtensions.Select(ext => Path.Combine(f, name + ext)))
+            .FirstOrDefault(File.Exists);
+    }
+
+    /// <summary>
+    /// 先取登记的字体文件，再按名字找
+    /// </summary>
+    public string GetFontPathV2(string fontFamily)
+    {
+        return TryGetRegisteredFont(fontFamily, out var fontInfo) && File.Exists(fontInfo.FontPath)
+            ? fontInfo.FontPath
+            : GetFontPath(fontFamily);
+    }
+}
