@@ -40,4 +40,8 @@ public static class NLogHelper
 
     public static void LogInfo(string message, string method) => LogInfo($"[{method}] {message}");
     public static void LogError(string message, Exception ex, string method) => LogError($"[{method}] {message}", ex);
+
+    public static void LogDebug(LogModuleType module, string message, string method) => LogDebug(module, $"[{method}] {message}");
+    public static void LogInfo(LogModuleType module, string message, string method) => LogInfo(module, $"[{method}] {message}");
+    public static void LogError(LogModuleType module, string message, Exception ex, string method) => LogError(module, $"[{method}] {message}", ex);
 }

@@ -1,4 +1,3 @@
-using MediaToolkit.Util;
 using Brireria.Base.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -16,8 +15,6 @@ using Brireria.Core.Program.Models.JsonModel.Office;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.Core.Program.Models.JsonModel.Table;
 using Brireria.Core.Program.Watermark;
-using Brireria.ProgramManager.Models.JsonModel;
-using Brireria.UI.Program.Models;
 using Config;
 using System;
 using System.Collections.Generic;
@@ -2397,11 +2394,11 @@ namespace Brireria.Core.Program.Convert
 
         private void CorrectConstraints(List<Constraints> list)
         {
-            // Only list[0]'s flag is read, and it must be set, since .Value throws on null. When
-            // it is false, both ends keep only their time of day and are moved onto the fixed
-            // start and end dates used throughout this file.
+            // Only list[0]'s flag is read; unset counts as false. When it is false, both ends keep
+            // only their time of day and are moved onto the fixed start and end dates used
+            // throughout this file.
             bool? isAllday = list[0].isNotForever;
-            if (!isAllday.Value)
+            if (isAllday != true)
             {
                 string startTime = list[0].StartTime.Split('T')[1].Split('Z')[0];
                 string endTime = list[0].EndTime.Split('T')[1].Split('Z')[0];
@@ -2416,7 +2413,7 @@ namespace Brireria.Core.Program.Convert
                 DateTime cc = DateTimeHelper.GetTimeFromString(list[0].EndTime);
                 if (cc.Hour == 23 && cc.Minute == 59)
                 {
-                    cc.AddSeconds(59 - cc.Second);
+                    cc = cc.AddSeconds(59 - cc.Second);
                 }
                 list[0].EndTime = DateTimeHelper.GetDateTime(cc);
             }

@@ -18,12 +18,13 @@ using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Overspec.VideoSplit;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
-using Helper = Brireria.Base.Utils.Helper;
 using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 
 namespace Brireria.Core.Program.Overspec
 {
+    using Helper = Brireria.Base.Utils.Helper;
+
     public class OverspecManager
     {
         /// <summary>

@@ -1,9 +1,5 @@
 using Base.MessageCenter;
-using Base.Uitls;
 using Config;
-using Config.Models;
-using MediaToolkit;
-using Brireria.Base.DB.DBUtils;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls;
 using Brireria.Base.Uitls.Models;
@@ -13,7 +9,6 @@ using Brireria.Core.Device;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Models.JsonModel.RT;
 using Brireria.Core.Program.Models.JsonModel.RSS;
 using Brireria.Core.Program.Overspec;
 using Brireria.Core.Program.ProgramCheck.Models;
@@ -24,9 +19,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Threading;
 using Schedule2PlaylistModel = Brireria.Core.Program.Model.Data.Schedule2Playlist;
-using Brireria.Core.Program.Model.Notification;
-using Brireria.Base.TaskCenter.Session.Progress;
-using Brireria.Core.TaskCenter.Session.BaseModel;
 using System.Text.Json;
 using Brireria.Core.Program.Models.JsonModel;
 

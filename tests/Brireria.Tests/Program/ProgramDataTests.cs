@@ -177,7 +177,7 @@ public class ProgramDataTests : IDisposable
         var widget = new WidgetData
         {
             Uuid = Guid.NewGuid(), Name = "text", Type = nameof(MediaTypeEnum.RICH_TEXT), Duration = 8000, RepeatCount = 1,
-            Metadata = new RichTextInfo { Content = { DisplayStyle = { Type = "PAGE_SWITCH", PageSwitchAttributes = new PageSwitchAttributes { RemainDuration = 3000 } } } },
+            Metadata = new RichTextInfo { Content = { DisplayStyle = { Type = SwitchingType.PAGE_SWITCH, PageSwitchAttributes = new PageSwitchAttributes { RemainDuration = 3000 } } } },
         };
         var page = new PageData { Name = "page 1" };
         page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Contents = new Contents { Widgets = { widget } } });

@@ -114,6 +114,12 @@ namespace Brireria.Core.Program.Model.Data
         [JsonProperty("zOrder")]
         public int ZOrder { get; set; }
 
+        /// <summary>
+        /// 背景音乐组文件名
+        /// </summary>
+        [JsonProperty("audioGroup")]
+        public string AudioGroup { get; set; }
+
         [JsonProperty("enable")]
         public bool Enable { get; set; } = true;
 

@@ -52,6 +52,11 @@ public class Border
 public class AspectRatio
 {
     public bool IsLocked { get; set; }
+
+    /// <summary>
+    /// 锁定的比例，如 16:9
+    /// </summary>
+    public string Type { get; set; }
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 
@@ -19,6 +20,16 @@ public class TableContent
     public DisplayStyle DisplayStyle { get; set; } = new DisplayStyle();
 
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
+
+    /// <summary>
+    /// 表格的行
+    /// </summary>
+    public List<JToken> Rows { get; set; }
+
+    /// <summary>
+    /// 表格的列
+    /// </summary>
+    public List<JToken> Columns { get; set; }
 }
 
 /// <summary>
