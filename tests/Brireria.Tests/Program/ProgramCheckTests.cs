@@ -58,7 +58,7 @@ public sealed class ProgramCheckTests : IDisposable
         string picture = Path.Combine(_folder.Path, "a.png");
         File.WriteAllBytes(picture, new byte[10]);
         var empty = Page("empty");
-        var blankWindow = new WidgetContainerData { Uuid = Guid.NewGuid() };
+        var blankWindow = new WidgetContainerData { Uuid = Guid.NewGuid(), Contents = null };
         var media = Page("media", blankWindow, Window(Widget(MediaTypeEnum.PICTURE, picture), Widget(MediaTypeEnum.PICTURE, Path.Combine(_folder.Path, "gone.png"))),
             Window(Widget(MediaTypeEnum.HDMI)), Window(Widget(MediaTypeEnum.RT_MEDIA)));
         var program = new PlayListData { Uuid = "p1", SceneItems = { empty, media } };
@@ -90,7 +90,7 @@ public sealed class ProgramCheckTests : IDisposable
     public void ProgramCheck_OverSpecStep_PassesAWindowWithoutContents()
     {
         string video = MediaFiles.Mp4(_folder.Path, "v.mp4", 1920, 1080);
-        var program = new PlayListData { Uuid = "p2", SceneItems = { Page("page", new WidgetContainerData { Uuid = Guid.NewGuid() }, Window(Widget(MediaTypeEnum.VIDEO, video))) } };
+        var program = new PlayListData { Uuid = "p2", SceneItems = { Page("page", new WidgetContainerData { Uuid = Guid.NewGuid(), Contents = null }, Window(Widget(MediaTypeEnum.VIDEO, video))) } };
         var errors = new System.Collections.ObjectModel.ObservableCollection<PageErrorData>();
 
         new ProgramCheckManager().GetOverSpec(program, Device(true, true), errors);

@@ -18,7 +18,7 @@ namespace Brireria.Core.Program.Model.Data
         [JsonProperty("uuid")]
         public Guid Uuid { get => _uuid; set => SetProperty(ref _uuid, value); }
 
-        private Contents _contents;
+        private Contents _contents = new Contents();
         /// <summary>
         /// 区块内容
         /// </summary>
