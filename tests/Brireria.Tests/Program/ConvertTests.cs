@@ -78,4 +78,22 @@ public sealed class ConvertTests : IDisposable
         Assert.Equal(("2025-06-01T08:00:00Z+08:00", "2025-06-30T23:59:59Z+08:00"), ((string)textPage["constraints"][0]["startTime"], (string)textPage["constraints"][0]["endTime"]));
         Assert.Null(playlist["importBySn"]);
     }
+
+    [Fact]
+    public void Preview_ConvertsTheProgramIntoThePreviewFolder_AndOpensTheRendererOnThePage()
+    {
+        string picture = Path.Combine(_folder.Path, "photo.png");
+        File.WriteAllBytes(picture, new byte[64]);
+        string name = FileManager.GetMD5WithFilePath(picture) + ".png";
+        var image = new WidgetData { Uuid = Guid.NewGuid(), Name = "image", Type = nameof(MediaTypeEnum.PICTURE), OriginalDataSource = picture, DataSource = name, Duration = 5000 };
+        var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "show", Width = 1920, Height = 1080, SceneItems = { Page(image), Page(image) } };
+
+        Assert.True(Brireria.Core.Program.Publish.Preview.TryStartOrActivatePreview(program, new DeviceModel { Sn = "SN1", MaxWidth = 3840 }, 1));
+
+        string folder = AppPreviewCore.PreviewRenderer.OpenProgramFolder;
+        Assert.Equal((Path.Combine(_folder.Path, "Preview", program.Uuid), 1), (folder, AppPreviewCore.PreviewRenderer.OpenPageIndex));
+        Assert.True(File.Exists(Path.Combine(folder, "playlist0.json")));
+        Assert.True(File.Exists(Path.Combine(folder, name)));
+        Assert.False(Brireria.Core.Program.Publish.Preview.TryStartOrActivatePreview(program, null, 0));
+    }
 }
