@@ -18,12 +18,13 @@ using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Overspec.VideoSplit;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
-using Helper = Brireria.Base.Utils.Helper;
 using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 
 namespace Brireria.Core.Program.Overspec
 {
+    using Helper = Brireria.Base.Utils.Helper;
+
     public class OverspecManager
     {
         /// <summary>
@@ -138,7 +139,7 @@ namespace Brireria.Core.Program.Overspec
                 WindowInfo windowInfo = new WindowInfo();
                 List<MediaInfo> mediaInfosTemp = new List<MediaInfo>();
 
-                foreach (var widget in item.Contents.Widgets.ToList())
+                foreach (var widget in (item.Contents?.Widgets ?? new ObservableCollection<WidgetData>()).ToList())
                 {
                     if (widget.Type == "VIDEO")
                     {
@@ -325,6 +326,10 @@ namespace Brireria.Core.Program.Overspec
             Error_TransCodeFailed = 3,
             Error_TransCodeCancel = 4,//用户取消转码任务
             Error_RotateFailed = 5,
+            OK = Success,
+            Cancel = Error_TransCodeCancel,
+            NoSelection = Error_TransCodeCancel,
+            NoCheck = Error_RuleFailed,
         }
 
         public enum OverSpecInterfaceErrorCode
