@@ -1,3 +1,5 @@
+using Config.Models;
+
 namespace Config;
 
 /// <summary>
@@ -6,6 +8,16 @@ namespace Config;
 public static class CommonAppConfig
 {
     private static LanguageType _appCurrentLanguage = LanguageType.zh_CN;
+
+    /// <summary>
+    /// AI 生成的素材发布时是否带 AI 水印
+    /// </summary>
+    public static bool AiWatermarkEnabled { get; set; } = true;
+
+    /// <summary>
+    /// AI 水印位置：0 左上，1 右上，2 左下，3 右下
+    /// </summary>
+    public static int AiWatermarkPosition { get; set; } = 3;
 
     /// <summary>
     /// 当前界面语言变化时通知
@@ -23,4 +35,9 @@ public static class CommonAppConfig
             AppLanguageChanged?.Invoke(null, value);
         }
     }
+
+    /// <summary>
+    /// 当前登录的云账号，未登录为 null
+    /// </summary>
+    public static CloudUserInfo? CloudUserInfo { get; set; }
 }

@@ -18,6 +18,11 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         public string ConstraintName { get; set; }
 
+        /// <summary>
+        /// 发布时按优先级编的约束id
+        /// </summary>
+        public int ConstraintId { get; set; }
+
         public int ConstraintPriority { get; set; }
 
         /// <summary>

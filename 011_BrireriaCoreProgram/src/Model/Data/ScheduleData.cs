@@ -9,6 +9,8 @@ namespace Brireria.Core.Program.Model.Data
     /// </summary>
     public class ScheduleData : ViewModelBase
     {
+        public int Id { get; set; }
+
         public string Uuid { get; set; }
 
         public string Name { get; set; }

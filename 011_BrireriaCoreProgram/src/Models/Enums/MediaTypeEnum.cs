@@ -20,5 +20,13 @@ public enum MediaTypeEnum
     COUNT_TIMER,
     COUNT_DOWNER,
     OfficeControl,
+    PICTURE,
+    GIF,
+    AUDIO,
+    FONT,
+    HDMI,
+    STREAM_MEDIA,
+    HTML,
     Android,
+    Live,
 }
