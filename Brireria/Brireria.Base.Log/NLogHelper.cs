@@ -38,6 +38,11 @@ public static class NLogHelper
     public static void LogWarn(LogModuleType module, string message, Exception ex = null) => LogWarn($"[{module}] {message}", ex);
     public static void LogError(LogModuleType module, string message, Exception ex = null) => LogError($"[{module}] {message}", ex);
 
+    public static void LogDebug(string message, string method) => LogDebug($"[{method}] {message}");
     public static void LogInfo(string message, string method) => LogInfo($"[{method}] {message}");
     public static void LogError(string message, Exception ex, string method) => LogError($"[{method}] {message}", ex);
+
+    public static void LogDebug(LogModuleType module, string message, string method) => LogDebug(module, $"[{method}] {message}");
+    public static void LogInfo(LogModuleType module, string message, string method) => LogInfo(module, $"[{method}] {message}");
+    public static void LogError(LogModuleType module, string message, Exception ex, string method) => LogError(module, $"[{method}] {message}", ex);
 }

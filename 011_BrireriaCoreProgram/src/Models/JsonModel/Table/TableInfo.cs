@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 
@@ -19,6 +20,16 @@ public class TableContent
     public DisplayStyle DisplayStyle { get; set; } = new DisplayStyle();
 
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
+
+    /// <summary>
+    /// 表格的行
+    /// </summary>
+    public List<JToken> Rows { get; set; }
+
+    /// <summary>
+    /// 表格的列
+    /// </summary>
+    public List<JToken> Columns { get; set; }
 }
 
 /// <summary>
@@ -28,9 +39,14 @@ public class TableContent
 public class TextAttribute
 {
     /// <summary>
+    /// 属性编号（Seg.AttributeKey）
+    /// </summary>
+    public int Key { get; set; }
+
+    /// <summary>
     /// 单元格字体（表格）
     /// </summary>
-    public FontInfo Font { get; set; }
+    public CustomFont Font { get; set; }
 
     /// <summary>
     /// 文字样式（富文本）

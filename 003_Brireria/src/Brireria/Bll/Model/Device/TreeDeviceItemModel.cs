@@ -3,7 +3,7 @@ using brireria.Core.Device.Model.Device;
 namespace Brireria.Bll.Model.Device;
 
 /// <summary>
-/// 设备树中的一台设备
+/// 设备树上的设备项
 /// </summary>
 public class TreeDeviceItemModel : TreeItemModel
 {

@@ -1,7 +1,7 @@
 namespace Brireria.Bll.Model.Device;
 
 /// <summary>
-/// 设备树的一项
+/// 设备树上的一项
 /// </summary>
 public class TreeItemModel
 {
