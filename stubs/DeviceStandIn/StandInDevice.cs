@@ -134,6 +134,12 @@ public sealed class StandInDevice : IAsyncDisposable
             return;
         }
 
+        if (State.IsRestarting)
+        {
+            context.Abort();
+            return;
+        }
+
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         lock (_sockets)
         {
