@@ -102,3 +102,14 @@ CREATE TABLE IF NOT EXISTS DeviceRelatedPrograms (
     CreatedTime TEXT,
     UpdateTime TEXT
 );
+
+-- 任务中心的任务，TaskContent 为要发布的节目或排期（JSON）
+CREATE TABLE IF NOT EXISTS TaskCenter (
+    TaskId TEXT NOT NULL PRIMARY KEY,
+    TaskName TEXT,
+    DeviceSn TEXT,
+    TaskContent TEXT,
+    State INTEGER NOT NULL DEFAULT 0,
+    CreatedTime TEXT,
+    UpdateTime TEXT
+);
