@@ -1,6 +1,7 @@
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
+using brireria.Core.Device.Model.Publish;
 using Brireria.Core.Device.Program.Model;
 
 namespace Brireria.Core.Device.Program;
@@ -33,6 +34,16 @@ public interface IDeviceProgramRepository
     /// 当前播放的节目及播放状态
     /// </summary>
     Task<ResultData<ProgramInfo>> GetPlayState();
+
+    /// <summary>
+    /// 分段上传一个发布文件，每段送达后以该段字节数调用 onSent
+    /// </summary>
+    Task<ResultData<object>> UploadFile(FileInfo file, Action<long> onSent, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// 发布节目（所列文件都已上传）
+    /// </summary>
+    Task<ResultData<object>> PublishProgram(PublishProgramRequest request);
 }
 
 public class DeviceProgramRepository : DeviceRepositoryBase, IDeviceProgramRepository
@@ -54,4 +65,33 @@ public class DeviceProgramRepository : DeviceRepositoryBase, IDeviceProgramRepos
     public void DeleteAllMediaNotContainPlay(Action<ResultData<object>> onResult) => Post("program/deleteidle", null, onResult);
 
     public Task<ResultData<ProgramInfo>> GetPlayState() => PostTask<ProgramInfo>("program/playstate/get");
+
+    /// <summary>
+    /// 每段 1 MB
+    /// </summary>
+    private const int FileChunkSize = 1024 * 1024;
+
+    public async Task<ResultData<object>> UploadFile(FileInfo file, Action<long> onSent, CancellationToken cancellationToken)
+    {
+        using var stream = System.IO.File.OpenRead(file.Path);
+        var buffer = new byte[FileChunkSize];
+        long offset = 0;
+        ResultData<object> result;
+        do
+        {
+            int read = await stream.ReadAtLeastAsync(buffer, buffer.Length, false, cancellationToken).ConfigureAwait(false);
+            var chunk = new ProgramFileChunk { FileName = file.Name, Md5 = file.MD5, Size = stream.Length, Offset = offset, Data = Convert.ToBase64String(buffer, 0, read) };
+            result = await PostTask<object>("program/file/upload", chunk).ConfigureAwait(false);
+            if (!result.IsSuccess)
+            {
+                return result;
+            }
+            offset += read;
+            onSent?.Invoke(read);
+        }
+        while (offset < stream.Length);
+        return result;
+    }
+
+    public Task<ResultData<object>> PublishProgram(PublishProgramRequest request) => PostTask<object>("program/publish", request);
 }

@@ -1,7 +1,10 @@
 // Stand-in for an LED controller (a device): one controller's state in memory, and the answer to
 // each request computed from it. A path ".../get" reads the node at the path before it, ".../set"
 // replaces it, ".../existed" tells whether it is there; the actions below change the state. A node
-// that is missing (a module not fitted) answers code 19.
+// that is missing (a module not fitted) answers code 19. A published program's files arrive in
+// chunks and are kept in memory; "program/files" tells each file's size, bytes received and, once
+// complete, the MD5 of what arrived.
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace DeviceStandIn;
@@ -18,6 +21,7 @@ public sealed class DeviceState
     private readonly object _lock = new();
     private readonly JsonObject _root;
     private readonly Dictionary<string, Func<JsonNode, IDictionary<string, string>, Reply>> _actions;
+    private readonly Dictionary<string, MemoryStream> _fileData = new();
 
     public DeviceState(StandInSettings settings)
     {
@@ -34,6 +38,8 @@ public sealed class DeviceState
             ["program/deleteall"] = (_, _) => DeletePrograms(_ => true),
             ["program/deleteidle"] = (_, _) => DeletePrograms(p => (int)p["statusCode"] == 0),
             ["program/playstate/get"] = (_, _) => Reply.Ok(Programs.FirstOrDefault(p => (int)p["statusCode"] != 0)?.DeepClone() ?? new JsonObject { ["statusCode"] = 0 }),
+            ["program/file/upload"] = (body, _) => ReceiveFileChunk(body),
+            ["program/publish"] = (body, _) => AddPublishedProgram(body),
             ["traffic/log/start"] = (body, _) => SetAndAnswerTrue("traffic/log", body),
             ["traffic/log/stop"] = (_, _) => SetAndAnswerTrue("traffic/log", null),
             ["sys/log/clear"] = (_, _) => SetAndAnswerTrue("sys/log", new JsonObject { ["lines"] = 0 }),
@@ -218,6 +224,62 @@ public sealed class DeviceState
             programs.Remove(item);
         }
 
+        return Reply.Ok(null);
+    }
+
+    private JsonObject Files => (_root["program"]["files"] ??= new JsonObject()).AsObject();
+
+    private Reply ReceiveFileChunk(JsonNode body)
+    {
+        string name = (string)body["fileName"];
+        long size = (long)body["size"], offset = (long)body["offset"];
+        if (offset == 0)
+        {
+            _fileData[name] = new MemoryStream();
+        }
+        else if (!_fileData.TryGetValue(name, out var received) || received.Length != offset)
+        {
+            return new Reply(1, $"unexpected offset {offset} for {name}", null);
+        }
+
+        var data = _fileData[name];
+        data.Write(Convert.FromBase64String((string)body["data"]));
+        Files[name] = new JsonObject
+        {
+            ["size"] = size,
+            ["received"] = data.Length,
+            ["md5"] = data.Length == size ? Convert.ToHexStringLower(MD5.HashData(data.ToArray())) : null,
+        };
+        return Reply.Ok(new JsonObject { ["received"] = data.Length });
+    }
+
+    private Reply AddPublishedProgram(JsonNode body)
+    {
+        var missing = body["files"].AsArray().Select(x => (string)x).Where(name => Files[name]?["md5"] == null).ToList();
+        if (missing.Count > 0)
+        {
+            return new Reply(1, "files not received: " + string.Join(", ", missing), null);
+        }
+
+        // A published program replaces the one with its identifier and plays; the others stop.
+        string identifier = (string)body["identifier"];
+        DeletePrograms(p => (string)p["identifier"] == identifier);
+        foreach (var program in Programs)
+        {
+            program["statusCode"] = 0;
+        }
+
+        Programs.Add(new JsonObject
+        {
+            ["id"] = Guid.NewGuid().ToString("N"),
+            ["identifier"] = identifier,
+            ["name"] = (string)body["name"],
+            ["thumbnailUrl"] = "",
+            ["statusCode"] = 1,
+            ["source"] = 0,
+            ["programType"] = (int)body["programType"],
+            ["programBaseInfo"] = new JsonObject { ["duration"] = 0 },
+        });
         return Reply.Ok(null);
     }
 
