@@ -1,0 +1,157 @@
+using System.IO;
+using Base.MessageCenter;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Base.Utils.Helper;
+using Brireria.Core.Device.Program;
+using Brireria.Core.Device.Program.Model;
+using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.Program.Publish;
+using Brireria.Core.TaskCenter;
+using DeviceStandIn;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Brireria.Tests.Program;
+
+/// <summary>
+/// Publishing a program or schedule to DeviceStandIn on 127.0.0.1 (device ports 16674/16675). The
+/// DataFolder collection runs apart from all others, so the stand-in's ports are free. The tests
+/// share one data folder: the task centre's TaskCenterDB singleton keeps the first one it sees.
+/// </summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class PublishTests : IClassFixture<TempDataFolder>
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+    private readonly TempDataFolder _folder;
+
+    public PublishTests(TempDataFolder folder) => _folder = folder;
+
+    private static DeviceModel Device(StandInSettings settings) => new()
+    {
+        Sn = settings.Sn,
+        IpAddress = settings.Address,
+        TerminalEntrancePortHttps = settings.HttpsPort,
+        TerminalEntrancePortWebSocket = settings.WebSocketPort,
+        MaxWidth = 3840,
+        SFConfig = new SupportedFunctionConfig { ConfigInfo = new FunctionConfigInfo { PlayManager = new PlayManagerConfig() } },
+    };
+
+    /// <summary>A one-page program whose picture is a bit over 1 MB, so it goes up in two chunks.</summary>
+    private (PlayListData Program, string PictureMd5) PictureProgram(string name)
+    {
+        string picture = Path.Combine(_folder.Path, name + ".png");
+        File.WriteAllBytes(picture, Enumerable.Range(0, 1_200_000).Select(i => (byte)(i * 7)).ToArray());
+        string md5 = FileManager.GetMD5WithFilePath(picture);
+        var page = new PageData { Name = "page" };
+        page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Name = "w", Contents = new Contents { Widgets = { new WidgetData { Uuid = Guid.NewGuid(), Name = "image", Type = nameof(MediaTypeEnum.PICTURE), OriginalDataSource = picture, DataSource = md5 + ".png", Duration = 5000 } } } });
+        var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = name, Width = 1920, Height = 1080, SceneItems = { new SceneData { Uuid = Guid.NewGuid(), Page = page, RepeatCount = 1 } } };
+        return (program, md5);
+    }
+
+    private static async Task<ProgramInfo> ListedProgram(DeviceModel device, string identifier)
+    {
+        var list = new TaskCompletionSource<ResultData<DevicePlayListData>>();
+        new DeviceProgramRepository(device).GetDeviceProgramList(list.SetResult, new Dictionary<string, string>());
+        return Assert.Single((await list.Task.WaitAsync(Wait)).Data.programInfos, p => p.identifier == identifier);
+    }
+
+    /// <summary>StartPublish, then the task's end as the task centre reports it, and the group progress on the way.</summary>
+    private static async Task<(TaskMetadata Task, List<int> Progress)> PublishAndWait(DeviceModel device, PlayListData program)
+    {
+        var progress = new List<int>();
+        var ended = new TaskCompletionSource<TaskMetadata>();
+        EventHandler<MessageEventArgs> onProgress = (_, e) =>
+        {
+            if (e.Data is TaskGroupProgressInfo info && info.TaskName == program.Name)
+            {
+                progress.Add(info.TotalProgress);
+            }
+        };
+        EventHandler<MessageEventArgs> onStatus = (_, e) =>
+        {
+            if (e.Data is TaskMetadata task && task.TaskName == program.Name && task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
+            {
+                ended.TrySetResult(task);
+            }
+        };
+        MessageCenter.Instance.Subscribe("TaskCenter_TaskGroupProgressChanged", onProgress);
+        MessageCenter.Instance.Subscribe("TaskCenter_TaskStatusChanged", onStatus);
+        try
+        {
+            Publish.StartPublish(device, program, Guid.NewGuid().ToString());
+            return (await ended.Task.WaitAsync(Wait), progress);
+        }
+        finally
+        {
+            MessageCenter.Instance.Unsubscribe("TaskCenter_TaskGroupProgressChanged", onProgress);
+            MessageCenter.Instance.Unsubscribe("TaskCenter_TaskStatusChanged", onStatus);
+        }
+    }
+
+    [Fact]
+    public async Task StartPublish_SmallProgram_SendsFilesAndBundleToTheDevice_ReachesProgress100_AndIsListedThere()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = Device(settings);
+        var (program, pictureMd5) = PictureProgram("publish-show");
+
+        var (task, progress) = await PublishAndWait(device, program);
+
+        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
+        // The media, the page thumbnail (the placeholder) and the bundle's protocol files arrived whole.
+        string placeholderMd5 = FileManager.GetMD5WithFilePath(Path.Combine(AppContext.BaseDirectory, "Images", "PlaceholderPicture.png"));
+        Assert.Equal(pictureMd5, (string)standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
+        Assert.Equal(placeholderMd5, (string)standIn.State.Get($"program/files/{placeholderMd5}.png/md5"));
+        Assert.All(new[] { "playSolutionRelation.json", "play_solution.json", "playlist0.json", "schedule_constraint.json" },
+            name => Assert.NotNull((string)standIn.State.Get($"program/files/{name}/md5")));
+        // Progress rises through the upload to 100, and the finished task leaves the task list.
+        Assert.Equal(progress.OrderBy(p => p), progress);
+        Assert.Contains(progress, p => p > 20 && p < 99);
+        Assert.Equal(100, progress.Last());
+        Assert.DoesNotContain(PublichTaskManager.GetInstance().GetAllTasks(), t => t.TaskName == program.Name);
+
+        var listed = await ListedProgram(device, program.Uuid);
+        Assert.Equal((program.Name, 1, DeviceProgramType.PlayList), (listed.name, listed.statusCode, listed.programType));
+    }
+
+    [Fact]
+    public async Task StartPublish_ToADeviceThatDoesNotAnswer_EndsFailed_AndStaysInTheTaskList()
+    {
+        var settings = new StandInSettings();
+        await (await StandInDevice.StartAsync(settings)).DisposeAsync();
+        var (program, _) = PictureProgram("unreachable-show");
+
+        var (task, _) = await PublishAndWait(Device(settings), program);
+
+        Assert.Equal(CustomTaskStatus.Failed, task.TaskStatus);
+        Assert.Contains(PublichTaskManager.GetInstance().GetAllTasks(), t => t.TaskId == task.TaskId);
+    }
+
+    [Fact]
+    public async Task PublishScheduleTaskExecutor_SendsTheScheduleWithItsProgram_AndTheDeviceListsIt()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = Device(settings);
+        var (program, pictureMd5) = PictureProgram("schedule-show");
+        var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "week", RelationList =
+        {
+            new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid, ConstraintName = "morning", ConstraintPriority = 1,
+                ConstraintStartTime = "2025-06-01T08:00:00Z+08:00", ConstraintEndTime = "2025-06-30T12:00:00Z+08:00", ConstraintCron = "0 0 8 ? * 1,2,3,4,5" },
+        } };
+        var updates = new List<(CustomTaskStatus Status, int Progress, string Message)>();
+        var task = new TaskMetadata { TaskId = Guid.NewGuid().ToString(), TaskName = schedule.Name, DeviceSn = device.Sn, DeviceModel = device };
+
+        // The AI-beautify path hands the schedule's program in as an override of the stored one.
+        new PublishScheduleTaskExecutor().ExecuteWithPlayLists(task, JsonConvert.SerializeObject(schedule), u => updates.Add(u), new[] { program });
+
+        Assert.Equal((CustomTaskStatus.Completed, 100), (updates[^1].Status, updates[^1].Progress));
+        Assert.Equal(pictureMd5, (string)standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
+        Assert.NotNull((string)standIn.State.Get("program/files/schedule_constraint0.json/md5"));
+        var listed = await ListedProgram(device, schedule.Uuid);
+        Assert.Equal((schedule.Name, DeviceProgramType.Schedule), (listed.name, listed.programType));
+    }
+}
