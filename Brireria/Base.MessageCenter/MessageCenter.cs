@@ -24,9 +24,6 @@ public class MessageCenter
     public void Subscribe(string key, EventHandler<MessageEventArgs> handler) =>
         Add(key, new Subscription(handler, false, UiDispatchPriority.Normal, MessageDispatchMode.Publisher));
 
-    public void Subscribe(string key, EventHandler<MessageEventArgs> handler, DispatcherPriority dispatcherPriority) =>
-        Subscribe(key, handler, false, dispatcherPriority);
-
     /// <summary>
     /// 订阅。dispatchMode 为 UI 时经 UI 线程按 dispatcherPriority 送达，isAsync 为 true 时投递后不等待。
     /// （WPF 类型的参数都在必填位置上，只传键和处理方法的调用不会牵涉 WPF。）

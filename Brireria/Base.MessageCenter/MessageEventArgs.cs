@@ -5,13 +5,11 @@ namespace Base.MessageCenter;
 /// </summary>
 public class MessageEventArgs : EventArgs
 {
-    public MessageEventArgs(string key, object? data = null, object? oldData = null, object? tag = null, object? extra = null)
+    public MessageEventArgs(string key, object? data = null, object? oldData = null)
     {
         Key = key;
         Data = data;
         OldData = oldData;
-        Tag = tag;
-        Extra = extra;
     }
 
     public string Key { get; }
@@ -19,8 +17,4 @@ public class MessageEventArgs : EventArgs
     public object? Data { get; }
 
     public object? OldData { get; }
-
-    public object? Tag { get; }
-
-    public object? Extra { get; }
 }

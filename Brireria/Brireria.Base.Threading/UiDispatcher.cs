@@ -33,43 +33,19 @@ public sealed class UiDispatcher
             return;
         }
 
-        InvokeAsync(action, priority).GetAwaiter().GetResult();
-    }
-
-    public Task InvokeAsync(Action action, UiDispatchPriority priority) =>
-        InvokeAsync(() =>
+        var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _post(() =>
         {
-            action();
-            return Task.FromResult(true);
-        }, priority, CancellationToken.None);
-
-    /// <summary>
-    /// 投递到 UI 线程执行 func，返回的任务在 func 的任务完成时带着其结果完成；执行前已取消则不执行。
-    /// </summary>
-    public Task<T> InvokeAsync<T>(Func<Task<T>> func, UiDispatchPriority priority, CancellationToken cancellationToken)
-    {
-        var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _post(async () =>
-        {
-            if (cancellationToken.IsCancellationRequested)
-            {
-                completion.TrySetCanceled(cancellationToken);
-                return;
-            }
-
             try
             {
-                completion.TrySetResult(await func());
-            }
-            catch (OperationCanceledException ex)
-            {
-                completion.TrySetCanceled(ex.CancellationToken);
+                action();
+                completion.TrySetResult(true);
             }
             catch (Exception ex)
             {
                 completion.TrySetException(ex);
             }
         }, priority);
-        return completion.Task;
+        completion.Task.GetAwaiter().GetResult();
     }
 }

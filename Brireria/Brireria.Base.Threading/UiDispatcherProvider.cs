@@ -16,7 +16,4 @@ public static class UiDispatcherProvider
 
     public static void Invoke(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal) =>
         Current.Invoke(action, priority);
-
-    public static Task InvokeAsync(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal) =>
-        Current.InvokeAsync(action, priority);
 }
