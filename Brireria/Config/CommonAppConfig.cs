@@ -7,8 +7,6 @@ namespace Config;
 /// </summary>
 public static class CommonAppConfig
 {
-    private static LanguageType _appCurrentLanguage = LanguageType.zh_CN;
-
     /// <summary>
     /// AI 生成的素材发布时是否带 AI 水印
     /// </summary>
@@ -20,21 +18,9 @@ public static class CommonAppConfig
     public static int AiWatermarkPosition { get; set; } = 3;
 
     /// <summary>
-    /// 当前界面语言变化时通知
+    /// 当前界面语言
     /// </summary>
-    public static event EventHandler<LanguageType>? AppLanguageChanged;
-
-    public static LanguageType AppCurrentLanguage
-    {
-        get => _appCurrentLanguage;
-        set
-        {
-            if (_appCurrentLanguage == value)
-                return;
-            _appCurrentLanguage = value;
-            AppLanguageChanged?.Invoke(null, value);
-        }
-    }
+    public static LanguageType AppCurrentLanguage { get; set; } = LanguageType.zh_CN;
 
     /// <summary>
     /// 当前登录的云账号，未登录为 null

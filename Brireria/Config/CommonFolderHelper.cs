@@ -23,36 +23,9 @@ public static class CommonFolderHelper
     public static string DataBasePath => Path.Combine(ConfigFolder, "Brireria.db");
 
     /// <summary>
-    /// 导入的素材
-    /// </summary>
-    public static string MediaFolder => GetFolder("Media");
-
-    /// <summary>
-    /// 数据源控件的表格
-    /// </summary>
-    public static string DataBaseMediaFolder => GetFolder("DataBaseMedia");
-
-    /// <summary>
-    /// 表格控件的表格
-    /// </summary>
-    public static string TableMediaFolder => GetFolder("TableMedia");
-
-    /// <summary>
-    /// Office 文档转出的图片，每种转换参数一个子目录
-    /// </summary>
-    public static string OfficeImagesFolder => GetFolder("OfficeImages");
-
-    public static string TempFolder => GetFolder("Temp");
-
-    /// <summary>
     /// 下载的设备升级包
     /// </summary>
     public static string UpgradePackageFolder => GetFolder("UpgradePackage");
-
-    /// <summary>
-    /// 自定义布局边框的 JSON 文件
-    /// </summary>
-    public static string LayoutBorderPath => Path.Combine(ConfigFolder, "LayoutBorder.json");
 
     /// <summary>
     /// 数据目录下 folderName 子目录中的文件
