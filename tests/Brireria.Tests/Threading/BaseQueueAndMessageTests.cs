@@ -5,7 +5,9 @@ using Xunit;
 namespace Brireria.Tests.Threading;
 
 /// <summary>
-/// The background queue and the message center that the later parts' jobs run through.
+/// The background queue and the message center that the later parts' jobs run through. They are
+/// tested here directly: no 007 class reaches them on plain .NET (TaskAsyncHelper's queue methods
+/// all take WPF's DispatcherPriority, and 007 publishes no message).
 /// </summary>
 public class BaseQueueAndMessageTests
 {

@@ -9,6 +9,10 @@ namespace Brireria.Tests.UtilsHelper;
 /// Excel documents to page images, up to where Excel itself is started: the checks before it, the
 /// copy into the output folder, and the "not installed" answer (COM class not registered) that the
 /// Office stand-in gives here. Capturing the pages needs Excel and the clipboard, so it is traced.
+/// Word is traced too: WordHelperByOfficeInterop.GetImages runs its work through
+/// TaskAsyncHelper.Run, whose signature names WPF's DispatcherPriority. There the stand-in's
+/// ApplicationClass throws the same COMException, the work returns null, Clean deletes the copy,
+/// and GetImages reports OfflineAndWpsNotInstalled.
 /// </summary>
 public class ExcelHelperTests : IDisposable
 {
