@@ -88,6 +88,11 @@ public class DhcpServer
             }
             else if (type[0] == 3)
             {
+                // 客户端选了别的服务器（选项 54 不是本机地址）时不作答
+                if (options.TryGetValue(54, out var serverId) && serverId.Length == 4 && !Ip.Equals(new IPAddress(serverId)))
+                {
+                    return null;
+                }
                 var wanted = options.TryGetValue(50, out var req) && req.Length == 4
                     ? new IPAddress(req)
                     : new IPAddress(request.AsSpan(12, 4));

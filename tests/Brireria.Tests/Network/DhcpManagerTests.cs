@@ -27,6 +27,17 @@ public class DhcpManagerTests
             Assert.StartsWith("127.0.0.", offered.ToString());
             Assert.NotEqual("127.0.0.2", offered.ToString());
 
+            // A REQUEST that names another server is that server's; this one sends no ACK or NAK
+            // (a late OFFER from a retried DISCOVER may still come).
+            await client.SendAsync(Packet(3, offered, IPAddress.Parse("127.0.0.9")), new IPEndPoint(IPAddress.Parse("127.0.0.2"), 67));
+            using (var silence = new CancellationTokenSource(500))
+            {
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+                {
+                    while (true) Assert.Equal(2, MessageType((await client.ReceiveAsync(silence.Token)).Buffer));
+                });
+            }
+
             var ack = await SendUntilReply(client, "127.0.0.2", Packet(3, offered));
             Assert.Equal(5, MessageType(ack));
             Assert.Equal(offered, new IPAddress(ack.AsSpan(16, 4)));
@@ -95,13 +106,14 @@ public class DhcpManagerTests
         return false;
     }
 
-    private static byte[] Packet(byte type, IPAddress? requested)
+    private static byte[] Packet(byte type, IPAddress? requested, IPAddress? serverId = null)
     {
         var p = new List<byte>(new byte[236]) { 99, 130, 83, 99, 53, 1, type };
         p[0] = 1; p[1] = 1; p[2] = 6; p[4] = 0x12; p[5] = 0x34;
         byte[] mac = [0x02, 0, 0, 0, 0, 0x01];
         for (var i = 0; i < 6; i++) p[28 + i] = mac[i];
         if (requested != null) p.AddRange([50, 4, .. requested.GetAddressBytes()]);
+        if (serverId != null) p.AddRange([54, 4, .. serverId.GetAddressBytes()]);
         p.Add(255);
         return p.ToArray();
     }
