@@ -23,7 +23,7 @@ public sealed class BackgroundTaskQueue
     /// <summary>
     /// 排队执行 work。取消令牌在开始前触发时任务被取消，work 抛出的异常由返回的任务带出。
     /// </summary>
-    public Task<T> RunAsync<T>(Func<CancellationToken, T> work, TaskPriority priority = TaskPriority.Normal,
+    public Task<T> RunAsync<T>(Func<CancellationToken, T> work, TaskPriority priority = TaskPriority.Medium,
         CancellationToken cancellationToken = default)
     {
         // 任务里再排队并等待的任务就地执行：若它也去等空位，而空位都被等它的任务占着，就会互等死锁。

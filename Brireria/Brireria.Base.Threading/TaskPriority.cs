@@ -1,10 +1,9 @@
 namespace Brireria.Base.Threading;
 
 /// <summary>
-/// 后台任务优先级。调用方写作 Normal 或 Medium，是同一档。
+/// 后台任务优先级。现有调用方只用 Medium 一档。
 /// </summary>
 public enum TaskPriority
 {
-    Normal,
-    Medium = Normal,
+    Medium,
 }

@@ -16,7 +16,7 @@ public class BaseQueueAndMessageTests
     {
         var queue = new BackgroundTaskQueue(1);
 
-        var result = await queue.RunAsync(token => queue.RunAsync(_ => 21, TaskPriority.Normal, token).Result * 2,
+        var result = await queue.RunAsync(token => queue.RunAsync(_ => 21, TaskPriority.Medium, token).Result * 2,
             TaskPriority.Medium).WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(42, result);
@@ -36,7 +36,7 @@ public class BaseQueueAndMessageTests
         Assert.True(started.Wait(TimeSpan.FromSeconds(10)));
         using var cancel = new CancellationTokenSource();
         var ran = false;
-        var cancelled = queue.RunAsync(_ => ran = true, TaskPriority.Normal, cancel.Token);
+        var cancelled = queue.RunAsync(_ => ran = true, TaskPriority.Medium, cancel.Token);
         var failing = queue.RunAsync<int>(_ => throw new IOException("disk full"));
 
         cancel.Cancel();
