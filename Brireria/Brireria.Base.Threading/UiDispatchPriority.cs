@@ -7,10 +7,6 @@ public enum UiDispatchPriority
 {
     ApplicationIdle = 2,
     Background = 4,
-    /// <summary>
-    /// 用户输入级（WPF 的 Input）
-    /// </summary>
-    User = 5,
     Normal = 9,
     Send = 10,
 }
