@@ -1,13 +1,11 @@
 namespace Config;
 
 /// <summary>
-/// 界面语言，枚举名即语言代码
+/// 界面语言，枚举名即语言代码（随程序发的字符串只有简体中文一份）
 /// </summary>
 public enum LanguageType
 {
     zh_CN,
-    zh_TW,
-    en,
 }
 
 public static class LanguageTypeExtension
