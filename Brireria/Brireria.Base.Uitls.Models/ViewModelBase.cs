@@ -26,7 +26,5 @@ public class ViewModelBase : INotifyPropertyChanged
     }
 
     protected void RaisePropertyChanged(string? propertyName) =>
-        OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-
-    protected virtual void OnPropertyChanged(PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
