@@ -171,7 +171,9 @@ public class AiBeautifyFlowTests : IAsyncLifetime
         var scene = first["sceneItems"]![0]!;
         var picture = scene["page"]!["widgets"]!.Single();
         var md5 = Row()!.PageImageMd5;
-        Assert.Equal(("PICTURE", Assets().PageImagePath(md5), 15000L), ((string)picture["type"]!, (string)picture["originalDataSource"]!, (long)picture["duration"]!));
+        // dataSource (MD5 file name) is what the protocol conversion collects the media by.
+        Assert.Equal(("PICTURE", Assets().PageImagePath(md5), md5 + ".png", 15000L),
+            ((string)picture["type"]!, (string)picture["originalDataSource"]!, (string)picture["dataSource"]!, (long)picture["duration"]!));
         Assert.True((bool)scene["isAiBeautifyPictureMode"]!);
         Assert.Equal(Assets().PageImagePath(md5), (string)second["sceneItems"]![0]!["page"]!["widgets"]![0]!["originalDataSource"]!);
         Assert.Equal("RICH_TEXT", (string)first["sceneItems"]![1]!["page"]!["widgets"]![0]!["type"]!);

@@ -123,6 +123,8 @@ namespace Brireria.Bll.Impl.AiBeautify
                 ["duration"] = scene.Value<long?>("duration") ?? scene.Value<long?>("calculatedDuration"),
                 ["repeatCount"] = 1,
                 ["originalDataSource"] = pngPath,
+                // 页图文件名即内容 MD5 加扩展名，与其它媒体的 dataSource 同形，协议与导出按它收录媒体
+                ["dataSource"] = Path.GetFileName(pngPath),
                 ["fileSize"] = new FileInfo(pngPath).Length,
                 ["layout"] = new JObject { ["x"] = "0%", ["y"] = "0%", ["width"] = "100%", ["height"] = "100%" },
             });
