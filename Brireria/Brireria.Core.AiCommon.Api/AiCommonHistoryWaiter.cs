@@ -11,22 +11,20 @@ namespace Brireria.Core.AiCommon.Api;
 public sealed class AiCommonHistoryWaiter
 {
     private static readonly TimeSpan DefaultPollInterval = TimeSpan.FromSeconds(2);
-    private static readonly TimeSpan DefaultTimeout = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan WaitTimeout = TimeSpan.FromMinutes(10);
 
     private readonly AiCommonGateway _gateway;
     private readonly TimeSpan _pollInterval;
-    private readonly TimeSpan _timeout;
 
-    public AiCommonHistoryWaiter(AiCommonGateway gateway, TimeSpan? pollInterval = null, TimeSpan? timeout = null)
+    public AiCommonHistoryWaiter(AiCommonGateway gateway, TimeSpan? pollInterval = null)
     {
         _gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
         _pollInterval = pollInterval ?? DefaultPollInterval;
-        _timeout = timeout ?? DefaultTimeout;
     }
 
     public async Task<AiCommonHistoryResult> WaitAsync(long historyId, Action<AiCommonStepProgress>? onProgress, CancellationToken cancellationToken)
     {
-        var deadline = DateTime.UtcNow + _timeout;
+        var deadline = DateTime.UtcNow + WaitTimeout;
         int? lastStep = null;
         while (true)
         {
