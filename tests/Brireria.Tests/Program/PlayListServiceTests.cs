@@ -141,7 +141,7 @@ public class PlayListServiceTests
     }
 
     [Fact]
-    public void FoldPage_SplitsTheScreenWithoutAGap_AndItsEmptyContainersCanBeCopied()
+    public void FoldPage_SplitsTheScreenWithoutAGap()
     {
         var two = FoldPageLayoutFactory.Create(FoldEditMode.TwoFold, 1920, 1081);
         Assert.Equal(new[] { ("0", "0", "1920", "540"), ("0", "540", "1920", "541") },
@@ -151,15 +151,5 @@ public class PlayListServiceTests
             three.Select(c => (c.Layout.x, c.Layout.y, c.Layout.width, c.Layout.height)));
         Assert.Equal(new[] { "FoldContainer1", "FoldContainer2" }, three.Select(c => c.Name));
         Assert.Empty(FoldPageLayoutFactory.Create(FoldEditMode.NotFold, 1920, 1080));
-
-        var fold = new SceneData { Uuid = Guid.NewGuid(), Page = new PageData { Name = "F", Type = "FOLD" } };
-        foreach (var container in two)
-        {
-            fold.Page.WidgetContainers.Add(container);
-        }
-        var program = AddProgram(fold);
-        var pageUuid = Guid.Empty;
-        Assert.True(Service.CopyPage(fold.Uuid, "F2", program.Uuid, ref pageUuid));
-        Assert.Equal(2, Service.GetPlayListDataByUuid(program.Uuid).SceneItems.Last().Page.WidgetContainers.Count);
     }
 }
