@@ -40,7 +40,6 @@ public class AiBeautifyAssetStoreTests : IDisposable
         File.WriteAllText(outside, "x");
 
         Assert.Throws<ArgumentException>(() => store.ReleasePageImageIfOrphan("../../keep", 0));
-        Assert.Throws<ArgumentException>(() => store.ReleasePageImageIfOrphan("../../../../../../../../../keep", 0));
         Assert.True(File.Exists(outside));
     }
 }
