@@ -1,5 +1,6 @@
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls;
 using Brireria.Base.Uitls.Models;
