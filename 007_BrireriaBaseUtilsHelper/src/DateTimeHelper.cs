@@ -16,14 +16,6 @@ public static class DateTimeHelper
     }
 
     /// <summary>
-    /// date 为 yyyy-MM-dd，time 为 HH:mm:ss
-    /// </summary>
-    public static string GetDateTime(string date, string time)
-    {
-        return GetDateTime(DateTime.ParseExact($"{date} {time}", "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-    }
-
-    /// <summary>
     /// 解析为本地时间
     /// </summary>
     public static DateTime GetTimeFromString(string dateTime)

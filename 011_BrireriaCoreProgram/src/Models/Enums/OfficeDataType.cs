@@ -7,6 +7,4 @@ public enum OfficeDataType
 {
     Word,
     Excel,
-    PPT,
-    PDF,
 }
