@@ -1,12 +1,11 @@
 using System.IO;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Overspec;
 using Xunit;
 
 namespace Brireria.Tests.Program;
 
 /// <summary>
-/// Program models: own file size, insert-play settings, blank pages, USB preprocessing needs.
+/// Program models: own file size, insert-play settings, blank pages.
 /// </summary>
 public class ModelTests
 {
@@ -64,13 +63,5 @@ public class ModelTests
 
         page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents() });
         Assert.True(page.IsExistsBlankPage);
-    }
-
-    [Fact]
-    public void UDiskPreprocessNeed_NeedsPreprocessWhenRotatingOrTranscoding()
-    {
-        Assert.False(UDiskPreprocessNeed.None.NeedsPreprocess);
-        Assert.True(UDiskPreprocessNeed.ConservativeNeedsPreprocess.NeedsPreprocess);
-        Assert.True(new UDiskPreprocessNeed { NeedsRotate = true }.NeedsPreprocess);
     }
 }

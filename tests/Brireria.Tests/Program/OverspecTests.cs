@@ -47,9 +47,11 @@ public sealed class OverspecTests : IDisposable
         var transcode = manager.EvaluateUDiskPreprocessNeed(new[] { Program(Video(big)) }, Device);
         var rotate = manager.EvaluateUDiskPreprocessNeed(new[] { Program(Video(small, 90)) }, Device);
 
-        Assert.Equal((false, true), (transcode.NeedsRotate, transcode.NeedsTranscode));
-        Assert.Equal((true, false), (rotate.NeedsRotate, rotate.NeedsTranscode));
-        Assert.Same(UDiskPreprocessNeed.None, manager.EvaluateUDiskPreprocessNeed(new List<PlayListData>(), Device));
+        Assert.Equal((false, true, true), (transcode.NeedsRotate, transcode.NeedsTranscode, transcode.NeedsPreprocess));
+        Assert.Equal((true, false, true), (rotate.NeedsRotate, rotate.NeedsTranscode, rotate.NeedsPreprocess));
+        var none = manager.EvaluateUDiskPreprocessNeed(new List<PlayListData>(), Device);
+        Assert.Same(UDiskPreprocessNeed.None, none);
+        Assert.False(none.NeedsPreprocess);
     }
 
     [Fact]
