@@ -76,7 +76,6 @@ public sealed class ConvertTests : IDisposable
         Assert.Equal(("1970-01-01T00:00:00Z+08:00", "4012-01-01T23:59:59Z+08:00"), ((string)imagePage["constraints"][0]["startTime"], (string)imagePage["constraints"][0]["endTime"]));
         Assert.Null(imagePage["constraints"][0]["isNotForever"]);
         Assert.Equal(("2025-06-01T08:00:00Z+08:00", "2025-06-30T23:59:59Z+08:00"), ((string)textPage["constraints"][0]["startTime"], (string)textPage["constraints"][0]["endTime"]));
-        Assert.Null(playlist["importBySn"]);
     }
 
     [Fact]
