@@ -43,7 +43,7 @@ public sealed class DeviceState
             ["program/publish"] = (body, _) => AddPublishedProgram(body),
             ["traffic/log/start"] = (body, _) => SetAndAnswerTrue("traffic/log", body),
             ["traffic/log/stop"] = (_, _) => SetAndAnswerTrue("traffic/log", null),
-            ["sys/log/clear"] = (_, _) => SetAndAnswerTrue("sys/log", new JsonObject { ["lines"] = 0 }),
+            ["sys/log/clear"] = (_, _) => SetAndAnswerTrue("traffic/logLines", new JsonArray()),
             ["tbsdk/start"] = (body, _) => SetTbSdk(body, true),
             ["tbsdk/stop"] = (_, _) => SetTbSdk(null, false),
             ["sys/login"] = (body, _) => Login(body),
@@ -427,7 +427,6 @@ public sealed class DeviceState
       },
       "sys": {
         "password": "",
-        "log": { "lines": 0 },
         "version": { "systemVersion": "H5V1.0.3", "systemVersionName": "4.8.0", "terminalMainVersion": "2.1.0" }
       },
       "upgrade": {

@@ -1,5 +1,5 @@
-// Stand-in for an LED controller (a device), not the device's software. It listens on the address
-// and ports of its settings: HTTPS (self-signed certificate made at start) for the JSON requests
+// Stand-in for an LED controller (a device), not the device's software. It listens on the loopback
+// address and ports of its settings: HTTPS (self-signed certificate made at start) for the JSON requests
 // under /terminal/core/v1/, and a plain WebSocket for pushes. Its state lives in memory (DeviceState).
 // When asked, it connects back to the PC's live-log server (loopback only) and sends its log lines,
 // and it runs an upgrade in timed steps: download (OTA), install, restart, back with the new version.
@@ -47,6 +47,11 @@ public sealed class StandInDevice : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var address = IPAddress.Parse(settings.Address);
+        if (!IPAddress.IsLoopback(address))
+        {
+            throw new ArgumentException($"The stand-in answers on loopback only, not on {settings.Address}.");
+        }
+
         var certificate = CreateCertificate(settings.Address);
         builder.WebHost.ConfigureKestrel(options =>
         {

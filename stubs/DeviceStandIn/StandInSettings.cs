@@ -3,7 +3,7 @@ namespace DeviceStandIn;
 
 public class StandInSettings
 {
-    /// <summary>Address the stand-in listens on.</summary>
+    /// <summary>Address the stand-in listens on: a loopback address.</summary>
     public string Address { get; set; } = "127.0.0.1";
 
     /// <summary>The device's HTTPS port (16674; older devices 16673).</summary>

@@ -52,6 +52,7 @@ public class RealTimeLogServiceTests
             Assert.True((await StandIn.Call<ResultData<bool>>(cb => service.SendStopLogSocketCommand(cb))).IsSuccess);
             Assert.Null(standIn.State.Get("traffic/log"));
             Assert.True((await StandIn.Call<ResultData<bool>>(cb => service.SendClearLogCommand(cb))).IsSuccess);
+            Assert.Empty(standIn.State.Get("traffic/logLines").AsArray());
         }
         finally
         {
