@@ -34,35 +34,28 @@ public class DeviceStandInTests
         },
     };
 
+    /// <summary>Only a 4G module (type code 3) has the 4G log; a 5G module or none has not.</summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task CheckIsSupportFourGLogAsync_AsksTheDeviceForIts4GModule(bool fourGModuleFitted)
+    [InlineData(3, true)]
+    [InlineData(4, false)]
+    [InlineData(null, false)]
+    public async Task CheckIsSupportFourGLogAsync_AsksTheDeviceForIts4GModule(int? moduleTypeCode, bool expected)
     {
         var settings = new StandInSettings();
         await using var standIn = await StandInDevice.StartAsync(settings);
-        if (!fourGModuleFitted)
+        if (moduleTypeCode == null)
         {
             standIn.State.Set("network/mobile", null);
+        }
+        else
+        {
+            standIn.State.Set("network/mobile/info/moduleTypeCode", System.Text.Json.Nodes.JsonValue.Create(moduleTypeCode.Value));
         }
 
         var answer = new TaskCompletionSource<bool>();
         StandInDeviceModel(settings).CheckIsSupportFourGLogAsync(answer.SetResult);
 
-        Assert.Equal(fourGModuleFitted, await answer.Task.WaitAsync(Wait));
-    }
-
-    [Fact]
-    public async Task CheckIsSupportFourGLogAsync_SaysNoForAFiveGModule()
-    {
-        var settings = new StandInSettings();
-        await using var standIn = await StandInDevice.StartAsync(settings);
-        standIn.State.Set("network/mobile/info/moduleTypeCode", System.Text.Json.Nodes.JsonValue.Create(4));
-
-        var answer = new TaskCompletionSource<bool>();
-        StandInDeviceModel(settings).CheckIsSupportFourGLogAsync(answer.SetResult);
-
-        Assert.False(await answer.Task.WaitAsync(Wait));
+        Assert.Equal(expected, await answer.Task.WaitAsync(Wait));
     }
 
     [Fact]

@@ -109,8 +109,11 @@ public class UpgradeTests : IDisposable
     }
 
     /// <summary>
-    /// UpgradeService maps this state and code to the failure text and frees the slot; its switch
-    /// lacked UpgradeFail (mended), and it runs on the UI dispatcher, so that part is traced.
+    /// UpgradeService.UpdateView takes this state to its failure branch (the text for the code, the
+    /// slot freed); that branch lacked UpgradeFail (mended). It is traced, not run: UpdateView calls
+    /// TaskAsyncHelper.ToUiDispatcher, whose signature names WPF's DispatcherPriority, and no WPF-free
+    /// point lies between the executer's callback and the switch. The test stops at what the
+    /// executer hands to it.
     /// </summary>
     [Fact]
     public async Task FailedInstall_ComesAsUpgradeFail_WithTheDevicesErrorCode()
