@@ -84,10 +84,11 @@ public class DeviceStandInTests
         var manager = WebSocketManager.Instance;
         try
         {
+            // Both handlers are in place before the second one connects, which brings both pushes.
+            manager.RegisterTopicHandler(device.Sn, MessageTopic.device_net, false,
+                (topic, sn, data) => { if (topic == MessageTopic.device_net.ToString()) net.TrySetResult(Encoding.UTF8.GetString(data.Span)); }, "test");
             manager.RegisterTopicHandler(device.Sn, MessageTopic.NetWorkGPS_Topic, true,
                 (topic, sn, data) => { if (topic == MessageTopic.NetWorkGPS_Topic.ToString()) gps.TrySetResult(sn); }, "test");
-            manager.RegisterTopicHandler(device.Sn, MessageTopic.device_net, true,
-                (topic, sn, data) => { if (topic == MessageTopic.device_net.ToString()) net.TrySetResult(Encoding.UTF8.GetString(data.Span)); }, "test");
 
             Assert.Equal(device.Sn, await gps.Task.WaitAsync(Wait));
             Assert.Contains("\"networkType\":1", await net.Task.WaitAsync(Wait));
