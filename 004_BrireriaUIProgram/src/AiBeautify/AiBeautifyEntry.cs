@@ -1450,7 +1450,7 @@ namespace Brireria.UI.Program.AiBeautify
                     dlState.Mode = AiOverlayMode.Downloading;
                     dlState.DownloadTitle = string.IsNullOrWhiteSpace(ev.Subtitle)
                         ? ResourceDictionaryManager.GetResource("AiBeautify_Overlay_Downloading")
-                        : ResourceDictionaryManager.GetResource(ev.Subtitle);
+                        : ev.Subtitle;
                     dlState.DownloadPercent = ev.DownloadPercent;
                     dlState.CancelText = ResourceDictionaryManager.GetResource("AiCommon_Overlay_Cancel");
                     _setOverlayBusy(true);

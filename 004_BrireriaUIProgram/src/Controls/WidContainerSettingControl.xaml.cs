@@ -95,7 +95,6 @@ namespace Brireria.UI.Program.Controls
                         FileManager.CopyFile(fileName, tempFile);
                         newItem.dataSource = md5 + extension; //插播文件
                         newItem.originalDataSource = tempFile; //插播文件
-                        FileManager.CopyFile(tempFile, CommonFolderHelper.GetAudioPath(newItem.dataSource, ""));
 
                         audioData?.audioList.Add(newItem); //添加音频到当前场景
 
@@ -154,7 +153,7 @@ namespace Brireria.UI.Program.Controls
                         if (_vm?.SelectedSceneListItem != null)
                         {
                             Core.Program.Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem,
-                                _vm.ProgramType == ProgramType.插播);
+                                _vm.ProgramType.IsJtProgram());
                         }
                         _vm?.SaveData();
                     });
@@ -198,7 +197,7 @@ namespace Brireria.UI.Program.Controls
             audioData.SetDurationTime();
             // The page total is recomputed on load so it reflects the current track durations.
             Core.Program.Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem,
-                _vm.ProgramType == ProgramType.插播);
+                _vm.ProgramType.IsJtProgram());
         }
 
         /// <summary>
@@ -295,7 +294,7 @@ namespace Brireria.UI.Program.Controls
                 if (_vm?.SelectedSceneListItem != null)
                 {
                     Core.Program.Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem,
-                        _vm.ProgramType == ProgramType.插播);
+                        _vm.ProgramType.IsJtProgram());
                 }
 
                 UpdateIndex();
@@ -306,7 +305,7 @@ namespace Brireria.UI.Program.Controls
         }
 
         /// <summary>
-        /// 随机播放
+        /// 顺序播放
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -315,13 +314,13 @@ namespace Brireria.UI.Program.Controls
             if (_vm?.SelectedSceneListItem != null && _vm.SelectedSceneListItem.Page != null &&
                 _vm.SelectedSceneListItem.Page.Border != null)
             {
-                _vm.SelectedSceneListItem.Page.Border.AudioListData.playPolicy = "RANDOM";
+                _vm.SelectedSceneListItem.Page.Border.AudioListData.playPolicy = "ORDER";
                 _vm.SaveData();
             }
         }
 
         /// <summary>
-        /// 顺序播放
+        /// 随机播放
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -330,7 +329,7 @@ namespace Brireria.UI.Program.Controls
             if (_vm?.SelectedSceneListItem != null && _vm.SelectedSceneListItem.Page != null &&
                 _vm.SelectedSceneListItem.Page.Border != null)
             {
-                _vm.SelectedSceneListItem.Page.Border.AudioListData.playPolicy = "ORDER";
+                _vm.SelectedSceneListItem.Page.Border.AudioListData.playPolicy = "RANDOM";
                 _vm.SaveData();
             }
         }
@@ -342,7 +341,7 @@ namespace Brireria.UI.Program.Controls
             // Changing the duration mode changes the page total, so it is recomputed before
             // saving.
             Core.Program.Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem,
-                _vm.ProgramType == ProgramType.插播);
+                _vm.ProgramType.IsJtProgram());
             _vm.SaveData();
         }
 

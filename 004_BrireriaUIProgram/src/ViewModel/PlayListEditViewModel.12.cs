@@ -416,14 +416,14 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     }
 
     /// <summary>
-    /// True when the area already holds an Office_Word-type widget whose OfficeData has FixedRows
+    /// True when the area already holds an Office_Excel-type widget whose OfficeData has FixedRows
     /// above 0. Missing metadata counts as false.
     /// </summary>
     private static bool CheckContainerHasExcelFixedRowsWidget(WidgetContainerData widgetContainerData)
     {
         return widgetContainerData.Contents.Widgets.Any(n =>
         {
-            if (n.Type != MediaTypeEnum.Office_Word.ToString())
+            if (n.Type != MediaTypeEnum.Office_Excel.ToString())
             {
                 return false;
             }

@@ -570,7 +570,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 // Assigning through the property runs SetPatternBorder, which already sets the
                 // border source and width from the first pattern.
                 PatternStylesSelected = PatternStyles.FirstOrDefault();
-                if (BorderStylesSelected != null)
+                if (PatternStylesSelected != null)
                 {
                     ContainerSelected.Border.BorderSource = PatternStylesSelected.ImagePath;
                     ContainerSelected.Border.OriginalBorderSource = PatternStylesSelected.ImagePath;

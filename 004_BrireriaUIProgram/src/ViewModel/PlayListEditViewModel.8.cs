@@ -581,7 +581,7 @@ namespace Brireria.UI.Program.ViewModel
             else
             {
                 //自定义布局
-                if (arr.Count() < 2)
+                if (arr.Count() < 3)
                 {
                     SelectedTabIndex = 1;
                     return lb;

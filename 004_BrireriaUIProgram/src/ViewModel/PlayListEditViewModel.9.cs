@@ -959,7 +959,7 @@ namespace Brireria.UI.Program.ViewModel
             //上报发布时使用到的媒体类型
             TrackPublishMediaType(dbModel ?? playListData);
 
-            NLogHelper.LogInfo(LogModuleType.UI_Player, $"------------------------------------------{dbModel?.SceneItems[0].Page.Name} = {playListData?.SceneItems[0].Page.Name} ");
+            NLogHelper.LogInfo(LogModuleType.UI_Player, $"------------------------------------------{dbModel?.SceneItems.FirstOrDefault()?.Page.Name} = {playListData?.SceneItems.FirstOrDefault()?.Page.Name} ");
             this.IsExsitPublishError = false;
             // Both publish buttons are disabled once a publish has been started.
             this.IsPublishButtonEnabled = false;

@@ -50,9 +50,9 @@ namespace Brireria.UI.Program.qt
         {
             _containerId = CreateWidgetContainer(containerData,isCreate);
             containerData.WinId = _containerId;
-            // The handle points at the uuid text. A zero handle keeps the current Uuid, and text
-            // that is not a GUID makes the Guid constructor throw.
-            containerData.Uuid = new Guid(Marshal.PtrToStringAnsi(_containerId) ?? containerData.Uuid.ToString());
+            // The handle points at the uuid text. A zero handle, or text that is not a GUID, keeps
+            // the current Uuid.
+            containerData.Uuid = Guid.TryParse(Marshal.PtrToStringAnsi(_containerId), out var uuid) ? uuid : containerData.Uuid;
             _containerData= containerData;
       
             if (isCreate)

@@ -654,7 +654,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             string pageName = ResourceDictionaryManager.GetResource("Program_Page");
 
             List<int> numbers = new();
-            PlayListData playListDataByUuid = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid);
+            PlayListData playListDataByUuid = playListModel == null ? null : NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid);
             if (playListDataByUuid?.SceneItems != null)
             {
                 foreach (SceneData sceneItem in playListDataByUuid.SceneItems)
