@@ -8,6 +8,9 @@ using Brireria.Base.Threading;
 using Brireria.Base.Utils.Models;
 using Brireria.BLL.Cloud.Login;
 using Brireria.Bll.Impl.AiBeautify;
+using Brireria.Core.Program.Publish;
+using Brireria.Core.TaskCenter;
+using Brireria.UI.Program.AiBeautify;
 using Config;
 
 namespace Brireria;
@@ -26,6 +29,11 @@ public partial class App : Application
         SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
         StartPlaylistBackfills();
         AiBeautifyServices.Init();
+        // 发布经 AI 美化的执行器：美化完成的页先换成页图
+        var rasterizer = new UI.Program.AiBeautify.AiBeautifyRasterizer();
+        PublichTaskManager.GetInstance().RegisterExecutors(
+            new AiBeautifyPublishExecutor(new PublishPlayListExecutor(), rasterizer),
+            new AiBeautifyPublishScheduleExecutor(new PublishScheduleTaskExecutor(), rasterizer));
         new MainWindow().Show();
         // 以本机用户登录云账号；登录成功后续接上次运行留下的 AI 美化任务
         _ = NormalSingleton<CloudLoginBLL>.Instance.SignInAsync(Environment.UserName);

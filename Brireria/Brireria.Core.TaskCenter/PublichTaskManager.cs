@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Base.MessageCenter;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Models;
+using Brireria.Core.Program.Publish;
 using Brireria.UI.TaskCenter;
 
 namespace Brireria.Core.TaskCenter;
@@ -33,6 +34,19 @@ public class PublichTaskManager
     /// 任务状态变了（在执行任务的线程上）
     /// </summary>
     public event EventHandler<TaskStatusChangedEventArgs>? TaskStatusChanged;
+
+    /// <summary>
+    /// 节目发布与排期发布所用的执行器；程序启动时登记 AI 美化的执行器（发布前把美化完成的页换成页图）
+    /// </summary>
+    public ITaskExecutor PlayListExecutor { get; private set; } = new PublishPlayListExecutor();
+
+    public ITaskExecutor ScheduleExecutor { get; private set; } = new PublishScheduleTaskExecutor();
+
+    public void RegisterExecutors(ITaskExecutor playListExecutor, ITaskExecutor scheduleExecutor)
+    {
+        PlayListExecutor = playListExecutor;
+        ScheduleExecutor = scheduleExecutor;
+    }
 
     public static PublichTaskManager GetInstance()
     {

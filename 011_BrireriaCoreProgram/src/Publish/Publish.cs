@@ -36,6 +36,6 @@ public static class Publish
             DeviceSn = task.DeviceSn,
             TaskContent = JsonConvert.SerializeObject(playListData),
         });
-        PublichTaskManager.GetInstance().AddTask(task, new PublishPlayListExecutor());
+        PublichTaskManager.GetInstance().AddTask(task, PublichTaskManager.GetInstance().PlayListExecutor);
     }
 }

@@ -3,12 +3,19 @@ using Base.MessageCenter;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Base.Utils.Helper;
+using Brireria.Base.Utils.Models;
+using Brireria.Core.AiBeautify.Asset;
+using Brireria.Core.AiBeautify.Model;
+using Brireria.Core.AiBeautify.Repository;
 using Brireria.Core.Device.Program;
 using Brireria.Core.Device.Program.Model;
 using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
+using Brireria.UI.Program.AiBeautify;
+using Brireria.UI.TaskCenter;
 using DeviceStandIn;
 using Newtonsoft.Json;
 using Xunit;
@@ -153,5 +160,57 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         Assert.NotNull((string)standIn.State.Get("program/files/schedule_constraint0.json/md5"));
         var listed = await ListedProgram(device, schedule.Uuid);
         Assert.Equal((schedule.Name, DeviceProgramType.Schedule), (listed.name, listed.programType));
+    }
+
+    /// <summary>The program's first page beautified (Ready, with its page image), and the AI executors registered as App does.</summary>
+    private string Beautified(PlayListData program)
+    {
+        string png = Path.Combine(_folder.Path, program.Name + "-page.png");
+        File.WriteAllBytes(png, System.Text.Encoding.UTF8.GetBytes("page image of " + program.Name));
+        string md5 = new AiBeautifyAssetStore().WritePageImageFromFile(png);
+        program.SceneItems[0].Duration = 5000;
+        new AiBeautifyPageRepository().Upsert(new AiBeautifyPageEntity { PlayListUuid = program.Uuid, PageUuid = program.SceneItems[0].Uuid.ToString(), BeautifyStatus = BeautifyStatus.Ready, PageImageMd5 = md5 });
+        var rasterizer = new AiBeautifyRasterizer();
+        PublichTaskManager.GetInstance().RegisterExecutors(new AiBeautifyPublishExecutor(new PublishPlayListExecutor(), rasterizer),
+            new AiBeautifyPublishScheduleExecutor(new PublishScheduleTaskExecutor(), rasterizer));
+        return md5;
+    }
+
+    [Fact]
+    public async Task StartPublish_BeautifiedProgram_GoesThroughTheRegisteredAiExecutor_AndSendsThePageImage()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var (program, pictureMd5) = PictureProgram("ai-show");
+        string md5 = Beautified(program);
+
+        var (task, _) = await PublishAndWait(Device(settings), program);
+
+        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
+        Assert.Equal(md5, (string)standIn.State.Get($"program/files/{md5}.png/md5"));
+        Assert.Null(standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
+    }
+
+    [Fact]
+    public async Task ScheduleExecutor_BeautifiedProgramOfTheSchedule_IsSentAsItsPageImage()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = Device(settings);
+        var (program, pictureMd5) = PictureProgram("ai-schedule-show");
+        string md5 = Beautified(program);
+        NormalSingleton<PlayListManager>.Instance.AddPlayList(program);
+        var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "ai-week", RelationList = { new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid } } };
+        var task = new TaskMetadata { TaskId = Guid.NewGuid().ToString(), TransactionId = Guid.NewGuid().ToString(), TaskName = schedule.Name, DeviceSn = device.Sn, DeviceModel = device };
+        NormalSingleton<TaskCenterDB>.Instance.Insert(new TaskCenterEntity { TaskId = task.TaskId, TaskName = task.TaskName, DeviceSn = task.DeviceSn, TaskContent = JsonConvert.SerializeObject(schedule) });
+        var ended = new TaskCompletionSource<CustomTaskStatus>();
+        EventHandler<TaskStatusChangedEventArgs> onStatus = (_, e) => { if (task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed) ended.TrySetResult(task.TaskStatus); };
+        PublichTaskManager.GetInstance().TaskStatusChanged += onStatus;
+        PublichTaskManager.GetInstance().AddTask(task, PublichTaskManager.GetInstance().ScheduleExecutor);
+
+        Assert.Equal(CustomTaskStatus.Completed, await ended.Task.WaitAsync(Wait));
+        PublichTaskManager.GetInstance().TaskStatusChanged -= onStatus;
+        Assert.Equal(md5, (string)standIn.State.Get($"program/files/{md5}.png/md5"));
+        Assert.Null(standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
     }
 }

@@ -2,6 +2,9 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brireria.Base.Log;
+using Brireria.Base.Utils.Models;
+using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models;
 using Brireria.Bll.Interface.AiBeautify;
 using Brireria.Core.AiBeautify.Asset;
 using Brireria.Core.AiBeautify.Model;
@@ -85,6 +88,30 @@ namespace Brireria.Bll.Impl.AiBeautify
                 changed = true;
             }
             return changed ? playList.ToString(Formatting.None) : playListJson;
+        }
+
+        /// <summary>光栅化排期里的节目（节目从库里取）：排期 JSON 原样返回，另返回有页被换成页图的节目，
+        /// 发布时按 Uuid 代替库里的同一节目。</summary>
+        public (string ScheduleJson, List<PlayListData> PlayLists) RasterizeScheduleWithOverrides(string scheduleJson, string deviceSn, CancellationToken cancellationToken)
+        {
+            var schedule = JsonConvert.DeserializeObject<ScheduleData>(scheduleJson);
+            var playLists = new List<PlayListData>();
+            foreach (var uuid in schedule?.RelationList.Select(r => r.PlaylistUuid).Distinct() ?? Enumerable.Empty<string>())
+            {
+                var stored = NormalSingleton<PlayListManager>.Instance.QueryPlayList(uuid);
+                if (stored == null)
+                {
+                    continue;
+                }
+                var json = JsonConvert.SerializeObject(stored);
+                var rasterized = RasterizePlayListJson(json, cancellationToken);
+                if (!ReferenceEquals(rasterized, json))
+                {
+                    playLists.Add(JsonConvert.DeserializeObject<PlayListData>(rasterized)!);
+                }
+            }
+            NLogHelper.LogInfo(LogModuleType.AiBeautify, $"【AiBeautify】Rasterize schedule={schedule?.Uuid} sn={deviceSn} overrides={playLists.Count}");
+            return (scheduleJson, playLists);
         }
 
         /// <summary>已存的页图；没有（或文件已不在）时截图存入后再取。</summary>
