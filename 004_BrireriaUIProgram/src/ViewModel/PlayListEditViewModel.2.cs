@@ -68,8 +68,8 @@ namespace Brireria.UI.Program.ViewModel
             // playListModel when it is called, not when it is built, so switching pages never
             // needs a new entry.
             return _aiBeautifyEntry ??= new AiBeautifyEntry(
-                getCurrentScene: () => SelectedSceneListItem,
-                getSceneKeys: () =>
+                getScene: () => SelectedSceneListItem,
+                getContext: () =>
                 {
                     string? programUuid = playListModel?.Uuid;
                     Guid? sceneUuid = SelectedSceneListItem?.Uuid;
@@ -88,18 +88,18 @@ namespace Brireria.UI.Program.ViewModel
                 },
                 deleteWidgetById: DeleteWidgetForAiBeautify,
                 deleteEmptyContainers: DeleteEmptyContainersForAiBeautify,
-                persistSceneAsync: () => SaveData(true, false),
-                onLocalStateChanged: RefreshAiCapsuleMode,
-                onOverlayMountRequested: () => AiOverlayMountRequested?.Invoke(),
-                overlayState: AiOverlayState,
+                saveData: () => SaveData(true, false),
+                refreshCapsule: RefreshAiCapsuleMode,
+                ensureOverlayMounted: () => AiOverlayMountRequested?.Invoke(),
+                overlay: AiOverlayState,
                 setOverlayBusy: SetAiOverlayBusy,
-                onOverlayHidden: () => EndOverlay(AiOverlayOwner.Beautify),
-                onBeautifyReady: (progress, ct) =>
+                hideOverlay: () => EndOverlay(AiOverlayOwner.Beautify),
+                onReady: (progress, ct) =>
                     AiBeautifyReadyAsync?.Invoke(progress, ct) ?? Task.CompletedTask,
                 tryBeginBeautifyOverlay: () => TryBeginOverlay(AiOverlayOwner.Beautify),
-                hideBeautifyOverlayVisual: HideBeautifyOverlayVisual,
-                beautifyResizePort: AiResize.OnBeautifyStarted,
-                tryPreemptForBeautify: () => PreemptOverlay(AiOverlayOwner.Beautify));
+                hideOverlayVisual: HideBeautifyOverlayVisual,
+                onBeforeSubmit: AiResize.OnBeautifyStarted,
+                preemptBeautifyOverlay: () => PreemptOverlay(AiOverlayOwner.Beautify));
         }
 
         /// <summary>编辑器已显示美化成功页时，同步覆盖层到当前宿主节目与节目级绑定。</summary>
