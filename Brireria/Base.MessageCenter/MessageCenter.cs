@@ -33,6 +33,12 @@ public class MessageCenter
         Add(key, new Subscription(handler, isAsync, (UiDispatchPriority)(int)dispatcherPriority, dispatchMode));
 
     /// <summary>
+    /// 订阅：同步送达，dispatchMode 取默认
+    /// </summary>
+    public void Subscribe(string key, EventHandler<MessageEventArgs> handler, DispatcherPriority dispatcherPriority) =>
+        Subscribe(key, handler, false, dispatcherPriority);
+
+    /// <summary>
     /// 退订该键下这个处理方法的所有订阅
     /// </summary>
     public void Unsubscribe(string key, EventHandler<MessageEventArgs> handler)

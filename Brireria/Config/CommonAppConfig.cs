@@ -7,6 +7,25 @@ namespace Config;
 /// </summary>
 public static class CommonAppConfig
 {
+    private static LanguageType _appCurrentLanguage = LanguageType.zh_CN;
+    private static AppThemeType _appCurrentThemeType = AppThemeType.Light;
+    private static CloudUserInfo? _cloudUserInfo;
+
+    /// <summary>
+    /// 界面语言切换后触发
+    /// </summary>
+    public static event EventHandler<LanguageType>? AppLanguageChanged;
+
+    /// <summary>
+    /// 界面主题切换后触发
+    /// </summary>
+    public static event EventHandler<AppThemeType>? AppThemeTypeChanged;
+
+    /// <summary>
+    /// 登录的云账号变化后触发（退出登录时为 null）
+    /// </summary>
+    public static event EventHandler<CloudUserInfo?>? CloudUserInfoChanged;
+
     /// <summary>
     /// AI 生成的素材发布时是否带 AI 水印
     /// </summary>
@@ -20,10 +39,52 @@ public static class CommonAppConfig
     /// <summary>
     /// 当前界面语言
     /// </summary>
-    public static LanguageType AppCurrentLanguage { get; set; } = LanguageType.zh_CN;
+    public static LanguageType AppCurrentLanguage
+    {
+        get => _appCurrentLanguage;
+        set
+        {
+            if (_appCurrentLanguage == value) return;
+            _appCurrentLanguage = value;
+            AppLanguageChanged?.Invoke(null, value);
+        }
+    }
+
+    /// <summary>
+    /// 当前界面主题
+    /// </summary>
+    public static AppThemeType AppCurrentThemeType
+    {
+        get => _appCurrentThemeType;
+        set
+        {
+            if (_appCurrentThemeType == value) return;
+            _appCurrentThemeType = value;
+            AppThemeTypeChanged?.Invoke(null, value);
+        }
+    }
 
     /// <summary>
     /// 当前登录的云账号，未登录为 null
     /// </summary>
-    public static CloudUserInfo? CloudUserInfo { get; set; }
+    public static CloudUserInfo? CloudUserInfo
+    {
+        get => _cloudUserInfo;
+        set
+        {
+            if (ReferenceEquals(_cloudUserInfo, value)) return;
+            _cloudUserInfo = value;
+            CloudUserInfoChanged?.Invoke(null, value);
+        }
+    }
+
+    /// <summary>
+    /// 当前所在模块（主窗口模块栏切换）
+    /// </summary>
+    public static AppWorkModel AppCurrentWorkModel { get; set; } = AppWorkModel.Program;
+
+    /// <summary>
+    /// 是否以高级权限登录
+    /// </summary>
+    public static bool IsHighLevelLogin { get; set; }
 }
