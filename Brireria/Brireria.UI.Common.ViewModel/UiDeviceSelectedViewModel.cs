@@ -2,6 +2,7 @@ using Base.MessageCenter;
 using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Bll.Model.Device;
+using Config;
 
 namespace Brireria.UI.Common.ViewModel;
 
@@ -9,12 +10,13 @@ namespace Brireria.UI.Common.ViewModel;
 /// 跟随设备树选中项的视图模型基类。订阅设备树发布的 SelectDeviceTreeItem 消息，
 /// 单选（List&lt;TreeItemModel&gt;，或 null）交给 OnTreeItemSelectChanged，多选（List&lt;TreeDeviceItemModel&gt;）交给 OnTreeDeviceItemListSelectChanged。
 /// </summary>
-public abstract partial class UiDeviceSelectedViewModel : LifecycleViewModelBase
+public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
 {
     public const string SelectDeviceTreeItemKey = "SelectDeviceTreeItem";
 
     private readonly bool _isAsync;
     private TreeDeviceItemModel? _selectedTreeItemModel;
+    private EventHandler<AppThemeType>? _themeChangedHandler;
 
     /// <param name="isAsync">为 true 时选中消息投递到 UI 线程后不等待，为 false 时在 UI 线程上同步处理</param>
     protected UiDeviceSelectedViewModel(bool isAsync)
@@ -45,16 +47,35 @@ public abstract partial class UiDeviceSelectedViewModel : LifecycleViewModelBase
     {
         base.OnLoaded();
         SubscribeEvent();
+        if (_themeChangedHandler != null)
+        {
+            CommonAppConfig.AppThemeTypeChanged -= _themeChangedHandler;
+            CommonAppConfig.AppThemeTypeChanged += _themeChangedHandler;
+        }
     }
 
     public override void OnUnLoad()
     {
         MessageCenter.Instance.Unsubscribe(SelectDeviceTreeItemKey, OnSelectDeviceTreeItemMessage);
-        UnregisterThemeChangedHandler();
+        if (_themeChangedHandler != null)
+        {
+            CommonAppConfig.AppThemeTypeChanged -= _themeChangedHandler;
+        }
         base.OnUnLoad();
     }
 
-    partial void UnregisterThemeChangedHandler();
+    /// <summary>
+    /// 主题切换时调用 handler（只保留最后注册的一个；卸载时退订，再加载时重新订阅）
+    /// </summary>
+    protected void RegisterThemeChangedHandler(EventHandler<AppThemeType> handler)
+    {
+        if (_themeChangedHandler != null)
+        {
+            CommonAppConfig.AppThemeTypeChanged -= _themeChangedHandler;
+        }
+        _themeChangedHandler = handler;
+        CommonAppConfig.AppThemeTypeChanged += handler;
+    }
 
     /// <summary>
     /// 选中一项：记下选中的设备，有变化（或 isForce）时通知 OnTreeItemSelectChanged
