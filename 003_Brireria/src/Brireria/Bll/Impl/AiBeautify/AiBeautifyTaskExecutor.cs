@@ -942,7 +942,6 @@ namespace Brireria.Bll.Impl.AiBeautify
                 PageUuid = pageUuid,
                 Kind = AiBeautifyTaskProgressKind.Downloading,
                 DownloadPercent = 0,
-                Subtitle = "AiBeautify_Overlay_Downloading",
             });
 
             // Progress<T> posts each report to the captured context, or to the thread pool when
@@ -1090,7 +1089,6 @@ namespace Brireria.Bll.Impl.AiBeautify
                         PageUuid = pageUuid,
                         Kind = AiBeautifyTaskProgressKind.Downloading,
                         DownloadPercent = 0,
-                        Subtitle = "AiBeautify_Overlay_Downloading",
                     });
 
                     // True covers a cloud failure as well as an install attempt, and both have

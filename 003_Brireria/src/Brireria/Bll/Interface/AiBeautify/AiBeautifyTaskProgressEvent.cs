@@ -13,7 +13,7 @@ namespace Brireria.Bll.Interface.AiBeautify
 
         public string? Title { get; set; }
 
-        /// <summary>副标题（可为资源键）。</summary>
+        /// <summary>副标题（云端推送的文案，照原样显示）。</summary>
         public string? Subtitle { get; set; }
 
         public double DownloadPercent { get; set; }
