@@ -25,6 +25,7 @@ public enum LogModuleType
     RemoteSocket,
     SETTING,
     System,
+    Table,
     TaskCenter,
     UDiskPlayExport,
     UI,

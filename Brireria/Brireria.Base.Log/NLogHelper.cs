@@ -40,6 +40,7 @@ public static class NLogHelper
 
     public static void LogDebug(string message, string method) => LogDebug($"[{method}] {message}");
     public static void LogInfo(string message, string method) => LogInfo($"[{method}] {message}");
+    public static void LogWarn(string message, string method) => LogWarn($"[{method}] {message}");
     public static void LogError(string message, Exception ex, string method) => LogError($"[{method}] {message}", ex);
 
     public static void LogDebug(LogModuleType module, string message, string method) => LogDebug(module, $"[{method}] {message}");

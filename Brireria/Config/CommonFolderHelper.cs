@@ -77,6 +77,26 @@ public static class CommonFolderHelper
     public static string GetStartupPath(string fileName, string folderName) =>
         Path.Combine(AppContext.BaseDirectory, folderName, fileName);
 
+    /// <summary>
+    /// 导入的媒体文件（按 MD5 命名）
+    /// </summary>
+    public static string MediaFolder => GetFolder("Media");
+
+    /// <summary>
+    /// 表格控件的 xlsx 文件
+    /// </summary>
+    public static string TableMediaFolder => GetFolder("Table");
+
+    /// <summary>
+    /// 数据库表格控件的 xlsx 文件
+    /// </summary>
+    public static string DataBaseMediaFolder => GetFolder("DataBase");
+
+    /// <summary>
+    /// Office/PDF 文档转出的页面图片缓存
+    /// </summary>
+    public static string OfficeImagesFolder => GetFolder("OfficeImages");
+
     private static string GetFolder(params string[] names) => EnsureFolder(Path.Combine([ConfigFolder, .. names]));
 
     private static string EnsureFolder(string path)

@@ -103,7 +103,7 @@ namespace Brireria.UI.Program.Helper
             {
                 officeData = data;
             }
-            else
+            else if (widgetData.Metadata != null)
             {
                 // Metadata is either OfficeData already or a value whose ToString yields its JSON.
                 officeData = iJsonConvert.DeserializeObject<OfficeData>(widgetData.Metadata.ToString());
@@ -525,8 +525,9 @@ namespace Brireria.UI.Program.Helper
                 return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(), "");
             }
 
-            // The PPT key is only the file name, so the same file at any layout reuses one folder.
-            string cacheFolder = Path.GetFileName(widgetData.DataSource) ?? "";
+            // The PPT key is the file name and the source's MD5, so the same file at any layout
+            // reuses one folder and another file of the same name gets its own.
+            string cacheFolder = $"{Path.GetFileName(widgetData.DataSource)}-{FileManager.GetMD5WithFilePath(widgetData.OriginalDataSource, false)}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
 
             try

@@ -310,16 +310,9 @@ namespace Brireria.UI.Program.Helper
             }
 
             var sheet = tableControl.CurrentWorksheet;
-            // MaxContentRow is an index, so one is added only when column 0 of that row holds a
-            // cell. Example: MaxContentRow 4 with a cell at (4, 0) gives 5 rows; without that cell
-            // it gives 4.
-            int maxRow = sheet.MaxContentRow;
-            if (sheet.GetCell(sheet.MaxContentRow, 0) != null)
-            {
-                maxRow += 1;
-            }
-
-            return maxRow;
+            // MaxContentRow is an index (-1 on an empty sheet), so the count is one more. Example:
+            // MaxContentRow 4 gives 5 rows, whichever columns of row 4 hold a cell.
+            return sheet.MaxContentRow + 1;
         }
 
         /// <summary>
@@ -335,15 +328,8 @@ namespace Brireria.UI.Program.Helper
             }
 
             var sheet = tableControl.CurrentWorksheet;
-            // Same rule as GetRowCount, checked on row 0. Example: MaxContentCol 7 with a cell at
-            // (0, 7) gives 8 columns, otherwise 7.
-            int maxCol = sheet.MaxContentCol;
-            if (sheet.GetCell(0, sheet.MaxContentCol) != null)
-            {
-                maxCol += 1;
-            }
-
-            return maxCol;
+            // Same rule as GetRowCount. Example: MaxContentCol 7 gives 8 columns.
+            return sheet.MaxContentCol + 1;
         }
 
         /// <summary>

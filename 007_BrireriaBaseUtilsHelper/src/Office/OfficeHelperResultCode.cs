@@ -23,5 +23,18 @@ namespace Brireria.Base.Utils.Helper.Office
         /// </summary>
         OfflineAndWpsNotInstalled,
         OtherError,
+        /// <summary>
+        /// 源文件不存在
+        /// </summary>
+        FileNotFound,
+        /// <summary>
+        /// 转换已取消或结果已过期
+        /// </summary>
+        Cancelled,
+        /// <summary>
+        /// 转换过程出错
+        /// </summary>
+        ProcessingError,
+        UnknownError,
     }
 }

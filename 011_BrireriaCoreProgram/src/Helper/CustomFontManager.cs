@@ -32,6 +32,16 @@ public class CustomFontManager
     /// </summary>
     public List<CustomFontInfo> DefaultFontInfoList { get; } = new List<CustomFontInfo>();
 
+    /// <summary>
+    /// 表格等不认识的字体改用的默认字体
+    /// </summary>
+    public const string DefaultFontName = "Microsoft YaHei";
+
+    /// <summary>
+    /// 可用的全部字体（即登记的字体）
+    /// </summary>
+    public List<CustomFontInfo> AllFontList => DefaultFontInfoList;
+
     public bool TryGetRegisteredFont(string fontName, out CustomFontInfo fontInfo)
     {
         fontInfo = DefaultFontInfoList.FirstOrDefault(x => x.FontFamilyName == fontName);

@@ -49,7 +49,7 @@ public sealed class ProgramCheckTests : IDisposable
     {
         Uuid = Guid.NewGuid(),
         Type = nameof(MediaTypeEnum.TABLE),
-        Metadata = new TableInfo { Content = { Rows = Enumerable.Range(0, rows).Select(_ => (JToken)new JObject()).ToList(), Columns = Enumerable.Range(0, columns).Select(_ => (JToken)new JObject()).ToList() } },
+        Metadata = new TableInfo { Content = { Rows = Enumerable.Range(0, rows).Select(i => new TableRow(i, 20)).ToList(), Columns = Enumerable.Range(0, columns).Select(i => new TableColumn(i, 70)).ToList() } },
     };
 
     [Fact]

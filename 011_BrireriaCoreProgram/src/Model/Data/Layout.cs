@@ -31,6 +31,34 @@ namespace Brireria.Core.Program.Model.Data
         [JsonIgnore]
         public double screenHeight { get; set; }
 
+        /// <summary>
+        /// 坐标与宽高的像素值（百分比按所在画布的宽高换算）
+        /// </summary>
+        [JsonIgnore]
+        public double xNum => ToPixels(x, screenWidth);
+
+        [JsonIgnore]
+        public double yNum => ToPixels(y, screenHeight);
+
+        [JsonIgnore]
+        public double widthNum => ToPixels(width, screenWidth);
+
+        [JsonIgnore]
+        public double heightNum => ToPixels(height, screenHeight);
+
+        private static double ToPixels(string value, double screenSize)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return 0;
+            }
+
+            var text = value.Trim();
+            bool isPercent = text.EndsWith("%");
+            double.TryParse(text.TrimEnd('%'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number);
+            return isPercent ? screenSize * number / 100 : number;
+        }
+
         public void Setxyzwh(string x, string y, string width, string height)
         {
             this.x = x;

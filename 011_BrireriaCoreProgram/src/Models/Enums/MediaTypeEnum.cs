@@ -29,4 +29,8 @@ public enum MediaTypeEnum
     HTML,
     Android,
     Live,
+
+    Video = VIDEO,
+    Picture = PICTURE,
+    Gif = GIF,
 }

@@ -7,4 +7,6 @@ public enum OfficeDataType
 {
     Word,
     Excel,
+    Ppt,
+    Pdf,
 }

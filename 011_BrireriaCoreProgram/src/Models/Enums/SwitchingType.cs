@@ -28,4 +28,6 @@ public enum SwitchingType
     /// 滚动
     /// </summary>
     SCROLL,
+
+    Scroll = SCROLL,
 }

@@ -46,6 +46,13 @@ public class OfficeData
 
     public string HeadImagePath { get; set; }
 
+    /// <summary>
+    /// Word：是否自动排版（按窗口大小重排）、是否保留页边距
+    /// </summary>
+    public bool IsAuto { get; set; }
+
+    public bool HasMargin { get; set; }
+
     public string ImageType { get; set; }
 
     public int InAnimationType { get; set; }
