@@ -27,6 +27,7 @@ public enum LogModuleType
     System,
     Table,
     TaskCenter,
+    Template,
     UDiskPlayExport,
     UI,
     Utils,

@@ -3,7 +3,8 @@
 // step further on each status query and then done, with a result built from the page it was given:
 // the same layers, placed by the chosen composition, image sources served back from here, text in
 // the chosen style's colour. Deleting a task drops it and its images. It also serves the style list
-// and, through StandInCloudSignIn, the sign-in; everything but sign-in and images needs its token.
+// and, through StandInCloudSignIn, the sign-in, and through StandInTemplates the template gallery;
+// everything but sign-in and images needs its token.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -52,6 +53,8 @@ public sealed class StandInAiService : IAsyncDisposable
 
     public StandInCloudSignIn SignIn { get; } = new();
 
+    public StandInTemplates Templates { get; } = new();
+
     /// <summary>http://address:port, the port as bound (port 0 picks a free one).</summary>
     public string BaseUrl { get; private set; }
 
@@ -72,6 +75,16 @@ public sealed class StandInAiService : IAsyncDisposable
         });
         app.MapGet("/ai/history/{id:long}", context => service.Authorized(context, () => service.Query(Id(context))));
         app.MapDelete("/ai/history/{id:long}", context => service.Authorized(context, () => service.Delete(Id(context))));
+        app.MapGet("/template/list", context => service.Authorized(context, () => service.Templates.List(
+            context.Request.Query.ToDictionary(q => q.Key, q => (string)q.Value), BaseOf(context))));
+        app.MapGet("/template/{id}", context => service.Authorized(context, () => service.Templates.Detail((string)context.Request.RouteValues["id"], BaseOf(context))));
+        app.MapGet("/template/{id}/thumbnail.png", async context =>
+        {
+            var png = service.Templates.Thumbnail((string)context.Request.RouteValues["id"]);
+            context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
+            context.Response.ContentType = "image/png";
+            await context.Response.Body.WriteAsync(png ?? []);
+        });
         await app.StartAsync();
         service.BaseUrl = app.Services.GetRequiredService<IServer>()
             .Features.Get<IServerAddressesFeature>().Addresses.First();
@@ -86,6 +99,8 @@ public sealed class StandInAiService : IAsyncDisposable
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
+
+    private static string BaseOf(HttpContext context) => $"{context.Request.Scheme}://{context.Request.Host}";
 
     private static long Id(HttpContext context) => long.Parse((string)context.Request.RouteValues["id"]);
 

@@ -68,6 +68,15 @@ namespace Brireria.Core.Program.Model.Data
         public string Thumbnail { get => _thumbnail; set => SetProperty(ref _thumbnail, value); }
 
         /// <summary>
+        /// 应用的模版页的设计宽高（Polotno 画布），未应用模版时为 0
+        /// </summary>
+        [JsonProperty("polotnoDesignWidth")]
+        public int PolotnoDesignWidth { get; set; }
+
+        [JsonProperty("polotnoDesignHeight")]
+        public int PolotnoDesignHeight { get; set; }
+
+        /// <summary>
         /// 页面id（发布时编号）
         /// </summary>
         [JsonProperty("id")]
