@@ -27,8 +27,7 @@ internal static class AiBeautifyPolotnoNodeBuilder
                     nodes.Add(new AiBeautifyLayer
                     {
                         Id = widget.Uuid.ToString(), Type = "image", Src = widget.OriginalDataSource,
-                        Left = Pixels(layout.x, layout.screenWidth), Top = Pixels(layout.y, layout.screenHeight),
-                        Width = Pixels(layout.width, layout.screenWidth), Height = Pixels(layout.height, layout.screenHeight),
+                        Left = layout.xNum, Top = layout.yNum, Width = layout.widthNum, Height = layout.heightNum,
                     });
                     continue;
                 }
@@ -39,20 +38,10 @@ internal static class AiBeautifyPolotnoNodeBuilder
                 {
                     Id = widget.Uuid.ToString(), Type = "text", Text = string.IsNullOrEmpty(text) ? widget.Name : text,
                     Font = attribute?.Font?.Family.FirstOrDefault(), FontSize = attribute?.Font?.Size, Color = attribute?.TextColor,
-                    Left = Pixels(layout.x, layout.screenWidth), Top = Pixels(layout.y, layout.screenHeight),
-                    Width = Pixels(layout.width, layout.screenWidth), Height = Pixels(layout.height, layout.screenHeight),
+                    Left = layout.xNum, Top = layout.yNum, Width = layout.widthNum, Height = layout.heightNum,
                 });
             }
         }
         return nodes;
-    }
-
-    /// <summary>"25%" 按画布边长换算，其余按像素</summary>
-    private static double Pixels(string? value, double screenSide)
-    {
-        var text = value?.Trim() ?? "";
-        var isPercent = text.EndsWith('%');
-        double.TryParse(text.TrimEnd('%'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number);
-        return isPercent ? number * screenSide / 100 : number;
     }
 }
