@@ -20,6 +20,7 @@ public enum LogModuleType
     INTERFACE,
     Network,
     Overspec,
+    Player,
     Program,
     Publish,
     RemoteSocket,

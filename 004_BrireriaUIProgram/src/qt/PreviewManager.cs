@@ -1,10 +1,8 @@
-using Brireria.UI.Program.MediaRender.Model;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using Brireria.Base.Log;
-using Brireria.UI.Program.Cfg.Bll;
 
 namespace Brireria.UI.Program.qt
 {

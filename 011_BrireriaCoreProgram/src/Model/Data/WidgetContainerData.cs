@@ -72,6 +72,12 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         [JsonProperty("fold")]
         public FoldModel Fold { get; set; }
+
+        /// <summary>
+        /// 预览渲染器里该区块的句柄，只在本地使用
+        /// </summary>
+        [JsonIgnore]
+        public nint WinId { get; set; }
     }
 
     /// <summary>

@@ -18,4 +18,5 @@ public enum MoveType
     /// 向上滚动
     /// </summary>
     MARQUEE_UP,
+    BOTTOM_TO_TOP = MARQUEE_UP,
 }

@@ -37,6 +37,16 @@ public class Border
 
     public string OriginalBorderSource { get; set; }
 
+    /// <summary>
+    /// 边框宽度（像素）
+    /// </summary>
+    public int Width { get; set; }
+
+    /// <summary>
+    /// 边框前景（渐变）色
+    /// </summary>
+    public string ForegroundColor { get; set; }
+
     public AspectRatio AspectRatio { get; set; } = new AspectRatio();
 
     /// <summary>

@@ -1,0 +1,34 @@
+using System.IO;
+using AppPreviewCore;
+
+namespace Brireria.UI.Program.qt
+{
+    /// <summary>
+    /// 预览渲染器的全局设置：每个窗口最多几个控件、设备类型（TB/JT）、字体
+    /// </summary>
+    public static class RtPreviewDll
+    {
+        public static int SetContainerMaxWidget(int max)
+        {
+            PreviewWidgets.ContainerMaxWidget = max;
+            return 0;
+        }
+
+        public static int SetDeviceModel(string deviceModel)
+        {
+            PreviewWidgets.DeviceModel = deviceModel;
+            return 0;
+        }
+
+        /// <summary>按字体文件加一种字体；文件不在时为 1</summary>
+        public static int AddSystemFont(string fontPath, string fontFamilyName)
+        {
+            if (!File.Exists(fontPath))
+            {
+                return 1;
+            }
+            PreviewWidgets.SystemFonts[fontFamilyName] = fontPath;
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,88 @@
+// Stand-in for the editing canvas of the native preview renderer (apppreviewcore.dll): the window
+// containers of a page and the widgets in them. It keeps each one's properties as they are set
+// (position, size, z-order, selection, borders, music, duration, content) and answers from them;
+// it draws nothing.
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+
+namespace AppPreviewCore;
+
+public static class PreviewWidgets
+{
+    private sealed class Node
+    {
+        public string? ParentId { get; init; }
+        public ConcurrentDictionary<string, object?> Properties { get; } = new();
+    }
+
+    private static readonly ConcurrentDictionary<string, Node> Nodes = new();
+
+    /// <summary>At most this many widgets in one container (the JT device takes one).</summary>
+    public static int ContainerMaxWidget { get; set; } = 999;
+
+    /// <summary>"TB" or "JT": the device family the canvas renders for.</summary>
+    public static string DeviceModel { get; set; } = "TB";
+
+    /// <summary>Fonts added by file: family name → font file.</summary>
+    public static ConcurrentDictionary<string, string> SystemFonts { get; } = new();
+
+    /// <summary>Creates a container from its default content ({"layout":{x,y,width,height},"zOrder",...}); returns its id.</summary>
+    public static string CreateContainer(string contentJson) => Add(null, contentJson);
+
+    /// <summary>Creates a widget in a container; returns its id, or null when the container is unknown or full.</summary>
+    public static string? CreateWidget(string containerId, string contentJson)
+    {
+        if (!Nodes.ContainsKey(containerId) || WidgetsOf(containerId).Count >= ContainerMaxWidget)
+        {
+            return null;
+        }
+        return Add(containerId, contentJson);
+    }
+
+    /// <summary>Keeps an existing container or widget (one the caller already holds) under its id.</summary>
+    public static void Attach(string id, string? parentId = null) => Nodes.TryAdd(id, new Node { ParentId = parentId });
+
+    /// <summary>Sets one property; 0, or 1 when the id is unknown.</summary>
+    public static int Set(string id, string property, object? value)
+    {
+        if (!Nodes.TryGetValue(id, out var node))
+        {
+            return 1;
+        }
+        node.Properties[property] = value;
+        return 0;
+    }
+
+    public static object? Get(string id, string property) =>
+        Nodes.TryGetValue(id, out var node) && node.Properties.TryGetValue(property, out var value) ? value : null;
+
+    public static bool Exists(string id) => Nodes.ContainsKey(id);
+
+    public static IReadOnlyList<string> WidgetsOf(string containerId) =>
+        Nodes.Where(n => n.Value.ParentId == containerId).Select(n => n.Key).ToList();
+
+    /// <summary>Destroys a container (with its widgets) or a widget; 0, or 1 when the id is unknown.</summary>
+    public static int Destroy(string id)
+    {
+        foreach (var child in WidgetsOf(id))
+        {
+            Nodes.TryRemove(child, out _);
+        }
+        return Nodes.TryRemove(id, out _) ? 0 : 1;
+    }
+
+    private static string Add(string? parentId, string contentJson)
+    {
+        var id = Guid.NewGuid().ToString();
+        var node = new Node { ParentId = parentId };
+        if (JsonNode.Parse(contentJson) is JsonObject content)
+        {
+            foreach (var (key, value) in content)
+            {
+                node.Properties[key] = value?.ToJsonString();
+            }
+        }
+        Nodes[id] = node;
+        return id;
+    }
+}
