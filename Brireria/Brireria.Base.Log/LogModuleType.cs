@@ -31,6 +31,8 @@ public enum LogModuleType
     Template,
     UDiskPlayExport,
     UI,
+    UI_Program,
+    UI_Player,
     Utils,
     Video,
     VideoSplit,

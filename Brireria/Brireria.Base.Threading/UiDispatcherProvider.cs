@@ -14,6 +14,27 @@ public static class UiDispatcherProvider
     public static void Post(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal) =>
         Current.Post(action, priority);
 
+    /// <summary>
+    /// 在 UI 线程上执行，返回它完成（或出错）的任务
+    /// </summary>
+    public static Task InvokeAsync(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal)
+    {
+        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(() =>
+        {
+            try
+            {
+                action();
+                completion.TrySetResult();
+            }
+            catch (Exception ex)
+            {
+                completion.TrySetException(ex);
+            }
+        }, priority);
+        return completion.Task;
+    }
+
     public static void Invoke(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal) =>
         Current.Invoke(action, priority);
 }

@@ -13,7 +13,6 @@ using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.Models;
 using System;
