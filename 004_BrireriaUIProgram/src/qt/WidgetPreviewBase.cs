@@ -42,6 +42,10 @@ namespace Brireria.UI.Program.qt
 
         public int SetWidgetDuration(long duration) => PreviewWidgets.Set(IdText, "duration", duration);
 
+        /// <summary>控件内容的一项（文本原样，其余转 JSON）</summary>
+        protected int SetContent(string property, object value) =>
+            PreviewWidgets.Set(IdText, property, value as string ?? ModelToJson(value));
+
         /// <summary>从渲染器删掉，只删一次</summary>
         public int DeleteWidget()
         {
