@@ -1,7 +1,8 @@
 // Stand-in for the editing canvas of the native preview renderer (apppreviewcore.dll): the window
 // containers of a page and the widgets in them. It keeps each one's properties as they are set
 // (position, size, z-order, selection, borders, music, duration, content) and answers from them;
-// it draws nothing.
+// it draws nothing. It also keeps the one HTML editor window (CEF) that the renderer opens for an
+// AI-beautified page, and exports it as a PNG when asked.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -69,6 +70,40 @@ public static class PreviewWidgets
             Nodes.TryRemove(child, out _);
         }
         return Nodes.TryRemove(id, out _) ? 0 : 1;
+    }
+
+    /// <summary>The open HTML editor window: its session and the page it shows, or null.</summary>
+    public static (string SessionId, string PageUuid)? CefEditor { get; private set; }
+
+    /// <summary>The editor window's callbacks, one JSON object each ({"requestId","event","success"}).</summary>
+    public static event Action<string>? CefEditorEvent;
+
+    public static void OpenCefWebEditor(string sessionId, string pageUuid) => CefEditor = (sessionId, pageUuid);
+
+    public static void CloseCefWebEditor() => CefEditor = null;
+
+    /// <summary>
+    /// Exports the open editor ({"requestId","sessionId","pngPath",...}) as a PNG at pngPath and
+    /// answers with an "export" callback. 0 when accepted; 1 when no editor of that session is open.
+    /// </summary>
+    public static int ExportCefWebEditor(string bodyJson)
+    {
+        var body = JsonNode.Parse(bodyJson);
+        var sessionId = body?["sessionId"]?.GetValue<string>();
+        var pngPath = body?["pngPath"]?.GetValue<string>();
+        if (CefEditor is not { } editor || editor.SessionId != sessionId || string.IsNullOrEmpty(pngPath))
+        {
+            return 1;
+        }
+        var renderedPage = new JsonObject { ["width"] = 16, ["height"] = 9, ["backgroundColor"] = "#FFFFFFFF" };
+        var success = PreviewRenderer.GrabText(renderedPage.ToJsonString(), pngPath, Array.Empty<string>()) == 0;
+        CefEditorEvent?.Invoke(new JsonObject
+        {
+            ["requestId"] = body?["requestId"]?.GetValue<string>(),
+            ["event"] = "export",
+            ["success"] = success,
+        }.ToJsonString());
+        return 0;
     }
 
     private static string Add(string? parentId, string contentJson)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using Brireria.Base.Log;
 using Brireria.UI.Program.AiBeautify.Editor;

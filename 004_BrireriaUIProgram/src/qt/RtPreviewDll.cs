@@ -20,6 +20,9 @@ namespace Brireria.UI.Program.qt
             return 0;
         }
 
+        /// <summary>美化编辑器（HTML）导出当前页：0 为已受理，结果经编辑器回调（event="export"）送回</summary>
+        public static int ExportCefWebEditor(string exportBody) => PreviewWidgets.ExportCefWebEditor(exportBody);
+
         /// <summary>按字体文件加一种字体；文件不在时为 1</summary>
         public static int AddSystemFont(string fontPath, string fontFamilyName)
         {
