@@ -199,7 +199,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         var device = Device(settings);
         var (program, pictureMd5) = PictureProgram("ai-schedule-show");
         string md5 = Beautified(program);
-        NormalSingleton<PlayListManager>.Instance.AddPlayList(program);
+        new PlayListManager().AddPlayList(program);
         var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "ai-week", RelationList = { new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid } } };
         var task = new TaskMetadata { TaskId = Guid.NewGuid().ToString(), TransactionId = Guid.NewGuid().ToString(), TaskName = schedule.Name, DeviceSn = device.Sn, DeviceModel = device };
         NormalSingleton<TaskCenterDB>.Instance.Insert(new TaskCenterEntity { TaskId = task.TaskId, TaskName = task.TaskName, DeviceSn = task.DeviceSn, TaskContent = JsonConvert.SerializeObject(schedule) });

@@ -2,7 +2,6 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brireria.Base.Log;
-using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
 using Brireria.Bll.Interface.AiBeautify;
@@ -96,9 +95,10 @@ namespace Brireria.Bll.Impl.AiBeautify
         {
             var schedule = JsonConvert.DeserializeObject<ScheduleData>(scheduleJson);
             var playLists = new List<PlayListData>();
+            var playListManager = new PlayListManager();
             foreach (var uuid in schedule?.RelationList.Select(r => r.PlaylistUuid).Distinct() ?? Enumerable.Empty<string>())
             {
-                var stored = NormalSingleton<PlayListManager>.Instance.QueryPlayList(uuid);
+                var stored = playListManager.QueryPlayList(uuid);
                 if (stored == null)
                 {
                     continue;
