@@ -21,7 +21,8 @@ namespace Brireria.Tests.Export;
 /// conversion and the over-spec engine stand-in. The services keep the database path of their
 /// first use, so these run in the DataDir collection's one folder. Failure texts come from the
 /// resource strings (WPF), so the failure and cancel paths of ExportSchedule are traced; cancel is
-/// tested where the copy stops.
+/// tested where the copy stops. The schedule list's (part 002) export and import are tested here at
+/// their WPF-free point, the BLLs that its view model runs in the background.
 /// </summary>
 [Collection(DataDirCollection.Name)]
 public sealed class UDiskExportTests : IDisposable
@@ -43,12 +44,12 @@ public sealed class UDiskExportTests : IDisposable
     };
 
     /// <summary>
-    /// A schedule with one program: a picture page and a page with a video over the device's spec.
+    /// A program (not yet stored) with one picture page.
     /// </summary>
-    private ScheduleData ScheduleWithOneProgram(out string picture)
+    private PlayListData PictureProgram(string name, out string picture)
     {
-        picture = Path.Combine(_folder, "photo.png");
-        File.WriteAllBytes(picture, Enumerable.Range(0, 300).Select(i => (byte)i).ToArray());
+        picture = Path.Combine(_folder, name + ".png");
+        File.WriteAllBytes(picture, Enumerable.Range(0, 300).Select(i => (byte)(i + name.Length)).ToArray());
         var image = new WidgetData
         {
             Uuid = Guid.NewGuid(), Name = "image", Type = nameof(MediaTypeEnum.PICTURE), OriginalDataSource = picture,
@@ -56,6 +57,17 @@ public sealed class UDiskExportTests : IDisposable
         };
         var page = new SceneData { Uuid = Guid.NewGuid(), RepeatCount = 1, Page = new PageData { Name = "page" } };
         page.Page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Name = "w", Contents = { Widgets = { image } } });
+        var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = name, Width = 1920, Height = 1080, ProgramType = ProgramType.Normal };
+        program.SceneItems.Add(page);
+        return program;
+    }
+
+    /// <summary>
+    /// A schedule with one program: a picture page and a page with a video over the device's spec.
+    /// </summary>
+    private ScheduleData ScheduleWithOneProgram(out string picture)
+    {
+        var program = PictureProgram("show", out picture);
         var bigVideo = MediaFiles.Mp4(_folder, "big.mp4", 7680, 4320);
         var video = new WidgetData
         {
@@ -64,8 +76,6 @@ public sealed class UDiskExportTests : IDisposable
         };
         var videoPage = new SceneData { Uuid = Guid.NewGuid(), RepeatCount = 1, Page = new PageData { Name = "video" } };
         videoPage.Page.WidgetContainers.Add(new WidgetContainerData { Uuid = Guid.NewGuid(), Name = "v", Contents = { Widgets = { video } } });
-        var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "show", Width = 1920, Height = 1080, ProgramType = ProgramType.Normal };
-        program.SceneItems.Add(page);
         program.SceneItems.Add(videoPage);
         Assert.True(PlayListService.Instance.AddPlayList(program));
 
@@ -174,5 +184,89 @@ public sealed class UDiskExportTests : IDisposable
         Assert.Equal(ResultStatus.Success, ImportExportShared.CopyFileToDesPath(source, dest, reported.Add, CancellationToken.None));
         Assert.Equal(100d, reported.Last());
         Assert.True(ImportExportShared.ShouldSkipMediaCopy(source, dest));
+    }
+
+    /// <summary>
+    /// A schedule with two programs: one on weekdays 08:00-10:00, one all day on Saturday.
+    /// </summary>
+    private PlayListData AddProgram(string name)
+    {
+        var program = PictureProgram(name, out _);
+        Assert.True(PlayListService.Instance.AddPlayList(program));
+        return program;
+    }
+
+    private ScheduleData Schedule()
+    {
+        var uuid = Guid.NewGuid().ToString();
+        new ScheduleDataAccess().Insert(new ScheduleEntity { Uuid = uuid, Name = "week-" + uuid[..8], Width = 1920, Height = 1080 });
+        foreach (var (program, priority, cron, allDay) in new[] { (AddProgram("news-" + uuid[..4]), 2, "0 0 8 ? * 2-6", false), (AddProgram("ads-" + uuid[..4]), 1, "0 0 0 ? * 7", true) })
+        {
+            Assert.True(Schedule2PlayListService.Instance.AddScheduleRelation(new Schedule2Playlist
+            {
+                Uuid = Guid.NewGuid().ToString(), ScheduleUuid = uuid, PlaylistUuid = program.Uuid, ConstraintName = program.Name, ConstraintPriority = priority,
+                ConstraintStartTime = "2025-06-02T08:00:00Z+08:00", ConstraintEndTime = "2025-06-30T09:59:59Z+08:00", ConstraintCron = cron, ConstraintIsCheckAllDay = allDay,
+            }));
+        }
+        return ScheduleListService.Instance.GetScheduleDataByUuid(uuid);
+    }
+
+    private static List<string> ScheduleNames() => ScheduleListService.Instance.GetScheduleDatas().Select(s => s.Name).ToList();
+
+    private static List<string> ProgramNames() => PlayListService.Instance.GetPlayListDatas().Select(p => p.Name).ToList();
+
+    private static string Relations(ScheduleData schedule) => string.Join(";", schedule.RelationList.OrderBy(r => r.ConstraintPriority).Select(r =>
+        $"{r.ConstraintPriority} {r.ConstraintStartTime} {r.ConstraintEndTime} {r.ConstraintCron} {r.ConstraintIsCheckAllDay}"));
+
+    [Fact]
+    public void ExportedSchedule_ImportsBackWithItsRelationsAndPrograms_AndASecondImportRenames()
+    {
+        var schedule = Schedule();
+        var export = Path.Combine(_folder, "usb");
+        Assert.True(ScheduleExportBLL.ExportSchedule(schedule, Device, export, false, (_, _, _) => { }, CancellationToken.None));
+        var progress = new List<ProgressStatus>();
+
+        Assert.True(ScheduleImportBLL.ImportSchedule(Path.Combine(export, "program"), ScheduleNames(), ProgramNames(), (s, _, _) => progress.Add(s), CancellationToken.None));
+        Assert.True(ScheduleImportBLL.ImportSchedule(export, ScheduleNames(), ProgramNames(), (_, _, _) => { }, CancellationToken.None));
+
+        Assert.Equal(ProgressStatus.Finish, progress.Last());
+        Assert.DoesNotContain(ProgressStatus.Failed, progress);
+        var all = ScheduleListService.Instance.GetScheduleDatas();
+        foreach (var name in new[] { schedule.Name + "(1)", schedule.Name + "(2)" })
+        {
+            var imported = Assert.Single(all, s => s.Name == name);
+            Assert.Equal((1920d, 1080d), (imported.Width, imported.Height));
+            Assert.Equal(Relations(schedule), Relations(imported));
+            Assert.True(ScheduleListService.Instance.GetPlaylistByScheduleModel(imported, Device, out var programs));
+            var suffix = name[^3..];
+            Assert.Equal(schedule.RelationList.Select(r => r.ConstraintName + suffix).Order(), programs.Select(p => p.Name).Order());
+            var widget = programs[0].SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0];
+            Assert.Equal(CommonFolderHelper.GetConfigPath(widget.DataSource, "Media"), widget.OriginalDataSource);
+            Assert.True(File.Exists(widget.OriginalDataSource));
+        }
+        Assert.Single(all, s => s.Name == schedule.Name);
+    }
+
+    [Fact]
+    public void BatchExportOfTwoSchedules_WritesBothToOneFolder_AndBatchImportBringsBothBack()
+    {
+        var (first, second) = (Schedule(), Schedule());
+        var export = Path.Combine(_folder, "usb");
+        var progress = new List<(int Completed, int Total, int Percent)>();
+
+        var exported = BatchScheduleExportBLL.Export([first, second], Device, export, (c, t, p) => progress.Add((c, t, p)), CancellationToken.None);
+
+        Assert.Equal((BatchImportExportOutcome.Success, 2, null), (exported.Outcome, exported.CompletedCount, exported.FailedItem));
+        Assert.Equal((2, 2, 100), progress.Last());
+        Assert.Equal(progress.Select(p => p.Percent).Order(), progress.Select(p => p.Percent));
+        var command = FileManager.ObjectFromFileByBase64<USBProgramJsonModel>(Path.Combine(export, "command.json"));
+        Assert.Equal(new[] { first.Name, second.Name }, command.ProgramInfos.Select(p => p.Name));
+
+        var imported = BatchScheduleImportBLL.Import(export, ScheduleNames(), ProgramNames(), null, CancellationToken.None);
+        Assert.Equal((BatchImportExportOutcome.Success, 2), (imported.Outcome, imported.CompletedCount));
+        Assert.Equal(Relations(second), Relations(ScheduleListService.Instance.GetScheduleDatas().Single(s => s.Name == second.Name + "(1)")));
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        Assert.Equal(BatchImportExportOutcome.Canceled, BatchScheduleImportBLL.Import(export, [], [], null, cts.Token).Outcome);
     }
 }

@@ -30,6 +30,17 @@ public static class ImportExportShared
     }
 
     /// <summary>
+    /// 导入目录：所选目录；选到导出目录里的 program 或 media 时为其上一级
+    /// </summary>
+    public static string GetImportPath(string selectPath)
+    {
+        string? parent = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(selectPath));
+        return !File.Exists(Path.Combine(selectPath, "command.json")) && parent != null && File.Exists(Path.Combine(parent, "command.json"))
+            ? parent
+            : selectPath;
+    }
+
+    /// <summary>
     /// 阶段内进度（0–100）换算成总进度
     /// </summary>
     public static double CalculateOverallProgress(ProgressStatus status, double progress)
