@@ -16,6 +16,14 @@ public static class DateTimeHelper
     }
 
     /// <summary>
+    /// 由本地日期 yyyy-MM-dd 与时刻 HH:mm:ss 组成
+    /// </summary>
+    public static string GetDateTime(string date, string time)
+    {
+        return GetDateTime(DateTime.ParseExact(date + " " + time, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
     /// 解析为本地时间
     /// </summary>
     public static DateTime GetTimeFromString(string dateTime)

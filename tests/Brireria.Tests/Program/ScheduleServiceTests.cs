@@ -1,9 +1,11 @@
 using BLL.Program;
 using Brireria.Base.DB.DAL.DapperData;
+using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Schedule;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Entity;
+using Brireria.UI.Schedule.Helper;
 using Config;
 using Xunit;
 
@@ -110,5 +112,47 @@ public class ScheduleServiceTests
 
         Assert.False(Schedules.GetPlaylistByScheduleModel(Schedules.GetScheduleDataByUuid(uuid), null, out var missing));
         Assert.Null(missing);
+    }
+
+    /// <summary>
+    /// The displayed week of the schedule editor (part 002), Sunday 2025-06-01 to Saturday 2025-06-07.
+    /// </summary>
+    private static readonly List<DateTime> Week = Enumerable.Range(0, 7).Select(i => new DateTime(2025, 6, 1).AddDays(i)).ToList();
+
+    private static string Days(string cron, string start) =>
+        string.Join(",", RepeatModeExpand.AnalysisCron(new Schedule2Playlist { ConstraintCron = cron, ConstraintStartTime = start }, Week) ?? ["none"]);
+
+    [Fact]
+    public void WeekLayout_FromCronRepeats_TakesRangesDayNamesAndZeroPaddedDays()
+    {
+        var tuesday = DateTimeHelper.GetDateTime("2025-06-03", "12:00:00");
+        Assert.Equal("1,2,3,4,5", Days("0 0 8 ? * 1-5 *", tuesday));
+        Assert.Equal("2,4", Days("0 0 8 ? * MON,WED *", tuesday));
+        Assert.Equal("2,3,4,5,6", Days("0 0 8 ? * 2-6 *", tuesday));
+        Assert.Equal("1,7", Days("0 0 8 ? * 1,7 *", tuesday));
+        Assert.Equal("5,6", Days("0 0 8 05,6 * ? *", tuesday));
+        Assert.Equal("1,2,3,4,5,6,7", Days("0 0 8 * * * *", tuesday));
+        Assert.Equal("3", Days("0 0 12 3 6 ? 2025", tuesday));
+        Assert.Equal("none", Days("0 0 12 10 6 ? 2025", DateTimeHelper.GetDateTime("2025-06-10", "12:00:00")));
+    }
+
+    [Fact]
+    public void EntryMovedOnTheWeekGrid_IsSavedThroughTheRelationService_AndDrawnAtItsNewTime()
+    {
+        var uuid = AddSchedule();
+        var entry = Relation(uuid, AddProgram(10).Uuid, 1);
+        // A program dropped on Tuesday's header covers the day, with a one-off cron.
+        (entry.ConstraintCron, entry.ConstraintStartTime, entry.ConstraintEndTime) =
+            ("0 0 0 3 6 ? 2025", DateTimeHelper.GetDateTime("2025-06-03", "00:00:00"), DateTimeHelper.GetDateTime("2025-06-03", "23:59:59"));
+        Assert.True(Relations.AddScheduleRelation(entry));
+
+        (entry.ConstraintStartTime, entry.ConstraintEndTime, entry.ConstraintPriority) =
+            (DateTimeHelper.GetDateTime("2025-06-03", "09:30:00"), DateTimeHelper.GetDateTime("2025-06-03", "11:00:00"), 0);
+        Assert.True(Relations.UpdateScheduleRelation(entry));
+
+        var stored = Assert.Single(Schedules.GetScheduleDataByUuid(uuid).RelationList);
+        Assert.Equal((new DateTime(2025, 6, 3, 9, 30, 0), new DateTime(2025, 6, 3, 11, 0, 0), 0),
+            (RepeatModeExpand.ConvertDateTime(stored.ConstraintStartTime), RepeatModeExpand.ConvertDateTime(stored.ConstraintEndTime), stored.ConstraintPriority));
+        Assert.Equal("3", Days(stored.ConstraintCron, stored.ConstraintStartTime));
     }
 }
