@@ -1,16 +1,9 @@
-using MediaToolkit.Model;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Bll.Schedule;
 using Brireria.Core.Program.Manager;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Phones;
-using Brireria.Core.TaskCenter.Manager;
-using Brireria.Core.TaskCenter.Model;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Common.Views.Setting;
-using Brireria.UI.Program.Util;
-using Brireria.UI.Schedule.ContextMenus;
 using Brireria.UI.Schedule.Helper;
 using Brireria.UI.Schedule.Models;
 using Brireria.UI.Schedule.View;
@@ -26,15 +19,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using ComponentDispatcher = System.Windows.Threading.Dispatcher;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Program;
-using Brireria.Core.Device.Models.Enums;
-using Models = Brireria.Core.Program.Model.InfoMedia;
 using System.Windows.Threading;
 
 namespace Brireria.UI.Schedule.ViewModel

@@ -1,3 +1,4 @@
+using System;
 using Brireria.Base.Uitls.Models;
 
 namespace Brireria.Core.Program.Model.Data
@@ -41,5 +42,49 @@ namespace Brireria.Core.Program.Model.Data
         /// 是否全天
         /// </summary>
         public bool ConstraintIsCheckAllDay { get; set; }
+
+        // 以下为排期编辑区（周历）的显示状态，不存库
+
+        private bool _isSelected;
+        private object _selectedBrush;
+        private object _normalBrush;
+        private double _columnWidth;
+
+        public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
+
+        /// <summary>
+        /// 选中时的颜色（WPF 画刷）
+        /// </summary>
+        public object SelectedBrush { get => _selectedBrush; set => SetProperty(ref _selectedBrush, value); }
+
+        public object NormalBrush { get => _normalBrush; set => SetProperty(ref _normalBrush, value); }
+
+        /// <summary>
+        /// 颜色序号，-1 为未分配
+        /// </summary>
+        public int SelectClrIndex { get; set; } = -1;
+
+        /// <summary>
+        /// 同列重叠时所在的道
+        /// </summary>
+        public int MarginIndex { get; set; }
+
+        /// <summary>
+        /// 日列宽度（像素）
+        /// </summary>
+        public double ColumnWidth { get => _columnWidth; set => SetProperty(ref _columnWidth, value); }
+
+        public PlayListData PlayListModel { get; set; }
+
+        public bool IsDrag { get; set; }
+
+        /// <summary>
+        /// 约束改了（参数为道序号）后重绘
+        /// </summary>
+        public Action<Schedule2Playlist, int> ChangeAction { get; set; }
+
+        public Action<Schedule2Playlist> DragChangeAction { get; set; }
+
+        public Action<Schedule2Playlist> DeleteAction { get; set; }
     }
 }
