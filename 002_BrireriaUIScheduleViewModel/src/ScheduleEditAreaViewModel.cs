@@ -1458,12 +1458,13 @@ namespace Brireria.UI.Schedule.ViewModel
             int row = Grid.GetRow(dropInfo.VisualTarget);
 
             Grid.SetColumn(dragBorder, col);
-            Grid.SetColumnSpan(dragBorder, 240);
+            Grid.SetRowSpan(dragBorder, 240);
             Grid.SetRow(dragBorder, row);
             if (EditGrid != null && !EditGrid.Children.Contains(dragBorder))
                 EditGrid.Children.Add(dragBorder);
 
-            CheckCanDrag(dropInfo, col, row);
+            // CheckCanDrag takes the minute row first and the 1-based day column second.
+            CheckCanDrag(dropInfo, row, col);
         }
 
         public void Drop(IDropInfo dropInfo)
@@ -2315,8 +2316,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
         public void DeleteData(Schedule2Playlist data)
         {
-            NormalSingleton<Schedule2PlayListService>.Instance.DeleteScheduleRelation(data.Uuid);
-            // 项目打乱，重新计算大小
+            // 约束已由删除命令从库中删去，这里只重算大小
             SetSize();
         }
         #endregion

@@ -2186,8 +2186,13 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
     
     #region  U盘快捷播放
 
+    private string _uDiskPlayUuid;
+    private string _uDiskPlayName;
+
     private void UDiskPlay(string uuid, string name)
     {
+        _uDiskPlayUuid = uuid;
+        _uDiskPlayName = name;
         var window = new UDiskPlayWindow
         {
             WindowTitle = ResourceDictionaryManager.GetResource("Program_UDiskPlay"),
@@ -2207,9 +2212,9 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
     {
         get
         {
-            // The getter builds a new command on every access. The export always targets the
-            // schedule selected at the moment of confirming, and the window stays open when the
-            // password is empty.
+            // The getter builds a new command on every access. The export targets the schedule
+            // that was right-clicked for USB play, and the window stays open when the password is
+            // empty.
             return new DelegateCommand<object>(res =>
             {
                 if (res is UDiskPlayWindow window)
@@ -2230,7 +2235,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
                     // own progress window.
                     window.Close();
                     // fire-and-forget：异常时主动落日志,避免 UnobservedTaskException。
-                    _ = UDiskExportScheduleDataAsync(SelectedSchedule.Uuid, path, playmode, copymode, password, SelectedSchedule.Name)
+                    _ = UDiskExportScheduleDataAsync(_uDiskPlayUuid, path, playmode, copymode, password, _uDiskPlayName)
                         .ContinueWith(
                             t => NLogHelper.LogWarn(LogModuleType.UDiskPlay,
                                 $"[UDiskPlayExport] schedule export faulted: {t.Exception?.GetBaseException().Message}"),
@@ -2461,17 +2466,24 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
     /// <param name="items"></param>
     private void DeleteNoCheck(List<ScheduleModel> items)
     {
+        // A schedule that fails to delete keeps its item, and success is reported only when all
+        // were deleted. The master list loses the item before the tab lists are rebuilt from it.
+        var allDeleted = true;
         foreach (var scheduleModel in items)
         {
-            if (!NormalSingleton<ScheduleListService>.Instance.DeleteScheduleData(scheduleModel.Uuid))   
+            if (!NormalSingleton<ScheduleListService>.Instance.DeleteScheduleData(scheduleModel.Uuid))
+            {
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteFailed"), ResultType.Warn);
-            NormalSingleton<ScheduleListService>.Instance.DeleteScheduleData(scheduleModel.Uuid);
-            FilterSchedules();
+                allDeleted = false;
+                continue;
+            }
             PostDeletionProcessingOfSchedules(scheduleModel.Uuid);
+            FilterSchedules();
         }
 
-        ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
-            ResultType.Success);
+        if (allDeleted)
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
+                ResultType.Success);
         
     }
 
@@ -2498,8 +2510,8 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
             ));
             if (isDeleteSuccess)
             {
-                FilterSchedules();
                 PostDeletionProcessingOfSchedules(uuid);
+                FilterSchedules();
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
                     ResultType.Success);
             }
@@ -2534,8 +2546,8 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
                     ));
                     if (isDeleteSuccess)
                     {
-                        FilterSchedules();
                         PostDeletionProcessingOfSchedules(uuid);
+                        FilterSchedules();
                         ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
                             ResultType.Success);
                     }
