@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Dictionary<AppWorkModel, Type> ModulePages = new()
     {
+        { AppWorkModel.Schedule, typeof(Brireria.UI.Schedule.View.SchedulePage) },
     };
 
     private readonly NavigationRouter _router;
