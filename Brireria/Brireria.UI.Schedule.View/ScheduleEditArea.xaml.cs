@@ -141,9 +141,14 @@ public partial class ScheduleEditArea : UserControl, IDropTarget
     {
         if (dropInfo.VisualTarget != EditGrid)
         {
-            if (IsProgram(dropInfo) && dropInfo.Effects != DragDropEffects.None)
+            if (IsProgram(dropInfo))
             {
-                ViewModel.Drop2BorderDay(dropInfo);
+                // 落下时再判一次该天能否放（过去的日子不行）
+                ViewModel.DragOverHeader(dropInfo);
+                if (dropInfo.Effects != DragDropEffects.None)
+                {
+                    ViewModel.Drop2BorderDay(dropInfo);
+                }
             }
             ViewModel.DragLeave(dropInfo);
             return;
