@@ -19,6 +19,17 @@ public interface IPlayRepository
     /// 折叠屏配置
     /// </summary>
     Task<ResultData<FoldScreenConfig>> GetFoldScreenConfigAsync();
+
+    Task<ResultData<FoldScreenConfig>> SetFoldScreenConfigAsync(FoldScreenConfig config);
+
+    /// <summary>
+    /// 按节目标识播放、暂停、恢复
+    /// </summary>
+    void StartPlay(string identifier, Action<ResultData<object>> onResult);
+
+    void PausePlay(string identifier, Action<ResultData<object>> onResult);
+
+    void ResumePlay(string identifier, Action<ResultData<object>> onResult);
 }
 
 public class PlayRepository : DeviceRepositoryBase, IPlayRepository
@@ -34,4 +45,12 @@ public class PlayRepository : DeviceRepositoryBase, IPlayRepository
     public ResultData<PlayVersion> GetPlayVersion() => PostSync<PlayVersion>("play/version/get");
 
     public Task<ResultData<FoldScreenConfig>> GetFoldScreenConfigAsync() => PostTask<FoldScreenConfig>("play/foldscreen/get");
+
+    public Task<ResultData<FoldScreenConfig>> SetFoldScreenConfigAsync(FoldScreenConfig config) => PostTask<FoldScreenConfig>("play/foldscreen/set", config);
+
+    public void StartPlay(string identifier, Action<ResultData<object>> onResult) => Post("play/start", new { identifier }, onResult);
+
+    public void PausePlay(string identifier, Action<ResultData<object>> onResult) => Post("play/pause", new { identifier }, onResult);
+
+    public void ResumePlay(string identifier, Action<ResultData<object>> onResult) => Post("play/resume", new { identifier }, onResult);
 }

@@ -1,3 +1,4 @@
+using brireria.Core.Device.Control.Log;
 using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Control.Play;
 using brireria.Core.Device.Model.Device;
@@ -29,6 +30,7 @@ public class DeviceControlRepositories
         TbPublicSdkCore = new TbPublicSdkCore(deviceModel);
         OtaUpgradeRespository = new OtaUpgradeRespository(deviceModel, false);
         OtaUpgradeRespositoryForOnlineOta = new OtaUpgradeRespository(deviceModel, true);
+        DeviceLogRepository = new DeviceLogRepository(deviceModel);
         // 推送经同一设备的 WebSocket 到达
         WebSocketManager.Instance.AddDevice(deviceModel);
     }
@@ -52,4 +54,9 @@ public class DeviceControlRepositories
     /// 在线 OTA 升级
     /// </summary>
     public IUpgradeRepository OtaUpgradeRespositoryForOnlineOta { get; }
+
+    /// <summary>
+    /// 操作与告警日志
+    /// </summary>
+    public DeviceLogRepository DeviceLogRepository { get; }
 }

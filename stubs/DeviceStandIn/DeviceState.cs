@@ -15,7 +15,7 @@ public sealed record Reply(int Code, string Message, JsonNode Data)
     public static Reply Ok(JsonNode data) => new(0, "success", data);
 }
 
-public sealed class DeviceState
+public sealed partial class DeviceState
 {
     public const int NotExistedCode = 19;
 
@@ -51,6 +51,7 @@ public sealed class DeviceState
             ["upgrade/start"] = (body, _) => StartUpgrade("upgrade/state", body, needsPackage: true),
             ["upgrade/ota/start"] = (body, _) => StartUpgrade("upgrade/ota/state", body, needsPackage: false),
         };
+        AddControlActions();
     }
 
     /// <summary>Raised after a network setting changed, for the device_net push.</summary>
@@ -101,6 +102,7 @@ public sealed class DeviceState
         lock (_lock)
         {
             reply = HandleLocked(path, body, query);
+            RecordOperation(path, reply);
         }
 
         bool changesNetwork = path.StartsWith("network/") && (path.EndsWith("/set") || path.StartsWith("network/wifi/") && _actions.ContainsKey(path));
@@ -180,16 +182,27 @@ public sealed class DeviceState
     private Reply Connect(JsonNode body)
     {
         string ssid = (string)body?["ssid"];
+        string password = (string)body?["password"];
         var wifi = WifiList?.FirstOrDefault(x => (string)x["ssid"] == ssid);
+        if (wifi == null && (bool?)body?["hiddenSSID"] == true)
+        {
+            // A hidden network is added as the PC names it.
+            wifi = new JsonObject { ["ssid"] = ssid, ["security"] = (string)body["security"] ?? "NONE", ["level"] = 0, ["state"] = 0 };
+            WifiList.Add(wifi);
+        }
+
         if (wifi == null)
         {
             return new Reply(1, "wifi not found: " + ssid, null);
         }
 
-        // 0 unsaved, 1 connected, 2 saved, 3 connecting: an unsaved network needs its password
-        if ((int)wifi["state"] == 0 && string.IsNullOrEmpty((string)body["password"]))
+        // 0 unsaved, 1 connected, 2 saved, 3 connecting: an unsaved secured network needs its
+        // password; a saved one joins with its saved password, or with the one sent if that matches.
+        bool secured = (string)wifi["security"] != "NONE";
+        string saved = (string)wifi["password"];
+        if (secured && ((int)wifi["state"] == 0 ? string.IsNullOrEmpty(password) : !string.IsNullOrEmpty(password) && saved != null && password != saved))
         {
-            return new Reply(2, "password required: " + ssid, null);
+            return new Reply(2, "wrong or missing password: " + ssid, null);
         }
 
         foreach (var other in WifiList.Where(x => (int)x["state"] == 1))
@@ -198,6 +211,11 @@ public sealed class DeviceState
         }
 
         wifi["state"] = 1;
+        if (!string.IsNullOrEmpty(password))
+        {
+            wifi["password"] = password;
+        }
+
         return Reply.Ok(null);
     }
 
@@ -211,6 +229,11 @@ public sealed class DeviceState
         }
 
         wifi["state"] = to;
+        if (to == 0)
+        {
+            wifi.AsObject().Remove("password");
+        }
+
         return Reply.Ok(null);
     }
 

@@ -55,9 +55,8 @@ public class NetWorkServiceTests
         await StandIn.Call<ResultData<object>>(cb => Service.SetWifiEnabled(true, cb));
         Assert.Equal(1, (await StandIn.Call<ResultData<WifiState>>(cb => Service.GetWifiEnabled(cb))).Data.OpenState);
 
-        // An unsaved network needs its password.
-        Assert.False((await StandIn.Call<ResultData<object>>(cb => Service.TryConnect("StandIn-Lab", "", false, "NONE", cb))).IsSuccess);
-        Assert.True((await StandIn.Call<ResultData<object>>(cb => Service.TryConnect("StandIn-Lab", "pw", false, "NONE", cb))).IsSuccess);
+        // An open network needs no password.
+        Assert.True((await StandIn.Call<ResultData<object>>(cb => Service.TryConnect("StandIn-Lab", "", false, "NONE", cb))).IsSuccess);
         await StandIn.Call<ResultData<object>>(cb => Service.Forget("StandIn-Guest", cb));
         var list = Service.GetWifiListSync().Data.WifiList.ToDictionary(x => x.SSID, x => x.State);
         Assert.Equal(AccessPointState.Connected, list["StandIn-Lab"]);

@@ -1,0 +1,130 @@
+using System.Text.Json.Nodes;
+using brireria.Core.Device;
+using brireria.Core.Device.Control.Log;
+using brireria.Core.Device.Control.NetWork;
+using brireria.Core.Device.Control.PlayControl.Model;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Bll.Device;
+using Brireria.Bll.Device.Control;
+using Brireria.Tests.Device;
+using DeviceStandIn;
+using Xunit;
+
+namespace Brireria.Tests.DeviceServices;
+
+/// <summary>
+/// The device control module (part 008) at its WPF-free points: the services its pages call,
+/// against DeviceStandIn.
+/// </summary>
+[Collection(DeviceStandInTests.Name)]
+public class DeviceControlTests
+{
+    private static readonly NetWorkService Network = NetWorkService.Instance;
+
+    private static async Task<StandInDevice> StartAsync()
+    {
+        var settings = new StandInSettings();
+        var standIn = await StandInDevice.StartAsync(settings);
+        Network.SetDeviceModel(StandIn.Device(settings));
+        PlayControlService.Instance.SetDeviceModel(StandIn.Device(settings));
+        return standIn;
+    }
+
+    private static Task<ResultData<object>> Play(Action<Action<ResultData<object>>, string> call, string identifier) =>
+        StandIn.Call<ResultData<object>>(cb => call(cb, identifier));
+
+    [Fact]
+    public async Task DeviceProgram_PlayPauseAndResume_AUsbProgramIsRefused()
+    {
+        await using var standIn = await StartAsync();
+        var service = PlayControlService.Instance;
+        int Status(int index) => (int)standIn.State.Get($"program/programInfos/{index}/statusCode");
+
+        Assert.True((await Play(service.StartPlay, "standin-program-2")).IsSuccess);
+        Assert.Equal((0, 1), (Status(0), Status(1)));
+        Assert.True((await Play(service.PausePlay, "standin-program-2")).IsSuccess);
+        Assert.Equal(2, Status(1));
+        Assert.True((await Play(service.ResumePlay, "standin-program-2")).IsSuccess);
+        Assert.Equal(1, Status(1));
+
+        standIn.State.Set("program/programInfos/0/source", JsonValue.Create(4));
+        Assert.Equal(DeviceState.UsbProgramCode, (await Play(service.StartPlay, "standin-program-1")).Code);
+        Assert.Equal(0, Status(0));
+    }
+
+    [Fact]
+    public async Task FoldMode_ChangedAndApplied_IsReadBackAndNoLongerDirty()
+    {
+        await using var standIn = await StartAsync();
+        var service = PlayControlService.Instance;
+
+        var baseline = (await service.GetFoldScreenConfigAsync()).Data;
+        var state = PlayControlService.MapFoldScreenFromDevice(baseline);
+        Assert.False(PlayControlService.IsFoldScreenDirty(baseline, state));
+        state.FoldWay = FoldWay.ThreeFold;
+        state.MonitorIo = true;
+        Assert.True(PlayControlService.IsFoldScreenDirty(baseline, state));
+
+        Assert.True((await service.SetFoldScreenConfigAsync(PlayControlService.BuildFoldScreenSetRequest(state, baseline))).IsSuccess);
+        var read = (await service.GetFoldScreenConfigAsync()).Data;
+        Assert.Equal((2, true), (read.FoldSpecialMode, read.MonitorIo));
+        Assert.False(PlayControlService.IsFoldScreenDirty(read, state));
+    }
+
+    [Fact]
+    public async Task WiredSettings_Applied_AreHeldAndInTheOperationLog()
+    {
+        await using var standIn = await StartAsync();
+        var wired = new EthernetConfiguration { DHCPEnabled = false, IpAddress = "127.0.0.9", SubnetMask = "255.255.255.0", DefaultGateway = "127.0.0.254", Dns = ["127.0.0.53", ""] };
+
+        Assert.True((await StandIn.Call<ResultData<EthernetListData>>(cb => Network.SetEthernetInfo(new EthernetListData([wired]), cb))).IsSuccess);
+        var held = (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0];
+        Assert.Equal((wired.IpAddress, wired.SubnetMask, wired.DefaultGateway, wired.Dns[0]), (held.IpAddress, held.SubnetMask, held.DefaultGateway, held.Dns[0]));
+
+        var log = new DeviceControlRepositories(Network.DeviceModel).DeviceLogRepository;
+        var page = await StandIn.Call<ResultData<DeviceLogPage>>(cb => log.GetOperationLog(1, 20, cb));
+        Assert.Equal("network/ethernet/set", page.Data.Logs[0].Content);
+    }
+
+    [Fact]
+    public async Task Ap_AFailedPowerStep_IsReportedAndTheAccountStays()
+    {
+        await using var standIn = await StartAsync();
+
+        var power = await StandIn.Call<ResultData<object>>(cb => Network.SetApPowerInfo(new ApPowerInfo(7), cb));
+        Assert.False(power.IsSuccess);
+        Assert.Equal("StandIn-AP", (await StandIn.Call<ResultData<WifiApDescription>>(Network.GetWifiApAccount)).Data.AliasName);
+    }
+
+    [Fact]
+    public async Task SecuredWifi_JoinedThenForgotten_ByItsPasswordAndSsid()
+    {
+        await using var standIn = await StartAsync();
+        standIn.State.Set("network/wifi/list/wifiList/1/state", JsonValue.Create(0));
+        Task<ResultData<object>> Join(string password) => StandIn.Call<ResultData<object>>(cb => Network.TryConnect("StandIn-Guest", password, false, "WPA2", cb));
+
+        Assert.False((await Join("")).IsSuccess);
+        Assert.True((await Join("guest-pw")).IsSuccess);
+        await StandIn.Call<ResultData<object>>(cb => Network.Disconnect("StandIn-Guest", cb));
+        // A saved network rejoins with its saved password; its SSID is not one.
+        Assert.False((await Join("StandIn-Guest")).IsSuccess);
+        Assert.True((await Join("")).IsSuccess);
+
+        Assert.False((await StandIn.Call<ResultData<object>>(cb => Network.Forget(Network.DeviceModel.Sn, cb))).IsSuccess);
+        Assert.True((await StandIn.Call<ResultData<object>>(cb => Network.Forget("StandIn-Guest", cb))).IsSuccess);
+        Assert.False((await Join("")).IsSuccess);
+    }
+
+    [Fact]
+    public async Task DetectionList_RoundTrip_AndRun()
+    {
+        await using var standIn = await StartAsync();
+        var list = new NetworkDetection { networkConfigs = [new NetworkConfig { address = "127.0.0.1", enable = true, type = 0 }, new NetworkConfig { address = "127.0.0.8", enable = true, type = 1 }, new NetworkConfig { address = "cloud", enable = false, type = 2 }] };
+
+        Assert.True((await StandIn.Call<ResultData<NetworkDetection>>(cb => Network.SetNetDetectionInfo(list, cb))).IsSuccess);
+        var read = (await StandIn.Call<ResultData<NetworkDetection>>(Network.GetNetDetectionInfo)).Data.networkConfigs;
+        Assert.Equal(list.networkConfigs.Select(x => (x.address, x.enable, x.type)), read.Select(x => (x.address, x.enable, x.type)));
+        var run = await StandIn.Call<ResultData<NetworkCheckInfoResponse>>(cb => Network.CheckNetDetectionInfo(new NetworkCheckInfo(), cb));
+        Assert.Equal((2, 1), (run.Data.Checked, run.Data.Reachable));
+    }
+}
