@@ -39,4 +39,6 @@ public class DeviceLogLine
     public int Level { get; set; }
 
     public string Content { get; set; }
+
+    public DateTime LocalTime => DateTimeOffset.FromUnixTimeMilliseconds(Time).LocalDateTime;
 }

@@ -23,6 +23,11 @@ public class NetworkConfig
 /// </summary>
 public class NetworkCheckInfo
 {
+    /// <summary>
+    /// 只检测这一个地址；为空时检测全部已启用的地址
+    /// </summary>
+    public string address { get; set; }
+    public int type { get; set; }
 }
 
 /// <summary>

@@ -16,6 +16,11 @@ public class WifiDescription
     public string SSID { get; set; }
 
     /// <summary>
+    /// 热点的 MAC（BSSID）
+    /// </summary>
+    public string Mac { get; set; }
+
+    /// <summary>
     /// 加密方式
     /// </summary>
     public string Security { get; set; }

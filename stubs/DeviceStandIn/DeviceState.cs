@@ -32,7 +32,7 @@ public sealed partial class DeviceState
             ["network/wifi/connect"] = (body, _) => Connect(body),
             ["network/wifi/disconnect"] = (body, _) => SetWifiState(body, from: 1, to: 2),
             ["network/wifi/forget"] = (body, _) => SetWifiState(body, from: null, to: 0),
-            ["network/detection/check"] = (body, _) => CheckDetection(),
+            ["network/detection/check"] = (body, _) => CheckDetection(body),
             ["program/list/get"] = (_, query) => ListPrograms(query),
             ["program/counts/get"] = (_, _) => Reply.Ok(new JsonObject { ["total"] = Programs.Count }),
             ["program/delete"] = (body, _) => DeletePrograms(p => body?["ids"]?.AsArray().Any(id => (string)id == (string)p["id"]) == true),
@@ -237,10 +237,13 @@ public sealed partial class DeviceState
         return Reply.Ok(null);
     }
 
-    private Reply CheckDetection()
+    private Reply CheckDetection(JsonNode body)
     {
-        // Each enabled detection address counts as reachable when it is this device's own address.
-        var configs = Find("network/detection/networkConfigs")?.AsArray() ?? new JsonArray();
+        // Each enabled detection address (or only the one asked for) counts as reachable when it
+        // is this device's own address.
+        var configs = string.IsNullOrEmpty((string)body?["address"])
+            ? Find("network/detection/networkConfigs")?.AsArray() ?? new JsonArray()
+            : new JsonArray(new JsonObject { ["address"] = (string)body["address"], ["enable"] = true });
         var ethernet = (string)Find("network/ethernet/ethernetList/0/ipAddress");
         var enabled = configs.Where(x => (bool)x["enable"]).ToList();
         return Reply.Ok(new JsonObject

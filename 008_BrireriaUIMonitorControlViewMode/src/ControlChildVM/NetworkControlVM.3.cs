@@ -206,6 +206,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             }
 
            var tcs = new TaskCompletionSource();
+           if (NetWorkService.Instance.DeviceModel == null)
+               return;
            NetWorkService.Instance.SetWifiApState(new WiFiAPStationState
             {
                 state = !isAp ? 1 : 0
@@ -523,13 +525,17 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 if (setPower && power != null)
                 {
                     // Power is sent first and the account request only from inside its callback,
-                    // so the two requests never overlap. The power result is ignored, and the
-                    // account change is still sent after a failed power change.
-                    service.SetApPowerInfo(new ApPowerInfo(power.Mvalue), _ =>
+                    // so the two requests never overlap. A failed power change ends the submit
+                    // without sending the account.
+                    service.SetApPowerInfo(new ApPowerInfo(power.Mvalue), powerResult =>
                     {
-                        if (setAccount)
+                        if (powerResult == null || !powerResult.IsSuccess)
                         {
-                            service.SetWifiApInfo(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
+                            OnSetApCompleted(powerResult, target, false, setPower);
+                        }
+                        else if (setAccount)
+                        {
+                            service.SetWifiApAccount(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
                         }
                         else
                         {
@@ -547,7 +553,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 }
                 else
                 {
-                    service.SetWifiApInfo(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
+                    service.SetWifiApAccount(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
                 }
             }
             catch (Exception exception)

@@ -166,10 +166,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         {
             // 使用TaskCompletionSource包装NetWorkService的异步方法
             var tcs = new TaskCompletionSource<bool>();
+            if (NetWorkService.Instance.DeviceModel == null)
+            {
+                tcs.SetResult(false);
+                return tcs.Task;
+            }
 
             // The callback-based service call is wrapped in a TaskCompletionSource. Each callback
-            // path completes it once. If the callback never fires, the task never completes,
-            // GetGPSDataSync stays suspended and IsGPSReading stays true.
+            // path completes it once; without a device it completes with false at once.
             NetWorkService.Instance.GetGPSInfo(result =>
             {
                 if (result != null && result.IsSuccess && result.Data != null)
@@ -647,7 +651,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 {
                     WifiConfigInfo wifiConfigInfo = new WifiConfigInfo(
                                                                         wifiName: item.SSID,
-                                                                        wifiMac: item.Security,
+                                                                        wifiMac: item.Mac,
                                                                         wifiLevel: item.Level,
                                                                         wifiSecurity: item.Security,
                                                                         state: item.State

@@ -71,6 +71,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         private async Task<bool> SetWifiEnabledAsync()
         {
             TaskCompletionSource<bool> tsc = new TaskCompletionSource<bool>();
+            if (NetWorkService.Instance.DeviceModel == null)
+            {
+                IsWIFILoading = false;
+                IsWIFIBtnRotating = false;
+                return false;
+            }
             NetWorkService.Instance.SetWifiEnabled(IsWifiOpen, result =>
             {
                 // The loading and rotating flags are cleared before any branch, so they reset on
@@ -207,7 +213,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 
                     NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】开始");
                     // 连接指定WiFi，如果当前不是该wifi，则切换网络，否则不操作
-                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, WifiConfigInfo.Name, false,
+                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, "", false,
                         "", result =>
                         {
 

@@ -20,7 +20,6 @@ using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Protocol;
-using Constant = Brireria.Bll.Constants.Constant;
 using Color = System.Drawing.Color;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.UI.Common.Enum;
@@ -132,7 +131,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                     });
                     break;
                 case 2:
-                    NetWorkService.Instance.Forget(DeviceModel.Id, result =>
+                    NetWorkService.Instance.Forget(WifiConfigInfo.Name, result =>
                     {
                         if (result != null && result.IsSuccess)
                         {
@@ -167,7 +166,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             {
                 // Only a BOX connection asks for confirmation first. Other device types disconnect
                 // at once.
-                if (IsSpecificConnection(DeviceType.BOX))
+                if (IsSpecificConnection(2))
                 {
                     ShowDialogWindow(DialogType.Confirmation, ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarning"), ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarningmsg"),
                         () =>
@@ -184,11 +183,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                                 NLogHelper.LogDebug($"断开WIFI【{wifiName}】开始");
                                 NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, result =>
                                 {
-                                    // This popup is shown on every callback, before the result is
-                                    // checked.
-                                    BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                     if (result != null && result.IsSuccess)
                                     {
+                                        BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                         NLogHelper.LogDebug($"断开WIFI【{wifiName}】成功");
 
                                     }
@@ -214,9 +211,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                         NLogHelper.LogDebug($"断开WIFI【{wifiName}】开始");
                         NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, result =>
                         {
-                            BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                             if (result != null && result.IsSuccess)
                             {
+                                BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                 NLogHelper.LogDebug($"断开WIFI【{wifiName}】成功");
                             }
                             else
@@ -481,7 +478,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                     foreach (var network in NetworkDetectInfoList)
                     {
                         //仅对类型为URl的地址改为可编辑状态
-                        if (network.Type == Type.Url)
+                        if (network.Type == 0)
                         {
                             // Only the matching URL row is touched. Edit mode toggles only when
                             // the row has no validation error and a non-empty address; otherwise
@@ -599,7 +596,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 Index = NetworkDetectInfoList?.Count + 1 ?? 0,
                 Address = string.Empty,
                 Enable = true,
-                Type = Type.Url,
+                Type = 0,
                 IsDelete = true,
                 IsEdit = true,
                 IsURLEdit = true,

@@ -163,7 +163,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
 
     public override string GetTitle()
     {
-        return Helper.ResourceDictionaryManager.GetResource("Control_Network");
+        return Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("Control_Network");
     }
 
     /// <summary>
@@ -260,6 +260,8 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         ChannelList = new ObservableCollection<MemberValue>(GetChannelList());//下拉框信道
         ApPowerModeList = new ObservableCollection<MemberValue>(GetApPowerModeType());//下拉框apPower
         WSGpsModel = new WSGpsInfo();
+        FourGVM = new FourGViewModel();
+        _networkDetectInfoList.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
         //语言更新的时候
         CommonAppConfig.AppLanguageChanged -= LanguageChanged;
         CommonAppConfig.AppLanguageChanged += LanguageChanged;
@@ -287,7 +289,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         //4G的IMEI也要对应更新语言
         NetworkDetectInfo? cloudNetwork = NetworkDetectInfoList.FirstOrDefault(x => x.Type == 2); //2024-04-09 检测模块第3个为云端
         if (cloudNetwork != null)
-            cloudNetwork.Address = Helper.ResourceDictionaryManager.GetResource("CloudPlatform");
+            cloudNetwork.Address = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("CloudPlatform");
         OnLoadFourG();
     }
 
@@ -373,12 +375,12 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
 
                 // The payload is UTF-8 JSON wrapping a WSNetworkState in data. A missing data
                 // field leaves all state unchanged.
-                WSMessage<WSNetworkState>? wsMessage = Helper.iJsonConvert.DeserializeObject<WSMessage<WSNetworkState>>(System.Text.Encoding.UTF8.GetString(data.Span));
+                WSMessage<WSNetworkState>? wsMessage = Brireria.Base.Utils.Helper.iJsonConvert.DeserializeObject<WSMessage<WSNetworkState>>(System.Text.Encoding.UTF8.GetString(data.Span));
                 NLogHelper.LogDebug($"收到消息:{wsMessage}");
                 WSNetworkState wsNetworkState = wsMessage?.data;
                 if (wsNetworkState != null)
                 {
-                    NLogHelper.LogDebug($"收到消息device_net:{Helper.iJsonConvert.SerializeObject(wsNetworkState, Formatting.Indented)}");
+                    NLogHelper.LogDebug($"收到消息device_net:{Brireria.Base.Utils.Helper.iJsonConvert.SerializeObject(wsNetworkState, Formatting.Indented)}");
                     // NetworkType 0 is wired without internet, 1 is wired, 3 is mobile data. Any
                     // other value clears all three flags, and IsWifiConnected is never set here.
                     IsWireConnectedNoWeb = wsNetworkState.NetworkType == 0;
@@ -405,7 +407,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         }
         var wsM = WebSocketManager.Instance;
         wsM.UnregisterTopicHandler(sn, MessageTopic.device_net, WsHandlerTag);
-        wsM.UnregisterTopicHandler(sn, MessageTopic.gps, WsHandlerTag);
+        wsM.UnregisterTopicHandler(sn, MessageTopic.NetWorkGPS_Topic, WsHandlerTag);
     }
 
 
@@ -431,7 +433,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
             return;
         }
         IsTimerrunning = true;
-        Helper.TaskAsyncHelper.Run<bool>(() =>
+        Brireria.Base.Utils.Helper.TaskAsyncHelper.Run<bool>(() =>
         {
             while (IsTimerrunning)
             {
@@ -493,12 +495,12 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
                         // The button turns on only when a field differs from the last value read
                         // back. The primary DNS is compared with the first entry and the secondary
                         // with the last, so with a single entry both are compared against it.
-                        if (IsIPEnabled != EthernetConfigBack.DHCPEnabled ||
+                        if ((DHCPSelect?.Mvalue == 0) != EthernetConfigBack.DHCPEnabled ||
                             Ip != EthernetConfigBack.IpAddress ||
                             SubnetMask != EthernetConfigBack.SubnetMask ||
                             Gateway != EthernetConfigBack.DefaultGateway ||
-                            Dns != EthernetConfigBack.Dns.First() ||
-                            DnsT != EthernetConfigBack.Dns.Last()
+                            Dns != (EthernetConfigBack.Dns?.FirstOrDefault() ?? "") ||
+                            DnsT != (EthernetConfigBack.Dns?.LastOrDefault() ?? "")
                         )
                         {
                             IsOnLineBtnEnabled = true;

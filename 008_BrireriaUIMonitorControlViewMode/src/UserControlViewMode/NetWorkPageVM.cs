@@ -253,12 +253,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                                 return;
                             }
                         }
-                        if ((IsIPEnabled != EthernetConfigBack.DHCPEnabled ||
+                        if (((DHCPSelect?.Mvalue == 0) != EthernetConfigBack.DHCPEnabled ||
                             Ip != EthernetConfigBack.IpAddress ||
                             SubnetMask != EthernetConfigBack.SubnetMask ||
                             Gateway != EthernetConfigBack.DefaultGateway ||
-                            Dns != EthernetConfigBack.Dns.First() ||
-                            DnsT != EthernetConfigBack.Dns.Last()))
+                            Dns != (EthernetConfigBack.Dns?.FirstOrDefault() ?? "") ||
+                            DnsT != (EthernetConfigBack.Dns?.LastOrDefault() ?? "")))
                         {
                             IsOnLineBtnEnabled = true;
                         }
@@ -2529,7 +2529,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                 var wifiListTemp = wifiListInfo.OrderByDescending(x => x.State == AccessPointState.Connected).ThenByDescending(x => x.Level).ThenBy(x => x.SSID, StringComparer.OrdinalIgnoreCase);
                 foreach (WifiDescription wifi in wifiListTemp)
                 {
-                    WifiConfigInfo conInfo = new WifiConfigInfo(wifi.SSID, wifi.Security, wifi.Level, wifi.Security, wifi.State);
+                    WifiConfigInfo conInfo = new WifiConfigInfo(wifi.SSID, wifi.Mac, wifi.Level, wifi.Security, wifi.State);
                     dataOuter.Add(conInfo);
                     if (conInfo.State == AccessPointState.Connected)
                     {
@@ -2753,7 +2753,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                 if (WifiConfigInfo != null)
                 {
                     NLogHelper.LogDebug(string.Format("连接WIFI【{0}】开始", WifiConfigInfo.Name));
-                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, WifiConfigInfo.Name, false, "", (result) =>
+                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, "", false, "", (result) =>
                     {
                         if (result != null && result.IsSuccess)
                         {
@@ -3055,7 +3055,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     });
                     return;
                 case 2://忘记
-                    NetWorkService.Instance.Forget(DeviceModel.Id, (result) =>
+                    NetWorkService.Instance.Forget(WifiConfigInfo.Name, (result) =>
                     {
                         if (result != null && result.IsSuccess)
                         {
@@ -3096,7 +3096,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     ShowDialogWindow(DialogType.WithImageCancel, "ScreenCtl_WIFIChangeWarning".GetResource(), "ScreenCtl_WIFIChangeWarningmsg".GetResource(), () =>
                     {
                     // Sends one disconnect per connected network without waiting for the previous
-                    // one. Each reply shows the disconnect message whatever its result.
+                    // one. Each successful reply shows the disconnect message.
                     for (int i = 0; i < WifiListConnect.Count; i++)
                     {
                         // Copied on each iteration so each callback logs the name it was sent for.
@@ -3104,9 +3104,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                         NLogHelper.LogDebug(string.Format("断开WIFI【{0}】开始", wifiName));
                         NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, (result) =>
                         {
-                            ResultBox.Instance.ShowResult("ScreenCtl_DisconnectWIFI".GetResource());
                             if (result != null && result.IsSuccess)
                             {
+                                ResultBox.Instance.ShowResult("ScreenCtl_DisconnectWIFI".GetResource());
                                 NLogHelper.LogDebug(string.Format("断开WIFI【{0}】成功", wifiName));
                             }
                             else
@@ -3127,9 +3127,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                             NLogHelper.LogDebug(string.Format("断开WIFI【{0}】开始", wifiName));
                             NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, (result) =>
                             {
-                                ResultBox.Instance.ShowResult("ScreenCtl_DisconnectWIFI".GetResource());
                                 if (result != null && result.IsSuccess)
                                 {
+                                    ResultBox.Instance.ShowResult("ScreenCtl_DisconnectWIFI".GetResource());
                                     NLogHelper.LogDebug(string.Format("断开WIFI【{0}】成功", wifiName));
                                 }
                                 else
