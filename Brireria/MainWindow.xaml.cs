@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Dictionary<AppWorkModel, Type> ModulePages = new()
     {
+        [AppWorkModel.Device] = typeof(Brireria.UI.MonitorControl.View.DeviceControlPage),
     };
 
     private readonly NavigationRouter _router;

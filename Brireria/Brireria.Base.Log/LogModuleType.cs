@@ -16,6 +16,7 @@ public enum LogModuleType
     DatabaseDebug,
     Device,
     ErrorCheck,
+    File,
     GENERAL,
     INTERFACE,
     Network,

@@ -14,18 +14,13 @@ using brireria.Core.Device.Control.NetWork;
 using Brireria.Core.Device.Control.NetWork.model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
-using brireria.Core.Device.Control.Screen;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Bll;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.Type;
-using Brireria.UI.Common.Helper;
 using Brireria.UI.Common.View;
-using Brireria.UI.Common.ViewModels;
-using Brireria.UI.MonitorControl.Event;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using System.Windows.Controls;
 

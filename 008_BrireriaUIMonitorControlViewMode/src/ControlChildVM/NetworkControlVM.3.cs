@@ -1,22 +1,14 @@
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Control.NetWork;
-using brireria.Core.Device.Control.NetWork.Kernel;
-using brireria.Core.Device.Model.MessageClasses;
 using brireria.Core.Device.Model.Protocol;
-using brireria.Core.Device.Model.Protocol.Response;
-using brireria.Core.Program.CoreTools;
-using Brireria.UI.Common.Control.DropdownView;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
-using Brireria.UI.Common.View.Dialog;
 
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.MonitorControl.Properties;
-using Brireria.UI.MonitorControl.View.ControlChild;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -26,8 +18,6 @@ using System.Windows;
 using System.Windows.Input;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.Base.Threading;
-using Brireria.UI.MonitorControl.View.ControlChild.Related;
-using Brireria.UI.MonitorControl.ViewModel.Home.SettingGroup;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 {

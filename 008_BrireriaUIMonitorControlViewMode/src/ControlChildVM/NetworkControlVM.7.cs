@@ -8,7 +8,6 @@ using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using System;

@@ -16,7 +16,6 @@ using Brireria.Bll.Model.Device;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Device.Model.Device;
 using System.Windows;
 using Brireria.UI.Common.Enum;
 using Brireria.Core.Device.Program.Model;

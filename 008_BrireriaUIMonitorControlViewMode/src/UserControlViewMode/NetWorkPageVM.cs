@@ -1,6 +1,5 @@
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Tcp;
 using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Threading;
 using Brireria.Base.Utils.Helper;
@@ -13,7 +12,6 @@ using Brireria.Core.Device.WebSocketChannel.Model.Network;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.MonitorControl.View.UserControlView;
 using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Model.Device;

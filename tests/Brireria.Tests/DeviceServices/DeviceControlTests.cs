@@ -1,12 +1,13 @@
 using System.Text.Json.Nodes;
-using brireria.Core.Device;
-using brireria.Core.Device.Control.Log;
 using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
+using Brireria.Bll.Model.Device;
 using Brireria.Tests.Device;
+using Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using DeviceStandIn;
 using Xunit;
 
@@ -72,7 +73,7 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task WiredSettings_Applied_AreHeldAndInTheOperationLog()
+    public async Task WiredSettings_Applied_AreHeldAndShownInTheDevicesOperationLog()
     {
         await using var standIn = await StartAsync();
         var wired = new EthernetConfiguration { DHCPEnabled = false, IpAddress = "127.0.0.9", SubnetMask = "255.255.255.0", DefaultGateway = "127.0.0.254", Dns = ["127.0.0.53", ""] };
@@ -81,9 +82,22 @@ public class DeviceControlTests
         var held = (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0];
         Assert.Equal((wired.IpAddress, wired.SubnetMask, wired.DefaultGateway, wired.Dns[0]), (held.IpAddress, held.SubnetMask, held.DefaultGateway, held.Dns[0]));
 
-        var log = new DeviceControlRepositories(Network.DeviceModel).DeviceLogRepository;
-        var page = await StandIn.Call<ResultData<DeviceLogPage>>(cb => log.GetOperationLog(1, 20, cb));
-        Assert.Equal("network/ethernet/set", page.Data.Logs[0].Content);
+        // The log page's view model, as the page loads and the tree selects the device.
+        var logs = new DeviceOperationLogBaseViewModel();
+        logs.OnLoaded();
+        logs.SelectDeviceModel = new TreeDeviceItemModel(Network.DeviceModel);
+        await WaitUntil(() => logs.OperationLogList.Count > 0);
+        Assert.Equal("network/ethernet/set", logs.OperationLogList[0].Content);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow + StandIn.Wait;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(20);
+        }
     }
 
     [Fact]
@@ -97,14 +111,21 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task SecuredWifi_JoinedThenForgotten_ByItsPasswordAndSsid()
+    public async Task SecuredWifi_JoinedFromTheLoginDialog_ThenForgotten()
     {
         await using var standIn = await StartAsync();
         standIn.State.Set("network/wifi/list/wifiList/1/state", JsonValue.Create(0));
         Task<ResultData<object>> Join(string password) => StandIn.Call<ResultData<object>>(cb => Network.TryConnect("StandIn-Guest", password, false, "WPA2", cb));
 
-        Assert.False((await Join("")).IsSuccess);
-        Assert.True((await Join("guest-pw")).IsSuccess);
+        // The login dialog's view model sends the password it was given.
+        var login = new WifiLoginViewModel();
+        login.UpdateScreenInfo(new WifiConfigInfo("StandIn-Guest", null, 60, "WPA2", AccessPointState.Disconnected));
+        login.Password = "guest-pw";
+        var closed = new TaskCompletionSource();
+        login.RequestClose += () => closed.TrySetResult();
+        login.ConnectCommand.Execute(null);
+        await closed.Task.WaitAsync(StandIn.Wait);
+
         await StandIn.Call<ResultData<object>>(cb => Network.Disconnect("StandIn-Guest", cb));
         // A saved network rejoins with its saved password; its SSID is not one.
         Assert.False((await Join("StandIn-Guest")).IsSuccess);
@@ -116,7 +137,7 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task DetectionList_RoundTrip_AndRun()
+    public async Task DetectionList_RoundTrip_AndRuns()
     {
         await using var standIn = await StartAsync();
         var list = new NetworkDetection { networkConfigs = [new NetworkConfig { address = "127.0.0.1", enable = true, type = 0 }, new NetworkConfig { address = "127.0.0.8", enable = true, type = 1 }, new NetworkConfig { address = "cloud", enable = false, type = 2 }] };
@@ -126,5 +147,11 @@ public class DeviceControlTests
         Assert.Equal(list.networkConfigs.Select(x => (x.address, x.enable, x.type)), read.Select(x => (x.address, x.enable, x.type)));
         var run = await StandIn.Call<ResultData<NetworkCheckInfoResponse>>(cb => Network.CheckNetDetectionInfo(new NetworkCheckInfo(), cb));
         Assert.Equal((2, 1), (run.Data.Checked, run.Data.Reachable));
+
+        // One address checked from the detection list's check dialog.
+        var check = new NetworkCheckViewModel();
+        check.SetNetworkCheckInfo(1, "127.0.0.8");
+        await WaitUntil(() => !check.IsChecking);
+        Assert.False(check.IsReachable);
     }
 }

@@ -11,6 +11,7 @@ public enum ProgramType
     PLAYLIST = 1,
     PlayList = PLAYLIST,
     Normal = PLAYLIST,
+    Srceen = PLAYLIST,
 
     /// <summary>
     /// 交通屏（JT）节目
@@ -18,4 +19,5 @@ public enum ProgramType
     JtProgram = 2,
     JT = JtProgram,
     TransportMedia = JtProgram,
+    Line = JtProgram,
 }

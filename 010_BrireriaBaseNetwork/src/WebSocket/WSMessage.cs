@@ -1,4 +1,4 @@
-namespace Brireria.Core.Device.WebSocketChannel.Model;
+namespace Brireria.Base.Network.WebSocket;
 
 /// <summary>
 /// 设备 WebSocket 推送的报文

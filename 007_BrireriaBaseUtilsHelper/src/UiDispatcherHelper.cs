@@ -1,0 +1,27 @@
+using Brireria.Base.Threading;
+
+namespace Brireria.Base.Utils.Helper;
+
+public static class UiDispatcherHelper
+{
+    /// <summary>
+    /// 在 UI 线程上执行 action，执行完（或抛出）时任务结束
+    /// </summary>
+    public static Task InvokeAsync(Action action)
+    {
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        UiDispatcherProvider.Post(() =>
+        {
+            try
+            {
+                action();
+                done.SetResult();
+            }
+            catch (Exception e)
+            {
+                done.SetException(e);
+            }
+        });
+        return done.Task;
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace Brireria.UI.MonitorControl.View.UserControlView;
+
+public partial class NetworkCheckView : Window
+{
+    public NetworkCheckView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,72 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Brireria.Base.FrameRouter.Attributes;
+using Brireria.Base.FrameRouter.Navigation;
+using Brireria.Base.FrameRouter.Views;
+using Brireria.Core.Program.Model.Data;
+using Brireria.UI.MonitorControl.ViewModel.Home;
+
+namespace Brireria.UI.MonitorControl.View;
+
+/// <summary>
+/// 设备控制模块的页面。日志页在页内的 Frame 中经路由打开，带 "index"（0 操作日志，1 告警日志）与 "isGroup"。
+/// </summary>
+[InjectViewModel(typeof(DeviceControlViewModel))]
+public partial class DeviceControlPage : RouterPage
+{
+    public const string LogRoute = "DeviceOperationLog";
+
+    private NavigationRouter _logRouter;
+
+    public DeviceControlPage()
+    {
+        InitializeComponent();
+    }
+
+    private DeviceControlViewModel ViewModel => (DeviceControlViewModel)DataContext;
+
+    private void OpenLog(int index)
+    {
+        if (_logRouter == null)
+        {
+            _logRouter = new NavigationRouter(LogFrame);
+            _logRouter.RegisterRoute(LogRoute, typeof(DeviceOperationLogPage));
+        }
+
+        _ = _logRouter.NavigateTo(LogRoute, new Dictionary<string, object> { ["index"] = index, ["isGroup"] = ViewModel.IsGroup });
+    }
+
+    private void OnOperationLogClick(object sender, RoutedEventArgs e) => OpenLog(0);
+
+    private void OnAlarmLogClick(object sender, RoutedEventArgs e) => OpenLog(1);
+
+    private void OnSearchClick(object sender, RoutedEventArgs e) => ViewModel.Programs.OnSearchAction();
+
+    private void OnSearchKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            ViewModel.Programs.OnSearchAction();
+        }
+    }
+
+    private void OnProgramClick(object sender, RoutedEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is PlayListData program)
+        {
+            ViewModel.Programs.OnProgramClick(program);
+        }
+    }
+
+    /// <summary>
+    /// 滚到底时加载下一页
+    /// </summary>
+    private void OnProgramListScrolled(object sender, ScrollChangedEventArgs e)
+    {
+        if (e.VerticalChange > 0 && e.VerticalOffset + e.ViewportHeight >= e.ExtentHeight)
+        {
+            ViewModel.Programs.LoadMoreItems();
+        }
+    }
+}
