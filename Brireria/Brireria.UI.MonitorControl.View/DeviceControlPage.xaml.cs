@@ -22,6 +22,14 @@ public partial class DeviceControlPage : RouterPage
     public DeviceControlPage()
     {
         InitializeComponent();
+        // 日志页随本页创建，它的视图模型与其他页签同时开始跟随设备树
+        Loaded += (_, _) =>
+        {
+            if (_logRouter == null)
+            {
+                OpenLog(0);
+            }
+        };
     }
 
     private DeviceControlViewModel ViewModel => (DeviceControlViewModel)DataContext;

@@ -5,6 +5,7 @@ using brireria.Core.Device.Model.Protocol;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
+using Brireria.Bll.Model.FourG;
 using Brireria.Tests.Device;
 using Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
@@ -134,6 +135,21 @@ public class DeviceControlTests
         Assert.False((await StandIn.Call<ResultData<object>>(cb => Network.Forget(Network.DeviceModel.Sn, cb))).IsSuccess);
         Assert.True((await StandIn.Call<ResultData<object>>(cb => Network.Forget("StandIn-Guest", cb))).IsSuccess);
         Assert.False((await Join("")).IsSuccess);
+    }
+
+    [Fact]
+    public async Task FourGTab_ReadsTheModule_AndAppliesTheDeviceKey()
+    {
+        await using var standIn = await StartAsync();
+        var tab = new FourGViewModel();
+
+        tab.LoadedCommand.Execute(null);
+        await WaitUntil(() => tab.ModuleInfo != null);
+        Assert.Equal((MobileNetworkStatus.OnLineEntitySim, "860000000000001"), (tab.Status, tab.ModuleInfo.IMEI));
+
+        tab.DeviceKey = "KEY-17";
+        tab.ApplyDeviceKeyCommand.Execute(null);
+        await WaitUntil(() => (string)standIn.State.Get("network/mobile/devicekey/deviceKey") == "KEY-17");
     }
 
     [Fact]
