@@ -19,7 +19,11 @@ public partial class LocalScheduleListUC : UserControl
 
     public LocalScheduleListUCViewModel ViewModel { get; } = new LocalScheduleListUCViewModel();
 
-    private void OnLoaded(object sender, RoutedEventArgs e) => ViewModel.OnLoaded();
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        ViewModel.OnLoaded();
+        ViewModel.LoadedCommand.Execute(null);
+    }
 
     private void OnUnloaded(object sender, RoutedEventArgs e) => ViewModel.OnUnLoad();
 
