@@ -2,24 +2,17 @@ using Config;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Tcp;
 using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Utils;
 using Brireria.Bll.Device;
-using Brireria.Bll.Device.Common.V2;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.UtilsHelper;
 using Brireria.Core.Device;
 using brireria.Core.Device.Control.NetWork;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Core.Device.WebSocketChannel.Model.Network;
-using Brireria.UI.MonitorControl.ModelBinding;
-using Brireria.UI.MonitorControl.ViewModel.Cooperation;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
-using Brireria.UI.MonitorControl.Views.ExDialog;
-using Brireria.UI.MonitorControl.Views.UserControlView;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -163,7 +156,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
 
     public override string GetTitle()
     {
-        return Helper.ResourceDictionaryManager.GetResource("Control_Network");
+        return Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("Control_Network");
     }
 
     /// <summary>
@@ -260,6 +253,8 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         ChannelList = new ObservableCollection<MemberValue>(GetChannelList());//下拉框信道
         ApPowerModeList = new ObservableCollection<MemberValue>(GetApPowerModeType());//下拉框apPower
         WSGpsModel = new WSGpsInfo();
+        FourGVM = new FourGViewModel();
+        _networkDetectInfoList.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
         //语言更新的时候
         CommonAppConfig.AppLanguageChanged -= LanguageChanged;
         CommonAppConfig.AppLanguageChanged += LanguageChanged;
@@ -287,7 +282,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         //4G的IMEI也要对应更新语言
         NetworkDetectInfo? cloudNetwork = NetworkDetectInfoList.FirstOrDefault(x => x.Type == 2); //2024-04-09 检测模块第3个为云端
         if (cloudNetwork != null)
-            cloudNetwork.Address = Helper.ResourceDictionaryManager.GetResource("CloudPlatform");
+            cloudNetwork.Address = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("CloudPlatform");
         OnLoadFourG();
     }
 
@@ -373,12 +368,12 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
 
                 // The payload is UTF-8 JSON wrapping a WSNetworkState in data. A missing data
                 // field leaves all state unchanged.
-                WSMessage<WSNetworkState>? wsMessage = Helper.iJsonConvert.DeserializeObject<WSMessage<WSNetworkState>>(System.Text.Encoding.UTF8.GetString(data.Span));
+                WSMessage<WSNetworkState>? wsMessage = Brireria.Base.Utils.Helper.iJsonConvert.DeserializeObject<WSMessage<WSNetworkState>>(System.Text.Encoding.UTF8.GetString(data.Span));
                 NLogHelper.LogDebug($"收到消息:{wsMessage}");
                 WSNetworkState wsNetworkState = wsMessage?.data;
                 if (wsNetworkState != null)
                 {
-                    NLogHelper.LogDebug($"收到消息device_net:{Helper.iJsonConvert.SerializeObject(wsNetworkState, Formatting.Indented)}");
+                    NLogHelper.LogDebug($"收到消息device_net:{Brireria.Base.Utils.Helper.iJsonConvert.SerializeObject(wsNetworkState, Formatting.Indented)}");
                     // NetworkType 0 is wired without internet, 1 is wired, 3 is mobile data. Any
                     // other value clears all three flags, and IsWifiConnected is never set here.
                     IsWireConnectedNoWeb = wsNetworkState.NetworkType == 0;
@@ -405,7 +400,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         }
         var wsM = WebSocketManager.Instance;
         wsM.UnregisterTopicHandler(sn, MessageTopic.device_net, WsHandlerTag);
-        wsM.UnregisterTopicHandler(sn, MessageTopic.gps, WsHandlerTag);
+        wsM.UnregisterTopicHandler(sn, MessageTopic.NetWorkGPS_Topic, WsHandlerTag);
     }
 
 
@@ -431,7 +426,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
             return;
         }
         IsTimerrunning = true;
-        Helper.TaskAsyncHelper.Run<bool>(() =>
+        Brireria.Base.Utils.Helper.TaskAsyncHelper.Run<bool>(() =>
         {
             while (IsTimerrunning)
             {
@@ -493,12 +488,12 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
                         // The button turns on only when a field differs from the last value read
                         // back. The primary DNS is compared with the first entry and the secondary
                         // with the last, so with a single entry both are compared against it.
-                        if (IsIPEnabled != EthernetConfigBack.DHCPEnabled ||
+                        if ((DHCPSelect?.Mvalue == 0) != EthernetConfigBack.DHCPEnabled ||
                             Ip != EthernetConfigBack.IpAddress ||
                             SubnetMask != EthernetConfigBack.SubnetMask ||
                             Gateway != EthernetConfigBack.DefaultGateway ||
-                            Dns != EthernetConfigBack.Dns.First() ||
-                            DnsT != EthernetConfigBack.Dns.Last()
+                            Dns != (EthernetConfigBack.Dns?.FirstOrDefault() ?? "") ||
+                            DnsT != (EthernetConfigBack.Dns?.LastOrDefault() ?? "")
                         )
                         {
                             IsOnLineBtnEnabled = true;
