@@ -23,7 +23,6 @@ using Brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Manage;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Utils;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Application;
 using Brireria.Core.ProgramImport.Utils;

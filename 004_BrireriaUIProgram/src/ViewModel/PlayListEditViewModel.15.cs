@@ -77,22 +77,6 @@ namespace Brireria.UI.Program.ViewModel;
 public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayListCanvasHost,
     IAiOverlayHost, IAiBeautifyPageDurationSource
 {
-    private WidgetContainerData containerSelected;
-    private SceneData _selectedSceneListItem;
-
-    public PlayListData PlayListModel { get; set; }
-    public WidgetContainerData ContainerSelected { get; set; }
-
-    /// <summary>
-    /// AI小窗导入媒体的回调函数
-    /// </summary>
-    public Func<string, Task<WidgetMediaStore>> ImportFileAction { get; set; }
-
-    /// <summary>
-    /// AI智能体悬浮窗实例
-    /// </summary>
-    private AiAgentWindow aiAgentWindow;
-    
     /// <summary>
     /// AI智能体窗口关闭回调
     /// </summary>
@@ -114,7 +98,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         // Without an import callback nothing is downloaded and no window opens.
         if (ImportFileAction == null) return;
 
-        var (finalPath, closeProgressWindow, ct) = await DownloadMedia(mediaType, mediaurl);
+        var (finalPath, closeProgressWindow, ct) = await DownloadMedia(mediaurl, mediaType);
         if (finalPath == null)
         {
             NLogHelper.LogInfo(LogModuleType.AIOperation, "AI生图/媒体下载已取消,跳过加画布");
