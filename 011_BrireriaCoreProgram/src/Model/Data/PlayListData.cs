@@ -109,6 +109,15 @@ public class PlayListData : ViewModelBase
 	[JsonIgnore]
 	public DateTime DesktopCreatetime { get; set; } = DateTime.Now;
 
+	/// <summary>
+	/// 编辑器里当前页的播放规则与播放次数（切页时复位），只在本地使用
+	/// </summary>
+	[JsonIgnore]
+	public string Rules { get; set; } = string.Empty;
+
+	[JsonIgnore]
+	public int RepeatCount { get; set; } = 1;
+
 
 	private string _ownFileSize = string.Empty;
 
