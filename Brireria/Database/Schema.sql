@@ -120,3 +120,37 @@ CREATE TABLE IF NOT EXISTS TaskCenter (
     CreatedTime TEXT,
     UpdateTime TEXT
 );
+
+-- 已知设备（设备树），DeviceGroupId 为所在分组
+CREATE TABLE IF NOT EXISTS Device (
+    Sn TEXT NOT NULL PRIMARY KEY,
+    AliasName TEXT,
+    IpAddress TEXT,
+    ProductName TEXT,
+    ModelId INTEGER NOT NULL DEFAULT 0,
+    TerminalEntrancePortHttps INTEGER NOT NULL DEFAULT 0,
+    TerminalEntrancePortWebSocket INTEGER NOT NULL DEFAULT 0,
+    ScreenWidth INTEGER NOT NULL DEFAULT 0,
+    ScreenHeight INTEGER NOT NULL DEFAULT 0,
+    Password TEXT,
+    AutoLogin INTEGER NOT NULL DEFAULT 1,
+    IsAppointIp INTEGER NOT NULL DEFAULT 0,
+    DeviceGroupId TEXT,
+    OrderIndex INTEGER NOT NULL DEFAULT 0,
+    State INTEGER NOT NULL DEFAULT 0,
+    CreatedTime TEXT,
+    UpdateTime TEXT
+);
+
+-- 设备分组，Pid 为上级分组（顶层为 Root）
+CREATE TABLE IF NOT EXISTS DeviceGroup (
+    Id TEXT NOT NULL PRIMARY KEY,
+    Pid TEXT,
+    Name TEXT,
+    Level INTEGER NOT NULL DEFAULT 1,
+    GroupType INTEGER NOT NULL DEFAULT 0,
+    OrderIndex INTEGER NOT NULL DEFAULT 0,
+    State INTEGER NOT NULL DEFAULT 0,
+    CreatedTime TEXT,
+    UpdateTime TEXT
+);

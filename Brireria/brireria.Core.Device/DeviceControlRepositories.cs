@@ -2,6 +2,7 @@ using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Control.Play;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Control.JTTraffic;
+using Brireria.Core.Device.Control.ScreenConfig;
 using Brireria.Core.Device.Control.TbPublicSdk;
 using Brireria.Core.Device.Control.Upgrade;
 using Brireria.Core.Device.Control.Upgrade.Online;
@@ -23,6 +24,7 @@ public class DeviceControlRepositories
         }
 
         NetWorkRepository = new NetWorkRepository(deviceModel);
+        ScreenConfigRepository = new ScreenConfigRepository(deviceModel);
         PlayRepository = new PlayRepository(deviceModel);
         JTRepository = new JTRepository(deviceModel);
         DeviceProgramRepository = new DeviceProgramRepository(deviceModel);
@@ -34,6 +36,8 @@ public class DeviceControlRepositories
     }
 
     public INetWorkRepository NetWorkRepository { get; }
+
+    public ScreenConfigRepository ScreenConfigRepository { get; }
 
     public IPlayRepository PlayRepository { get; }
 

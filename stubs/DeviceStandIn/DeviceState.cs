@@ -15,7 +15,7 @@ public sealed record Reply(int Code, string Message, JsonNode Data)
     public static Reply Ok(JsonNode data) => new(0, "success", data);
 }
 
-public sealed class DeviceState
+public sealed partial class DeviceState
 {
     public const int NotExistedCode = 19;
 
@@ -47,6 +47,11 @@ public sealed class DeviceState
             ["tbsdk/start"] = (body, _) => SetTbSdk(body, true),
             ["tbsdk/stop"] = (_, _) => SetTbSdk(null, false),
             ["sys/login"] = (body, _) => Login(body),
+            ["sys/discovery"] = (_, _) => Discover(settings),
+            ["sys/logout"] = (_, _) => SetAndAnswerTrue("sys/token", null),
+            ["sys/alias/set"] = (body, _) => SetAlias(body),
+            ["sys/password/modify"] = (body, _) => ModifyPassword(body),
+            ["screen/resolution/set"] = (body, _) => SetResolution(body),
             ["upgrade/file/upload"] = (body, query) => ReceivePackage(body, query),
             ["upgrade/start"] = (body, _) => StartUpgrade("upgrade/state", body, needsPackage: true),
             ["upgrade/ota/start"] = (body, _) => StartUpgrade("upgrade/ota/state", body, needsPackage: false),
@@ -322,7 +327,8 @@ public sealed class DeviceState
             return new Reply(2001, "wrong password", null);
         }
 
-        return Reply.Ok(new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["version"] = Find("sys/version").DeepClone() });
+        _root["sys"]["token"] = Guid.NewGuid().ToString("N");
+        return Reply.Ok(new JsonObject { ["token"] = (string)Find("sys/token"), ["version"] = Find("sys/version").DeepClone() });
     }
 
     /// <summary>body holds the received file's md5 and size; the query its name and the md5 the PC sent.</summary>
@@ -427,13 +433,16 @@ public sealed class DeviceState
       },
       "sys": {
         "password": "",
+        "token": null,
+        "aliasName": "Stand-in",
         "version": { "systemVersion": "H5V1.0.3", "systemVersionName": "4.8.0", "terminalMainVersion": "2.1.0" }
       },
       "upgrade": {
         "state": { "state": 0, "progress": 0 },
         "ota": { "state": { "state": 0, "progress": 0 }, "version": { "version": "", "url": "" } }
       },
-      "tbsdk": { "enable": false }
+      "tbsdk": { "enable": false },
+      "screen": { "resolution": { "width": 1920, "height": 1080, "bounds": { "minWidth": 16, "maxWidth": 3840, "minHeight": 16, "maxHeight": 2160 } } }
     }
     """;
 }

@@ -1,0 +1,118 @@
+using System.Collections.Concurrent;
+using System.Net.NetworkInformation;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Bll.Device;
+using Brireria.Bll.Device.Control;
+using Brireria.Bll.Model.Device;
+using Brireria.Core.Device.Control.ScreenConfig.Model;
+using DeviceStandIn;
+using Xunit;
+
+namespace Brireria.Tests.DeviceServices;
+
+/// <summary>
+/// The device tree (DeviceListService, part 005's service) against two stand-ins on 127.0.0.1 and
+/// 127.0.0.2. The tree's adapter sweep gets no adapters, so only loopback is ever asked.
+/// </summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
+{
+    private static readonly string[] Sns = { "STANDIN00000001", "STANDIN00000002" };
+
+    private static DeviceListService NewService() => new(() => Array.Empty<NetworkInterface>());
+
+    private static async Task<StandInDevice[]> StartTwoAsync() => new[]
+    {
+        await StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0.1", Sn = Sns[0] }),
+        await StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0.2", Sn = Sns[1] }),
+    };
+
+    /// <summary>Search by IP range, add the found devices to the tree (logged in), then batch logout.</summary>
+    [Fact]
+    public async Task SearchByIpRange_FindsBothLoggedIn_AndBatchLogoutLeavesThemOnlineNotLoggedIn()
+    {
+        var standIns = await StartTwoAsync();
+        try
+        {
+            var found = new ConcurrentBag<DeviceModel>();
+            await DeviceListService.StartSearchByIps("127.0.0.1", "127.0.0.3", found.Add).WaitAsync(StandIn.Wait);
+            Assert.Equal(Sns, found.Select(x => x.Sn).Order());
+
+            var service = NewService();
+            await service.AddAppointIpDevices(found.Select(x => x.IpAddress).ToList()).WaitAsync(StandIn.Wait);
+            var devices = service.QueryTreeDevice(_ => true).Select(x => x.DeviceModel).ToList();
+            Assert.Equal(2, devices.Count);
+            Assert.All(devices, x => Assert.Equal(DeviceStatus.Online, x.Status));
+            Assert.All(standIns, x => Assert.NotNull(x.State.Get("sys/token")));
+
+            Assert.All(service.BatchLogout(devices), x => Assert.True(x.Success));
+            await service.SearchDevicesAsync().WaitAsync(StandIn.Wait);
+            Assert.All(devices, x => Assert.Equal(DeviceStatus.Idle, x.Status));
+            Assert.All(standIns, x => Assert.Null(x.State.Get("sys/token")));
+        }
+        finally
+        {
+            foreach (var standIn in standIns)
+            {
+                await standIn.DisposeAsync();
+            }
+        }
+    }
+
+    [Fact]
+    public async Task Rename_ChangesTheAliasOnTheDeviceAndInTheTree()
+    {
+        await using var standIn = await StandInDevice.StartAsync(new StandInSettings());
+        var service = NewService();
+        await service.AddAppointIpDevices(new List<string> { "127.0.0.1" }).WaitAsync(StandIn.Wait);
+        var item = service.QueryTreeDevice(_ => true).Single();
+
+        var result = (ResultData<object>)await StandIn.Call<object>(cb => service.Rename(item.DeviceModel, "Hall", cb));
+
+        Assert.True(result.IsSuccess);
+        Assert.Equal("Hall", (string)standIn.State.Get("sys/aliasName"));
+        Assert.Equal("Hall", item.Name);
+    }
+
+    [Fact]
+    public async Task RealScreenResolution_IsSetAndReadBack()
+    {
+        await using var standIn = await StandInDevice.StartAsync(new StandInSettings());
+        ScreenControlService.Instance.SetDeviceModel(StandIn.Device(standIn.Settings));
+
+        var set = await StandIn.Call<ResultData<object>>(cb => ScreenControlService.Instance.SetRealScreenResolution(1280, 720, cb));
+        var read = await StandIn.Call<ResultData<ScreenResolution>>(ScreenControlService.Instance.GetRealScreenResolution);
+
+        Assert.True(set.IsSuccess);
+        Assert.Equal((1280, 720, 3840), (read.Data.Width, read.Data.Height, read.Data.Bounds.MaxWidth));
+    }
+
+    /// <summary>A group holding a device comes back after a restart; then the offline device is deleted.</summary>
+    [Fact]
+    public async Task GroupWithDevice_SurvivesRestart_AndDeletingOfflineDevicesKeepsTheOnlineOne()
+    {
+        var standIns = await StartTwoAsync();
+        var first = NewService();
+        await first.AddAppointIpDevices(new List<string> { "127.0.0.1", "127.0.0.2" }).WaitAsync(StandIn.Wait);
+        first.AddDeviceGroupModel(first.DeviceTreeModel, "Hall", GroupType.MainGroup, _ => { });
+        var group = (TreeGroupItemModel)first.DeviceTreeModel.Children.Single(x => x.IsGroup);
+        first.MoveDeviceToGroup(first.QueryTreeDevice(x => x.SN == Sns[0]).Single(), group);
+        await first.FlushPendingDevicePersistAsync(StandIn.Wait);
+        await standIns[1].DisposeAsync();
+
+        var restarted = NewService();
+        await restarted.Init().WaitAsync(StandIn.Wait);
+        var hall = Assert.Single(restarted.DeviceTreeModel.Children, x => x.IsGroup);
+        Assert.Equal("Hall", hall.Name);
+        Assert.Equal(Sns[0], Assert.Single(hall.Children).SN);
+        Assert.Equal(DeviceStatus.Offline, restarted.QueryTreeDevice(x => x.SN == Sns[1]).Single().Status);
+
+        restarted.RemoveOfflineDevicesInGroup(restarted.DeviceTreeModel);
+        Assert.Equal(Sns[0], restarted.QueryTreeDevice(_ => true).Single().SN);
+        await standIns[0].DisposeAsync();
+        var again = NewService();
+        await again.Init().WaitAsync(StandIn.Wait);
+        Assert.Equal(Sns[0], again.QueryTreeDevice(_ => true).Single().SN);
+    }
+}
