@@ -19,6 +19,7 @@ public enum LogModuleType
     DeviceMultiSelect,
     Error,
     ErrorCheck,
+    File,
     GENERAL,
     INTERFACE,
     Network,

@@ -1,22 +1,14 @@
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Control.NetWork;
-using brireria.Core.Device.Control.NetWork.Kernel;
-using brireria.Core.Device.Model.MessageClasses;
 using brireria.Core.Device.Model.Protocol;
-using brireria.Core.Device.Model.Protocol.Response;
-using brireria.Core.Program.CoreTools;
-using Brireria.UI.Common.Control.DropdownView;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
-using Brireria.UI.Common.View.Dialog;
 
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.MonitorControl.Properties;
-using Brireria.UI.MonitorControl.View.ControlChild;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -26,8 +18,6 @@ using System.Windows;
 using System.Windows.Input;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.Base.Threading;
-using Brireria.UI.MonitorControl.View.ControlChild.Related;
-using Brireria.UI.MonitorControl.ViewModel.Home.SettingGroup;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 {
@@ -206,6 +196,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             }
 
            var tcs = new TaskCompletionSource();
+           if (NetWorkService.Instance.DeviceModel == null)
+               return;
            NetWorkService.Instance.SetWifiApState(new WiFiAPStationState
             {
                 state = !isAp ? 1 : 0
@@ -523,13 +515,17 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 if (setPower && power != null)
                 {
                     // Power is sent first and the account request only from inside its callback,
-                    // so the two requests never overlap. The power result is ignored, and the
-                    // account change is still sent after a failed power change.
-                    service.SetApPowerInfo(new ApPowerInfo(power.Mvalue), _ =>
+                    // so the two requests never overlap. A failed power change ends the submit
+                    // without sending the account.
+                    service.SetApPowerInfo(new ApPowerInfo(power.Mvalue), powerResult =>
                     {
-                        if (setAccount)
+                        if (powerResult == null || !powerResult.IsSuccess)
                         {
-                            service.SetWifiApInfo(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
+                            OnSetApCompleted(powerResult, target, false, setPower);
+                        }
+                        else if (setAccount)
+                        {
+                            service.SetWifiApAccount(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
                         }
                         else
                         {
@@ -547,7 +543,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 }
                 else
                 {
-                    service.SetWifiApInfo(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
+                    service.SetWifiApAccount(accountRequest, result => OnSetApCompleted(result, target, true, setPower));
                 }
             }
             catch (Exception exception)

@@ -1,18 +1,11 @@
-using brireria.Core.Device.Control.Model;
 using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Model.Protocol;
-using brireria.UI.Core.Enum;
-using brireria.UI.Core.Event;
-using brireria.UI.Core.Event.NetWork;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll;
-using Brireria.Bll.Config;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.Strings;
 using Brireria.UI.Common;
-using Brireria.UI.Common.Element;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.MonitorControl.View.UserControlView;
@@ -71,6 +64,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         private async Task<bool> SetWifiEnabledAsync()
         {
             TaskCompletionSource<bool> tsc = new TaskCompletionSource<bool>();
+            if (NetWorkService.Instance.DeviceModel == null)
+            {
+                IsWIFILoading = false;
+                IsWIFIBtnRotating = false;
+                return false;
+            }
             NetWorkService.Instance.SetWifiEnabled(IsWifiOpen, result =>
             {
                 // The loading and rotating flags are cleared before any branch, so they reset on
@@ -207,7 +206,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 
                     NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】开始");
                     // 连接指定WiFi，如果当前不是该wifi，则切换网络，否则不操作
-                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, WifiConfigInfo.Name, false,
+                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, "", false,
                         "", result =>
                         {
 

@@ -7,6 +7,17 @@ namespace Brireria.Bll.Model.Device;
 /// </summary>
 public class TreeDeviceItemModel : TreeItemModel
 {
+    public TreeDeviceItemModel()
+    {
+    }
+
+    public TreeDeviceItemModel(DeviceModel deviceModel)
+    {
+        DeviceModel = deviceModel;
+        Id = deviceModel?.Sn;
+        Name = deviceModel?.AliasName;
+    }
+
     public DeviceModel DeviceModel { get; set; }
 
     public override string Name
