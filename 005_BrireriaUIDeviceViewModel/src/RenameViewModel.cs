@@ -20,7 +20,7 @@ namespace Brireria.UI.Device.ViewModel
     /// <summary>
     /// 重命名视图模型
     /// </summary>
-    public class RenameViewModel : UiDeviceSelectedViewModel, System.ComponentModel.INotifyPropertyChanged, System.ComponentModel.IDataErrorInfo
+    public class RenameViewModel : UiDeviceSelectedViewModel, System.ComponentModel.IDataErrorInfo
     {
         private DeviceModel _deviceModel;
 
@@ -60,7 +60,6 @@ namespace Brireria.UI.Device.ViewModel
             isModified = true; // 触发IDataErrorInfo的检查
         }
 
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         //IDataErrorInfo认证用到的两个属性
         bool isModified = false;
 
@@ -134,8 +133,7 @@ namespace Brireria.UI.Device.ViewModel
         /// <param name="propertyName"></param>
         public void NotifyPropertyChanged(string propertyName)
         {
-            if (PropertyChanged != null)
-                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            RaisePropertyChanged(propertyName);
         }
 
         /// <summary>

@@ -323,7 +323,7 @@ namespace Brireria.UI.Device.ViewModel
                                     NLogHelper.LogDebug($"指定搜索{startIp}到设备{res.Sn}，IP不匹配：{res.IpAddress}");
                                 }
                             }
-                            else
+                            else if (res.IpAddress != null)
                             {
                                 var resIpPrefix = res.IpAddress.Substring(0, res.IpAddress.LastIndexOf("."));
                                 var startIpPrefix = startIp.Substring(0, startIp.LastIndexOf("."));

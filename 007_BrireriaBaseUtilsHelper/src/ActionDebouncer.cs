@@ -19,7 +19,10 @@ public class ActionDebouncer<T>
         _delay = delay;
     }
 
-    public void Debounce(Action<T, Action> action, T param)
+    /// <summary>
+    /// immediately：不等间隔，尽快执行
+    /// </summary>
+    public void Debounce(Action<T, Action> action, T param, bool immediately = false)
     {
         int version;
         lock (_lock)
@@ -28,7 +31,7 @@ public class ActionDebouncer<T>
             version = ++_version;
         }
 
-        _ = RunLaterAsync(version);
+        _ = RunLaterAsync(version, immediately);
     }
 
     /// <summary>
@@ -43,9 +46,9 @@ public class ActionDebouncer<T>
         }
     }
 
-    private async Task RunLaterAsync(int version)
+    private async Task RunLaterAsync(int version, bool immediately)
     {
-        if (_delay > TimeSpan.Zero)
+        if (_delay > TimeSpan.Zero && !immediately)
         {
             await Task.Delay(_delay).ConfigureAwait(false);
         }

@@ -2,24 +2,18 @@ using brireria.Core.Device.Model.Device;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Log;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.UI.LightParity;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Base.TrackingPoint;
-using Brireria.Base.TrackingPoint.Enums;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.Utils.Helper;
-using Brireria.UI.Common.Component.ListPages;
 using Brireria.UI.Common.Component.Menus;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.Common.UserControl;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Device.Enum;
 using Brireria.UI.Device.Models;
-using Brireria.UI.Program.Model.MenuItemModel;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using System;
 using System.Collections;
@@ -38,7 +32,6 @@ using System.Xml.Linq;
 using Base.MessageCenter;
 using System.Windows.Threading;
 using Config;
-using UI.Schedule;
 
 namespace Brireria.UI.Device.ViewModel.List
 {
@@ -1857,8 +1850,8 @@ namespace Brireria.UI.Device.ViewModel.List
                     // 2. 匹配选中的筛选类型
                     if ((string.IsNullOrEmpty(searchText) ||
                         child.Name.Contains(searchText, StringComparison.OrdinalIgnoreCase)||
-                        child.IpAddress.Contains(searchText, StringComparison.OrdinalIgnoreCase) ||
-                        child.SN.Contains(searchText, StringComparison.OrdinalIgnoreCase)) &&
+                        child.IpAddress?.Contains(searchText, StringComparison.OrdinalIgnoreCase) == true ||
+                        child.SN?.Contains(searchText, StringComparison.OrdinalIgnoreCase) == true) &&
                         (deviceFilterType == DeviceFilterType.All ||
                         deviceFilterType == DeviceFilterType.Other && child.Status != DeviceStatus.Offline||
                         deviceFilterType != DeviceFilterType.Other && (int)child.Status == (int)deviceFilterType))

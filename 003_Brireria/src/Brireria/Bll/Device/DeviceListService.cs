@@ -349,7 +349,13 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     {
         UiDispatcherProvider.Invoke(() => MoveDeviceItem(device, group));
         PersistLater(device.DeviceModel);
+        RaiseTreeChanged();
     }
+
+    /// <summary>
+    /// 设备树中的分组（根节点的 ID 为 DeviceModel.GROUPROOTNODE）
+    /// </summary>
+    public TreeGroupItemModel QueryGroup(string id) => _groupItems.TryGetValue(id ?? string.Empty, out var group) ? group : null;
 
     /// <summary>
     /// 从设备树与数据库删除设备

@@ -1,0 +1,19 @@
+using System.Windows;
+using brireria.Core.Device.Model.Device;
+using Brireria.UI.Device.ViewModel;
+
+namespace Brireria.UI.Device.View;
+
+/// <summary>
+/// 设备重命名对话框（RenameViewModel）
+/// </summary>
+public partial class RenameView : Window
+{
+    public RenameView(DeviceModel deviceModel)
+    {
+        InitializeComponent();
+        var viewModel = new RenameViewModel(deviceModel);
+        DataContext = viewModel;
+        Loaded += (_, _) => viewModel.Loaded.Execute(null);
+    }
+}
