@@ -38,6 +38,14 @@ public partial class MainWindow : Window
     private void OnModuleClick(object sender, RoutedEventArgs e)
     {
         var module = (AppWorkModel)((FrameworkElement)sender).Tag;
+        // 设备树在进入设备模式时加载，离开设备模式前落盘
+        if (DeviceTreeHost.Content is FrameworkElement { DataContext: Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel deviceTree })
+        {
+            if (module == AppWorkModel.Device)
+                deviceTree.LoadForWorkModelSwitch();
+            else if (CommonAppConfig.AppCurrentWorkModel == AppWorkModel.Device)
+                deviceTree.UnloadForWorkModelSwitch();
+        }
         CommonAppConfig.AppCurrentWorkModel = module;
         _router.SetHomeRoute(ModulePages.ContainsKey(module) ? module : HomeRoute, true);
     }

@@ -12,7 +12,8 @@ public partial class ResizeView : Window
     public ResizeView(DeviceModel deviceModel)
     {
         InitializeComponent();
-        var viewModel = new ResizeViewModel(deviceModel, Close);
+        // 设置成功的回调来自后台线程，关窗回到窗口的线程
+        var viewModel = new ResizeViewModel(deviceModel, () => Dispatcher.Invoke(Close));
         DataContext = viewModel;
         Loaded += (_, _) => viewModel.Loaded.Execute(null);
     }

@@ -416,11 +416,11 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     #region 设备设置与登录
 
     /// <summary>
-    /// 修改设备别名（在设备上），结果（ResultData&lt;object&gt;）经 callback 交出
+    /// 修改设备别名（在设备上），结果（ResultData&lt;object&gt;）在 UI 线程上经 callback 交出
     /// </summary>
     public void Rename(DeviceModel device, string aliasName, Action<object> callback)
     {
-        _ = RenameAsync(device, aliasName).ContinueWith(x => callback?.Invoke(x.Result), TaskScheduler.Default);
+        _ = RenameAsync(device, aliasName).ContinueWith(x => UiDispatcherProvider.Post(() => callback?.Invoke(x.Result)), TaskScheduler.Default);
     }
 
     private async Task<brireria.Core.Device.Model.Protocol.ResultData<object>> RenameAsync(DeviceModel device, string aliasName)
