@@ -22,42 +22,28 @@ public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
 
     private static DeviceListService NewService() => new(() => Array.Empty<NetworkInterface>());
 
-    private static async Task<StandInDevice[]> StartTwoAsync() => new[]
-    {
-        await StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0.1", Sn = Sns[0] }),
-        await StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0.2", Sn = Sns[1] }),
-    };
+    private static Task<StandInDevice> StartAsync(int index) => StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0." + (index + 1), Sn = Sns[index] });
 
     /// <summary>Search by IP range, add the found devices to the tree (logged in), then batch logout.</summary>
     [Fact]
     public async Task SearchByIpRange_FindsBothLoggedIn_AndBatchLogoutLeavesThemOnlineNotLoggedIn()
     {
-        var standIns = await StartTwoAsync();
-        try
-        {
-            var found = new ConcurrentBag<DeviceModel>();
-            await DeviceListService.StartSearchByIps("127.0.0.1", "127.0.0.3", found.Add).WaitAsync(StandIn.Wait);
-            Assert.Equal(Sns, found.Select(x => x.Sn).Order());
+        await using StandInDevice first = await StartAsync(0), second = await StartAsync(1);
+        var found = new ConcurrentBag<DeviceModel>();
+        await DeviceListService.StartSearchByIps("127.0.0.1", "127.0.0.3", found.Add).WaitAsync(StandIn.Wait);
+        Assert.Equal(Sns, found.Select(x => x.Sn).Order());
 
-            var service = NewService();
-            await service.AddAppointIpDevices(found.Select(x => x.IpAddress).ToList()).WaitAsync(StandIn.Wait);
-            var devices = service.QueryTreeDevice(_ => true).Select(x => x.DeviceModel).ToList();
-            Assert.Equal(2, devices.Count);
-            Assert.All(devices, x => Assert.Equal(DeviceStatus.Online, x.Status));
-            Assert.All(standIns, x => Assert.NotNull(x.State.Get("sys/token")));
+        var service = NewService();
+        await service.AddAppointIpDevices(found.Select(x => x.IpAddress).ToList()).WaitAsync(StandIn.Wait);
+        var devices = service.QueryTreeDevice(_ => true).Select(x => x.DeviceModel).ToList();
+        Assert.Equal(2, devices.Count);
+        Assert.All(devices, x => Assert.Equal(DeviceStatus.Online, x.Status));
+        Assert.All(new[] { first, second }, x => Assert.NotNull(x.State.Get("sys/token")));
 
-            Assert.All(service.BatchLogout(devices), x => Assert.True(x.Success));
-            await service.SearchDevicesAsync().WaitAsync(StandIn.Wait);
-            Assert.All(devices, x => Assert.Equal(DeviceStatus.Idle, x.Status));
-            Assert.All(standIns, x => Assert.Null(x.State.Get("sys/token")));
-        }
-        finally
-        {
-            foreach (var standIn in standIns)
-            {
-                await standIn.DisposeAsync();
-            }
-        }
+        Assert.All(service.BatchLogout(devices), x => Assert.True(x.Success));
+        await service.SearchDevicesAsync().WaitAsync(StandIn.Wait);
+        Assert.All(devices, x => Assert.Equal(DeviceStatus.Idle, x.Status));
+        Assert.All(new[] { first, second }, x => Assert.Null(x.State.Get("sys/token")));
     }
 
     [Fact]
@@ -92,14 +78,14 @@ public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
     [Fact]
     public async Task GroupWithDevice_SurvivesRestart_AndDeletingOfflineDevicesKeepsTheOnlineOne()
     {
-        var standIns = await StartTwoAsync();
+        await using StandInDevice online = await StartAsync(0), offline = await StartAsync(1);
         var first = NewService();
         await first.AddAppointIpDevices(new List<string> { "127.0.0.1", "127.0.0.2" }).WaitAsync(StandIn.Wait);
         first.AddDeviceGroupModel(first.DeviceTreeModel, "Hall", GroupType.MainGroup, _ => { });
         var group = (TreeGroupItemModel)first.DeviceTreeModel.Children.Single(x => x.IsGroup);
         first.MoveDeviceToGroup(first.QueryTreeDevice(x => x.SN == Sns[0]).Single(), group);
         await first.FlushPendingDevicePersistAsync(StandIn.Wait);
-        await standIns[1].DisposeAsync();
+        offline.State.IsRestarting = true;
 
         var restarted = NewService();
         await restarted.Init().WaitAsync(StandIn.Wait);
@@ -110,7 +96,6 @@ public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
 
         restarted.RemoveOfflineDevicesInGroup(restarted.DeviceTreeModel);
         Assert.Equal(Sns[0], restarted.QueryTreeDevice(_ => true).Single().SN);
-        await standIns[0].DisposeAsync();
         var again = NewService();
         await again.Init().WaitAsync(StandIn.Wait);
         Assert.Equal(Sns[0], again.QueryTreeDevice(_ => true).Single().SN);

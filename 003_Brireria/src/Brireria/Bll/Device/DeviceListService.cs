@@ -36,6 +36,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     private readonly ConcurrentDictionary<string, TreeDeviceItemModel> _deviceItems = new();
     private readonly ConcurrentDictionary<string, TreeGroupItemModel> _groupItems = new();
     private readonly ConcurrentDictionary<string, DeviceModel> _pendingPersist = new();
+    private readonly object _treeLock = new();
     private int _persistScheduled;
     private CancellationTokenSource _initCts = new();
 
@@ -71,7 +72,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     public Task Init()
     {
         var snapshot = LoadStartupSnapshot();
-        UiDispatcherProvider.Invoke(() =>
+        OnUiThread(() =>
         {
             foreach (var group in snapshot.Groups)
             {
@@ -237,7 +238,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
 
         bool loggedIn = device.AutoLogin && await LoginAsync(device, false, "DeviceListService").ConfigureAwait(false);
         device.Status = loggedIn ? DeviceStatus.Online : DeviceStatus.Idle;
-        UiDispatcherProvider.Invoke(() =>
+        OnUiThread(() =>
         {
             if (!_deviceItems.ContainsKey(device.Sn))
             {
@@ -296,7 +297,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
             GroupType = (int)group.GroupType,
             OrderIndex = group.OrderIndex,
         });
-        UiDispatcherProvider.Invoke(() => AddGroupItem(group));
+        OnUiThread(() => AddGroupItem(group));
         NLogHelper.LogInfo(LogModuleType.Device, $"新建分组 {name} 于 {parent.Name}");
         callback?.Invoke(DeviceTreeModel);
     }
@@ -315,7 +316,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     /// </summary>
     public void RemoveDeviceGroupModel(string id, Action<TreeGroupItemModel> callback)
     {
-        UiDispatcherProvider.Invoke(() =>
+        OnUiThread(() =>
         {
             if (!_groupItems.TryGetValue(id, out var group) || group == DeviceTreeModel)
             {
@@ -347,7 +348,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     /// </summary>
     public void MoveDeviceToGroup(TreeDeviceItemModel device, TreeGroupItemModel group)
     {
-        UiDispatcherProvider.Invoke(() => MoveDeviceItem(device, group));
+        OnUiThread(() => MoveDeviceItem(device, group));
         PersistLater(device.DeviceModel);
         RaiseTreeChanged();
     }
@@ -363,7 +364,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     public void RemoveDeviceModelBySn(TreeDeviceItemModel device)
     {
         string sn = device.SN;
-        UiDispatcherProvider.Invoke(() =>
+        OnUiThread(() =>
         {
             if (_deviceItems.TryRemove(sn, out var item))
             {
@@ -591,6 +592,17 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     }
 
     private void RaiseTreeChanged() => DeviceTreeChanged?.Invoke(DeviceTreeModel);
+
+    /// <summary>
+    /// 在 UI 线程上修改设备树（没有 UI 线程时就地执行，也一次只改一处）
+    /// </summary>
+    private void OnUiThread(Action action) => UiDispatcherProvider.Invoke(() =>
+    {
+        lock (_treeLock)
+        {
+            action();
+        }
+    });
 
     #endregion
 
