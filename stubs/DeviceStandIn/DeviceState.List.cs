@@ -1,6 +1,7 @@
 // Stand-in for an LED controller (a device): the requests of the device list. The discovery answer
 // is built from the settings and the state (alias, screen size, ports, address); the alias, the
-// password and the screen resolution are changed in the state; logout drops the login token.
+// password and the screen resolution are changed in the state; logout drops the login token. The
+// supported functions (sys/function) are read from the state.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 

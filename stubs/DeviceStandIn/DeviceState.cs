@@ -461,6 +461,7 @@ public sealed partial class DeviceState
         "password": "",
         "token": null,
         "aliasName": "Stand-in",
+        "function": { "configInfo": { "playManager": {}, "traffic": {}, "network": {}, "screenConfig": { "realScreenResolution": true }, "ugConfig": {}, "timeControl": {}, "videoSource": {} } },
         "version": { "systemVersion": "H5V1.0.3", "systemVersionName": "4.8.0", "terminalMainVersion": "2.1.0" }
       },
       "upgrade": {

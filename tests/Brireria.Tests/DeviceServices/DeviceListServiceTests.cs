@@ -37,7 +37,7 @@ public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
         await service.AddAppointIpDevices(found.Select(x => x.IpAddress).ToList()).WaitAsync(StandIn.Wait);
         var devices = service.QueryTreeDevice(_ => true).Select(x => x.DeviceModel).ToList();
         Assert.Equal(2, devices.Count);
-        Assert.All(devices, x => Assert.Equal(DeviceStatus.Online, x.Status));
+        Assert.All(devices, x => Assert.True(x.Status == DeviceStatus.Online && x.IsRealScreenResolutionSupport()));
         Assert.All(new[] { first, second }, x => Assert.NotNull(x.State.Get("sys/token")));
 
         Assert.All(service.BatchLogout(devices), x => Assert.True(x.Success));

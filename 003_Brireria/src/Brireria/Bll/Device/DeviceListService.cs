@@ -237,6 +237,13 @@ public class DeviceListService : NormalSingleton<DeviceListService>
         }
 
         bool loggedIn = device.AutoLogin && await LoginAsync(device, false, "DeviceListService").ConfigureAwait(false);
+        if (loggedIn)
+        {
+            // 登录后读取固件支持的功能
+            var functions = await new SysRepository(device).GetSupportedFunctionAsync().ConfigureAwait(false);
+            device.SFConfig = functions.IsSuccess ? functions.Data : device.SFConfig;
+        }
+
         device.Status = loggedIn ? DeviceStatus.Online : DeviceStatus.Idle;
         OnUiThread(() =>
         {
