@@ -1,3 +1,4 @@
+using System.Windows.Threading;
 using Brireria.Base.Threading;
 
 namespace Brireria.Base.Utils.Helper;
@@ -23,5 +24,13 @@ public static class UiDispatcherHelper
             }
         });
         return done.Task;
+    }
+
+    /// <summary>
+    /// 投递到 UI 线程，按 priority 排队
+    /// </summary>
+    public static void Post(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+    {
+        TaskAsyncHelper.ToUiDispatcher(action, true, priority);
     }
 }
