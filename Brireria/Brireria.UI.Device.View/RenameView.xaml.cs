@@ -16,4 +16,9 @@ public partial class RenameView : Window
         DataContext = viewModel;
         Loaded += (_, _) => viewModel.Loaded.Execute(null);
     }
+
+    /// <summary>
+    /// 确定按钮跟随 IsConfirm；命令本身不再询问 CanExecute
+    /// </summary>
+    private void OnConfirmClick(object sender, RoutedEventArgs e) => ((RenameViewModel)DataContext).OnConfirm(this);
 }

@@ -13,14 +13,27 @@ namespace Brireria.Tests.DeviceServices;
 
 /// <summary>
 /// The device tree (DeviceListService, part 005's service) against two stand-ins on 127.0.0.1 and
-/// 127.0.0.2. The tree's adapter sweep gets no adapters, so only loopback is ever asked.
+/// 127.0.0.2. The tree's adapter sweep gets no adapters, so only loopback is ever asked. Each test has
+/// its own database and writes its services' pending devices before it goes.
 /// </summary>
 [Collection(DataFolderCollection.Name)]
-public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
+public sealed class DeviceListServiceTests : IDisposable
 {
     private static readonly string[] Sns = { "STANDIN00000001", "STANDIN00000002" };
+    private readonly TempDataFolder _folder = new();
+    private readonly List<DeviceListService> _services = new();
 
-    private static DeviceListService NewService() => new(() => Array.Empty<NetworkInterface>());
+    private DeviceListService NewService()
+    {
+        _services.Add(new DeviceListService(() => Array.Empty<NetworkInterface>()));
+        return _services[^1];
+    }
+
+    public void Dispose()
+    {
+        Task.WaitAll(_services.Select(x => x.FlushPendingDevicePersistAsync(StandIn.Wait)).ToArray());
+        _folder.Dispose();
+    }
 
     private static Task<StandInDevice> StartAsync(int index) => StandInDevice.StartAsync(new StandInSettings { Address = "127.0.0." + (index + 1), Sn = Sns[index] });
 
@@ -99,5 +112,28 @@ public sealed class DeviceListServiceTests : IClassFixture<TempDataFolder>
         var again = NewService();
         await again.Init().WaitAsync(StandIn.Wait);
         Assert.Equal(Sns[0], again.QueryTreeDevice(_ => true).Single().SN);
+    }
+
+    [Fact]
+    public async Task Group_RenamedAndSubGroupDissolved_KeepsItsDevicesAfterRestart()
+    {
+        await using var standIn = await StartAsync(0);
+        var service = NewService();
+        await service.AddAppointIpDevices(new List<string> { "127.0.0.1" }).WaitAsync(StandIn.Wait);
+        service.AddDeviceGroupModel(service.DeviceTreeModel, "Hall", GroupType.MainGroup, _ => { });
+        var hall = (TreeGroupItemModel)service.DeviceTreeModel.Children[0];
+        service.AddDeviceGroupModel(hall, "Stage", GroupType.SubGroup, _ => { });
+        var stage = (TreeGroupItemModel)hall.Children[0];
+        service.MoveDeviceToGroup(service.QueryTreeDevice(_ => true).Single(), stage);
+
+        service.RenameDeviceGroup(hall, "Lobby");
+        service.RemoveDeviceGroupModel(stage.Id, _ => { });
+        await service.FlushPendingDevicePersistAsync(StandIn.Wait);
+
+        var restarted = NewService();
+        await restarted.Init().WaitAsync(StandIn.Wait);
+        var lobby = Assert.Single(restarted.DeviceTreeModel.Children, x => x.IsGroup);
+        Assert.Equal("Lobby", lobby.Name);
+        Assert.Equal(Sns[0], Assert.Single(lobby.Children).SN);
     }
 }

@@ -656,6 +656,11 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     private void PersistPending()
     {
         Interlocked.Exchange(ref _persistScheduled, 0);
+        if (_pendingPersist.IsEmpty)
+        {
+            return;
+        }
+
         var db = new DataAccessBase<DeviceEntity>();
         foreach (var sn in _pendingPersist.Keys)
         {
