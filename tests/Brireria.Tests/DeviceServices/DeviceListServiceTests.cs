@@ -136,4 +136,22 @@ public sealed class DeviceListServiceTests : IDisposable
         Assert.Equal("Lobby", lobby.Name);
         Assert.Equal(Sns[0], Assert.Single(lobby.Children).SN);
     }
+
+    /// <summary>A device with a password the PC doesn't know: batch login, then batch password and rename.</summary>
+    [Fact]
+    public async Task BatchLogin_ThenBatchPasswordAndRename_ActOnTheDevice()
+    {
+        await using var standIn = await StartAsync(0);
+        standIn.State.Set("sys/password", "old");
+        var service = NewService();
+        await service.AddAppointIpDevices(new List<string> { "127.0.0.1" }).WaitAsync(StandIn.Wait);
+        var devices = service.QueryTreeDevice(_ => true).Select(x => x.DeviceModel).ToList();
+        Assert.Equal(DeviceStatus.Idle, devices[0].Status);
+
+        Assert.True(service.BatchLogin(devices, "old").Single().Success);
+        Assert.True(service.BatchChangePassword(devices, "old", "new").Single().Success);
+        Assert.True(service.BatchRename(new() { (devices[0], "Hall") }).Single().Success);
+
+        Assert.Equal((DeviceStatus.Online, "new", "new", "Hall"), (devices[0].Status, devices[0].Password, (string)standIn.State.Get("sys/password"), (string)standIn.State.Get("sys/aliasName")));
+    }
 }
