@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using brireria.Core.Device.Control.Sys;
 using brireria.Core.Device.Discovery;
 using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
@@ -431,7 +432,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
         _ = RenameAsync(device, aliasName).ContinueWith(x => UiDispatcherProvider.Post(() => callback?.Invoke(x.Result)), TaskScheduler.Default);
     }
 
-    private async Task<brireria.Core.Device.Model.Protocol.ResultData<object>> RenameAsync(DeviceModel device, string aliasName)
+    private async Task<ResultData<object>> RenameAsync(DeviceModel device, string aliasName)
     {
         var result = await new SysRepository(device).SetAliasAsync(aliasName).ConfigureAwait(false);
         NLogHelper.LogInfo(LogModuleType.Device, $"{device.Sn} 重命名为 {aliasName}：{result.IsSuccess} code={result.Code}");
