@@ -1,4 +1,6 @@
 using System.Windows;
+using Base.MessageCenter;
+using Brireria.Bll.Model.Device;
 using Brireria.Base.FrameRouter.Navigation;
 using Brireria.Base.FrameRouter.Views;
 using Config;
@@ -19,6 +21,7 @@ public partial class MainWindow : Window
     };
 
     private readonly NavigationRouter _router;
+    private bool _republishTreeSelection;
 
     public MainWindow()
     {
@@ -31,6 +34,16 @@ public partial class MainWindow : Window
         }
         _router.SetHomeRoute(HomeRoute);
         Closed += (_, _) => _router.Dispose();
+        // 模块页面可能在设备树发布选中之后才创建：导航完成后把树当前的选中再发一次
+        MainFrame.Navigated += (_, _) =>
+        {
+            if (!_republishTreeSelection || (DeviceTreeHost.Content as FrameworkElement)?.DataContext is not Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel tree)
+                return;
+            _republishTreeSelection = false;
+            MessageCenter.Instance.Publish(this, tree.SelectedDevices.Count >= 2
+                ? new MessageEventArgs("SelectDeviceTreeItem", tree.SelectedDevices.ToList())
+                : new MessageEventArgs("SelectDeviceTreeItem", new List<TreeItemModel> { tree.SelectedTreeItemModel }));
+        };
     }
 
     /// <summary>
@@ -39,8 +52,9 @@ public partial class MainWindow : Window
     private void OnModuleClick(object sender, RoutedEventArgs e)
     {
         var module = (AppWorkModel)((FrameworkElement)sender).Tag;
+        var deviceTree = (DeviceTreeHost.Content as FrameworkElement)?.DataContext as Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel;
         // 设备树在进入设备模式时加载，离开设备模式前落盘
-        if (DeviceTreeHost.Content is FrameworkElement { DataContext: Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel deviceTree })
+        if (deviceTree != null)
         {
             if (module == AppWorkModel.Device)
                 deviceTree.LoadForWorkModelSwitch();
@@ -49,5 +63,6 @@ public partial class MainWindow : Window
         }
         CommonAppConfig.AppCurrentWorkModel = module;
         _router.SetHomeRoute(ModulePages.ContainsKey(module) ? module : HomeRoute, true);
+        _republishTreeSelection = deviceTree != null;
     }
 }
