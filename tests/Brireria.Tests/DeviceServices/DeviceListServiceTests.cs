@@ -125,6 +125,7 @@ public sealed class DeviceListServiceTests : IDisposable
         service.AddDeviceGroupModel(hall, "Stage", GroupType.SubGroup, _ => { });
         var stage = (TreeGroupItemModel)hall.Children[0];
         service.MoveDeviceToGroup(service.QueryTreeDevice(_ => true).Single(), stage);
+        await service.FlushPendingDevicePersistAsync(StandIn.Wait);
 
         service.RenameDeviceGroup(hall, "Lobby");
         service.RemoveDeviceGroupModel(stage.Id, _ => { });

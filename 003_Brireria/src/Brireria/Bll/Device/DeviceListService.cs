@@ -335,6 +335,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
             foreach (var device in Descendants(group).OfType<TreeDeviceItemModel>().ToList())
             {
                 MoveDeviceItem(device, parent);
+                PersistLater(device.DeviceModel);
             }
 
             var groupDb = new DataAccessBase<DeviceGroupEntity>();
