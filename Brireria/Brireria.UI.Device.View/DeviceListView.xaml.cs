@@ -88,6 +88,7 @@ public partial class DeviceListView : UserControl
         else if (e.Key == Key.Escape)
         {
             ViewModel.SetEditingMode((TreeGroupItemModel)((TextBox)sender).DataContext, false);
+            e.Handled = true;
         }
     }
 
