@@ -16,4 +16,9 @@ public enum MessageTopic
     gps_message,
     gps = gps_message,
     NetWorkGPS_Topic = gps_message,
+
+    /// <summary>
+    /// 播放状态变化（WSPlayEvent），发给消息中心的 DEVICE_PLAY_STATUS_CHANGED
+    /// </summary>
+    play_status,
 }

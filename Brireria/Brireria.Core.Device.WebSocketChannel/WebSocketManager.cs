@@ -2,8 +2,11 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.WebSockets;
 using brireria.Core.Device.Model.Device;
+using Base.MessageCenter;
 using Brireria.Base.Log;
+using Brireria.Base.Threading;
 using Brireria.Core.Device.WebSocketChannel.Model;
+using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Newtonsoft.Json.Linq;
 
 namespace Brireria.Core.Device.WebSocketChannel;
@@ -136,10 +139,10 @@ public class WebSocketManager
     /// </summary>
     private void Dispatch(string sn, byte[] data)
     {
-        string topicName;
+        JObject json;
         try
         {
-            topicName = JObject.Parse(System.Text.Encoding.UTF8.GetString(data)).Value<string>("topic");
+            json = JObject.Parse(System.Text.Encoding.UTF8.GetString(data));
         }
         catch (Exception e)
         {
@@ -147,9 +150,15 @@ public class WebSocketManager
             return;
         }
 
-        if (!Enum.TryParse(topicName, out MessageTopic topic))
+        if (!Enum.TryParse(json.Value<string>("topic"), out MessageTopic topic))
         {
             return;
+        }
+
+        if (topic == MessageTopic.play_status && json["data"]?.ToObject<WSPlayEvent>() is { } playEvent)
+        {
+            playEvent.Sn = sn;
+            UiDispatcherProvider.Post(() => MessageCenter.Instance.Publish(this, new MessageEventArgs("DEVICE_PLAY_STATUS_CHANGED", playEvent)));
         }
 
         List<TopicHandler> handlers;

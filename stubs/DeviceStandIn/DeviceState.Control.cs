@@ -23,6 +23,11 @@ public sealed partial class DeviceState
         _actions["log/alarm/get"] = (_, query) => ListLog("log/alarm", query);
     }
 
+    private JsonObject _playEvent;
+
+    /// <summary>Raised after a play, pause or resume, with the play_status push (playType 1 playing, 4 paused).</summary>
+    public event Action<JsonNode> PlayChanged;
+
     private Reply Play(JsonNode body, int? from, int to)
     {
         string identifier = (string)body?["identifier"];
@@ -49,6 +54,7 @@ public sealed partial class DeviceState
         }
 
         program["statusCode"] = to;
+        _playEvent = new JsonObject { ["id"] = (string)program["id"], ["identifier"] = identifier, ["name"] = (string)program["name"], ["type"] = (int)program["source"], ["playType"] = to == 1 ? 1 : 4 };
         return Reply.Ok(null);
     }
 

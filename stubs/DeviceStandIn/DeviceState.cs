@@ -116,6 +116,11 @@ public sealed partial class DeviceState
             NetworkChanged?.Invoke();
         }
 
+        if (reply.Code == 0 && path.StartsWith("play/"))
+        {
+            PlayChanged?.Invoke(_playEvent);
+        }
+
         if (reply.Code == 0 && path.StartsWith("traffic/log/"))
         {
             LogChanged?.Invoke();

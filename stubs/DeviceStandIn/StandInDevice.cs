@@ -33,6 +33,7 @@ public sealed class StandInDevice : IAsyncDisposable
         State = new DeviceState(settings);
         _app = app;
         State.NetworkChanged += () => _ = PushAsync("device_net", State.Get("network/netstate"));
+        State.PlayChanged += e => _ = PushAsync("play_status", e);
         State.LogChanged += () => _ = Task.Run(UpdateLogConnectionAsync);
         State.UpgradeStarted += (statePath, command) => _ = Task.Run(() => RunUpgradeAsync(statePath, command));
     }

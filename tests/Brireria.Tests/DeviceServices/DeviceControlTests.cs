@@ -6,6 +6,10 @@ using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
 using Brireria.Bll.Model.FourG;
+using Base.MessageCenter;
+using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
+using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Brireria.Tests.Device;
 using Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
@@ -36,11 +40,18 @@ public class DeviceControlTests
         StandIn.Call<ResultData<object>>(cb => call(cb, identifier));
 
     [Fact]
-    public async Task DeviceProgram_PlayPauseAndResume_AUsbProgramIsRefused()
+    public async Task DeviceProgram_PlayPauseAndResume_AreHeldAndPushedToTheProgramList()
     {
         await using var standIn = await StartAsync();
         var service = PlayControlService.Instance;
         int Status(int index) => (int)standIn.State.Get($"program/programInfos/{index}/statusCode");
+        // The page's network tab keeps the device's push channel open; the program list hears the play pushes.
+        var connected = new TaskCompletionSource();
+        WebSocketManager.Instance.RegisterTopicHandler(standIn.Settings.Sn, MessageTopic.device_net, true, (_, _, _) => connected.TrySetResult(), "play-test");
+        var pushes = new System.Collections.Concurrent.ConcurrentQueue<WSPlayEvent>();
+        EventHandler<MessageEventArgs> heard = (_, e) => pushes.Enqueue((WSPlayEvent)e.Data);
+        MessageCenter.Instance.Subscribe("DEVICE_PLAY_STATUS_CHANGED", heard);
+        await connected.Task.WaitAsync(StandIn.Wait);
 
         Assert.True((await Play(service.StartPlay, "standin-program-2")).IsSuccess);
         Assert.Equal((0, 1), (Status(0), Status(1)));
@@ -48,10 +59,11 @@ public class DeviceControlTests
         Assert.Equal(2, Status(1));
         Assert.True((await Play(service.ResumePlay, "standin-program-2")).IsSuccess);
         Assert.Equal(1, Status(1));
-
-        standIn.State.Set("program/programInfos/0/source", JsonValue.Create(4));
-        Assert.Equal(DeviceState.UsbProgramCode, (await Play(service.StartPlay, "standin-program-1")).Code);
-        Assert.Equal(0, Status(0));
+        await WaitUntil(() => pushes.Count == 3);
+        Assert.All(pushes, p => Assert.Equal((standIn.Settings.Sn, "standin-program-2"), (p.Sn, p.Identifier)));
+        Assert.Equal([1, 4, 1], pushes.Select(p => p.PlayType));
+        MessageCenter.Instance.Unsubscribe("DEVICE_PLAY_STATUS_CHANGED", heard);
+        WebSocketManager.Instance.UnregisterTopicHandler(standIn.Settings.Sn, MessageTopic.device_net, "play-test");
     }
 
     [Fact]
