@@ -111,8 +111,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 
                     break;
                 case 1:
-                    // Disconnect is keyed by network name, while Forget below is keyed by the
-                    // device Id.
+                    // Disconnect and Forget below are keyed by network name.
                     NLogHelper.LogDebug($"断开WIFI【{WifiConfigInfo.Name}】开始");
                     NetWorkService.Instance.Disconnect(WifiConfigInfo.Name, result =>
                     {
