@@ -102,6 +102,11 @@ public class APNs
 public class ApnInfo
 {
     /// <summary>
+    /// APN 名称（4G 页签的 APN 下拉框显示它）
+    /// </summary>
+    public string Name { get; set; }
+
+    /// <summary>
     /// 是否为当前使用的 APN
     /// </summary>
     public bool IsUsed { get; set; }
