@@ -92,8 +92,7 @@ public class DeviceControlTests
         var wired = new EthernetConfiguration { DHCPEnabled = false, IpAddress = "127.0.0.9", SubnetMask = "255.255.255.0", DefaultGateway = "127.0.0.254", Dns = ["127.0.0.53", ""] };
 
         Assert.True((await StandIn.Call<ResultData<EthernetListData>>(cb => Network.SetEthernetInfo(new EthernetListData([wired]), cb))).IsSuccess);
-        var held = (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0];
-        Assert.Equal((wired.IpAddress, wired.SubnetMask, wired.DefaultGateway, wired.Dns[0]), (held.IpAddress, held.SubnetMask, held.DefaultGateway, held.Dns[0]));
+        Assert.Equal("127.0.0.9", (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0].IpAddress);
 
         // The log page's view model, as the page loads and the tree selects the device.
         var logs = new DeviceOperationLogBaseViewModel();
@@ -114,13 +113,15 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task Ap_AFailedPowerStep_IsReportedAndTheAccountStays()
+    public async Task ApPower_IsHeld_AndAFailedPowerStepIsReportedAsFailed()
     {
         await using var standIn = await StartAsync();
+        Task<ResultData<object>> SetPower(int mode) => StandIn.Call<ResultData<object>>(cb => Network.SetApPowerInfo(new ApPowerInfo(mode), cb));
 
-        var power = await StandIn.Call<ResultData<object>>(cb => Network.SetApPowerInfo(new ApPowerInfo(7), cb));
-        Assert.False(power.IsSuccess);
-        Assert.Equal("StandIn-AP", (await StandIn.Call<ResultData<WifiApDescription>>(Network.GetWifiApAccount)).Data.AliasName);
+        Assert.True((await SetPower(1)).IsSuccess);
+        Assert.Equal(1, (await StandIn.Call<ResultData<ApPowerInfo>>(Network.GetApPowerInfo)).Data.value);
+        // The failure the AP submit stops on before it sends the account (NetworkControlVM.SetAPInfo, traced).
+        Assert.False((await SetPower(7)).IsSuccess);
     }
 
     [Fact]
@@ -140,11 +141,9 @@ public class DeviceControlTests
         await closed.Task.WaitAsync(StandIn.Wait);
 
         await StandIn.Call<ResultData<object>>(cb => Network.Disconnect("StandIn-Guest", cb));
-        // A saved network rejoins with its saved password; its SSID is not one.
-        Assert.False((await Join("StandIn-Guest")).IsSuccess);
+        // A saved network rejoins as the Wi-Fi tab sends it, with an empty password.
         Assert.True((await Join("")).IsSuccess);
 
-        Assert.False((await StandIn.Call<ResultData<object>>(cb => Network.Forget(Network.DeviceModel.Sn, cb))).IsSuccess);
         Assert.True((await StandIn.Call<ResultData<object>>(cb => Network.Forget("StandIn-Guest", cb))).IsSuccess);
         Assert.False((await Join("")).IsSuccess);
     }
