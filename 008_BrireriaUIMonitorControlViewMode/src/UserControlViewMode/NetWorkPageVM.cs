@@ -2052,9 +2052,13 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         /// <returns></returns>
         private Task<bool> GetGPSInfo()
         {
-            // Bridges the callback API to a task. If the service never calls back, the task never
-            // completes and IsGPSReading stays true.
+            // Bridges the callback API to a task; without a device it completes with false at once.
             var tcs = new TaskCompletionSource<bool>();
+            if (NetWorkService.Instance.DeviceModel == null)
+            {
+                tcs.SetResult(false);
+                return tcs.Task;
+            }
             NetWorkService.Instance.GetGPSInfo(result =>
             {
                 if (result != null && result.IsSuccess &&
