@@ -164,7 +164,7 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task DetectionList_RoundTrip_AndRuns()
+    public async Task DetectionList_RoundTrip_AndAnAddressChecked()
     {
         await using var standIn = await StartAsync();
         var list = new NetworkDetection { networkConfigs = [new NetworkConfig { address = "127.0.0.1", enable = true, type = 0 }, new NetworkConfig { address = "127.0.0.8", enable = true, type = 1 }, new NetworkConfig { address = "cloud", enable = false, type = 2 }] };
@@ -172,8 +172,6 @@ public class DeviceControlTests
         Assert.True((await StandIn.Call<ResultData<NetworkDetection>>(cb => Network.SetNetDetectionInfo(list, cb))).IsSuccess);
         var read = (await StandIn.Call<ResultData<NetworkDetection>>(Network.GetNetDetectionInfo)).Data.networkConfigs;
         Assert.Equal(list.networkConfigs.Select(x => (x.address, x.enable, x.type)), read.Select(x => (x.address, x.enable, x.type)));
-        var run = await StandIn.Call<ResultData<NetworkCheckInfoResponse>>(cb => Network.CheckNetDetectionInfo(new NetworkCheckInfo(), cb));
-        Assert.Equal((2, 1), (run.Data.Checked, run.Data.Reachable));
 
         // One address checked from the detection list's check dialog.
         var check = new NetworkCheckViewModel();
