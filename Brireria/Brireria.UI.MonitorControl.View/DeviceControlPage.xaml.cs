@@ -22,8 +22,8 @@ public partial class DeviceControlPage : RouterPage
     public DeviceControlPage()
     {
         InitializeComponent();
-        // 日志页随本页创建，它的视图模型与其他页签同时开始跟随设备树
-        Loaded += (_, _) =>
+        // 日志页随本页的视图模型创建（早于导航完成后重发的设备树选中），它的视图模型与其他页签同时开始跟随设备树
+        DataContextChanged += (_, _) =>
         {
             if (_logRouter == null)
             {
