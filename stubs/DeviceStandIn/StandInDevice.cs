@@ -1,6 +1,7 @@
 // Stand-in for an LED controller (a device), not the device's software. It listens on the loopback
 // address and ports of its settings: HTTPS (self-signed certificate made at start) for the JSON requests
-// under /terminal/core/v1/, and a plain WebSocket for pushes. Its state lives in memory (DeviceState).
+// under /terminal/core/v1/, and a plain WebSocket for pushes (network state, GPS, play state). Its state
+// lives in memory (DeviceState).
 // When asked, it connects back to the PC's live-log server (loopback only) and sends its log lines,
 // and it runs an upgrade in timed steps: download (OTA), install, restart, back with the new version.
 using System.Net;
