@@ -135,7 +135,7 @@ public class WebSocketManager
     }
 
     /// <summary>
-    /// 按报文的 topic 分发；处理者收到的主题名取枚举值的名称
+    /// 按报文的 topic 分发；处理者收到的主题名取枚举值的名称。播放状态（play_status）另发到消息中心
     /// </summary>
     private void Dispatch(string sn, byte[] data)
     {
