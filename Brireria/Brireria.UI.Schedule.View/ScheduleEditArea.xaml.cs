@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Schedule.View.Component;
 using Brireria.UI.Schedule.ViewModel;
@@ -110,7 +111,8 @@ public partial class ScheduleEditArea : UserControl, IDropTarget
     private static bool IsProgram(IDropInfo dropInfo) => dropInfo.DragInfo?.SourceItem is PlayListData;
 
     /// <summary>
-    /// 节目拖到日表头走 DragOverHeader；节目条在周历上拖动走编辑区自己的预览
+    /// 节目拖到日表头走 DragOverHeader，拖到节目条上走 DragOverConstriant，拖到周历格子上走 DragOverBorder；
+    /// 节目条在周历上拖动走编辑区自己的预览
     /// </summary>
     public void DragOver(IDropInfo dropInfo)
     {
@@ -126,10 +128,48 @@ public partial class ScheduleEditArea : UserControl, IDropTarget
         }
         if (IsProgram(dropInfo))
         {
-            dropInfo.Effects = DragDropEffects.None;
+            var target = TargetUnder(dropInfo);
+            if (target is ScheduleConstriant)
+                ViewModel.DragOverConstriant(new TargetDropInfo(dropInfo, target));
+            else if (target != null)
+                ViewModel.DragOverBorder(new TargetDropInfo(dropInfo, target));
+            else
+                dropInfo.Effects = DragDropEffects.None;
             return;
         }
         ViewModel.DragOver(dropInfo);
+    }
+
+    private readonly Border _cell = new();
+
+    /// <summary>
+    /// 指针下的节目条；否则是记着所在分钟行与日列的格子（编辑区按 Grid 行列读目标）；时间列上为 null
+    /// </summary>
+    private UIElement TargetUnder(IDropInfo dropInfo)
+    {
+        for (var hit = EditGrid.InputHitTest(dropInfo.DropPosition) as DependencyObject; hit != null && hit != EditGrid; hit = VisualTreeHelper.GetParent(hit))
+        {
+            if (hit is ScheduleConstriant constriant)
+                return constriant;
+        }
+        var pos = dropInfo.DropPosition;
+        if (pos.X < TimeColumnWidth || ViewModel.GridColumnWidth <= 0)
+            return null;
+        Grid.SetColumn(_cell, Math.Min(7, 1 + (int)((pos.X - TimeColumnWidth) / ViewModel.GridColumnWidth)));
+        Grid.SetRow(_cell, Math.Clamp((int)(pos.Y * ViewModel.SmallestUnit / ViewModel.GridRowHeight), 0, 1439));
+        return _cell;
+    }
+
+    /// <summary>
+    /// 同一次拖放，目标换成 target
+    /// </summary>
+    private sealed class TargetDropInfo(IDropInfo inner, UIElement target) : IDropInfo
+    {
+        public DragInfo DragInfo => inner.DragInfo;
+        public object Data => inner.Data;
+        public Point DropPosition => inner.DropPosition;
+        public UIElement VisualTarget => target;
+        public DragDropEffects Effects { get => inner.Effects; set => inner.Effects = value; }
     }
 
     public void DragLeave(IDropInfo dropInfo)
@@ -139,10 +179,22 @@ public partial class ScheduleEditArea : UserControl, IDropTarget
 
     public void Drop(IDropInfo dropInfo)
     {
-        if (dropInfo.VisualTarget != EditGrid)
+        if (dropInfo.VisualTarget != EditGrid || IsProgram(dropInfo))
         {
             if (IsProgram(dropInfo))
             {
+                // 落在周历上的节目同落在该天的日表头：日表头的 Grid.Row 是第几天
+                if (dropInfo.VisualTarget == EditGrid)
+                {
+                    var target = TargetUnder(dropInfo);
+                    if (target == null)
+                    {
+                        ViewModel.DragLeave(dropInfo);
+                        return;
+                    }
+                    Grid.SetRow(_cell, Grid.GetColumn(target));
+                    dropInfo = new TargetDropInfo(dropInfo, _cell);
+                }
                 // 落下时再判一次该天能否放（过去的日子不行）
                 ViewModel.DragOverHeader(dropInfo);
                 if (dropInfo.Effects != DragDropEffects.None)
