@@ -553,8 +553,88 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private List<string> AnalysisCron(Schedule2Playlist sp, List<DateTime> weekdays)
         {
-            // The rule (with the day-of-month step, AnalysisMonth) is in RepeatModeExpand.
-            return RepeatModeExpand.AnalysisCron(sp, weekdays);
+            // Reads a seven-field, space-separated expression. Fields 3, 4 and 5 are day of month,
+            // month and day of week. It returns the weekday numbers (1 = Sunday) on which the
+            // entry shows in the displayed week. An empty expression yields an empty list. A wrong
+            // field count, or a one-off entry outside the week, yields null. Callers skip both.
+            var cron = sp.ConstraintCron;
+            if (string.IsNullOrEmpty(cron))
+            {
+                return new List<string> { };
+            }
+
+            string[] parts = cron.Split(' ');
+            if (parts.Length != 7)
+            {
+                return null;
+            }
+
+            string dayOfMonth = parts[3];
+
+            string month = parts[4];
+
+            string dayOfWeek = parts[5];
+
+            #region 月
+            if (dayOfMonth == "*" && month == "*" && dayOfWeek == "*")
+            {
+                return new List<string>(){"1", "2", "3", "4", "5", "6", "7"};
+            }
+            #endregion
+
+            #region 周
+            // A day-of-week list is used only when the month is "*". Its values, ranges ("2-6")
+            // and day names ("MON,WED") become the weekday numbers "1" to "7".
+            if (dayOfMonth == "*" || dayOfMonth == "?")
+            {
+                if (month == "*" && dayOfWeek != "*")
+                {
+                    return RepeatModeExpand.ExpandField(dayOfWeek, true).Select(x => x.ToString()).ToList();
+                }
+            }
+            #endregion
+
+            #region 日
+            // Day-of-month lists apply only when the month is "*" and the day of week is "*" or
+            // "?".
+            if(dayOfMonth != "*")
+            {
+                if (month == "*")
+                {
+                    if (dayOfWeek == "*" || dayOfWeek == "?")
+                    {
+                        return AnalysisMonth(dayOfMonth);
+                    }
+                }
+            }
+            #endregion
+
+            // 不重复排期，需要识别当前周固定日期
+            var current = ConvertDateTime(sp.ConstraintStartTime);
+            // Anything else, including a concrete month, is treated as a one-off. It shows on the
+            // start date's weekday only when that date lies between WeekDays[0] and WeekDays[6].
+            if (current.Date >= weekdays[0].Date && current.Date <= weekdays[6].Date)
+            {
+                return new List<string>() { ((int)ConvertDateTime(sp.ConstraintStartTime).DayOfWeek + 1).ToString()};
+            }
+
+            // 当前周无排期
+            return null;
+        }
+
+        /// <summary>
+        /// 1-28 日期可用
+        /// </summary>
+        /// <param name="dayOfMonth"></param>
+        /// <returns></returns>
+        private List<string> AnalysisMonth(string dayOfMonth)
+        {
+            // Maps day-of-month numbers to weekday numbers for the displayed week: if the 15th is
+            // a Wednesday, "15" becomes "4", and so does "05" for the 5th. Days not in this week
+            // are dropped.
+            var dates = RepeatModeExpand.ExpandField(dayOfMonth, false).ToList();
+
+            return WeekDays.Where(weekDay => dates.Contains(weekDay.Day)).Select(weekDay => ((int)weekDay.DayOfWeek + 1).ToString()).ToList();
         }
 
         // 实际的添加UserControl的方法

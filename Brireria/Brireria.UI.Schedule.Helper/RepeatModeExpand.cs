@@ -5,7 +5,7 @@ using Brireria.UI.Schedule.Models;
 namespace Brireria.UI.Schedule.Helper;
 
 /// <summary>
-/// 节目约束的时间与 cron 重复规则：读出重复方式，算出约束在显示的一周里落在哪几天
+/// 节目约束的时间与 cron 重复规则：读出重复方式，展开 cron 的日、周字段
 /// </summary>
 public static class RepeatModeExpand
 {
@@ -25,96 +25,10 @@ public static class RepeatModeExpand
         return DateTime.ParseExact(dateTimeOffsetString, "yyyy-MM-dd'T'HH:mm:ss'Z'zzz", CultureInfo.InvariantCulture, styles).ToLocalTime();
     }
 
-    public static List<string> AnalysisCron(Schedule2Playlist sp, List<DateTime> weekdays)
-    {
-        // Reads a seven-field, space-separated expression. Fields 3, 4 and 5 are day of month,
-        // month and day of week. It returns the weekday numbers (1 = Sunday) on which the
-        // entry shows in the displayed week. An empty expression yields an empty list. A wrong
-        // field count, or a one-off entry outside the week, yields null. Callers skip both.
-        var cron = sp.ConstraintCron;
-        if (string.IsNullOrEmpty(cron))
-        {
-            return new List<string> { };
-        }
-
-        string[] parts = cron.Split(' ');
-        if (parts.Length != 7)
-        {
-            return null;
-        }
-
-        string dayOfMonth = parts[3];
-
-        string month = parts[4];
-
-        string dayOfWeek = parts[5];
-
-        #region 月
-        if (dayOfMonth == "*" && month == "*" && dayOfWeek == "*")
-        {
-            return new List<string>(){"1", "2", "3", "4", "5", "6", "7"};
-        }
-        #endregion
-
-        #region 周
-        // A day-of-week list is used only when the month is "*". Its values, ranges ("2-6")
-        // and day names ("MON,WED") become the weekday numbers "1" to "7".
-        if (dayOfMonth == "*" || dayOfMonth == "?")
-        {
-            if (month == "*" && dayOfWeek != "*")
-            {
-                return ExpandField(dayOfWeek, true).Select(x => x.ToString()).ToList();
-            }
-        }
-        #endregion
-
-        #region 日
-        // Day-of-month lists apply only when the month is "*" and the day of week is "*" or
-        // "?".
-        if(dayOfMonth != "*")
-        {
-            if (month == "*")
-            {
-                if (dayOfWeek == "*" || dayOfWeek == "?")
-                {
-                    return AnalysisMonth(dayOfMonth, weekdays);
-                }
-            }
-        }
-        #endregion
-
-        // 不重复排期，需要识别当前周固定日期
-        var current = ConvertDateTime(sp.ConstraintStartTime);
-        // Anything else, including a concrete month, is treated as a one-off. It shows on the
-        // start date's weekday only when that date lies between WeekDays[0] and WeekDays[6].
-        if (current.Date >= weekdays[0].Date && current.Date <= weekdays[6].Date)
-        {
-            return new List<string>() { ((int)ConvertDateTime(sp.ConstraintStartTime).DayOfWeek + 1).ToString()};
-        }
-
-        // 当前周无排期
-        return null;
-    }
-
-    /// <summary>
-    /// 1-28 日期可用
-    /// </summary>
-    /// <param name="dayOfMonth"></param>
-    /// <returns></returns>
-    private static List<string> AnalysisMonth(string dayOfMonth, List<DateTime> weekDays)
-    {
-        // Maps day-of-month numbers to weekday numbers for the displayed week: if the 15th is
-        // a Wednesday, "15" becomes "4", and so does "05" for the 5th. Days not in this week
-        // are dropped.
-        var dates = ExpandField(dayOfMonth, false).ToList();
-
-        return weekDays.Where(weekDay => dates.Contains(weekDay.Day)).Select(weekDay => ((int)weekDay.DayOfWeek + 1).ToString()).ToList();
-    }
-
     /// <summary>
     /// 逗号分隔的值与 a-b 区间展开为数字；weekDayNames 时也认 SUN…SAT（1…7）
     /// </summary>
-    private static IEnumerable<int> ExpandField(string field, bool weekDayNames)
+    public static IEnumerable<int> ExpandField(string field, bool weekDayNames)
     {
         foreach (var token in field.Split(','))
         {

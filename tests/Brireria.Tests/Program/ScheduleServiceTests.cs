@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BLL.Program;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Helper;
@@ -6,6 +8,7 @@ using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Entity;
 using Brireria.UI.Schedule.Helper;
+using Brireria.UI.Schedule.ViewModel;
 using Config;
 using Xunit;
 
@@ -119,8 +122,18 @@ public class ScheduleServiceTests
     /// </summary>
     private static readonly List<DateTime> Week = Enumerable.Range(0, 7).Select(i => new DateTime(2025, 6, 1).AddDays(i)).ToList();
 
-    private static string Days(string cron, string start) =>
-        string.Join(",", RepeatModeExpand.AnalysisCron(new Schedule2Playlist { ConstraintCron = cron, ConstraintStartTime = start }, Week) ?? ["none"]);
+    /// <summary>
+    /// The editor's own week-layout rule (AnalysisCron). Its constructor builds WPF borders, so the
+    /// view model is taken uninitialized, with the displayed week set.
+    /// </summary>
+    private static string Days(string cron, string start)
+    {
+        var editor = (ScheduleEditAreaViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ScheduleEditAreaViewModel));
+        editor.WeekDays = Week;
+        var days = (List<string>)typeof(ScheduleEditAreaViewModel).GetMethod("AnalysisCron", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(editor, [new Schedule2Playlist { ConstraintCron = cron, ConstraintStartTime = start }, Week]);
+        return string.Join(",", days ?? ["none"]);
+    }
 
     [Fact]
     public void WeekLayout_FromCronRepeats_TakesRangesDayNamesAndZeroPaddedDays()
