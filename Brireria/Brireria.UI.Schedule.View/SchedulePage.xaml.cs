@@ -13,6 +13,12 @@ public partial class SchedulePage : RouterPage
     {
         InitializeComponent();
         ScheduleList.ViewModel.LoadEditPageAction = EditArea.LoadSchedule;
+        // 周历里打开的排期随列表改名，否则周历下次保存大小时写回旧名
+        ScheduleList.ViewModel.RenameScheduleNameAction = (uuid, name) =>
+        {
+            if (EditArea.ViewModel.Schedule?.Uuid == uuid)
+                EditArea.ViewModel.Schedule.Name = name;
+        };
     }
 
     public override void OnPageShow()
