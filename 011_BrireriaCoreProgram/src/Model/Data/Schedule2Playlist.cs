@@ -29,9 +29,23 @@ namespace Brireria.Core.Program.Model.Data
         /// <summary>
         /// 起止时间，协议格式 yyyy-MM-ddTHH:mm:ssZ+08:00
         /// </summary>
-        public string ConstraintStartTime { get; set; }
+        public string ConstraintStartTime { get => _constraintStartTime; set { _constraintStartTime = value; OnTimeChanged(); } }
 
-        public string ConstraintEndTime { get; set; }
+        public string ConstraintEndTime { get => _constraintEndTime; set { _constraintEndTime = value; OnTimeChanged(); } }
+
+        private string _constraintStartTime;
+        private string _constraintEndTime;
+
+        /// <summary>
+        /// 周历改了时间：拖动中（IsDrag）对齐该节目各天的段，否则按所在的道重绘
+        /// </summary>
+        private void OnTimeChanged()
+        {
+            if (IsDrag)
+                DragChangeAction?.Invoke(this);
+            else
+                ChangeAction?.Invoke(this, MarginIndex);
+        }
 
         /// <summary>
         /// 播放日的 cron 表达式
