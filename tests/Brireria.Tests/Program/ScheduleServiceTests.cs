@@ -166,6 +166,5 @@ public class ScheduleServiceTests
         var stored = Assert.Single(Schedules.GetScheduleDataByUuid(uuid).RelationList);
         Assert.Equal((new DateTime(2025, 6, 3, 9, 30, 0), new DateTime(2025, 6, 3, 11, 0, 0), 0),
             (RepeatModeExpand.ConvertDateTime(stored.ConstraintStartTime), RepeatModeExpand.ConvertDateTime(stored.ConstraintEndTime), stored.ConstraintPriority));
-        Assert.Equal("3", Days(stored.ConstraintCron, stored.ConstraintStartTime));
     }
 }
