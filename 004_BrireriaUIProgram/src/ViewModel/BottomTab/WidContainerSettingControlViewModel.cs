@@ -13,7 +13,6 @@ using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.Models;
 using System;
@@ -654,7 +653,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             string pageName = ResourceDictionaryManager.GetResource("Program_Page");
 
             List<int> numbers = new();
-            PlayListData playListDataByUuid = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid);
+            PlayListData playListDataByUuid = playListModel == null ? null : NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid);
             if (playListDataByUuid?.SceneItems != null)
             {
                 foreach (SceneData sceneItem in playListDataByUuid.SceneItems)
