@@ -100,6 +100,9 @@ public partial class ScheduleEditArea : UserControl, IDropTarget
 
     private void OnNextWeekClick(object sender, RoutedEventArgs e) => ShowWeek(ViewModel.WeekDays[0].AddDays(7));
 
+    // 点到周历即取得焦点，Delete 才能删去选中的节目条
+    private void OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Focus();
+
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Delete)
