@@ -3,8 +3,9 @@
 // step further on each status query and then done, with a result built from the page it was given:
 // the same layers, placed by the chosen composition, image sources served back from here, text in
 // the chosen style's colour. Deleting a task drops it and its images. It also serves the style list
-// and, through StandInCloudSignIn, the sign-in, and through StandInTemplates the template gallery;
-// everything but sign-in and images needs its token.
+// and, through StandInCloudSignIn, the sign-in, through StandInTemplates the template gallery and
+// through StandInWeatherCities the weather city lookup; everything but sign-in, images and the
+// city lookup needs its token.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -55,6 +56,8 @@ public sealed class StandInAiService : IAsyncDisposable
 
     public StandInTemplates Templates { get; } = new();
 
+    public StandInWeatherCities WeatherCities { get; } = new();
+
     /// <summary>http://address:port, the port as bound (port 0 picks a free one).</summary>
     public string BaseUrl { get; private set; }
 
@@ -84,6 +87,12 @@ public sealed class StandInAiService : IAsyncDisposable
             context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
             context.Response.ContentType = "image/png";
             await context.Response.Body.WriteAsync(png ?? []);
+        });
+        app.MapGet("/weather/city/lookup", context =>
+        {
+            var q = context.Request.Query;
+            context.Response.ContentType = "application/json";
+            return context.Response.WriteAsync(service.WeatherCities.Lookup(q["location"], q["lang"], q["number"]).ToJsonString());
         });
         await app.StartAsync();
         service.BaseUrl = app.Services.GetRequiredService<IServer>()

@@ -1044,7 +1044,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
             string language = CommonAppConfig.AppCurrentLanguage == LanguageType.zh_TW ? "zh-hk" : CommonAppConfig.AppCurrentLanguage.ToString();
 
             NetHttpClient netHttpClient = new NetHttpClient(new System.Net.Http.HttpClient());
-            netHttpClient.GetAsync<CityProperty.WeatherCityResponse>(new UrlModel().WeatherUrlModel.WeatherCityList + $"?location={CityName}&lang={language}&number=50", new Dictionary<string, string>(), null, null, HandleNodeResponseData);
+            netHttpClient.GetAsync<CityProperty.WeatherCityResponse>(new UrlModel().WeatherUrlModel.WeatherCityList + $"?location={Uri.EscapeDataString(CityName ?? "")}&lang={language}&number=50", new Dictionary<string, string>(), null, null, HandleNodeResponseData);
         }
 
         private void HandleNodeResponseData(HttpResponseData<CityProperty.WeatherCityResponse> result)
@@ -1067,7 +1067,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
                 CityStringList.Clear();
 
                 WeatherCityMatchListInfo weatherCityMatchListInfo = new WeatherCityMatchListInfo();
-                weatherCityMatchListInfo.WeatherCityMatchList = new ObservableCollection<WeatherCityMatchItem>(data);
+                weatherCityMatchListInfo.WeatherCityMatchList = new ObservableCollection<WeatherCityMatchItem>(data ?? new List<WeatherCityMatchItem>());
                 if (weatherCityMatchListInfo != null && weatherCityMatchListInfo.StatusCode == 0 && weatherCityMatchListInfo.WeatherCityMatchList != null)
                 {
 
