@@ -133,6 +133,32 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.DigitalClock
         private SolidColorBrush _backgroundColor;
         #endregion
 
+        #region 构造
+        public DigitalClockPropertBaseViewModel()
+        {
+            // 选中组件前列表就要可用：InitTimeZone、InitLanguage、InitTimeRegular 从中取值
+            this._timeZoneList = MemberValue.GetTimeZone();
+            this._languageList = MemberValue.GetClockLanguage();
+            this._timeRegularList = MemberValue.GetTimeStyle();
+            this._dateRegularList = MemberValue.GetDateStyle(SLASH);
+
+            // 每个面板的单选组名唯一，几个面板同时存在时互不影响
+            var groupKey = Guid.NewGuid().ToString("N");
+            this.YearRegularRadioGroupName = nameof(this.YearRegularRadioGroupName) + groupKey;
+            this.SeparatorRadioGroupName = nameof(this.SeparatorRadioGroupName) + groupKey;
+            this.WeekRegularRadioGroupName = nameof(this.WeekRegularRadioGroupName) + groupKey;
+            this.TimeRegularRadioGroupName = nameof(this.TimeRegularRadioGroupName) + groupKey;
+            this.LineRadioGroupName = nameof(this.LineRadioGroupName) + groupKey;
+
+            this._dateFontDataContext = new TextAttributesBaseViewModel
+            {
+                PropertyChangedAction = this.DateFontPropertyChangedAction
+            };
+
+            CommonAppConfig.AppLanguageChanged += this.LanguageChanged;
+        }
+        #endregion
+
         #region 回调
         /// <summary>
         /// 语言切换
@@ -507,8 +533,8 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.DigitalClock
         {
             if (!this.IsHourChecked)
             {
-                // "$HH" is removed before "$H" so that no stray "H" is left.
-                timeRegular = timeRegular.Replace(HOUR, "").Replace("$H", "");
+                // "$HH" is removed before "$H" so that no stray "H" is left; the 12-hour "$hh" likewise.
+                timeRegular = timeRegular.Replace(HOUR, "").Replace("$H", "").Replace(TWHOUR, "").Replace("$h", "");
             }
             else
             {

@@ -588,7 +588,7 @@ public class TablePropertyControlViewModel : WidgetPropertyBaseViewModel
             Multiselect = false,
         };
         var exts = new List<string> { ".xlsx" };
-        var filterStr = string.Join(";", exts.ConvertAll(x => "*." + x));
+        var filterStr = string.Join(";", exts.ConvertAll(x => "*" + x));
         dlg.Filters.Add(new CommonFileDialogFilter("Files", filterStr));
         var dialogResult = dlg.ShowDialog();
         if (dialogResult != CommonFileDialogResult.Ok)
@@ -597,9 +597,8 @@ public class TablePropertyControlViewModel : WidgetPropertyBaseViewModel
         }
         var filePath = dlg.FileName;
         var extension = System.IO.Path.GetExtension(filePath);
-        // List.Contains compares ordinally and is case-sensitive, so only the exact string ".xlsx"
-        // passes here.
-        if (!exts.Contains(extension))
+        // The extension is compared without regard to case, so ".XLSX" passes as well.
+        if (!exts.Contains(extension, StringComparer.OrdinalIgnoreCase))
         {
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
