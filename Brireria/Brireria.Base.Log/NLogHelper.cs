@@ -45,5 +45,6 @@ public static class NLogHelper
 
     public static void LogDebug(LogModuleType module, string message, string method) => LogDebug(module, $"[{method}] {message}");
     public static void LogInfo(LogModuleType module, string message, string method) => LogInfo(module, $"[{method}] {message}");
+    public static void LogWarn(LogModuleType module, string message, string method) => LogWarn(module, $"[{method}] {message}");
     public static void LogError(LogModuleType module, string message, Exception ex, string method) => LogError(module, $"[{method}] {message}", ex);
 }

@@ -87,4 +87,10 @@ public static class CommonAppConfig
     /// 是否以高级权限登录
     /// </summary>
     public static bool IsHighLevelLogin { get; set; }
+
+    /// <summary>
+    /// 数字时钟语言代码（ZH、TW、EN）对应的语言，不认识的为 ZH
+    /// </summary>
+    public static Brireria.Core.Program.Models.Enums.ClockLanguageType GetLanguageByStr(string language) =>
+        Enum.TryParse(language, true, out Brireria.Core.Program.Models.Enums.ClockLanguageType value) ? value : default;
 }
