@@ -19,6 +19,11 @@ public static class CommonUrl
         ? url.TrimEnd('/')
         : DefaultCloudBaseUrl;
 
+    /// <summary>
+    /// 云节点（地区）标识，环境变量 BRIRERIA_CLOUD_NODE，未设时为空
+    /// </summary>
+    public static string NodeKey => Environment.GetEnvironmentVariable("BRIRERIA_CLOUD_NODE") ?? string.Empty;
+
     public static string CloudBaseUrl => Environment.GetEnvironmentVariable(CloudUrlVariable) is { Length: > 0 } url
         ? url.TrimEnd('/')
         : DefaultCloudBaseUrl;

@@ -29,7 +29,7 @@ public sealed class StandInTemplates
         string region = query.GetValueOrDefault("regionCode");
         var matches = Templates
             .Where(t => string.IsNullOrEmpty(orientation) || Orientation(t.Width, t.Height) == orientation)
-            .Where(t => t.Region == "" || string.IsNullOrEmpty(region) || t.Region == region)
+            .Where(t => t.Region == "" || string.IsNullOrEmpty(region) || string.Equals(t.Region, region, StringComparison.OrdinalIgnoreCase))
             .ToList();
         var items = matches.Skip((page - 1) * pageSize).Take(pageSize).Select(t => (JsonNode)Item(t, baseUrl)).ToArray();
         return (0, "ok", new JsonObject { ["items"] = new JsonArray(items), ["hasMore"] = page * pageSize < matches.Count });

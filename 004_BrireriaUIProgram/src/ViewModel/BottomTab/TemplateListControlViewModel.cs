@@ -1,4 +1,3 @@
-using Brireria.UI.Cloud.AIAgent;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -17,7 +16,6 @@ using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.Adapter;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.View.Dialog;
