@@ -37,35 +37,4 @@ public static class UiDispatcherProvider
 
     public static void Invoke(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal) =>
         Current.Invoke(action, priority);
-
-    /// <summary>
-    /// 在 UI 线程上执行，返回的任务在执行完时完成（异常在任务里）；已在 UI 线程时直接执行
-    /// </summary>
-    public static Task InvokeAsync(Action action, UiDispatchPriority priority = UiDispatchPriority.Normal)
-    {
-        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        void Run()
-        {
-            try
-            {
-                action();
-                completion.TrySetResult();
-            }
-            catch (Exception ex)
-            {
-                completion.TrySetException(ex);
-            }
-        }
-
-        if (Current.CheckAccess())
-        {
-            Run();
-        }
-        else
-        {
-            Current.Post(Run, priority);
-        }
-
-        return completion.Task;
-    }
 }
