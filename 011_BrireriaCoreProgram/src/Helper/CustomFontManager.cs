@@ -16,21 +16,9 @@ public class CustomFontManager
     public static CustomFontManager Instance { get; } = new CustomFontManager();
 
     /// <summary>
-    /// 一个已登记的字体
-    /// </summary>
-    public class CustomFontInfo
-    {
-        public string FontFamilyName { get; set; }
-
-        public string FontPath { get; set; }
-
-        public FontFamily FontFamily { get; set; }
-    }
-
-    /// <summary>
     /// 界面层登记的字体（系统字体与导入的字体）
     /// </summary>
-    public List<CustomFontInfo> DefaultFontInfoList { get; } = new List<CustomFontInfo>();
+    public List<TerminalFontInfo> DefaultFontInfoList { get; } = new List<TerminalFontInfo>();
 
     /// <summary>
     /// 表格等不认识的字体改用的默认字体
@@ -40,9 +28,9 @@ public class CustomFontManager
     /// <summary>
     /// 可用的全部字体（即登记的字体）
     /// </summary>
-    public List<CustomFontInfo> AllFontList => DefaultFontInfoList;
+    public List<TerminalFontInfo> AllFontList => DefaultFontInfoList;
 
-    public bool TryGetRegisteredFont(string fontName, out CustomFontInfo fontInfo)
+    public bool TryGetRegisteredFont(string fontName, out TerminalFontInfo fontInfo)
     {
         fontInfo = DefaultFontInfoList.FirstOrDefault(x => x.FontFamilyName == fontName);
         return fontInfo != null;
@@ -77,4 +65,16 @@ public class CustomFontManager
             ? fontInfo.FontPath
             : GetFontPath(fontFamily);
     }
+}
+
+/// <summary>
+/// 一个已登记的字体
+/// </summary>
+public class TerminalFontInfo
+{
+    public string FontFamilyName { get; set; }
+
+    public string FontPath { get; set; }
+
+    public FontFamily FontFamily { get; set; }
 }

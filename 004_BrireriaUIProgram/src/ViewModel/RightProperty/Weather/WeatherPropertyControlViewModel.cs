@@ -11,11 +11,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using AngleSharp.Common;
 
 using Config;
 
-using GongSolutions.Wpf.DragDrop.Utilities;
 
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Microsoft.Win32;
@@ -23,22 +21,11 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Brireria.Base.Callback;
-using Brireria.Base.IO;
 using Brireria.Base.Log;
-using Brireria.Base.Model;
-using Brireria.Base.Model.Enumerate;
 using Brireria.Base.Network.Http;
-using Brireria.Base.Network.Http.Interface;
-using Brireria.Base.Queue;
-using Brireria.Base.Session;
 using Brireria.Base.Threading;
-using Brireria.Base.Uitls.Components;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.Utils.Models.Response;
-using Brireria.Core.BackupReservation;
-using Brireria.Core.BackupReservation.Dto;
 
 using Brireria.Core.Device.Model;
 using brireria.Core.Device.Model.Device;
@@ -47,28 +34,19 @@ using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Models.Attributes;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
-using Brireria.Core.Program.Models.JsonModel.WeatherMedia.WeatherData;
-using Brireria.Core.Program.Models.JsonModel.WeatherMediaInfo.RealTimeMedia.WeatherData;
 using Brireria.UI.Common;
-using Brireria.UI.Common.Control;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
-using Brireria.UI.Program.Controller;
-using Brireria.UI.Program.Model;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.View.CustomControl;
 using Brireria.UI.Program.ViewModel.RightProperty;
 using Brireria.UI.Program.ViewModel.RightProperty.Common;
-using Brireria.UI.Program.Views;
-using Brireria.UI.Program.Views.Media.RealTimeMedia.Weather;
 
 namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
 {
