@@ -1,16 +1,9 @@
-using MediaToolkit.Model;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Bll.Schedule;
 using Brireria.Core.Program.Manager;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Phones;
-using Brireria.Core.TaskCenter.Manager;
-using Brireria.Core.TaskCenter.Model;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Common.Views.Setting;
-using Brireria.UI.Program.Util;
-using Brireria.UI.Schedule.ContextMenus;
 using Brireria.UI.Schedule.Helper;
 using Brireria.UI.Schedule.Models;
 using Brireria.UI.Schedule.View;
@@ -26,15 +19,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using ComponentDispatcher = System.Windows.Threading.Dispatcher;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Program;
-using Brireria.Core.Device.Models.Enums;
-using Models = Brireria.Core.Program.Model.InfoMedia;
 using System.Windows.Threading;
 
 namespace Brireria.UI.Schedule.ViewModel
@@ -563,88 +553,8 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private List<string> AnalysisCron(Schedule2Playlist sp, List<DateTime> weekdays)
         {
-            // Reads a seven-field, space-separated expression. Fields 3, 4 and 5 are day of month,
-            // month and day of week. It returns the weekday numbers (1 = Sunday) on which the
-            // entry shows in the displayed week. An empty expression yields an empty list. A wrong
-            // field count, or a one-off entry outside the week, yields null. Callers skip both.
-            var cron = sp.ConstraintCron;
-            if (string.IsNullOrEmpty(cron))
-            {
-                return new List<string> { };
-            }
-
-            string[] parts = cron.Split(' ');
-            if (parts.Length != 7)
-            {
-                return null;
-            }
-
-            string dayOfMonth = parts[3];
-
-            string month = parts[4];
-
-            string dayOfWeek = parts[5];
-
-            #region 月
-            if (dayOfMonth == "*" && month == "*" && dayOfWeek == "*")
-            {
-                return new List<string>(){"1", "2", "3", "4", "5", "6", "7"};
-            }
-            #endregion
-
-            #region 周
-            // A day-of-week list is used only when the month is "*". Its tokens are compared as
-            // plain strings against "1" to "7", so only comma-separated single numbers match.
-            if (dayOfMonth == "*" || dayOfMonth == "?")
-            {
-                if (month == "*" && dayOfWeek != "*")
-                {
-                    return dayOfWeek.Split(',').ToList();
-                }
-            }
-            #endregion
-
-            #region 日
-            // Day-of-month lists apply only when the month is "*" and the day of week is "*" or
-            // "?".
-            if(dayOfMonth != "*")
-            {
-                if (month == "*")
-                {
-                    if (dayOfWeek == "*" || dayOfWeek == "?")
-                    {
-                        return AnalysisMonth(dayOfMonth);
-                    }
-                }
-            }
-            #endregion
-
-            // 不重复排期，需要识别当前周固定日期
-            var current = ConvertDateTime(sp.ConstraintStartTime);
-            // Anything else, including a concrete month, is treated as a one-off. It shows on the
-            // start date's weekday only when that date lies between WeekDays[0] and WeekDays[6].
-            if (current.Date >= weekdays[0].Date && current.Date <= weekdays[6].Date)
-            {
-                return new List<string>() { ((int)ConvertDateTime(sp.ConstraintStartTime).DayOfWeek + 1).ToString()};
-            }
-
-            // 当前周无排期
-            return null;
-        }
-
-        /// <summary>
-        /// 1-28 日期可用
-        /// </summary>
-        /// <param name="dayOfMonth"></param>
-        /// <returns></returns>
-        private List<string> AnalysisMonth(string dayOfMonth)
-        {
-            // Maps day-of-month numbers to weekday numbers for the displayed week: if the 15th is
-            // a Wednesday, "15" becomes "4". Matching is by string, so "05" does not match the
-            // 5th. Days not in this week are dropped.
-            var dates = dayOfMonth.Split(',').ToList(); 
-
-            return WeekDays.Where(weekDay => dates.Contains(weekDay.Day.ToString())).Select(weekDay => ((int)weekDay.DayOfWeek + 1).ToString()).ToList();
+            // The rule (with the day-of-month step, AnalysisMonth) is in RepeatModeExpand.
+            return RepeatModeExpand.AnalysisCron(sp, weekdays);
         }
 
         // 实际的添加UserControl的方法
@@ -1548,12 +1458,13 @@ namespace Brireria.UI.Schedule.ViewModel
             int row = Grid.GetRow(dropInfo.VisualTarget);
 
             Grid.SetColumn(dragBorder, col);
-            Grid.SetColumnSpan(dragBorder, 240);
+            Grid.SetRowSpan(dragBorder, 240);
             Grid.SetRow(dragBorder, row);
             if (EditGrid != null && !EditGrid.Children.Contains(dragBorder))
                 EditGrid.Children.Add(dragBorder);
 
-            CheckCanDrag(dropInfo, col, row);
+            // CheckCanDrag takes the minute row first and the 1-based day column second.
+            CheckCanDrag(dropInfo, row, col);
         }
 
         public void Drop(IDropInfo dropInfo)
@@ -2405,8 +2316,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
         public void DeleteData(Schedule2Playlist data)
         {
-            NormalSingleton<Schedule2PlayListService>.Instance.DeleteScheduleRelation(data.Uuid);
-            // 项目打乱，重新计算大小
+            // 约束已由删除命令从库中删去，这里只重算大小
             SetSize();
         }
         #endregion

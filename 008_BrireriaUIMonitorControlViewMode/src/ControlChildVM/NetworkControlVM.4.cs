@@ -1,7 +1,5 @@
-using NodaTime;
 using brireria.Core.Device.Control.NetWork;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Tcp;
 using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
@@ -9,7 +7,6 @@ using Brireria.Bll.Model.Device;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model.Network;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.MonitorControl.View.ControlChildren;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using System;
@@ -21,7 +18,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using static Brireria.Base.Extension.ListExtension;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.UI.Common.View;
 using System.Linq.Expressions;
@@ -166,10 +162,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         {
             // 使用TaskCompletionSource包装NetWorkService的异步方法
             var tcs = new TaskCompletionSource<bool>();
+            if (NetWorkService.Instance.DeviceModel == null)
+            {
+                tcs.SetResult(false);
+                return tcs.Task;
+            }
 
             // The callback-based service call is wrapped in a TaskCompletionSource. Each callback
-            // path completes it once. If the callback never fires, the task never completes,
-            // GetGPSDataSync stays suspended and IsGPSReading stays true.
+            // path completes it once; without a device it completes with false at once.
             NetWorkService.Instance.GetGPSInfo(result =>
             {
                 if (result != null && result.IsSuccess && result.Data != null)
@@ -647,7 +647,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 {
                     WifiConfigInfo wifiConfigInfo = new WifiConfigInfo(
                                                                         wifiName: item.SSID,
-                                                                        wifiMac: item.Security,
+                                                                        wifiMac: item.Mac,
                                                                         wifiLevel: item.Level,
                                                                         wifiSecurity: item.Security,
                                                                         state: item.State
