@@ -1,0 +1,52 @@
+using Brireria.Base.Uitls.Models;
+
+namespace Brireria.UI.Program.Models;
+
+/// <summary>
+/// 底部标签的种类（拖到画布的条目来自哪里）
+/// </summary>
+public enum WidgetTabType
+{
+    Media,
+}
+
+/// <summary>
+/// 可拖到画布上的列表条目，可选中
+/// </summary>
+public abstract class AbsDragWidgetItem : ViewModelBase
+{
+    private bool _isChecked;
+
+    protected AbsDragWidgetItem(WidgetTabType tabType)
+    {
+        TabType = tabType;
+    }
+
+    public WidgetTabType TabType { get; }
+
+    public bool IsChecked
+    {
+        get => _isChecked;
+        set => SetProperty(ref _isChecked, value);
+    }
+
+    /// <summary>
+    /// 拖放时交给画布的数据
+    /// </summary>
+    public abstract object? DragData { get; }
+}
+
+/// <summary>
+/// 带数据的条目，如媒体库中的一个文件
+/// </summary>
+public class DragWidgetItem<T> : AbsDragWidgetItem
+{
+    public DragWidgetItem(WidgetTabType tabType, T itemData) : base(tabType)
+    {
+        ItemData = itemData;
+    }
+
+    public T ItemData { get; }
+
+    public override object? DragData => ItemData;
+}
