@@ -9,6 +9,12 @@ namespace Brireria.Base.Utils.Helper;
 public static class ListExtensions
 {
     /// <summary>
+    /// 是否含有 value（不分大小写）
+    /// </summary>
+    public static bool ContainsIgnoreCase(this IEnumerable<string> list, string value) =>
+        list.Contains(value, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
     /// 把 items 逐个加入集合；集合或 items 为 null 时不做任何事
     /// </summary>
     public static void TryAddAll<T>(this ICollection<T> collection, IEnumerable<T> items)

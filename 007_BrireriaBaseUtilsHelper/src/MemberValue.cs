@@ -14,6 +14,23 @@ public class MemberValue
     public int Mvalue { get; set; }
 
     /// <summary>
+    /// 显示文字的资源键
+    /// </summary>
+    public string ResourceKey { get; set; } = string.Empty;
+
+    /// <summary>
+    /// 入场动画种类数（类型 0 到 6）
+    /// </summary>
+    private const int AnimationTypeCount = 7;
+
+    /// <summary>
+    /// 翻页的入场动画：Mvalue 为动画类型（1 为直接显示），文字取资源 AnimationType{类型}
+    /// </summary>
+    public List<MemberValue> GetAnimationTypeList() => Enumerable.Range(0, AnimationTypeCount)
+        .Select(i => new MemberValue { Mvalue = i, ResourceKey = $"AnimationType{i}", Member = ResourceDictionaryManager.GetResource($"AnimationType{i}") })
+        .ToList();
+
+    /// <summary>
     /// 时区：显示为 "名称 (UTC+08:00)"，取值为 IANA 时区名（如 Asia/Shanghai）
     /// </summary>
     public static ObservableCollection<MemberValue> GetTimeZone()

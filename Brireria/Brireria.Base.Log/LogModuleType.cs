@@ -24,6 +24,7 @@ public enum LogModuleType
     Player,
     PerformanceMonitor,
     Program,
+    Proto,
     Publish,
     RemoteSocket,
     SETTING,

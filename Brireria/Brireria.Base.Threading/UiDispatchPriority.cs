@@ -8,5 +8,6 @@ public enum UiDispatchPriority
     ApplicationIdle = 2,
     Background = 4,
     Normal = 9,
+    User = 9,
     Send = 10,
 }

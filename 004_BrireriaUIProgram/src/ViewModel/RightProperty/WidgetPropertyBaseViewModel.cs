@@ -84,6 +84,26 @@ public class WidgetPropertyBaseViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// 保存节目，并通知编辑器按组件新时长重算页时长
+    /// </summary>
+    public void SaveWidgetDataWithDurationRecalculate(bool recalculate)
+    {
+        SaveWidgetData();
+        OnWidgetDurationChangedCallback?.Invoke(recalculate);
+    }
+
+    /// <summary>
+    /// 删除选中的组件
+    /// </summary>
+    public void DeleteSelectedWidget()
+    {
+        if (SelectWidget != null)
+        {
+            OnDeleteWidgetAction?.Invoke(SelectWidget);
+        }
+    }
+
+    /// <summary>
     /// 组件在所在窗口中的序号（从 1 开始），不在窗口中为 1
     /// </summary>
     public int GetWidgetIndex()

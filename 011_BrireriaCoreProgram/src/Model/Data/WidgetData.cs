@@ -82,6 +82,12 @@ namespace Brireria.Core.Program.Model.Data
         public int Id { get; set; }
 
         /// <summary>
+        /// 组件的标识（uuid 文本），本地文件按它命名
+        /// </summary>
+        [JsonIgnore]
+        public string widgetId => Uuid.ToString();
+
+        /// <summary>
         /// 下发文件名（md5 + 扩展名）
         /// </summary>
         [JsonProperty("dataSource")]

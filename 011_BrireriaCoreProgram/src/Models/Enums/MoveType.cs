@@ -19,4 +19,5 @@ public enum MoveType
     /// </summary>
     MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
+    ScrollStatic = MARQUEE_UP,
 }

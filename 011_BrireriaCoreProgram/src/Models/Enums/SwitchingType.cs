@@ -30,4 +30,6 @@ public enum SwitchingType
     SCROLL,
 
     Scroll = SCROLL,
+    Static = STATIC,
+    Switch = PAGE_SWITCH_TABLE,
 }

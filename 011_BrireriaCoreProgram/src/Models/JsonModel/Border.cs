@@ -82,4 +82,9 @@ public class ScrollEffect
     public bool IsHeadTail { get; set; }
 
     public string HeadTailSpacing { get; set; }
+
+    /// <summary>
+    /// 速度按像素计（否则按档位）
+    /// </summary>
+    public bool SpeedByPixelEnable { get; set; }
 }

@@ -87,6 +87,11 @@ public class DisplayStyle
     public SwitchingType Type { get; set; }
 
     public PageSwitchAttributes PageSwitchAttributes { get; set; }
+
+    /// <summary>
+    /// 滚动参数（表格滚动显示）
+    /// </summary>
+    public ScrollAttributes ScrollAttributes { get; set; } = new ScrollAttributes();
 }
 
 /// <summary>
