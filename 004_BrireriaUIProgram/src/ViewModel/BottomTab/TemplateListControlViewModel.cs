@@ -16,6 +16,7 @@ using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
+using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.Adapter;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.View.Dialog;

@@ -29,6 +29,7 @@ using Brireria.Core.Program.Models.JsonModel;
 using Brireria.UI.Common.Models;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
+using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.View;
