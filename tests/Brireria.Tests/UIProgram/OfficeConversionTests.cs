@@ -1,8 +1,10 @@
 using System.Reflection;
+using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Helper.Office;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.UI.Program.Helper;
+using Config;
 using Xunit;
 
 namespace Brireria.Tests.UIProgram;
@@ -21,22 +23,30 @@ public class OfficeConversionTests
         (T)typeof(OfficeToImageGroupHelper).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
 
     [Fact]
-    public void PptToPageImages_WithoutOfficeOrWps_ReportsNotInstalled()
+    public void PptToPageImages_CachedByFileContent_OtherwiseReportsNotInstalled()
     {
-        var source = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.pptx");
-        File.WriteAllText(source, "slides");
-        try
+        var folder = Directory.CreateTempSubdirectory("brireria-ppt-").FullName;
+        var (a, b) = (Path.Combine(folder, "a.pptx"), Path.Combine(folder, "b.pptx"));
+        File.WriteAllText(a, "slides a");
+        File.WriteAllText(b, "slides b");
+        // Pages of a.pptx, converted before under the name deck.pptx.
+        var cached = Path.Combine(CommonFolderHelper.OfficeImagesFolder, $"deck.pptx-{FileManager.GetMD5WithFilePath(a, false)}");
+        Directory.CreateDirectory(cached);
+        File.WriteAllText(Path.Combine(cached, "0.png"), "");
+
+        OfficeConvertImageGroupResult Convert(string source)
         {
             var widget = new WidgetData { Uuid = Guid.NewGuid(), DataSource = "deck.pptx", OriginalDataSource = source };
             int generation = Call<int>("BeginOfficeConversionGeneration", widget.Uuid, OfficeDataType.Ppt);
-            var result = Call<OfficeConvertImageGroupResult>("PptToImageGroupSync", widget, generation);
-            Assert.Equal(OfficeHelperResultCode.OfflineAndWpsNotInstalled, result.Code);
-            Assert.Empty(result.ImagePaths);
+            return Call<OfficeConvertImageGroupResult>("PptToImageGroupSync", widget, generation);
         }
-        finally
-        {
-            File.Delete(source);
-        }
+
+        Assert.Equal(OfficeHelperResultCode.Success, Convert(a).Code);
+        // Another file of the same name is not served a's pages; without Office or WPS it fails.
+        var other = Convert(b);
+        Assert.Equal(OfficeHelperResultCode.OfflineAndWpsNotInstalled, other.Code);
+        Assert.Empty(other.ImagePaths);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
