@@ -1,4 +1,3 @@
-using Brireria.UI.Cloud.AIAgent;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
