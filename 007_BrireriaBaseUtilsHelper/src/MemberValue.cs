@@ -77,6 +77,14 @@ public class MemberValue
     public static ObservableCollection<MemberValue> GetZHDateStyle(string separator) =>
         Styles("$yyyy年$MM月$dd日", $"$yyyy{separator}$MM{separator}$dd");
 
+    /// <summary>
+    /// 滚动方向：取值为 MoveType 的成员名；withStatic 时首项为静态
+    /// </summary>
+    public List<MemberValue> GetScrollType10(bool withStatic) =>
+        (withStatic ? new[] { "Static" } : Array.Empty<string>()).Concat(new[] { "MARQUEE_LEFT", "MARQUEE_RIGHT" })
+        .Select(type => new MemberValue { Svalue = type, ResourceKey = $"ScrollType_{type}", Member = ResourceDictionaryManager.GetResource($"ScrollType_{type}") })
+        .ToList();
+
     private static ObservableCollection<MemberValue> Styles(params string[] regulars) =>
         new ObservableCollection<MemberValue>(regulars.Select(r => new MemberValue { Member = r.Replace("$", ""), Svalue = r }));
 }

@@ -6,6 +6,7 @@ namespace Config;
 public enum LanguageType
 {
     zh_CN,
+    zh_TW,
 }
 
 public static class LanguageTypeExtension

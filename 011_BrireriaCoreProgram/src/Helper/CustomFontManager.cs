@@ -30,6 +30,39 @@ public class CustomFontManager
     /// </summary>
     public List<TerminalFontInfo> AllFontList => DefaultFontInfoList;
 
+    /// <summary>
+    /// 导入的字体文件（集合须一直留着，字体才可用）
+    /// </summary>
+    private static readonly List<System.Drawing.Text.PrivateFontCollection> ImportedFonts = new List<System.Drawing.Text.PrivateFontCollection>();
+
+    /// <summary>
+    /// 导入字体文件并登记（发布时按名字找到文件）；文件不是可用的字体时为 null
+    /// </summary>
+    public static System.Drawing.FontFamily AddFontToSystem(string fontPath)
+    {
+        try
+        {
+            var collection = new System.Drawing.Text.PrivateFontCollection();
+            collection.AddFontFile(fontPath);
+            var family = collection.Families.FirstOrDefault();
+            if (family == null)
+            {
+                return null;
+            }
+            ImportedFonts.Add(collection);
+            if (!Instance.TryGetRegisteredFont(family.Name, out _))
+            {
+                Instance.DefaultFontInfoList.Add(new TerminalFontInfo { FontFamilyName = family.Name, FontPath = fontPath });
+            }
+            return family;
+        }
+        catch (Exception ex)
+        {
+            Brireria.Base.Log.NLogHelper.LogError($"AddFontToSystem {fontPath} failed: {ex.Message}");
+            return null;
+        }
+    }
+
     public bool TryGetRegisteredFont(string fontName, out TerminalFontInfo fontInfo)
     {
         fontInfo = DefaultFontInfoList.FirstOrDefault(x => x.FontFamilyName == fontName);

@@ -48,3 +48,18 @@ public class WeatherCitySearchTests : IAsyncLifetime
         Assert.Empty((await Search("火星 & 月球"))!);
     }
 }
+
+/// <summary>
+/// The weather panel's display items (ModelPropertyChanged → WeatherMediaInfo.SetRegular): the
+/// default items that are selected make the format sent to the preview.
+/// </summary>
+public class WeatherDisplayItemsTests
+{
+    [Fact]
+    public void WeatherItems_SelectedDefaultsMakeTheFormat()
+    {
+        var info = new WeatherMediaInfo();
+        info.SetRegular(Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia.WeatherRTdataItems.SetWeatherDefault(false).ToList(), false);
+        Assert.Equal("天气:$w 温度:$t 实时温度:$c", info.Regular);
+    }
+}

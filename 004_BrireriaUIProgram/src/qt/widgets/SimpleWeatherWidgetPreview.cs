@@ -25,5 +25,11 @@ namespace Brireria.UI.Program.qt.widgets
 
         /// <summary>温度单位是否显示（show/hide）</summary>
         public int SetTmpSymbol(object value) => SetContent("tmpSymbol", value);
+
+        /// <summary>字体样式</summary>
+        public int SetFontStyle(object value) => SetContent("fontStyle", value);
+
+        /// <summary>文字锐化</summary>
+        public int SetSharpened(object value) => SetContent("sharpened", value);
     }
 }

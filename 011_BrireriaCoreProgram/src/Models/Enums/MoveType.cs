@@ -20,4 +20,24 @@ public enum MoveType
     MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
     ScrollStatic = MARQUEE_UP,
+
+    /// <summary>
+    /// 逆时针（边框流水）
+    /// </summary>
+    ANTI_CLOCK_WISE,
+
+    /// <summary>
+    /// 静态（天气不滚动）
+    /// </summary>
+    Static,
+
+    /// <summary>
+    /// 向左滚动
+    /// </summary>
+    MARQUEE_LEFT,
+
+    /// <summary>
+    /// 向右滚动
+    /// </summary>
+    MARQUEE_RIGHT,
 }

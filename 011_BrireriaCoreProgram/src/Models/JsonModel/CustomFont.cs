@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using Brireria.Base.Uitls.Models;
 using Brireria.Core.Program.Models.Enums;
 using System.Collections.ObjectModel;
 
@@ -9,18 +10,21 @@ namespace Brireria.Core.Program.Models.JsonModel;
 /// 字体
 /// </summary>
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
-public class CustomFont
+public class CustomFont : ViewModelBase
 {
     /// <summary>
     /// 字体族，首个为所用字体
     /// </summary>
     public ObservableCollection<string> Family { get; set; } = new ObservableCollection<string>();
 
-    public int Size { get; set; }
+    private int _size;
+    public int Size { get => _size; set => SetProperty(ref _size, value); }
 
-    public CustomFontStyle Style { get; set; }
+    private CustomFontStyle _style;
+    public CustomFontStyle Style { get => _style; set => SetProperty(ref _style, value); }
 
-    public bool? IsUnderline { get; set; }
+    private bool? _isUnderline;
+    public bool? IsUnderline { get => _isUnderline; set => SetProperty(ref _isUnderline, value); }
 }
 
 /// <summary>
@@ -45,6 +49,14 @@ public class TextStyleInfo
 
     public int ShadowDy { get; set; }
 
+    public int LetterSpacing { get; set; }
+
+    public bool StrokeEnable { get; set; }
+
+    public int StrokeWidth { get; set; }
+
+    public string StrokeColor { get; set; }
+
     /// <summary>
     /// 彩字效果
     /// </summary>
@@ -62,4 +74,33 @@ public class EffectTypeInfo
     public string TempTexturePath { get; set; }
 
     public string TexturePath { get; set; }
+}
+
+/// <summary>
+/// 发给预览的字体样式（文字样式中与字形相关的部分）
+/// </summary>
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class FontProperty
+{
+    public CustomFont Font { get; set; }
+
+    public string TextColor { get; set; }
+
+    public int LetterSpacing { get; set; }
+
+    public bool ShadowEnable { get; set; }
+
+    public string ShadowColor { get; set; }
+
+    public int ShadowRadius { get; set; }
+
+    public int ShadowDx { get; set; }
+
+    public int ShadowDy { get; set; }
+
+    public bool StrokeEnable { get; set; }
+
+    public int StrokeWidth { get; set; }
+
+    public string StrokeColor { get; set; }
 }

@@ -367,19 +367,19 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
             {
                 switch (MediaInfo.TextInfo.Font.Style)
                 {
-                    case CustomFontStyle.Normal:
+                    case CustomFontStyle.NORMAL:
                         MediaInfo.IsBoldChecked = false;
                         MediaInfo.IsItalicChecked = false;
                         break;
-                    case CustomFontStyle.Bold:
+                    case CustomFontStyle.BOLD:
                         MediaInfo.IsBoldChecked = true;
                         MediaInfo.IsItalicChecked = false;
                         break;
-                    case CustomFontStyle.Italic:
+                    case CustomFontStyle.ITALIC:
                         MediaInfo.IsBoldChecked = false;
                         MediaInfo.IsItalicChecked = true;
                         break;
-                    case CustomFontStyle.BoldItalic:
+                    case CustomFontStyle.BOLD_ITALIC:
                         MediaInfo.IsBoldChecked = true;
                         MediaInfo.IsItalicChecked = true;
                         break;
@@ -561,21 +561,21 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
             {
                 if (MediaInfo.IsBoldChecked)
                 {
-                    customFontStyle = CustomFontStyle.BoldItalic;//加粗&&倾斜
+                    customFontStyle = CustomFontStyle.BOLD_ITALIC;//加粗&&倾斜
                 }
                 else
                 {
-                    customFontStyle = CustomFontStyle.Italic;//倾斜
+                    customFontStyle = CustomFontStyle.ITALIC;//倾斜
                 }
             }
             else if (MediaInfo.IsBoldChecked)
             {
-                customFontStyle = CustomFontStyle.Bold;//加粗
+                customFontStyle = CustomFontStyle.BOLD;//加粗
             }
             else
             {
                 //都不使用
-                customFontStyle = CustomFontStyle.Normal;//默认
+                customFontStyle = CustomFontStyle.NORMAL;//默认
             }
             return customFontStyle;
         }
@@ -992,7 +992,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Weather
         /// </summary>
         private void SetDisplayList(object obj)
         {
-            EnvironMentEdit environMentEdit = new EnvironMentEdit(MediaInfo == null ? null : iJsonConvert.CopyObject<ObservableCollection<EnvironmentDataItem>>(DisplayItems), MediaTypeEnum.Weather, true, IsJt);
+            EnvironMentEdit environMentEdit = new EnvironMentEdit(MediaInfo == null ? null : iJsonConvert.CopyObject<ObservableCollection<EnvironmentDataItem>>(DisplayItems), MediaTypeEnum.SIMPLE_WEATHER, true, IsJt);
             if (environMentEdit.DataContext is not EnviromentDataViewModel viewModel)
             {
                 return;

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -9,6 +10,10 @@ namespace Brireria.Core.Program.Models.JsonModel.WeatherMedia;
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
 public class CityProperty
 {
+    public string CityNewCode { get; set; } = "";
+
+    public AreaAttribute AreaAttribute { get; set; } = new AreaAttribute();
+
     /// <summary>
     /// 天气服务按名称查城市的应答
     /// </summary>
@@ -32,4 +37,14 @@ public class WeatherCityMatchItem
     public string ParentCity { get; set; } = "";
 
     public string CityString { get; set; } = "";
+}
+
+/// <summary>
+/// 城市查询结果列表；StatusCode 为 0 表示成功
+/// </summary>
+public class WeatherCityMatchListInfo
+{
+    public int StatusCode { get; set; }
+
+    public ObservableCollection<WeatherCityMatchItem> WeatherCityMatchList { get; set; } = new ObservableCollection<WeatherCityMatchItem>();
 }
