@@ -29,6 +29,7 @@ public partial class App : Application
         SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
         StartPlaylistBackfills();
         AiBeautifyServices.Init();
+        Brireria.Core.Program.Helper.CustomFontManager.Instance.LoadSystemFonts();
         // 发布经 AI 美化的执行器：美化完成的页先换成页图
         var rasterizer = new UI.Program.AiBeautify.AiBeautifyRasterizer();
         PublichTaskManager.GetInstance().RegisterExecutors(

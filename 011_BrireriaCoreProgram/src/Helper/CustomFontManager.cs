@@ -31,9 +31,23 @@ public class CustomFontManager
     public List<TerminalFontInfo> AllFontList => DefaultFontInfoList;
 
     /// <summary>
+    /// 启动时登记系统字体（字体文件按名字找，找不到时为 null）
+    /// </summary>
+    public void LoadSystemFonts()
+    {
+        foreach (var family in Fonts.SystemFontFamilies.OrderBy(f => f.Source))
+        {
+            if (!TryGetRegisteredFont(family.Source, out _))
+            {
+                DefaultFontInfoList.Add(new TerminalFontInfo { FontFamilyName = family.Source, FontPath = GetFontPath(family.Source), FontFamily = family });
+            }
+        }
+    }
+
+    /// <summary>
     /// 导入的字体文件（集合须一直留着，字体才可用）
     /// </summary>
-    private static readonly List<System.Drawing.Text.PrivateFontCollection> ImportedFonts = new List<System.Drawing.Text.PrivateFontCollection>();
+    private static readonly List<IDisposable> ImportedFonts = new List<IDisposable>();
 
     /// <summary>
     /// 导入字体文件并登记（发布时按名字找到文件）；文件不是可用的字体时为 null
