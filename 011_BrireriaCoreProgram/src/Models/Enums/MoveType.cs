@@ -15,16 +15,11 @@ public enum MoveType
     CLOCK_WISE,
 
     /// <summary>
-    /// 向上滚动
+    /// 向上滚动。两个别名写在前面：名字按值排序后二分查找，这样写出的名字仍是 MARQUEE_UP
     /// </summary>
-    MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
     ScrollStatic = MARQUEE_UP,
-
-    /// <summary>
-    /// 逆时针（边框流水）
-    /// </summary>
-    ANTI_CLOCK_WISE,
+    MARQUEE_UP = 1,
 
     /// <summary>
     /// 静态（天气不滚动）
