@@ -4,7 +4,7 @@
 // the same layers, placed by the chosen composition, image sources served back from here, text in
 // the chosen style's colour. Deleting a task drops it and its images. It also serves the style list
 // and, through StandInCloudSignIn, the sign-in, and through StandInTemplates the template gallery;
-// everything but sign-in and images needs its token.
+// through StandInAiAgent the AI agent's pictures; everything but sign-in and images needs its token.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -55,6 +55,8 @@ public sealed class StandInAiService : IAsyncDisposable
 
     public StandInTemplates Templates { get; } = new();
 
+    public StandInAiAgent Agent { get; } = new();
+
     /// <summary>http://address:port, the port as bound (port 0 picks a free one).</summary>
     public string BaseUrl { get; private set; }
 
@@ -81,6 +83,18 @@ public sealed class StandInAiService : IAsyncDisposable
         app.MapGet("/template/{id}/thumbnail.png", async context =>
         {
             var png = service.Templates.Thumbnail((string)context.Request.RouteValues["id"]);
+            context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
+            context.Response.ContentType = "image/png";
+            await context.Response.Body.WriteAsync(png ?? []);
+        });
+        app.MapPost("/ai/agent/image", async context =>
+        {
+            var body = await ReadAsync(context);
+            await service.Authorized(context, () => service.Agent.Generate(body, BaseOf(context)));
+        });
+        app.MapGet("/ai/agent/image/{id:long}.png", async context =>
+        {
+            var png = service.Agent.Image(Id(context));
             context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
             context.Response.ContentType = "image/png";
             await context.Response.Body.WriteAsync(png ?? []);

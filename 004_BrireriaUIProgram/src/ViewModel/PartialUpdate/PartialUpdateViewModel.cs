@@ -1,0 +1,45 @@
+using System.Collections.ObjectModel;
+using Brireria.Base.Threading;
+using Brireria.Base.Uitls.Models;
+using Brireria.Bll.JTTraffic;
+
+namespace Brireria.UI.Program.ViewModel.PartialUpdate
+{
+    /// <summary>
+    /// 局部更新：列出设备上的局部更新文件，勾选要更新的项
+    /// </summary>
+    public class PartialUpdateViewModel : ViewModelBase
+    {
+        public PartialUpdateViewModel()
+        {
+            PartialUpdateService.Instance.GetPartialUpdate(result =>
+            {
+                var names = result?.Data?.IsSuccess == true ? result.Data.FileNames ?? Array.Empty<string>() : Array.Empty<string>();
+                UiDispatcherProvider.Post(() =>
+                {
+                    foreach (var name in names)
+                    {
+                        Items.Add(new PartialUpdateItem { Name = name });
+                    }
+                });
+            });
+        }
+
+        public ObservableCollection<PartialUpdateItem> Items { get; } = new ObservableCollection<PartialUpdateItem>();
+
+        public int GetCheckedCount() => Items.Count(i => i.IsChecked);
+    }
+
+    public class PartialUpdateItem : ViewModelBase
+    {
+        private bool _isChecked;
+
+        public string Name { get; set; } = string.Empty;
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set => SetProperty(ref _isChecked, value);
+        }
+    }
+}
