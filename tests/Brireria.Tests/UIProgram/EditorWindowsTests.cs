@@ -1,0 +1,119 @@
+using AiServiceStandIn;
+using BLL.Program;
+using Brireria.BLL.Cloud.Login;
+using Brireria.Core.Program.JtProgram;
+using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.ProgramImport;
+using Brireria.Core.ProgramImport.Model;
+using Brireria.Tests.DeviceServices;
+using Brireria.UI.Cloud.AIAgent;
+using Brireria.UI.Program.ViewModel.AiResize;
+using Config;
+using DeviceStandIn;
+using Newtonsoft.Json.Linq;
+using StbImageSharp;
+using Xunit;
+
+namespace Brireria.Tests.UIProgram;
+
+/// <summary>
+/// What the editor's windows and managers do below their WPF views: the AI agent's picture, the
+/// import from a device, the JT protocol and the AI resize. The windows themselves are traced.
+/// </summary>
+[Collection(DataDirCollection.Name)]
+public class EditorWindowsTests
+{
+    [Fact]
+    public async Task AiAgent_PictureFromThePrompt_ComesBackFromTheCloudStandIn()
+    {
+        await using var cloud = await StandInAiService.StartAsync(port: 0);
+        Environment.SetEnvironmentVariable(CommonUrl.CloudUrlVariable, cloud.BaseUrl);
+        try
+        {
+            var service = new AiAgentService();
+            Assert.False((await service.GenerateImageAsync("sea", 64, 32, default)).IsSuccess);
+            Assert.True(await new CloudLoginBLL().SignInAsync("tester"));
+            var sea = await service.GenerateImageAsync("sea", 64, 32, default);
+            var sun = await service.GenerateImageAsync("sun", 64, 32, default);
+            using var http = new HttpClient();
+            var seaImage = ImageResult.FromMemory(await http.GetByteArrayAsync(sea.Url), ColorComponents.RedGreenBlue);
+            var sunImage = ImageResult.FromMemory(await http.GetByteArrayAsync(sun.Url), ColorComponents.RedGreenBlue);
+            Assert.Equal((64, 32), (seaImage.Width, seaImage.Height));
+            Assert.NotEqual(seaImage.Data, sunImage.Data);
+        }
+        finally
+        {
+            CommonAppConfig.CloudUserInfo = null;
+            Environment.SetEnvironmentVariable(CommonUrl.CloudUrlVariable, null);
+        }
+    }
+
+    [Fact]
+    public async Task ImportFromDevice_TaskFindsTheProgramOnTheStandIn_OrFailsWithItsCode()
+    {
+        Brireria.Base.DB.DAL.DapperData.SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var manager = new ProgramImportFromDeviceTaskManager();
+
+        async Task<ProgramImportFromDeviceTask> Import(string deviceProgramId)
+        {
+            var playList = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "import-" + deviceProgramId, Width = 1920, Height = 1080 };
+            Assert.True(PlayListService.Instance.AddPlayList(playList));
+            var task = new ProgramImportFromDeviceTask(StandIn.Device(settings), deviceProgramId, playList);
+            var ended = new TaskCompletionSource<ProgramImportFromDeviceTask>();
+            manager.AddTaskEventHandler(task.TaskId, (_, t) => { if (t.Status > ProgramImportFromDeviceTaskStatus.RUNNING) ended.TrySetResult(t); });
+            _ = manager.AddTask(task);
+            Assert.Same(task, manager.FindTask(playList.Uuid));
+            return await ended.Task.WaitAsync(StandIn.Wait);
+        }
+
+        var done = await Import("standin-program-1");
+        Assert.Equal(ProgramImportFromDeviceTaskStatus.COMPLETE, done.Status);
+        var stored = PlayListService.Instance.GetPlayListDataByUuid(done.ProgramListData.Uuid);
+        Assert.Equal((settings.Sn, "standin-program-1", 2), (stored.ImportBySn, stored.ProgramId, stored.ImportTaskStatus));
+
+        var failed = await Import("not-on-device");
+        Assert.Equal((ProgramImportFromDeviceTaskStatus.FAIL, (int)ProgramImportFromDeviceFailCode.ProgramNotFound), (failed.Status, failed.FailCode.Value));
+        Assert.Equal(3, PlayListService.Instance.GetPlayListDataByUuid(failed.ProgramListData.Uuid).ImportTaskStatus);
+    }
+
+    [Fact]
+    public void JtProtocol_PagesWidgetsAndSize()
+    {
+        var page = new PageData();
+        page.Widgets.Add(new WidgetData { Type = nameof(MediaTypeEnum.PICTURE), DataSource = "a.png", Layout = new Layout { x = "0", y = "0", width = "50%", height = "100%" } });
+        page.Widgets.Add(new WidgetData { Type = nameof(MediaTypeEnum.RICH_TEXT), Name = "slow", Layout = new Layout { x = "96", y = "0", width = "96", height = "48" } });
+        var playList = new PlayListData { SceneItems = { new SceneData { Page = page, Duration = 8000 }, new SceneData { Page = new PageData(), Duration = 5000 } } };
+        var program = new JtProgram(192, 48);
+
+        Assert.Equal(JtTranslatorCode.Success, program.ToTrafficModel(playList));
+        Assert.Equal("[all]\r\nitems=2\r\n[item1]\r\nparam=8,1,1,1,0,5,1\r\nimg=0,0,96,48\r\nfile=a.png\r\ntxt=96,0,96,48,slow\r\n[item2]\r\nparam=5,1,1,1,0,5,1\r\ninfo=192,48",
+            program.ToTrafficProtocol());
+        page.Widgets.Add(new WidgetData { Type = nameof(MediaTypeEnum.VIDEO) });
+        Assert.Equal(JtTranslatorCode.UnsupportedWidget, new JtProgram(192, 48).ToTrafficModel(playList));
+    }
+
+    [Fact]
+    public void AiResize_TemplateOfAnotherSize_OfferedUntilAnEdit_ThenFittedAndCentred()
+    {
+        var resize = new AiResizeViewModel();
+        resize.AttachUi();
+        string template = "{\"width\":100,\"height\":100,\"pages\":[{\"children\":[{\"x\":10,\"y\":0,\"width\":50,\"height\":100,\"fontSize\":20}]}]}";
+        resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
+        resize.BeginSuppressCanvasEditHide();
+        resize.OnCanvasEdited();
+        Assert.True(resize.IsCapsuleVisible);
+        resize.OnCanvasEdited(true);
+        Assert.False(resize.IsCapsuleVisible);
+
+        resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
+        string resized = null;
+        resize.Resized += (_, json) => resized = json;
+        resize.RunCommand.Execute(null);
+        var child = JObject.Parse(resized).SelectToken("pages[0].children[0]");
+        Assert.Equal((60.0, 0.0, 50.0, 20.0), ((double)child["x"], (double)child["y"], (double)child["width"], (double)child["fontSize"]));
+        Assert.False(resize.IsCapsuleVisible);
+    }
+}
