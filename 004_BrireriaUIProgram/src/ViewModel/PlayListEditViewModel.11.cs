@@ -7,38 +7,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using BLL.Program;
-using BLL.UserManagement;
-using DeviceHelper;
-using GongSolutions.Wpf.DragDrop.Utilities;
-using MicroMsg.Sdk;
-using brireria.Base.Log;
-using brireria.Base.Threading;
 using brireria.Core.Device.Model.Device;
-using brireria.UI.Common.UI.Base;
-using brireria.UI.Common.ViewModel;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.AiBeautify.Application;
-using Brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Manage;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.ProgramImport;
-using Brireria.Core.ProgramImport.Application;
-using Brireria.Core.ProgramImport.Utils;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.Data.Thumbnail;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.qt.Widget;
 using Brireria.UI.Program.View.RightProperty;
-using Brireria.UI.Program.View.RightProperty.ThreeSect;
 using unvell.ReoGrid;
 using BaseModel = Brireria.UI.Common.ViewModel.UiDeviceSelectedViewModel;
 
 namespace Brireria.UI.Program.ViewModel
 {
-    public partial class PlayListEditViewModel : BaseModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
+    public partial class PlayListEditViewModel : Brireria.UI.Common.ViewModel.UiDeviceSelectedViewModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
     {
         private void SaveDataCore(bool checkCurrentPage = true, bool recalculatePageDuration = true)
         {

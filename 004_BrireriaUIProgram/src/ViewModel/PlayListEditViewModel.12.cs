@@ -1,105 +1,35 @@
 using GongSolutions.Wpf.DragDrop;
-using MediaToolkit.Model;
-using MediaToolkit.Options;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json;
-using Brireria.Base.DB.Exceptions;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
-using Brireria.Base.MessageCenter.Interfaces;
 using Brireria.Base.Network;
-using Brireria.Base.NetworkWatcher;
-using Brireria.Base.NetworkWatcher.Model;
-using Brireria.Base.NetworkWatcher.Model.Events;
-using Brireria.Base.NetworkWatcher.Model.Events.DeviceInfos;
-using Brireria.Base.Security;
-using Brireria.Base.Security.Dto.InterfaceType;
 using Brireria.Base.Threading;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.TrackingPoint.Enums;
-using Brireria.Base.TrackingPoint.Events;
-using Brireria.Base.TrackingPoint.Models.Dto;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils;
-using Brireria.Base.Utils.DataConverter;
 using Brireria.Base.Utils.Helper;
-using brireria.Bll.BllExceptioin;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.Model.ProgramList;
-using Brireria.Bll.Model.RealTimeUpload;
-using Brireria.Bll.ProgramService;
-using Brireria.Bll.RealTimeUploadService;
-using Brireria.Bll.Services;
 using Brireria.Core.Program;
-using Brireria.Core.Program.AiCaption.Helper;
-using Brireria.Core.Program.Filters;
-using Brireria.Core.Program.Model.Ai;
-using Brireria.Core.Program.Model.Common;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Models.Audio;
-using Brireria.Core.Program.Models.Barcode;
-using Brireria.Core.Program.Models.Browser;
-using Brireria.Core.Program.Models.Colors;
-using Brireria.Core.Program.Models.Common;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Models.Face;
-using Brireria.Core.Program.Models.GoalState;
-using Brireria.Core.Program.Models.ImgAi;
-using Brireria.Core.Program.Models.Iptv;
-using Brireria.Core.Program.Models.JsonConverter.Ai;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.ColorfulText;
-using Brireria.Core.Program.Models.JsonModel.Live;
 using Brireria.Core.Program.Models.JsonModel.Office;
 using Brireria.Core.Program.Models.JsonModel.RichText;
-using Brireria.Core.Program.Models.Media;
-using Brireria.Core.Program.Models.QRCode;
-using Brireria.Core.Program.Models.Single;
-using Brireria.Core.Program.Models.Skin;
-using Brireria.Core.Program.Models.Soft;
-using Brireria.Core.Program.Models.TemplateDownload;
-using Brireria.Core.Program.Models.Timer;
-using Brireria.Core.Program.Models.Timing;
-using Brireria.Core.Program.Models.Wps;
 using Brireria.Core.Program.ProgramCheck;
-using Brireria.Core.Program.ProgramCheck.CheckRules;
 using Brireria.Core.Program.ProgramCheck.Models;
-using brireria.Core.Program.Service;
-using brireria.Core.Program.Service.GetPublishData;
-using Brireria.Core.Program.TurnPageEffect;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.AiCaption.Helper;
-using Brireria.UI.Program.Behaviors;
-using Brireria.UI.Program.Base;
-using Brireria.UI.Program.Common.Tools;
-using Brireria.UI.Program.DeskTopDrawTool.View;
 using Brireria.UI.Program.Helper;
-using Brireria.UI.Program.Helper.DragDrop;
-using Brireria.UI.Program.Helper.FileTypeGuard;
-using Brireria.UI.Program.Helper.Thermal;
-using Brireria.UI.Program.ImportService;
 using Brireria.UI.Program.Interfaces;
-using Brireria.UI.Program.Interfaces.Services;
-using Brireria.UI.Program.Maker;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Models.MediaEmbellishTemplates;
-using Brireria.UI.Program.Models.MessageArgs;
-using Brireria.UI.Program.ProgramDetailList.Component;
-using Brireria.UI.Program.Properties;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.qt.param_introduction.calculation.basic;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.ViewModel.BottomTab;
-using Brireria.UI.Program.ViewModel.RightProperty.DynamicProperty;
-using Brireria.UI.Program.ViewModel.RightProperty.Office;
-using Brireria.UI.Program.View.RightProperty.DynamicProperty;
-using Brireria.UI.Program.View.RightProperty.Iptv;
-using Brireria.UI.Program.View.RightProperty.Office;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -116,102 +46,23 @@ using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Brireria.Core.Program.Helper;
-using Brireria.Core.TaskCenter.Model;
-using Brireria.Core.TaskCenter.Validate;
-using Brireria.UI.Common.ResultBoxEx;
-using Brireria.UI.Common.ViewModel.Common;
-using Brireria.UI.Program.AiBeautify.AiCaption;
-using Brireria.UI.Program.AntiscanProtectiveLayer;
-using Brireria.UI.Program.BarCode.PrintDataSourceManagement;
-using Brireria.UI.Program.BarCode.PrintDataSourceManagement.Models;
-using Brireria.UI.Program.Component;
-using Brireria.UI.Program.Component.Marquees.Model;
-using Brireria.UI.Program.Component.MarqueesV2.Model;
-using Brireria.UI.Program.Dialog;
-using Brireria.UI.Program.DynamicModel;
-using Brireria.UI.Program.DynamicRenderer;
-using Brireria.UI.Program.EventArg;
-using Brireria.UI.Program.Local.LivePreview.BinderClass;
-using Brireria.UI.Program.Local.LivePreview.LanComFile;
-using Brireria.UI.Program.Models.AibEmbellish;
-using Brireria.UI.Program.Models.AiLayout;
-using Brireria.UI.Program.Models.BarcodeSetting.V2;
-using Brireria.UI.Program.Models.Colors.V2;
-using Brireria.UI.Program.Models.Common.InternationalZone;
-using Brireria.UI.Program.Models.MediaBorderTemplate.MediaBorderModls;
-using Brireria.UI.Program.Models.Media.Live.ChannelSettingPowerConsumption;
-using Brireria.UI.Program.Models.TaskCenter;
-using Brireria.UI.Program.Models.ViewSettings;
-using Brireria.UI.Program.OfficeMedia;
-using Brireria.UI.Program.BRIRERIAApplication;
-using Brireria.UI.Program.ProgramDetailList.Component;
-using Brireria.UI.Program.ProgramDetailList.Component.SearchLocation;
-using Brireria.UI.Program.qt.media_editors.hyper_text;
-using Brireria.UI.Program.qt.param_introduction.materials.document_processing;
-using Brireria.UI.Program.qt.resource.manager;
-using Brireria.UI.Program.qt.sub_control;
-using Brireria.UI.Program.qt.sub_control.scroll;
-using Brireria.UI.Program.qt.widgets.Capsule;
-using Brireria.UI.Program.Qt.ConditionBasedCycleSettings;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.ViewModel.BottomTab.MediaAnnotations;
 using Brireria.UI.Program.ViewModel.RightProperty;
-using Brireria.UI.Program.ViewModel.RightProperty.AutoWidth;
 using Brireria.UI.Program.View.BottomTab;
-using Brireria.UI.Program.View.MediaEmbellish.MediaBorder;
-using Brireria.UI.Program.View.MediaEmbellishTemplates;
-using Brireria.UI.Program.ViewModel.RightProperty.Camera;
-using Brireria.UI.Program.View.RightProperty.Camera;
-using Brireria.UI.Program.ViewModel.RightProperty.DynamicProperty.Bullets;
-using Brireria.UI.Program.View.RightProperty.Component;
-using Brireria.UI.Program.ViewModel.RightProperty.DynamicProperty.Subtitles;
-using Brireria.UI.Program.ViewModel.RightProperty.DynamicProperty.Weather;
-using Brireria.UI.Program.View.RightProperty.DynamicProperty.Subtitles;
-using Brireria.UI.Program.View.RightProperty.DynamicProperty.Weather;
-using Brireria.UI.Program.ViewModel.RightProperty.Iptv;
-using Brireria.UI.Program.ViewModel.RightProperty.Office.Excel;
-using Brireria.UI.Program.View.RightProperty.Iptv.Button;
-using Brireria.UI.Program.View.RightProperty.Iptv.functionGear;
-using Brireria.UI.Program.View.RightProperty.Background;
 using System.Windows.Media.Animation;
-using Brireria.Base.Threading.Model.Enum;
-using Brireria.UI.Program.UserControlV2;
-using Brireria.UI.Program.ViewModel.RightProperty.SkinSwitch.Colors;
-using Brireria.UI.Program.ViewModel.RightProperty.SkinSwitch.Backgrounds;
-using Brireria.Core.AiBeautify.BeautifyExport.Models;
-using Brireria.UI.Program.Base.CanvasControlWarehouse;
-using Brireria.Bll.Model.TrialCheck;
-using Brireria.UI.Cloud.Service;
 using Brireria.Core.TaskCenter;
-using brireria.UI.Task.Center.BLL.Manager;
-using Brireria.UI.Program.View.Media.Live;
-using Brireria.Core.Program.OrderInfo;
-using Brireria.UI.Program.ViewModel.RightProperty.Qr;
-using Brireria.UI.Program.ViewModel.RightProperty.QrCode;
-using Brireria.Core.Program.Solutions;
-using Brireria.Base.Utils.Helper.Log;
 using Brireria.UI.Program.Helper;
 using System.IO;
 using System.Windows.Threading;
 using Brireria.UI.Program.Interfaces;
-using Brireria.UI.Program.Interfaces.Services;
 using Brireria.UI.Program.qt;
-using Brireria.Bll.RealTimeUploadService;
-using Brireria.Bll.Model.RealTimeUpload;
-using Brireria.Bll.Model.ProgramList;
 using Brireria.Bll.Model.Device;
-using Brireria.UI.Program.Behaviors;
-using Brireria.Core.Program.Model.Ai;
 using Brireria.Core.Program.Models;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Models.Font;
-using brireria.UI.Program.Local.LiveChannel;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.Helper.DragDrop;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
-using Brireria.UI.Program.DynamicRenderer;
 using Brireria.Base.Threading;
 using Brireria.UI.Common.View;
 
@@ -347,7 +198,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     /// </summary>
     private static void UpdateSingleLineWidgetFontSize(WidgetData lastWidget, WidgetContainerData widgetContainerData)
     {
-        if (lastWidget.Type != MediaTypeEnum.RichText.ToString() && lastWidget.Type != MediaTypeEnum.ColorText.ToString())
+        if (lastWidget.Type != MediaTypeEnum.ARCH_TEXT.ToString() && lastWidget.Type != MediaTypeEnum.COLORFUL_TEXT.ToString())
         {
             return;
         }
@@ -358,7 +209,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         }
 
         var widgetPreview = PreviewManager.Instance.GetWidgetPreview(lastWidget?.Uuid.ToString());
-        if (lastWidget?.Type == MediaTypeEnum.RichText.ToString())
+        if (lastWidget?.Type == MediaTypeEnum.ARCH_TEXT.ToString())
         {
             var media = lastWidget.GetMetadata<RichTextInfo>();
             if (media?.IsAutoFontSize == true)
@@ -378,7 +229,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 }
             }
         }
-        else if (lastWidget?.Type == MediaTypeEnum.ColorText.ToString())
+        else if (lastWidget?.Type == MediaTypeEnum.COLORFUL_TEXT.ToString())
         {
             var media = lastWidget.GetMetadata<ColorfulTextMediaInfo>();
             if (media?.IsAutoFontSize == true)
@@ -423,7 +274,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     {
         return widgetContainerData.Contents.Widgets.Any(n =>
         {
-            if (n.Type != MediaTypeEnum.Office_Excel.ToString())
+            if (n.Type != MediaTypeEnum.OfficeControl.ToString())
             {
                 return false;
             }
@@ -520,7 +371,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     {
         try
         {
-            if (widgetData.Type == MediaTypeEnum.Table.ToString() && widgetData?.OriginalDataSource != null)
+            if (widgetData.Type == MediaTypeEnum.TABLE.ToString() && widgetData?.OriginalDataSource != null)
             {
                 File.Delete(widgetData.OriginalDataSource);
             }
@@ -771,7 +622,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
 
         foreach (var widget in currentContainer.Contents.Widgets)
         {
-            if (widget.Type != MediaTypeEnum.Office_Word.ToString())
+            if (widget.Type != MediaTypeEnum.OfficeControl.ToString())
             {
                 continue;
             }
@@ -795,7 +646,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             var metadata = widget.GetMetadata<OfficeData>();
             // PowerPoint widgets and widgets without Office metadata keep the new layout but are
             // not regenerated.
-            if (metadata == null || metadata.OfficeType == OfficeDataType.PowerPoint)
+            if (metadata == null || metadata.OfficeType == OfficeDataType.Ppt)
             {
                 continue;
             }

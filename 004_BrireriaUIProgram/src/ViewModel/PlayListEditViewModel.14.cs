@@ -4,93 +4,41 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Practices.Composite.Presentation.Commands;
-using Brireria.Base.Utils.ConfigHelper;
-using Brireria.Base.Utils.FileHepler;
-using Brireria.Base.Utils.MvvmHelper;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Models.Messager;
-using Brireria.Base.MessageCenter;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.Views;
-using Brireria.UI.Program.Widgets;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Models.Enums;
-using Brireria.Core.Program.Parameters;
-using Brireria.Core.Program.Widget.TimeWidget;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.JsonModel.Enums;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
-using Brireria.Core.Program.Models.Request;
-using Brireria.Base.Network.Sdk;
-using Brireria.Base.Network.Sdk.Models.Enums;
-using Brireria.Base.Network.WebApiClients;
-using Brireria.Core.ProgramImport.Models;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Widget.PictureWidget;
-using Brireria.Core.Program.Models.JsonModel.CountdownWidget;
-using Brireria.Core.Program.Models.JsonModel.CommonProgramWidget;
-using Brireria.Core.Program.Models.JsonModel.LinkMediaWidget;
-using Brireria.Core.Program.Models.JsonModel.Radar;
-using Brireria.Core.Program.Models.JsonModel.SmartWindow;
-using Brireria.Core.Program.Models.JsonModel.Timer;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
-using Brireria.Core.Program.Models.Request;
-using Brireria.Core.Program.Parameters;
-using Brireria.Core.Program.Widget.VideoWidget;
-using Brireria.Core.Program.Widget.WindowWidget;
-using Brireria.Core.Program.Widget.WindowWidget.Meal;
-using Brireria.UI.Program.Utils.MediaHelper;
-using Brireria.UI.Program.Widgets.LinkWidget;
-using Brireria.UI.Program.Widgets.Radar;
-using Brireria.UI.Program.Widgets.RealTimeMedia;
-using Brireria.UI.Program.ViewModel.Radar;
 using System.Xaml;
-using Brireria.UI.Program.Utils;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Properties;
 using System.Net.Http;
 using System.IO;
-using Brireria.Core.Program.Widget.WindowWidget.Recipe;
 using Microsoft.Win32;
-using Brireria.UI.Common.Base;
 using Brireria.UI.Program.Interfaces;
 using System.Drawing;
 using Brireria.Base.Utils.Models;
 using Exception = System.Exception;
 using Path = System.IO.Path;
-using AttractionImgWidget = Brireria.Core.Program.Widget.PictureWidget.AttractionImgWidget;
-using Brireria.UI.Program.Scene;
-using Brireria.UI.Program.Plugins;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using unvell.ReoGrid;
-using unvell.ReoGrid.Events;
-using Vortice.Mathematics;
 using Color = unvell.ReoGrid.Graphics.SolidColor;
-using Rectangle = Vortice.Mathematics.Rectangle;
 using Newtonsoft.Json;
-using MediaToolkit;
-using Brireria.BLL.Cloud.Models.Request;
 using Brireria.BLL.Cloud.Template;
-using Brireria.UI.Cloud.Controls;
-using Brireria.UI.Cloud.View;
-using Brireria.UI.Program.Widgets.CloudTemplateFrame;
-using Brireria.Core.TaskCenter.ContentItem;
 using Brireria.Core.TaskCenter;
-using MineClient;
 using Brireria.Base.TrackingPoint;
-using Brireria.UI.Program.Models.Media;
-using Brireria.UI.Program.AiBeautify.Editor.HtmlEditor;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.Base.Log;
-using static Brireria.BLL.Cloud.Models.Request.UploadInitResponseModel;
 using System.Linq;
 namespace Brireria.UI.Program.ViewModel;
 
@@ -397,7 +345,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             var containerPreview = PreviewManager.Instance.GetContainerPreview(this.ContainerSelected?.Uuid.ToString());
             if (containerPreview != null)
             {
-                ContainerSelected.Border.Effects.MoveType = (action == "0") ? MoveType.顺时针 : MoveType.逆时针;
+                ContainerSelected.Border.Effects.MoveType = (action == "0") ? MoveType.CLOCK_WISE : MoveType.ANTI_CLOCK_WISE;
                 if(containerPreview != null)
                 {
                     containerPreview.SetWidgetBorderDirection((action == "0") ? WingBorderDirection.WingBorderDirectionClockWisie : WingBorderDirection.WingBorderDirectionAntiClockWise);
@@ -598,7 +546,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             //速度
             ContainerSelected.Border.Effects.Speed = 2;
             //方向(顺时针)
-            ContainerSelected.Border.Effects.MoveType = MoveType.顺时针;
+            ContainerSelected.Border.Effects.MoveType = MoveType.CLOCK_WISE;
             if (containerPreview != null)
             {
                 containerPreview.SetWidgetBorderWidth(1);
@@ -642,7 +590,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             //速度
             ContainerSelected.Border.Effects.Speed = 2;
             //方向(顺时针)
-            ContainerSelected.Border.Effects.MoveType = MoveType.顺时针;
+            ContainerSelected.Border.Effects.MoveType = MoveType.CLOCK_WISE;
             if (containerPreview != null)
             {
                 containerPreview.SetWidgetBorderScrollSpeed(2);
@@ -725,7 +673,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     {
         if (ContainerSelected != null)
         {
-            if (ContainerSelected.Border.Effects?.MoveType == MoveType.顺时针)
+            if (ContainerSelected.Border.Effects?.MoveType == MoveType.CLOCK_WISE)
             {
                 this._isClockWise = true;
                 this._isAntiClockWise = false;

@@ -10,9 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using AngleSharp.Text;
 using BLL.Program;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brireria.Base.DB;
@@ -22,11 +20,7 @@ using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Config;
-using Brireria.Core.Device.Model.Device;
 using Brireria.Core.Program;
-using Brireria.Core.Program.CloudServerAdapter.Helper;
-using Brireria.Core.Program.CloudServerAdapter.Models;
 using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
@@ -34,40 +28,19 @@ using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.ProgramCheck;
 using Brireria.Core.Program.ProgramCheck.Models;
-using Brireria.UI.Cloud;
-using Brireria.UI.Cloud.AIAgent;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Common.ViewModel.TreeView.EleByPyj;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.DataAccess;
-using Brireria.UI.Program.DownloadManager;
-using Brireria.UI.Program.DownloadManager.Enums;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.ProgramEditor.Helper;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
-using Brireria.UI.Program.Service;
-using Brireria.UI.Program.Service.NoScrenn;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.View.AIAgent;
 using Brireria.UI.Program.View.BottomTab;
-using Brireria.UI.Program.View.DialogWindows;
-using Brireria.UI.Program.View.MyContainerCanvas;
-using Brireria.UI.Program.View.MyContainerCanvas.ContainerCanvasTurn;
-using Brireria.UI.Program.View.MyContainerCanvas.Widget;
-using Brireria.UI.Program.View.MyContainerCanvas.Widget.Interfaces;
-using Brireria.UI.Program.View.VideoControll;
 using Brireria.UI.Program.ViewModel.BottomTab;
-using Brireria.UI.Program.ViewModel.DialogWindows;
-using Brireria.UI.Program.Window;
-using Brireria.UI.TaskCenter.TaskCenterServices;
 using brireria.Core.Device.Model.Device;
-using brireria.Core.Program;
-using qt;
 
 namespace Brireria.UI.Program.ViewModel;
 
@@ -238,177 +211,6 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 AddWidgetPreview(toReplaceContainerPreview.GetId(), widgetItem, refresh: true, isIconRequestUpdate: true);
             }
         }
-    }
-
-    /// <summary>
-    /// 下载AI媒体文件并显示进度条
-    /// - 先检查本地缓存（Temp/AiEdit），相同URL直接返回
-    /// </summary>
-    private async Task<(string path, Action closeProgressWindow, CancellationToken ct)> DownloadMedia(string type, string sourceUrl)
-    {
-        // 1. 检查本地缓存
-        var cachePath = AiCommonHelper.FindCachedAiFile(Path.GetFileName(sourceUrl), type);
-        // A cache hit opens no window. It returns no close action and a token that is never
-        // cancelled.
-        if (cachePath != null)
-        {
-            NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI:命中本地Temp缓存 路径={cachePath}");
-            return (cachePath, null, CancellationToken.None);
-        }
-
-        // 2. 关闭上一次的进度窗口
-        var previousWindow = AiCommonHelper.previousWindow;
-        // Only one progress window is kept. The previous one is closed before the next download
-        // starts.
-        if (previousWindow != null)
-        {
-            previousWindow?.Close(1);
-            AiCommonHelper.previousWindow = null;
-        }
-
-        // 3. 打开新窗口
-        var cts = new CancellationTokenSource();
-        var ct = cts.Token;
-        var ts = new TaskCompletionSource<string>();
-        // Each call bumps the shared generation. A download that finishes after a newer call has
-        // started sees a different value, deletes its file and reports the cancel marker.
-        int generation = Interlocked.Increment(ref AiCommonHelper.downloadGeneration);
-
-        string downloadStatusText = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("TrackingPoint_9492b36f");
-        string downloadingText = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("TrackingPoint_fc9005f2");
-        string retryText = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("TrackingPoint_64741e95");
-        string cancelSpeedText = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("TrackingPoint_c2788deb");
-        bool hasShownOverlay = false;
-        bool isImage = type.ToLower().Equals("image");
-
-        var progressWindow = TipsMessageWindow.ShowWithProgress(async f =>
-        {
-            // Looked up again inside the worker because a file may have been cached since the
-            // window opened.
-            var cachedPath = AiCommonHelper.FindCachedAiFile(Path.GetFileName(sourceUrl), type);
-            if (ct.IsCancellationRequested)
-            {
-                NLogHelper.LogInfo(LogModuleType.AIOperation, "AI编辑-用户取消下载");
-                cts.Cancel();
-                ts.TrySetResult(cts.Token.ToString());
-                return;
-            }
-            // CompareExchange with 0,0 only reads the generation atomically. A cached file is used
-            // only if no newer download has started.
-            if (cachedPath != null && Interlocked.CompareExchange(ref AiCommonHelper.downloadGeneration, 0, 0) == generation)
-            {
-                ts.SetResult(cachedPath);
-                try
-                {
-                    NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI编辑-菊花界面成功加载到画布 {cachedPath}");
-                    // The generation is bumped again after success, so a later pass of this worker
-                    // for the same window counts as stale.
-                    Interlocked.Increment(ref AiCommonHelper.downloadGeneration);
-                    AiCommonHelper.previousWindow.Close();
-                    AiCommonHelper.previousWindow = null;
-                }
-                catch (Exception ex)
-                {
-                    NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI编辑-菊花界面加载到画布 异常error={ex.Message}");
-                }
-                return;
-            }
-            // Passed on only for images, and only when the compressed source pair reported a soft
-            // cache hit.
-            bool imageCompressed = isImage && AiCommonHelper.CompressMaterialPair is { SourceSoftCacheHit: true };
-            string downloaded = await AiCommonHelper.AiDownloadWithSourceFallbackAsync(type, sourceUrl, true, f, ct, imageCompressed);
-            // A stale download's file is removed so it is not picked up by a later cache lookup.
-            // ts is completed before the throw so the awaiting caller is not left waiting.
-            if (Interlocked.CompareExchange(ref AiCommonHelper.downloadGeneration, 0, 0) != generation && downloaded != null)
-            {
-                if (File.Exists(downloaded))
-                {
-                    try
-                    {
-                        File.Delete(downloaded);
-                        NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI:generation mismatch 删除残留文件 path={downloaded} gen={generation}");
-                    }
-                    catch (Exception ex)
-                    {
-                        NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI:generation mismatch 删除失败 path={downloaded} ex={ex.Message}");
-                    }
-                }
-                ts.TrySetResult(cts.Token.ToString());
-                throw new Exception("download generation mismatch");
-            }
-            NLogHelper.LogInfo(LogModuleType.AIOperation, $"AI编辑-菊花界面成功加载到画布返回最终流媒体的路径{downloaded}");
-            ts.TrySetResult(downloaded);
-        }, new TipsMessageArgs
-        {
-            Message = downloadStatusText,
-            SubTextFormatter = percent => string.Format(AiCommonHelper.OverlayPercentFormat, percent),
-            MaxWidth = 420,
-            ConfirmText = retryText,
-            CancelText = cancelSpeedText,
-            CancelAction = () =>
-            {
-                cts.Cancel();
-                ts.TrySetResult(cts.Token.ToString());
-            },
-            ShowLottieAnimation = true,
-            Callback = f =>
-            {
-                // The input-blocking overlay is shown once per download, however many times the
-                // callback fires.
-                if (!hasShownOverlay)
-                {
-                    AiCommonHelper.ShowGlobalInputBlockOverlay(aiAgentWindow, downloadingText);
-                    hasShownOverlay = true;
-                }
-            },
-            IsGifType = isImage
-        });
-
-        NLogHelper.LogInfo(LogModuleType.AIOperation, "AI编辑-菊花界面开始下载");
-        AiCommonHelper.previousWindow = progressWindow;
-
-        // 监听窗口关闭，确保异步下载任务退出
-        var window = Window.GetWindow(progressWindow);
-        bool windowClosed = false;
-        if (window != null)
-        {
-            // Closing the window by any route cancels the download and completes ts, so
-            // DownloadMedia always returns.
-            window.Closed += (s, e) =>
-            {
-                windowClosed = true;
-                cts.Cancel();
-                ts.TrySetResult(cts.Token.ToString()); // 确保 Task 完成
-            };
-        }
-
-        // 用户手动关闭窗口直接终止后续逻辑
-        var waitCloseTask = Task.Run(async () =>
-        {
-            while (progressWindow.IsVisible && !windowClosed)
-            {
-                await Task.Delay(200, ct);
-            }
-        }, ct);
-
-        // Whichever finishes first wins. Every cancel route completes ts with
-        // cts.Token.ToString(), which is the CancellationToken type name, and that string is the
-        // marker checked below.
-        var result = await Task.WhenAny(ts.Task, waitCloseTask);
-        var resultPath = result == ts.Task ? await ts.Task : cts.Token.ToString();
-
-        // A marker result returns a null path. The caller treats null as a user cancel and an
-        // empty string as a failed download.
-        if (resultPath == cts.Token.ToString())
-        {
-            NLogHelper.LogInfo(LogModuleType.AIOperation, "AI编辑-用户关闭了下载窗口，停止后续操作");
-            return (null, () => progressWindow?.Close(0), ct);
-        }
-
-        // Cancellation that arrives after a real path was produced throws
-        // OperationCanceledException to the caller instead of returning the path.
-        ct.ThrowIfCancellationRequested();
-        return (resultPath, () => progressWindow?.Close(0), ct);
     }
 
     /// <summary>

@@ -21,16 +21,13 @@ using Brireria.Core.Program.ProgramCheck;
 using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Component.Buttons;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.Common.Service;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
-using Brireria.UI.Program.Component;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.ViewModel.AiResize;
 using Brireria.UI.Program.ViewModel.BottomTab;
 
 namespace Brireria.UI.Program.ViewModel

@@ -8,70 +8,30 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using Brireria.Base.DB.Database;
-using Brireria.Base.DB.Database.Enum;
 using Microsoft.Win32;
-using brireria.Base.MessageCenter;
-using brireria.Base.MessageCenter.MessageCenter;
 using Brireria.Base.Log;
-using Brireria.Base.Misc;
-using Brireria.Base.Misc.Helpers;
-using Brireria.Base.Network.Interface;
-using brireria.Core.Device.DataBase.Helpers;
 using brireria.Core.Device.Model.Device;
-using brireria.Core.Device.Model.Enum;
-using brireria.Core.Device.Model.Interface;
-using brireria.Core.Device.Model.Password;
-using brireria.Core.Device.Model.Response;
 using Brireria.Base.Threading;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.Utils.Helpers;
 using Brireria.Base.Utils.Models;
-using Brireria.Config.Program.Setting;
-using Brireria.Core.Device.Interface;
 using Brireria.Core.Program;
-using Brireria.Core.Program.Common;
-using Brireria.Core.Program.Helpers;
 using Brireria.Core.Program.Model;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Models.Common;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.ProgramImport;
-using Brireria.Core.ProgramImport.Model;
-using Brireria.Core.TaskCenter.Model;
-using Brireria.Core.TaskCenter.QueueWork.BackUp;
-using Brireria.Core.TaskCenter.QueueWork.Base;
-using Brireria.Core.TaskCenter.QueueWork.Save;
 using unvell.ReoGrid;
 using Brireria.UI.Common;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Program.Common.Helper;
-using Brireria.UI.Program.common.Helper;
-using Brireria.UI.Program.Common.Visual;
-using Brireria.UI.Program.Converters;
-using Brireria.UI.Program.CustomControl;
-using Brireria.UI.Program.Dialog;
-using Brireria.UI.Program.Dialog.ParamDialog;
-using Brireria.UI.Program.Dialog.SubForm;
-using Brireria.UI.Program.Enum;
 using Brireria.UI.Program.Helper;
-using Brireria.UI.Program.Common;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Program.ViewModel;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View;
 using Brireria.UI.Program.ViewModel.BottomTab;
-using Brireria.UI.Program.ViewModel.Map;
-using Brireria.UI.Program.ViewModel.Medium;
-using Brireria.UI.Program.Widgets;
-using Brireria.UI.Program.WidgetViews;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using Image = System.Drawing.Image;
-using MessageCenter = brireria.Base.MessageCenter.MessageCenter.MessageCenter;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -82,12 +42,8 @@ using TabItem = System.Windows.Controls.TabItem;
 using Task = System.Threading.Tasks.Task;
 using TextBox = System.Windows.Controls.TextBox;
 using Brushes = System.Windows.Media.Brushes;
-using brireria.Base.Utils.Helper;
 using Brireria.Base.Utils;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.AiBeautify.Service;
-using Brireria.UI.Program.Helper.Medium;
-using Brireria.UI.Program.Manages;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -303,9 +259,9 @@ namespace Brireria.UI.Program.ViewModel
                         // The parse is case-sensitive, and a null Type fails to parse, so such
                         // widgets are skipped.
                         if (!System.Enum.TryParse(widget?.Type, out MediaTypeEnum mediaTypeEnum) ||
-                            (mediaTypeEnum != MediaTypeEnum.IMAGE &&
+                            (mediaTypeEnum != MediaTypeEnum.PICTURE &&
                              mediaTypeEnum != MediaTypeEnum.VIDEO &&
-                             mediaTypeEnum != MediaTypeEnum.GIG))
+                             mediaTypeEnum != MediaTypeEnum.GIF))
                         {
                             continue;
                         }
@@ -516,7 +472,7 @@ namespace Brireria.UI.Program.ViewModel
         /// </summary>
         private static bool IsUnsupportedFoldWidget(WidgetData widget)
         {
-            return !string.Equals(widget?.Type, MediaTypeEnum.IMAGE.ToString(), StringComparison.OrdinalIgnoreCase) &&
+            return !string.Equals(widget?.Type, MediaTypeEnum.PICTURE.ToString(), StringComparison.OrdinalIgnoreCase) &&
                    !string.Equals(widget?.Type, MediaTypeEnum.VIDEO.ToString(), StringComparison.OrdinalIgnoreCase);
         }
 

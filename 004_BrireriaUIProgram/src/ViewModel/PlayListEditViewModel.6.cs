@@ -5,7 +5,6 @@ using Brireria.Base.Log;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Model.Enums;
 using Brireria.Core.Program.ProgramCheck;
 using Brireria.Core.Program.ProgramCheck.Models;
 using Brireria.UI.Common.View;

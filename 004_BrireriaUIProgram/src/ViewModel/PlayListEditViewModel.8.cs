@@ -1,33 +1,12 @@
-using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Composite.Presentation.Events;
-using Brireria.Base.DB.BaseEntity;
-using Brireria.Base.DB.BaseEntity.Attribute;
-using Brireria.Base.DB.Helper;
-using Brireria.Base.DB.Helper.Repository;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
-using Brireria.Base.Network.Client;
-using Brireria.Base.Network.PkgHeadInfo;
-using Brireria.Base.Network.Types;
-using Brireria.Base.Preview;
-using Brireria.Base.ThreadManager;
 using Brireria.Base.Uitls;
-using Brireria.Base.Uitls.Extensions;
-using Brireria.Base.Uitls.Helper;
-using Brireria.Base.Uitls.Helpers;
 using Brireria.Base.Uitls.Models;
-using Brireria.Base.Uitls.Zip;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Device.Model;
-using Brireria.Core.Device.Script;
-using Brireria.Core.Device.Services;
-using Brireria.Core.Device.UdpSend;
 using Brireria.Core.Program;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.RichText;
-using Brireria.Core.Program.Models.JsonModel.Widgets;
-using Brireria.Core.Program.Model.Business;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common;
 using Brireria.UI.Common.Enum;
@@ -35,16 +14,9 @@ using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Program.ViewModel;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.Services;
 using Brireria.UI.Program.View;
 using Brireria.UI.Program.ViewModel;
-using Brireria.UI.Program.ViewModel.Media.ImageEditViewModel;
-using Brireria.UI.Program.ViewModel.Media.TextVM;
-using Brireria.UI.Program.ViewModel.Media.VideoVM;
-using Brireria.UI.Program.ViewModel.MediaVM;
-using Brireria.UI.Program.ViewModel.MediaVM.ImageVM;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -53,27 +25,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using unvell.ReoGrid.Graphics;
-using UI.Program.ViewModel;
-using UI.Program.Widget;
-using Base.Utils;
-using Brireria.Core.ProgramImport.Services;
-using Brireria.Core.Program.Services;
-using ShowNavigationEventArgs = Brireria.UI.Program.Models.ShowNavigationEventArgs;
-using Brireria.Core.Bll;
-using Brireria.Core.Program.Model.Business;
-using Brireria.Core.Program.ProgramViewModel;
-using Brireria.UI.Program.qt.Models;
-using static Brireria.UI.Program.ViewModel.Media.AudioVM.AudioListViewModel;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using Brireria.Core.AiCommon.AiBeautify.Enums;
-using Brireria.Core.AiCommon.AiBeautify.Paths;
 using Brireria.UI.Common.View;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.AiBeautify.Generation;
-using Brireria.UI.Program.AiBeautify.Import;
-using Brireria.UI.Program.ViewModel.Media.MediaManageVM;
-using Brireria.Base.Uitls.Entity;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -264,7 +219,7 @@ namespace Brireria.UI.Program.ViewModel
         private void SetJtTextDuration(WidgetData widget, WidgetPreviewBase widgetPreviewBase, long duration)
         {
             long widgetDuration = duration;
-            if (widget.Type == MediaTypeEnum.Text.ToString())
+            if (widget.Type == MediaTypeEnum.ARCH_TEXT.ToString())
             {
                 var richTextInfo = widget.GetMetadata<RichTextInfo>();
                 if (richTextInfo != null &&

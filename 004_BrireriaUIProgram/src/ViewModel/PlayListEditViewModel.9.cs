@@ -1,95 +1,32 @@
-using GongSolutions.Wpf.DragDrop.Utilities;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Models.Diy;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.ProgramCheck;
 using Brireria.Core.Program.Publish;
-using Brireria.UI.Program.dragHander;
 using Brireria.UI.Program.Interfaces;
-using Brireria.UI.Program.Region;
 using Brireria.UI.Program.View;
-using _3PlayerCustomControl.CenterRubberBand;
-using _3PlayerCustomControl.DragAdorner;
-using _3PlayerCustomControl.DragAdorner.DragAdorners;
-using _3PlayerCustomControl.MediumListBox;
-using BLL.Media;
 using BLL.Program;
-using BLL.VProjector;
 using Config;
-using Core.AiBeautify.DataContracts;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using MSDict;
 using Newtonsoft.Json;
-using Brireria.Base.DB.Repository;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
 using Brireria.Base.Threading;
-using Brireria.Base.TrackingPoint.Manager;
 using Brireria.Base.TrackingPoint.Models;
 using Brireria.Base.TrackingPoint.Models.Enums;
-using Brireria.Base.Utils.Extensions;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Model.Data;
-using Brireria.UI.Cloud.Func.Event;
-using Brireria.UI.Cloud.Login.Event;
-using Brireria.UI.Cloud.View;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.Common.Services.ResultPopup;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify.Editor;
-using Brireria.UI.Program.AIProgram.UI;
 using Brireria.UI.Program.AiBeautify;
-using Brireria.UI.Program.Model;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Models.BatchUpdate;
-using Brireria.UI.Program.Models.Enums;
-using Brireria.UI.Program.Models.NotificationMsg;
-using Brireria.UI.Program.Models.Setup;
-using Brireria.UI.Program.PropertyWindow;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
-using Brireria.UI.Program.ReoGrid;
-using Brireria.UI.Program.ReoGrid.DataBaseTable;
-using Brireria.UI.Program.RepeatNotes;
-using Brireria.UI.Program.Resource;
-using Brireria.UI.Program.Service;
-using Brireria.UI.Program.services.NotificationMsg;
-using Brireria.UI.Program.SetUp;
 using Brireria.UI.Program.View.BottomTab;
-using Brireria.UI.Program.View.NotificationMsg;
 using Brireria.UI.Program.ViewModel.BottomTab;
 using Brireria.UI.Program.ViewModel.RightProperty;
-using Brireria.UI.Program.ViewModel.RightProperty.Analog;
-using Brireria.UI.Program.ViewModel.RightProperty.BasicTime;
-using Brireria.UI.Program.ViewModel.RightProperty.Countdown;
-using Brireria.UI.Program.ViewModel.RightProperty.DataBase;
-using Brireria.UI.Program.ViewModel.RightProperty.Document;
-using Brireria.UI.Program.ViewModel.RightProperty.HDMI;
-using Brireria.UI.Program.ViewModel.RightProperty.Html;
-using Brireria.UI.Program.ViewModel.RightProperty.ImageDisplay;
-using Brireria.UI.Program.ViewModel.RightProperty.Program;
-using Brireria.UI.Program.ViewModel.RightProperty.RealTime;
-using Brireria.UI.Program.ViewModel.RightProperty.Rss;
-using Brireria.UI.Program.ViewModel.RightProperty.RalvizoLED;
-using Brireria.UI.Program.ViewModel.RightProperty.StreamMedia;
-using Brireria.UI.Program.ViewModel.RightProperty.TabWidget;
-using Brireria.UI.Program.ViewModel.RightProperty.Table;
-using Brireria.UI.Program.ViewModel.RightProperty.Text;
-using Brireria.UI.Program.ViewModel.RightProperty.TimerMedia;
-using Brireria.UI.Program.ViewModel.RightProperty.Video;
-using Brireria.UI.Program.ViewModel.RightProperty.Weather;
-using Brireria.UI.Program.ViewModel.RightProperty.WindowLayout;
-using Brireria.UI.Program.ViewModel.TreeDrop;
-using Brireria.UI.Program.WaterMark;
-using Brireria.UI.Program.WidgetPopupTip;
-using Brireria.UI.TaskCenter.Model;
-using ReoGrid;
-using ReoGrid.Data;
-using ReoGrid.Drawing;
-using ReoGrid.Events;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -111,21 +48,9 @@ using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Interop;
-using static Brireria.UI.Program.Models.CustomProtocalModel;
-using Brireria.UI.Program.Models.JtProgramCrCheck;
-using static Brireria.UI.Program.ViewModel.RightProperty.TextEn.TextEnPropertyControlViewModel;
-using Vision.Media.MediaPlayer.MirrorHelper;
-using Brireria.UI.Program.ViewModel.RightProperty.ColorText;
-using Brireria.Core.Program.Models.BatchUpdateProgram;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.TaskCenter;
-using Brireria.UI.Program.Loading;
-using Brireria.Core.AiBeautify.DataContracts;
-using Brireria.UI.Program.ViewModel.LeftFile.Empty;
-using Brireria.Core.Program.Models.BroadCastModel;
-using Brireria.Bll.Model.Program;
 using Brireria.Bll.Model.Device;
-using Brireria.UI.Cloud.Model;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -511,15 +436,15 @@ namespace Brireria.UI.Program.ViewModel
                     wp = new GifWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.RealTime:
+                case MediaTypeEnum.RT_MEDIA:
                     wp = new RealTimeWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Weather:
+                case MediaTypeEnum.SIMPLE_WEATHER:
                     wp = new SimpleWeatherWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Text:
+                case MediaTypeEnum.ARCH_TEXT:
                     // JT programs use their own text preview.
                     if (IsJtProgram)
                     {
@@ -531,50 +456,50 @@ namespace Brireria.UI.Program.ViewModel
                     }
                     break;
 
-                case MediaTypeEnum.Document:
+                case MediaTypeEnum.OfficeControl:
                     wp = new DocumentWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.ColorText:
+                case MediaTypeEnum.COLORFUL_TEXT:
                     wp = new ColorTextWidgetPreview(containerId, widget, isCreate);
                     break;
-                case MediaTypeEnum.Html:
+                case MediaTypeEnum.HTML:
                     wp = new HtmlWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.HdmiIn:
+                case MediaTypeEnum.HDMI:
                     wp = new HdmiWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.StreamMedia:
+                case MediaTypeEnum.STREAM_MEDIA:
                     wp = new StreamMediaWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Rss:
+                case MediaTypeEnum.SIMPLE_RSS:
                     wp = new RssWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Countdown:
+                case MediaTypeEnum.COUNT_DOWNER:
                     wp = new CountdownWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Table:
+                case MediaTypeEnum.TABLE:
                     wp = new TableWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.DataBase:
+                case MediaTypeEnum.DATABASE:
                     wp = new DataBaseWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.AnalogClock:
+                case MediaTypeEnum.ANALOG_CLOCK:
                     wp = new AnalogClockWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.DigitalClock:
+                case MediaTypeEnum.DIGITAL_CLOCK:
                     wp = new DigitalClockWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Times:
+                case MediaTypeEnum.COUNT_TIMER:
                     wp = new TimerMediaWidgetPreview(containerId, widget, isCreate);
                     break;
                 default:

@@ -29,6 +29,8 @@ public enum MediaTypeEnum
     HTML,
     Android,
     Live,
+    GPS,
+    Remote,
 
     Video = VIDEO,
     Picture = PICTURE,

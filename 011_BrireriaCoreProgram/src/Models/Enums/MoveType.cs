@@ -19,4 +19,9 @@ public enum MoveType
     /// </summary>
     MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
+
+    /// <summary>
+    /// 逆时针（边框流水）
+    /// </summary>
+    ANTI_CLOCK_WISE,
 }
