@@ -97,6 +97,16 @@ public static class CommonFolderHelper
     /// </summary>
     public static string OfficeImagesFolder => GetFolder("OfficeImages");
 
+    /// <summary>
+    /// 临时文件目录（如节目导出的中间文件）
+    /// </summary>
+    public static string TempFolder => GetFolder("Temp");
+
+    /// <summary>
+    /// AI 生成的图片与媒体的下载目录
+    /// </summary>
+    public static string AiDownloadFolder => GetFolder("AiDownload");
+
     private static string GetFolder(params string[] names) => EnsureFolder(Path.Combine([ConfigFolder, .. names]));
 
     private static string EnsureFolder(string path)

@@ -570,9 +570,9 @@ namespace Brireria.UI.Program.ViewModel
             SaveData(checkCurrentPage, recalculatePageDuration);
         }
 
-        public void SaveData(bool checkCurrentPage = true, bool recalculatePageDuration = false)
+        public void SaveData(bool checkCurrentPage = true, bool recalculatePageDuration = false, bool saveContainer = false)
         {
-            SaveDataCore(checkCurrentPage, recalculatePageDuration);
+            SaveDataCore(checkCurrentPage || saveContainer, recalculatePageDuration);
         }
     }
 }

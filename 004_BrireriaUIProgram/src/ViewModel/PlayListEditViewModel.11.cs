@@ -203,7 +203,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 jtListModel.JTProgramId = temp2.JTProgramId;
             }
-            return NormalSingleton<BLL.Program.PlayListService>.Instance.UpdatePlayList(playListModel);
+            return NormalSingleton<global::BLL.Program.PlayListService>.Instance.UpdatePlayList(playListModel);
         }
 
         public Action<WidgetData> OnSelectWidgetChanged { get; set; }

@@ -11,6 +11,7 @@ using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.Base.Log;
+using Brireria.Base.Utils.Helper;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Core.Program.Models.Enums;

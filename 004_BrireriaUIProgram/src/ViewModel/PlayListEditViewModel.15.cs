@@ -131,7 +131,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         if (widgetItem == null|| ContainerSelected != container || ContainerSelected == null)
         {
             // 使用MessageCenter消息创建新容器
-            OnAddMediaToScreenAction(null, new global::Base.MessageCenter.MessageEventArgs("AddMediaToScreenMessage", widgetMediaStore, null, null, null));
+            OnAddMediaToScreenAction(null, new global::Base.MessageCenter.MessageEventArgs("AddMediaToScreenMessage", widgetMediaStore));
         }
         else
         {
@@ -192,7 +192,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 // Replaced media always turns the widget into a stream_media video, whatever its
                 // type was before.
                 widgetItem.RealType = "video";
-                widgetItem.Type = WidgetType.stream_media.ToString();
+                widgetItem.Type = MediaTypeEnum.STREAM_MEDIA.ToString();
 
 
 

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Brireria.Base.Network.Http;
 using System.Windows.Threading;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Protocol;

@@ -48,6 +48,8 @@ namespace Brireria.UI.Program.qt
         /// <summary>边框滚动方向：0 自下而上，1 其它</summary>
         public int SetWidgetBorderDirection(int direction) => PreviewWidgets.Set(IdText, "borderDirection", direction);
 
+        public int SetWidgetBorderDirection(WingBorderDirection direction) => SetWidgetBorderDirection((int)direction);
+
         /// <summary>窗口的背景音乐（播放列表与播放方式）</summary>
         public int SetWidgetBackMusic(AudioListData audioListData) => PreviewWidgets.Set(IdText, "backMusic", ModelToJson(audioListData));
 

@@ -14,6 +14,8 @@ public class HttpResponseData<T>
     public T? Data { get; set; }
 
     public string ErrorMessage { get; set; } = "";
+
+    public bool IsSuccess => StatusCode >= 200 && StatusCode < 300;
 }
 
 /// <summary>

@@ -18,6 +18,12 @@ namespace Brireria.Core.Program.Model.Data
         [JsonProperty("uuid")]
         public Guid Uuid { get => _uuid; set => SetProperty(ref _uuid, value); }
 
+        /// <summary>
+        /// 页面条里的页 Id（即 Uuid）
+        /// </summary>
+        [JsonIgnore]
+        public Guid PageId => Uuid;
+
         private PageData _page;
         /// <summary>
         /// 页面内容

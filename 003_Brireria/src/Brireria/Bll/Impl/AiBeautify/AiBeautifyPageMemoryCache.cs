@@ -32,6 +32,14 @@ namespace Brireria.Bll.Impl.AiBeautify
         /// <summary>移出缓存，下次按未缓存处理。</summary>
         public void Remove(string playListUuid, string pageUuid) => _pages.TryRemove((playListUuid, pageUuid), out _);
 
+        public void RemovePlayList(string playListUuid)
+        {
+            foreach (var key in _pages.Keys.Where(k => k.Item1 == playListUuid).ToList())
+            {
+                _pages.TryRemove(key, out _);
+            }
+        }
+
         public bool TryGet(string playListUuid, string pageUuid, out AiBeautifyPageDto? dto) => _pages.TryGetValue((playListUuid, pageUuid), out dto);
     }
 }

@@ -77,6 +77,16 @@ namespace Brireria.Bll.Impl.AiBeautify
             return row != null;
         }
 
+        public void MarkAllByPlayList(string playListUuid)
+        {
+            if (_repo.MarkAllByPlayList(playListUuid) == 0)
+            {
+                return;
+            }
+            _cache.RemovePlayList(playListUuid);
+            OnBeautifyRowChanged(playListUuid, null);
+        }
+
         public void OnBeautifyRowChanged(string? playListUuid, string? pageUuid)
         {
             BeautifyRowChanged?.Invoke(playListUuid, pageUuid);

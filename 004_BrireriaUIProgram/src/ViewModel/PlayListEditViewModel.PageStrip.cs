@@ -1,0 +1,116 @@
+using System.Threading;
+using System.Threading.Tasks;
+using BLL.Program;
+using Brireria.Base.Utils.Models;
+using Brireria.Core.Program.Model.Data;
+using Brireria.UI.Program.AiBeautify.Editor;
+using Brireria.UI.Program.Models;
+using Brireria.UI.Program.qt;
+
+namespace Brireria.UI.Program.ViewModel
+{
+    /// <summary>
+    /// 页面条（WidContainerSettingControlViewModel）回调到编辑器的成员
+    /// </summary>
+    public partial class PlayListEditViewModel
+    {
+        /// <summary>
+        /// 页面条选中的页（与 SelectedSceneListItem 同一个值）
+        /// </summary>
+        public SceneData SelectSceneData
+        {
+            get => SelectedSceneListItem;
+            set => SelectedSceneListItem = value;
+        }
+
+        /// <summary>
+        /// 选中页变化时由视图滚动页面条，使该页可见
+        /// </summary>
+        public Action<SceneData> EnsureSceneVisibleAction { get; set; }
+
+        /// <summary>
+        /// 切页前先写回 HTML 编辑器，再保存当前页；节目已不在库里或已取消时返回 false
+        /// </summary>
+        public async Task<bool> SaveData(bool checkCurrentPage, bool recalculatePageDuration, CancellationToken cancellationToken)
+        {
+            if (!await EnsureHtmlEditorPersistedAsync(HtmlEditorPersistReason.SwitchPage, cancellationToken).ConfigureAwait(true)
+                || cancellationToken.IsCancellationRequested)
+            {
+                return false;
+            }
+
+            SaveData(checkCurrentPage, recalculatePageDuration);
+            return playListModel != null && NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid) != null;
+        }
+
+        /// <summary>
+        /// 切页或删页前关掉画布上正在播放的视频与音乐：销毁当前页的预览，新页由 InitSceneData 重建
+        /// </summary>
+        private void VoiceClosedUnifiedHandler()
+        {
+            PreviewManager.Instance.DisposeAll();
+        }
+
+        private void StopMediaPlayAction()
+        {
+            VoiceClosedUnifiedHandler();
+        }
+
+        /// <summary>
+        /// 页面条切到 page：把节目里对应的页放到画布上
+        /// </summary>
+        private void PlaySceneDataFromPage(PageInfo page)
+        {
+            var scene = PlayListModel?.SceneItems.FirstOrDefault(item => item.Uuid == page.Uuid);
+            if (scene == null)
+            {
+                return;
+            }
+
+            InitSceneData(scene);
+            RaisePlayListContextChanged();
+            RefreshAiCapsuleMode();
+            _ = RaisePageActivatedForRestoreAsync(page);
+        }
+
+        /// <summary>
+        /// 页面条新加了页（已在库里）：节目里还没有这一页时从库里取来插到 position
+        /// </summary>
+        private void InsertNewScene(Guid pageId, int position)
+        {
+            if (PlayListModel == null || PlayListModel.SceneItems.Any(item => item.PageId == pageId))
+            {
+                RaisePlayListContextChanged();
+                return;
+            }
+
+            var stored = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(PlayListModel.Uuid);
+            var scene = stored?.SceneItems.FirstOrDefault(item => item.PageId == pageId);
+            if (scene == null)
+            {
+                return;
+            }
+
+            PlayListModel.SceneItems.Insert(Math.Clamp(position, 0, PlayListModel.SceneItems.Count), scene);
+            SelectSceneData = scene;
+            RaisePlayListContextChanged();
+            EnsureSelectedSceneVisible();
+        }
+
+        private void EnsureSelectedSceneVisible()
+        {
+            if (SelectedSceneListItem != null)
+            {
+                EnsureSceneVisibleAction?.Invoke(SelectedSceneListItem);
+            }
+        }
+
+        /// <summary>
+        /// 改了页后，把节目记为设备 sn 的关联节目
+        /// </summary>
+        private void UpdateDeviceRelatedPrograms(string sn, string programUuid)
+        {
+            NormalSingleton<PlayListService>.Instance.UpdateDeviceRelatedProgram(sn, programUuid);
+        }
+    }
+}
