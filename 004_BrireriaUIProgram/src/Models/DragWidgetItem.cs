@@ -8,6 +8,24 @@ namespace Brireria.UI.Program.Models;
 public enum WidgetTabType
 {
     Media,
+    Widget,
+}
+
+/// <summary>
+/// 组件页签中的组件类型
+/// </summary>
+public enum MediaType
+{
+    Text,
+    TextLink,
+    TextQueue,
+    ColorfulText,
+    DigitalClock,
+    AnalogClock,
+    CountDown,
+    Weather,
+    Table,
+    Html,
 }
 
 /// <summary>
@@ -37,7 +55,7 @@ public abstract class AbsDragWidgetItem : ViewModelBase
 }
 
 /// <summary>
-/// 带数据的条目，如媒体库中的一个文件
+/// 带数据的条目：媒体库中的一个文件（WidgetMediaStore）或组件页签中的一个组件（DragItemData）
 /// </summary>
 public class DragWidgetItem<T> : AbsDragWidgetItem
 {
@@ -49,4 +67,14 @@ public class DragWidgetItem<T> : AbsDragWidgetItem
     public T ItemData { get; }
 
     public override object? DragData => ItemData;
+}
+
+/// <summary>
+/// 组件页签中的一个组件
+/// </summary>
+public class DragItemData
+{
+    public MediaType MediaType { get; set; }
+
+    public string Name { get; set; } = string.Empty;
 }
