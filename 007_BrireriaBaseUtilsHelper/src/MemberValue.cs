@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Brireria.Core.Program.Models.JsonModel;
 
 namespace Brireria.Base.Utils.Helper;
 
@@ -12,6 +13,64 @@ public class MemberValue
     public string Svalue { get; set; } = string.Empty;
 
     public int Mvalue { get; set; }
+
+    /// <summary>
+    /// 边框样式的图片（花纹边框为图片文件）
+    /// </summary>
+    public string ImagePath { get; set; } = string.Empty;
+
+    /// <summary>
+    /// 花纹边框的宽度（像素）
+    /// </summary>
+    public int PatternBorderWidth { get; set; }
+
+    /// <summary>
+    /// 窗口边框类型：0 无边框，1 静态，2 动态（花纹）；Svalue 为文字的资源键
+    /// </summary>
+    public static ObservableCollection<MemberValue> GetBorderType() => Localized(
+        new MemberValue { Svalue = "Program_BorderNone", Mvalue = 0 },
+        new MemberValue { Svalue = "Program_BorderStatic", Mvalue = 1 },
+        new MemberValue { Svalue = "Program_BorderDynamic", Mvalue = 2 });
+
+    /// <summary>
+    /// 静态边框样式 1-5（预览渲染器的内置线框）；Svalue 为文字的资源键
+    /// </summary>
+    public static ObservableCollection<MemberValue> GetColorBorderStyles() => Localized(
+        Enumerable.Range(1, 5).Select(style => new MemberValue { Svalue = $"Program_BorderStyle{style}", Mvalue = style }).ToArray());
+
+    /// <summary>
+    /// 花纹边框：随程序发布的边框图片，样式号大于 5
+    /// </summary>
+    public static ObservableCollection<MemberValue> PatternBorderStyles => new ObservableCollection<MemberValue>(
+        PatternBorderCatalog.All.Select(meta => new MemberValue
+        {
+            Member = meta.Mvalue.ToString(),
+            Mvalue = meta.Mvalue,
+            ImagePath = meta.ImagePath,
+            PatternBorderWidth = meta.BorderWidth,
+        }));
+
+    /// <summary>
+    /// 切换语言后按资源键（Svalue）刷新文字
+    /// </summary>
+    public static void UpdateMember(List<MemberValue> list)
+    {
+        foreach (var item in list)
+        {
+            item.Member = item.Svalue.GetResource();
+        }
+    }
+
+    /// <summary>
+    /// 切换语言后刷新静态边框样式的文字
+    /// </summary>
+    public static void UpdateColorBorderStyles(List<MemberValue> list) => UpdateMember(list);
+
+    private static ObservableCollection<MemberValue> Localized(params MemberValue[] items)
+    {
+        UpdateMember(items.ToList());
+        return new ObservableCollection<MemberValue>(items);
+    }
 
     /// <summary>
     /// 时区：显示为 "名称 (UTC+08:00)"，取值为 IANA 时区名（如 Asia/Shanghai）

@@ -23,6 +23,11 @@ public static class CommonFolderHelper
     public static string DataBasePath => Path.Combine(ConfigFolder, "Brireria.db");
 
     /// <summary>
+    /// 节目编辑器中用户保存的自定义布局（LayoutBorderModel 列表的 JSON）
+    /// </summary>
+    public static string LayoutBorderPath => Path.Combine(ConfigFolder, "LayoutBorder.json");
+
+    /// <summary>
     /// 下载的设备升级包
     /// </summary>
     public static string UpgradePackageFolder => GetFolder("UpgradePackage");
