@@ -71,15 +71,8 @@ public static class ScheduleImportBLL
             var playlists = new Dictionary<string, PlayListData>();
             for (var i = 0; i < playlistSources.Count; i++)
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                var playlist = iJsonConvert.DeserializeObject<PlayListData>(File.ReadAllText(Path.Combine(folder, playlistSources[i])));
-                if (playlist == null || !CopyMedia(importPath, playlist, cancellationToken))
-                {
-                    return Fail(updateProgress, cancellationToken);
-                }
-                playlist.Uuid = Guid.NewGuid().ToString();
-                playlist.Name = GetUniqueName(playlist.Name, programNames, _ => false);
-                if (!NormalSingleton<PlayListService>.Instance.AddPlayList(playlist))
+                var playlist = ImportPlaylist(importPath, Path.Combine(folder, playlistSources[i]), programNames, cancellationToken);
+                if (playlist == null)
                 {
                     return Fail(updateProgress, cancellationToken);
                 }
@@ -127,6 +120,22 @@ public static class ScheduleImportBLL
     }
 
     /// <summary>
+    /// 读一个节目文件，素材拷入本机、换新 uuid、重名改名后存入数据库；失败时为 null
+    /// </summary>
+    internal static PlayListData? ImportPlaylist(string importPath, string playlistFile, List<string> programNames, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var playlist = iJsonConvert.DeserializeObject<PlayListData>(File.ReadAllText(playlistFile));
+        if (playlist == null || !CopyMedia(importPath, playlist, cancellationToken))
+        {
+            return null;
+        }
+        playlist.Uuid = Guid.NewGuid().ToString();
+        playlist.Name = GetUniqueName(playlist.Name, programNames, _ => false);
+        return NormalSingleton<PlayListService>.Instance.AddPlayList(playlist) ? playlist : null;
+    }
+
+    /// <summary>
     /// 节目里控件引用的素材从导出目录的 media/ 拷到本机素材目录，控件改指向拷贝
     /// </summary>
     private static bool CopyMedia(string importPath, PlayListData playlist, CancellationToken cancellationToken)
@@ -166,7 +175,7 @@ public static class ScheduleImportBLL
         return unique;
     }
 
-    private static bool Fail(Action<ProgressStatus, int, string> updateProgress, CancellationToken cancellationToken)
+    internal static bool Fail(Action<ProgressStatus, int, string> updateProgress, CancellationToken cancellationToken)
     {
         if (!cancellationToken.IsCancellationRequested)
         {
