@@ -324,7 +324,7 @@ namespace Brireria.UI.Program.ViewModel
 
     public class ProgramPageViewModel : LifecycleViewModelBase
     {
-        private const string PLAYLISTEDITPAGEXAMLPATH = "/UI.Program;component/View/PlayListEditPage.xaml";
+        private const string PLAYLISTEDITPAGEXAMLPATH = "/Brireria;component/PlayListEditPage.xaml";
 
         /// <summary>
         /// This records which editor instance currently has the list's ProgramChanged handler

@@ -327,7 +327,7 @@ namespace Brireria.UI.Program.ViewModel
                 var widgetData = ContainerSelected?.Contents.Widgets.Where(t => t.Uuid == widgetErrorInfo.WidgetUuid).FirstOrDefault();
                 if (widgetData != null)
                 {
-                    widgetData.ShowPic = "/UI.Resource;component/Image/Light/Program/DeleteMedia.png";
+                    widgetData.ShowPic = "/Brireria;component/Images/Program/DeleteMedia.png";
                     // 修复设备勾选: 因为UI.Cloud加载设备状态和UI.Program场景状态都是检查缓存文件，当缓存文件存在只更新节目状态(修复需求9)，不存在才更新节目和下载状态(修复app重启检查报错后，ui.cloud重新下载被删除文件导致的报错)，所以这里需要更新节目状态
                     var mediaInfo = FileItems.FirstOrDefault(n => n.FilePath == widgetErrorInfo.FilePath);
                     // The media flags are reset only if the file is really absent on disk at this

@@ -1,0 +1,203 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Brireria.Base.Log;
+using Brireria.Base.Utils.Helper;
+using Brireria.Core.Program.Model.Data;
+using Brireria.UI.Common.Enum;
+using Brireria.UI.Common.View;
+using Brireria.UI.Program.Interfaces;
+using Brireria.UI.Program.Models;
+using Brireria.UI.Program.qt;
+using Brireria.UI.Program.ViewModel;
+using Brireria.UI.Program.ViewModel.BottomTab;
+using Newtonsoft.Json;
+
+namespace Brireria.UI.Program.View;
+
+/// <summary>
+/// 节目编辑页（ProgramPageViewModel.PagePath 指向本页）：工具栏、布局、画布、页面条与文字编辑。
+/// 编辑页的视图模型全局一份（GetOrCreateShellViewModel）；本页把视图模型调用的钩子接上，
+/// 画布上的点选、移动、缩放与素材拖入按预览回调（OnPreviewEvent）转给视图模型。
+/// </summary>
+public partial class PlayListEdit : Page
+{
+    private static PlayListEditViewModel _shellViewModel;
+    private WidgetLayout _pressedLayout;
+
+    /// <summary>
+    /// 编辑页的视图模型，首次取用时创建
+    /// </summary>
+    public static PlayListEditViewModel GetOrCreateShellViewModel() => _shellViewModel ??= new PlayListEditViewModel();
+
+    public PlayListEdit()
+    {
+        InitializeComponent();
+        var vm = GetOrCreateShellViewModel();
+        DataContext = vm;
+        vm.AttachViewSurface((_, _) => { }, RefreshCanvas, new DialogConfirmationService());
+        vm.ScenePageScreenShotAction = SaveCanvasShot;
+        vm.InitQtAction = RefreshCanvas;
+        vm.OnWidgetChangedCallback = _ => RefreshCanvas();
+        vm.PopupPublishAction = RefreshCanvas;
+        vm.NoSupportMediaFileAction = () =>
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("CloudServer_AddFail"), ResultType.Warn);
+        // 导入素材库：AI 生成的图片/视频先入库再放上画布
+        vm.ImportFileAction = path => Task.Run(() => MediaListControlViewModel.ImportFiles(new[] { path }).FirstOrDefault());
+        vm.TextEdit ??= new TextEditControl();
+        TextEditHost.Content = vm.TextEdit;
+    }
+
+    private PlayListEditViewModel ViewModel => (PlayListEditViewModel)DataContext;
+
+    private void OnLoaded(object sender, RoutedEventArgs e) => ViewModel.OnLoaded();
+
+    private void OnUnloaded(object sender, RoutedEventArgs e) => ViewModel.OnUnLoad();
+
+    /// <summary>
+    /// 预览的回调（事件名 + JSON），转给视图模型：select、rect、drag、duration、addWidget、addWidgetBatch
+    /// </summary>
+    public void OnPreviewEvent(string name, string json)
+    {
+        NLogHelper.LogDebug(LogModuleType.Canvas, $"OnPreviewEvent {name} {json}");
+        switch (name)
+        {
+            case "select":
+                var select = Newtonsoft.Json.Linq.JObject.Parse(json);
+                ViewModel.OnSelectWidget((string)select["containerId"], (string)select["widgetId"]);
+                break;
+            case "rect":
+                ViewModel.OnWidgetRectChanged(JsonConvert.DeserializeObject<PreviewWidgetRect>(json));
+                break;
+            case "drag":
+                ViewModel.OnDragInfoChanged(JsonConvert.DeserializeObject<DragInfoChangedResult>(json));
+                break;
+            case "duration":
+                ViewModel.OnWidgetDurationCallback(JsonConvert.DeserializeObject<DurationCallbackData>(json));
+                break;
+            case "addWidget":
+                ViewModel.OnAddWidgetToArea(JsonConvert.DeserializeObject<AddWidgetResult>(json));
+                break;
+            case "addWidgetBatch":
+                ViewModel.OnAddWidgetBatchToArea(JsonConvert.DeserializeObject<List<AddWidgetResult>>(json));
+                break;
+        }
+    }
+
+    /// <summary>
+    /// 画布随当前页重画
+    /// </summary>
+    private void RefreshCanvas() => Dispatcher.BeginInvoke(() => ContainerItems.Items.Refresh());
+
+    private static WidgetLayout LayoutOf(WidgetContainerData container) => new()
+    {
+        X = double.TryParse(container.Layout.x, out var x) ? x : 0,
+        Y = double.TryParse(container.Layout.y, out var y) ? y : 0,
+        Width = double.TryParse(container.Layout.width, out var w) ? w : 0,
+        Height = double.TryParse(container.Layout.height, out var h) ? h : 0,
+    };
+
+    /// <summary>
+    /// 点选窗口：选中其第一个组件（空窗口时只选窗口）
+    /// </summary>
+    private void OnContainerMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        var container = (WidgetContainerData)((FrameworkElement)sender).DataContext;
+        OnPreviewEvent("select", JsonConvert.SerializeObject(new
+        {
+            containerId = container.Uuid.ToString(),
+            widgetId = container.Contents?.Widgets?.FirstOrDefault()?.Uuid.ToString() ?? "",
+        }));
+    }
+
+    private void OnContainerDragStarted(object sender, DragStartedEventArgs e) =>
+        _pressedLayout = LayoutOf((WidgetContainerData)((FrameworkElement)sender).DataContext);
+
+    /// <summary>
+    /// 拖动中只移动画面；松开时再交给视图模型
+    /// </summary>
+    private void OnContainerDragDelta(object sender, DragDeltaEventArgs e)
+    {
+        var thumb = (Thumb)sender;
+        var container = (WidgetContainerData)thumb.DataContext;
+        var layout = LayoutOf(container);
+        if ("Resize".Equals(thumb.Tag))
+        {
+            container.Layout.width = Math.Max(16, layout.Width + e.HorizontalChange).ToString("0");
+            container.Layout.height = Math.Max(16, layout.Height + e.VerticalChange).ToString("0");
+        }
+        else
+        {
+            container.Layout.x = (layout.X + e.HorizontalChange).ToString("0");
+            container.Layout.y = (layout.Y + e.VerticalChange).ToString("0");
+        }
+        ContainerItems.Items.Refresh();
+    }
+
+    private void OnContainerDragCompleted(object sender, DragCompletedEventArgs e)
+    {
+        var container = (WidgetContainerData)((FrameworkElement)sender).DataContext;
+        var released = LayoutOf(container);
+        var id = container.Uuid.ToString();
+        OnPreviewEvent("drag", JsonConvert.SerializeObject(new DragInfoChangedResult { Id = id, Pressed = _pressedLayout, Released = released }));
+        OnPreviewEvent("rect", JsonConvert.SerializeObject(new PreviewWidgetRect
+        {
+            id = id, x = (float)released.X, y = (float)released.Y, width = (float)released.Width, height = (float)released.Height, isDrag = true,
+        }));
+    }
+
+    private void OnCustomLayoutClick(object sender, RoutedEventArgs e) =>
+        ViewModel.AddMediaToEditArea.Execute("false,0," + ((LayoutBorderModel)((FrameworkElement)sender).DataContext).Name);
+
+    private void OnCustomLayoutDelete(object sender, RoutedEventArgs e) =>
+        ViewModel.DeleteFromLayoutBorders(((LayoutBorderModel)((FrameworkElement)sender).DataContext).Name);
+
+    /// <summary>
+    /// 当前页的缩略图：画布存为 JPEG
+    /// </summary>
+    private void SaveCanvasShot(string path)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            try
+            {
+                var width = (int)Math.Max(1, CanvasBorder.ActualWidth);
+                var height = (int)Math.Max(1, CanvasBorder.ActualHeight);
+                var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+                bitmap.Render(CanvasBorder);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                var encoder = new JpegBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                using var stream = File.Create(path);
+                encoder.Save(stream);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                NLogHelper.LogError(LogModuleType.Canvas, "SaveCanvasShot failed " + path, ex);
+            }
+        });
+    }
+
+    /// <summary>
+    /// 编辑页的确认框：DialogWindow，标题与内容为资源键
+    /// </summary>
+    private sealed class DialogConfirmationService : IConfirmationDialogService
+    {
+        public bool Confirm(string titleKey, string contentKey)
+        {
+            var confirmed = false;
+            var dialogWindow = new DialogWindow(true);
+            if (dialogWindow.DataContext is DialogBoxViewModel dialogBoxViewModel)
+            {
+                dialogBoxViewModel.SetDialogType(DialogType.Confirm, ResourceDictionaryManager.GetResource(contentKey));
+                dialogBoxViewModel.Title = ResourceDictionaryManager.GetResource(titleKey);
+                dialogBoxViewModel.ConfirmCallback = () => confirmed = true;
+                dialogWindow.ShowDialog();
+            }
+            return confirmed;
+        }
+    }
+}
