@@ -25,7 +25,7 @@ namespace Brireria.Core.Program
         /// </summary>
         /// <param name="rules">播放规则值</param>
         /// <returns>true-时长（保持 Duration 不变）；false-次数（可根据组件时长更新 Duration）</returns>
-        public static bool IsDurationRule(string rules)
+        public static bool IsDurationRule(this string rules)
         {
             if (string.IsNullOrWhiteSpace(rules)) return false;
             return rules.ToUpper() == "DURATION";
@@ -36,7 +36,7 @@ namespace Brireria.Core.Program
         /// </summary>
         /// <param name="rules">播放规则值</param>
         /// <returns>true-次数（可根据组件时长更新 Duration）；false-时长（保持 Duration 不变）</returns>
-        public static bool IsTimesRule(string rules)
+        public static bool IsTimesRule(this string rules)
         {
             // Blank counts as TIMES, so a rule-less page is TIMES and not DURATION. A non-blank
             // unknown rule is neither.

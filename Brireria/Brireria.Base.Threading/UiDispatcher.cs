@@ -23,6 +23,41 @@ public sealed class UiDispatcher
     public void Post(Action action, UiDispatchPriority priority) => _post(action, priority);
 
     /// <summary>
+    /// 在 UI 线程上运行异步函数并等它的结果；已在 UI 线程时直接运行。开始前已取消时以取消结束。
+    /// </summary>
+    public Task<T> InvokeAsync<T>(Func<Task<T>> func, UiDispatchPriority priority, CancellationToken cancellationToken = default)
+    {
+        if (CheckAccess())
+        {
+            return func();
+        }
+
+        var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _post(async () =>
+        {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                completion.TrySetCanceled(cancellationToken);
+                return;
+            }
+
+            try
+            {
+                completion.TrySetResult(await func());
+            }
+            catch (OperationCanceledException)
+            {
+                completion.TrySetCanceled(cancellationToken);
+            }
+            catch (Exception ex)
+            {
+                completion.TrySetException(ex);
+            }
+        }, priority);
+        return completion.Task;
+    }
+
+    /// <summary>
     /// 在 UI 线程上执行并等它完成；已在 UI 线程时直接执行。异常抛回调用方。
     /// </summary>
     public void Invoke(Action action, UiDispatchPriority priority)

@@ -14,4 +14,6 @@ public sealed class AiCommonTaskSlot
     public bool TryAcquire() => Interlocked.CompareExchange(ref _held, 1, 0) == 0;
 
     public void Release() => Interlocked.Exchange(ref _held, 0);
+
+    public bool IsHeld => Volatile.Read(ref _held) != 0;
 }

@@ -50,7 +50,7 @@ public class AiCommonOverlayViewModel : ViewModelBase
     public double DownloadPercent { get => _downloadPercent; set => SetProperty(ref _downloadPercent, value); }
 
     /// <summary>已用时 mm:ss</summary>
-    public string ElapsedText { get => _elapsedText; private set => SetProperty(ref _elapsedText, value); }
+    public string ElapsedText { get => _elapsedText; set => SetProperty(ref _elapsedText, value); }
 
     public ObservableCollection<AiOverlayStep> Steps { get; } = new();
 
@@ -116,6 +116,18 @@ public class AiCommonOverlayViewModel : ViewModelBase
         UpdateElapsedText();
         _elapsedTimer?.Dispose();
         _elapsedTimer = ticking ? new Timer(_ => UiDispatcherProvider.Post(UpdateElapsedText), null, 1000, 1000) : null;
+    }
+
+    /// <summary>
+    /// 切换语言后，按当前归属的流程重新取覆盖层的文案
+    /// </summary>
+    public void RefreshLocalTextsForLanguage(AiOverlayOwner owner)
+    {
+        CancelText = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("AiCommon_Overlay_Cancel");
+        if (owner == AiOverlayOwner.Beautify && Mode == AiOverlayMode.Running)
+        {
+            Title = Brireria.Base.Utils.Helper.ResourceDictionaryManager.GetResource("AiBeautify_Overlay_Title");
+        }
     }
 
     public void ResetElapsedClock()

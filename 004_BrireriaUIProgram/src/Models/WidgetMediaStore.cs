@@ -42,4 +42,18 @@ public class WidgetMediaStore : ViewModelBase
         get => _isChecked;
         set => SetProperty(ref _isChecked, value);
     }
+
+    /// <summary>
+    /// 文件在盘上；文件丢失时与下面三项一起清掉，列表重新检查它
+    /// </summary>
+    public bool IsExist { get; set; } = true;
+
+    public bool IsProcessed { get; set; } = true;
+
+    public bool IsLoadcompleted { get; set; } = true;
+
+    /// <summary>
+    /// 显示时长（视频、音频）
+    /// </summary>
+    public bool IsVisDurationTime { get; set; }
 }

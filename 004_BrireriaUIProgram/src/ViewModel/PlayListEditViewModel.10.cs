@@ -18,6 +18,7 @@ using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View;
 using Brireria.UI.Program.ViewModel.RightProperty;
+using Brireria.UI.Program.ViewModel.RightProperty.Text;
 
 namespace Brireria.UI.Program.ViewModel
 {

@@ -18,6 +18,7 @@ using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View.RightProperty;
 using unvell.ReoGrid;
 using BaseModel = Brireria.UI.Common.ViewModel.UiDeviceSelectedViewModel;
+using Brireria.Core.ProgramImport;
 
 namespace Brireria.UI.Program.ViewModel
 {

@@ -100,7 +100,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
 
             // The result's numeric layout is stored as strings, and the screen size comes from the
             // playlist, so the area is sized against the current canvas.
-            widgetContainer = new WidgetContainerData { Uuid = Guid.Parse(containerUuid), ZOrder = zOrder, Layout = new Brireria.Core.Program.Models.JsonModel.Layout { x = result.Layout.X.ToString(), y = result.Layout.Y.ToString(), width = result.Layout.Width.ToString(), height = result.Layout.Height.ToString(), screenHeight = playListModel.Height, screenWidth = playListModel.Width } };
+            widgetContainer = new WidgetContainerData { Uuid = Guid.Parse(containerUuid), ZOrder = zOrder, Layout = new Brireria.Core.Program.Model.Data.Layout { x = result.Layout.X.ToString(), y = result.Layout.Y.ToString(), width = result.Layout.Width.ToString(), height = result.Layout.Height.ToString(), screenHeight = playListModel.Height, screenWidth = playListModel.Width } };
             containerPreview = AddWidgetContainerPreview(widgetContainer);
             _selectedSceneListItem.Page.WidgetContainers.Add(widgetContainer);
             // This flag marks the area as newly created. Only widgets dropped into an area that

@@ -30,6 +30,9 @@ using Brireria.Core.AiBeautify;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.Interfaces;
+using Brireria.Core.ProgramImport.Model;
+using Brireria.Core.ProgramImport;
+using Brireria.UI.Program.ViewModel.RightProperty.Text;
 
 namespace Brireria.UI.Program.ViewModel
 {

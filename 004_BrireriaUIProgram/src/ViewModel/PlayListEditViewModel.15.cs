@@ -41,6 +41,7 @@ using Brireria.UI.Program.View;
 using Brireria.UI.Program.View.BottomTab;
 using Brireria.UI.Program.ViewModel.BottomTab;
 using brireria.Core.Device.Model.Device;
+using Brireria.UI.Cloud.AIAgent;
 
 namespace Brireria.UI.Program.ViewModel;
 
@@ -208,7 +209,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 // The old preview is disposed first so the re-added one under the same Uuid is not
                 // duplicated.
                 PreviewManager.Instance.DisposeWidgetPreview(widgetItem.Uuid.ToString(),"");
-                AddWidgetPreview(toReplaceContainerPreview.GetId(), widgetItem, refresh: true, isIconRequestUpdate: true);
+                AddWidgetPreview(toReplaceContainerPreview.GetId(), widgetItem);
             }
         }
     }

@@ -44,6 +44,8 @@ using Color = System.Windows.Media.Color;
 using Image = System.Drawing.Image;
 using Point = System.Windows.Point;
 using Timer = System.Timers.Timer;
+using Brireria.UI.Cloud.AIAgent;
+using Brireria.UI.Program.ViewModel.LeftProgramList;
 
 namespace Brireria.UI.Program.ViewModel
 {

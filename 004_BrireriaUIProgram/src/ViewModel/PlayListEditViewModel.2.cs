@@ -28,6 +28,8 @@ using Brireria.Core.AiCommon.Model;
 using Brireria.Core.AiCommon.Slot;
 using Brireria.Core.Program.Model;
 using Brireria.UI.Program.View;
+using Brireria.Core.Program.JtProgram;
+using Brireria.Core.Program.JtProgram.MediaWidget;
 
 namespace Brireria.UI.Program.ViewModel
 {

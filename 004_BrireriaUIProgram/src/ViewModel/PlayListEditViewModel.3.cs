@@ -29,6 +29,7 @@ using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.ViewModel.BottomTab;
+using Brireria.UI.Program.ViewModel.AiResize;
 
 namespace Brireria.UI.Program.ViewModel
 {

@@ -44,6 +44,8 @@ using TextBox = System.Windows.Controls.TextBox;
 using Brushes = System.Windows.Media.Brushes;
 using Brireria.Base.Utils;
 using Brireria.UI.Program.AiBeautify.Editor;
+using Brireria.Core.ProgramImport;
+using Brireria.Core.ProgramImport.Model;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -136,7 +138,7 @@ namespace Brireria.UI.Program.ViewModel
                             {
                                 // RepeatCount is written before Rules, so the item never holds
                                 // TIMES together with the old repeat count.
-                                SelectedSceneListItem.RepeatCount = convertedTimes;
+                                SelectedSceneListItem.RepeatCount = (int)convertedTimes;
                                 SelectedSceneListItem.Rules = "TIMES";
                                 // 立即持久化规则改动
                                 SaveData(true, false);

@@ -422,7 +422,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 foreach (var layoutBorder in lb.LayoutBorders)
                 {
-                    AddWidgetConToEditArea(SelectedSceneListItem, MediaTypeEnum.Remote, layoutBorder: layoutBorder);
+                    AddWidgetConToEditArea(SelectedSceneListItem, MediaTypeEnum.Remote, border: layoutBorder);
                 }
             }
             SetFirstConSelected();

@@ -51,6 +51,7 @@ using System.Windows.Interop;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.TaskCenter;
 using Brireria.Bll.Model.Device;
+using Brireria.UI.Program.ViewModel.RightProperty.Text;
 
 namespace Brireria.UI.Program.ViewModel
 {

@@ -17,6 +17,7 @@ using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
+using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
@@ -30,6 +31,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Brireria.Core.Program.JtProgram;
+using Brireria.Core.ProgramImport.Model;
+using Brireria.UI.Cloud.AIAgent;
 
 namespace Brireria.UI.Program.ViewModel
 {

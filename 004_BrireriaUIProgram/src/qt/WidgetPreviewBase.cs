@@ -42,6 +42,19 @@ namespace Brireria.UI.Program.qt
 
         public int SetWidgetDuration(long duration) => PreviewWidgets.Set(IdText, "duration", duration);
 
+        /// <summary>控件所在窗口的布局（控件随窗口）</summary>
+        public Layout ContainerLayout => WidgetData.Layout;
+
+        /// <summary>按控件数据重新交给渲染器：类型、数据源、时长</summary>
+        public int InitWidget() => SetContent("content", GetDefaultContent(WidgetData));
+
+        /// <summary>换显示的文件（图片、视频缩略图、GIF）；aiGenerated 时渲染器加 AI 水印</summary>
+        public int SetWidgetSource(string path, bool aiGenerated)
+        {
+            PreviewWidgets.Set(IdText, "aiGenerated", aiGenerated);
+            return SetContent("dataSource", path);
+        }
+
         /// <summary>控件内容的一项（文本原样，其余转 JSON）</summary>
         protected int SetContent(string property, object value) =>
             PreviewWidgets.Set(IdText, property, value as string ?? ModelToJson(value));

@@ -1,3 +1,4 @@
+using AppPreviewCore;
 using Brireria.Core.Program.Model.Data;
 
 namespace Brireria.UI.Program.qt.widgets
@@ -10,5 +11,7 @@ namespace Brireria.UI.Program.qt.widgets
         public ColorTextWidgetPreview(nint containerId, WidgetData widget, bool isCreate = true) : base(containerId, widget, isCreate)
         {
         }
+
+        public int SetFontSize(int size) => PreviewWidgets.Set(IdText, "fontSize", size);
     }
 }

@@ -1,4 +1,5 @@
 using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 
 namespace Brireria.UI.Program.qt.widgets
 {
@@ -10,5 +11,8 @@ namespace Brireria.UI.Program.qt.widgets
         public TextWidgetPreview(nint containerId, WidgetData widget, bool isCreate = true) : base(containerId, widget, isCreate)
         {
         }
+
+        /// <summary>换文本内容（段落、字体）</summary>
+        public int setSource(RichTextContent content) => SetContent("content", content);
     }
 }

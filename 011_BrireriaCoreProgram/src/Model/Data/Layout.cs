@@ -46,6 +46,27 @@ namespace Brireria.Core.Program.Model.Data
         [JsonIgnore]
         public double heightNum => ToPixels(height, screenHeight);
 
+        /// <summary>
+        /// 属性面板输入的上限（像素）：x、y 不出画布，宽、高不超过画布
+        /// </summary>
+        [JsonIgnore]
+        public int XMax { get; set; }
+
+        [JsonIgnore]
+        public int YMax { get; set; }
+
+        [JsonIgnore]
+        public int WMax { get; set; }
+
+        [JsonIgnore]
+        public int HMax { get; set; }
+
+        /// <summary>
+        /// 属性面板改了某一项（"X"/"Y"/"W"/"H" 与新值）后交给编辑器，推到预览并保存
+        /// </summary>
+        [JsonIgnore]
+        public Action<string, int> CallBack { get; set; }
+
         private static double ToPixels(string value, double screenSize)
         {
             if (string.IsNullOrEmpty(value))

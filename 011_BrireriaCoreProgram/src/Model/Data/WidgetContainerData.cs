@@ -68,6 +68,11 @@ namespace Brireria.Core.Program.Model.Data
         public string WCtype { get; set; }
 
         /// <summary>
+        /// AI 美化的保护遮罩区域（LayoutTools）：不能拖动换素材
+        /// </summary>
+        public bool IsProtected() => WCtype == "LayoutTools";
+
+        /// <summary>
         /// 长屏折叠
         /// </summary>
         [JsonProperty("fold")]

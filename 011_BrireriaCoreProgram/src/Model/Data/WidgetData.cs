@@ -154,6 +154,24 @@ namespace Brireria.Core.Program.Model.Data
         public FoldModel Fold { get; set; }
 
         /// <summary>
+        /// 单行文本
+        /// </summary>
+        [JsonProperty("singleLine")]
+        public bool singleLine { get; set; }
+
+        /// <summary>
+        /// 替换素材后的真实类型（如 "video"）
+        /// </summary>
+        [JsonProperty("realType")]
+        public string RealType { get; set; }
+
+        /// <summary>
+        /// 上次拖放结束时的宽高，用来判断只是移动还是改了大小；只在本地使用
+        /// </summary>
+        [JsonIgnore]
+        public Layout OldLayout { get; set; } = new Layout();
+
+        /// <summary>
         /// 视频切分后的片段，非空时代替源视频下发
         /// </summary>
         [JsonProperty("segments")]

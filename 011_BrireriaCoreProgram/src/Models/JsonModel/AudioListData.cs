@@ -26,4 +26,10 @@ public class AudioDetail
     public string dataSource { get; set; }
 
     public string originalDataSource { get; set; }
+
+    /// <summary>
+    /// 在列表中的序号（从 1 起），只在本地显示
+    /// </summary>
+    [JsonIgnore]
+    public int Index { get; set; }
 }

@@ -31,5 +31,21 @@ namespace Brireria.Core.Program.ProgramCheck.Models
         OfficeAnalysisInProgress,
         /// <summary>文档转换失败</summary>
         OfficeAnalysisFailed,
+
+        // 编辑器发布检查修复（OnProgramCheckDeleteAction）所用的写法：与上面同一种错误的取同值
+        PublishCheck_Tips_Publish_DeletePage = PageExistEmpty,
+        PublishCheck_Tips_Publish_DeleteWidgetContainer = WidgetExistEmpty,
+        PublishCheck_Tips_Publish_FileNotExists = MediaNotExist,
+        FileExceptionError = MediaNotExist,
+        ERROR = OfficeAnalysisFailed + 1,
+        PublishCheck_Tips_Publish_TimeInvalid,
+        PublishCheck_Tips_Publish_DownLoadFile,
+        PublishCheck_Tips_Publish_NotMatchDevice,
+        PublishCheck_Tips_Publish_DeleteMedia,
+        PublishCheck_Tips_Publish_QRRequireNetwork,
+        PublishCheck_Tips_Publish_MediaInfoNotExists_PageOnlyOne,
+        PublishCheck_Tips_Publish_MediaContainerNotExists_PageOnlyOne,
+        PublishCheck_Tips_Publish_WidgetDataEmptyDeleteWidget,
+        UpgradeOfficeImages,
     }
 }

@@ -25,6 +25,11 @@ public class ColorfulTextMediaInfo
     public ObservableCollection<PictureItem> PictureListSource { get; set; }
 
     public TwinkleAttributes TwinkleAttributes { get; set; }
+
+    /// <summary>
+    /// 单行彩字随区域高度自动定字号
+    /// </summary>
+    public bool IsAutoFontSize { get; set; }
 }
 
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]

@@ -28,6 +28,11 @@ public class RichTextInfo
     /// 锐利化：开启时设备自己绘制文字
     /// </summary>
     public bool TextAntialiasing { get; set; }
+
+    /// <summary>
+    /// 单行文本随区域高度自动定字号
+    /// </summary>
+    public bool IsAutoFontSize { get; set; }
 }
 
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
@@ -44,6 +49,11 @@ public class RichTextContent
     /// 背景音乐，Duration 编辑时为秒
     /// </summary>
     public BackgroundMusic BackgroundMusic { get; set; }
+
+    /// <summary>
+    /// 文本朗读（开启时预览时长固定）
+    /// </summary>
+    public AudioAttribute AudioAttribute { get; set; }
 }
 
 /// <summary>
@@ -104,4 +114,10 @@ public class PageSwitchAttributes
     /// 每页的入场动画
     /// </summary>
     public Animation InAnimation { get; set; } = new Animation();
+}
+
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class AudioAttribute
+{
+    public bool Enable { get; set; }
 }
