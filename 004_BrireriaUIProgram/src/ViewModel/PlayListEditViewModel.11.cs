@@ -14,6 +14,7 @@ using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.Interfaces;
+using Brireria.UI.Program.ViewModel.RightProperty;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View.RightProperty;
 using unvell.ReoGrid;

@@ -1,6 +1,8 @@
 using System.Windows.Input;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls.Models;
+using Brireria.UI.Program.AiCommon;
+using Brireria.UI.Program.Interfaces;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json.Linq;
 
@@ -18,6 +20,7 @@ namespace Brireria.UI.Program.ViewModel.AiResize
         private int _suppressCount;
         private bool _isUiAttached;
         private PendingTemplate _pending;
+        private IAiOverlayHost _host;
 
         public AiResizeViewModel()
         {
@@ -26,7 +29,7 @@ namespace Brireria.UI.Program.ViewModel.AiResize
 
         public ICommand RunCommand { get; }
 
-        public bool IsCapsuleVisible => _isUiAttached && _pending != null;
+        public bool IsButtonVisible => _isUiAttached && _pending != null;
 
         /// <summary>
         /// 适配完成：页序号与缩放后的 Polotno JSON
@@ -56,19 +59,46 @@ namespace Brireria.UI.Program.ViewModel.AiResize
 
         public void OnPublished() => SetPending(null);
 
+        /// <summary>编辑器：适配期间占用它的 AI 覆盖层</summary>
+        public void BindHost(IAiOverlayHost host) => _host = host;
+
+        /// <summary>适配正在进行（覆盖层归 Resize）</summary>
+        public bool HasUnfinishedWork => _host?.OverlayOwner == AiOverlayOwner.Resize;
+
+        /// <summary>美化开始：胶囊消失</summary>
+        public void OnBeautifyStarted() => SetPending(null);
+
+        /// <summary>切到别的页：待适配的模板不属于这一页时胶囊消失</summary>
+        public void OnPageChanged(int sceneIndex)
+        {
+            if (_pending != null && _pending.SceneIndex != sceneIndex)
+            {
+                SetPending(null);
+            }
+        }
+
+        /// <summary>关软：放弃待适配与进行中的适配</summary>
+        public void CancelForAppExit()
+        {
+            SetPending(null);
+            _host?.EndOverlay(AiOverlayOwner.Resize);
+        }
+
         public void AttachUi()
         {
             _isUiAttached = true;
-            RaisePropertyChanged(nameof(IsCapsuleVisible));
+            RaisePropertyChanged(nameof(IsButtonVisible));
         }
 
         public void DetachUi()
         {
             _isUiAttached = false;
-            RaisePropertyChanged(nameof(IsCapsuleVisible));
+            RaisePropertyChanged(nameof(IsButtonVisible));
         }
 
         public void BeginSuppressCanvasEditHide() => Interlocked.Increment(ref _suppressCount);
+
+        public void EndSuppressCanvasEditHide() => Interlocked.Decrement(ref _suppressCount);
 
         public void ScheduleEndSuppressCanvasEditHide()
         {
@@ -82,10 +112,21 @@ namespace Brireria.UI.Program.ViewModel.AiResize
             {
                 return;
             }
-            string json = ResizePolotno(pending.Json, pending.DesignWidth, pending.DesignHeight, pending.Width, pending.Height);
-            SetPending(null);
-            NLogHelper.LogInfo(LogModuleType.AI, $"AI适配 page={pending.SceneIndex} {pending.DesignWidth}x{pending.DesignHeight} -> {pending.Width}x{pending.Height}");
-            Resized?.Invoke(pending.SceneIndex, json);
+            if (_host != null && !_host.TryBeginOverlay(AiOverlayOwner.Resize))
+            {
+                return;
+            }
+            try
+            {
+                string json = ResizePolotno(pending.Json, pending.DesignWidth, pending.DesignHeight, pending.Width, pending.Height);
+                SetPending(null);
+                NLogHelper.LogInfo(LogModuleType.AI, $"AI适配 page={pending.SceneIndex} {pending.DesignWidth}x{pending.DesignHeight} -> {pending.Width}x{pending.Height}");
+                Resized?.Invoke(pending.SceneIndex, json);
+            }
+            finally
+            {
+                _host?.EndOverlay(AiOverlayOwner.Resize);
+            }
         }
 
         /// <summary>
@@ -120,7 +161,7 @@ namespace Brireria.UI.Program.ViewModel.AiResize
         private void SetPending(PendingTemplate pending)
         {
             _pending = pending;
-            RaisePropertyChanged(nameof(IsCapsuleVisible));
+            RaisePropertyChanged(nameof(IsButtonVisible));
         }
 
         private sealed record PendingTemplate(int SceneIndex, int DesignWidth, int DesignHeight, int Width, int Height, string Json);
