@@ -27,6 +27,7 @@ public enum LogModuleType
     Player,
     PerformanceMonitor,
     Program,
+    Proto,
     Publish,
     RemoteSocket,
     SETTING,
