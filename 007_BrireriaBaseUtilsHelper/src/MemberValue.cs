@@ -15,6 +15,11 @@ public class MemberValue
     public int Mvalue { get; set; }
 
     /// <summary>
+    /// 显示文字的资源键
+    /// </summary>
+    public string ResourceKey { get; set; } = string.Empty;
+
+    /// <summary>
     /// 边框样式的图片（花纹边框为图片文件）
     /// </summary>
     public string ImagePath { get; set; } = string.Empty;
@@ -25,18 +30,30 @@ public class MemberValue
     public int PatternBorderWidth { get; set; }
 
     /// <summary>
-    /// 窗口边框类型：0 无边框，1 静态，2 动态（花纹）；Svalue 为文字的资源键
+    /// 入场动画种类数（类型 0 到 6）
     /// </summary>
-    public static ObservableCollection<MemberValue> GetBorderType() => Localized(
-        new MemberValue { Svalue = "Program_BorderNone", Mvalue = 0 },
-        new MemberValue { Svalue = "Program_BorderStatic", Mvalue = 1 },
-        new MemberValue { Svalue = "Program_BorderDynamic", Mvalue = 2 });
+    private const int AnimationTypeCount = 7;
 
     /// <summary>
-    /// 静态边框样式 1-5（预览渲染器的内置线框）；Svalue 为文字的资源键
+    /// 翻页的入场动画：Mvalue 为动画类型（1 为直接显示），文字取资源 AnimationType{类型}
+    /// </summary>
+    public List<MemberValue> GetAnimationTypeList() => Enumerable.Range(0, AnimationTypeCount)
+        .Select(i => new MemberValue { Mvalue = i, ResourceKey = $"AnimationType{i}", Member = ResourceDictionaryManager.GetResource($"AnimationType{i}") })
+        .ToList();
+
+    /// <summary>
+    /// 窗口边框类型：0 无边框，1 静态，2 动态（花纹）
+    /// </summary>
+    public static ObservableCollection<MemberValue> GetBorderType() => Localized(
+        new MemberValue { ResourceKey = "Program_BorderNone", Mvalue = 0 },
+        new MemberValue { ResourceKey = "Program_BorderStatic", Mvalue = 1 },
+        new MemberValue { ResourceKey = "Program_BorderDynamic", Mvalue = 2 });
+
+    /// <summary>
+    /// 静态边框样式 1-5（预览渲染器的内置线框）
     /// </summary>
     public static ObservableCollection<MemberValue> GetColorBorderStyles() => Localized(
-        Enumerable.Range(1, 5).Select(style => new MemberValue { Svalue = $"Program_BorderStyle{style}", Mvalue = style }).ToArray());
+        Enumerable.Range(1, 5).Select(style => new MemberValue { ResourceKey = $"Program_BorderStyle{style}", Mvalue = style }).ToArray());
 
     /// <summary>
     /// 花纹边框：随程序发布的边框图片，样式号大于 5
@@ -51,13 +68,13 @@ public class MemberValue
         }));
 
     /// <summary>
-    /// 切换语言后按资源键（Svalue）刷新文字
+    /// 切换语言后按资源键刷新文字
     /// </summary>
     public static void UpdateMember(List<MemberValue> list)
     {
         foreach (var item in list)
         {
-            item.Member = item.Svalue.GetResource();
+            item.Member = item.ResourceKey.GetResource();
         }
     }
 

@@ -43,6 +43,7 @@ public enum LogModuleType
     PlayScreen,
     Program,
     ProgramEdit,
+    Proto,
     Publish,
     RemoteSocket,
     SETTING,

@@ -19,6 +19,7 @@ public enum MoveType
     /// </summary>
     MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
+    ScrollStatic = MARQUEE_UP,
 
     /// <summary>
     /// 逆时针（边框流水）
