@@ -21,7 +21,7 @@ public class ProgramListUCViewModel : ViewModelBase
         };
     }
 
-    private JtPlayListData SelectedJtPlayList => LocalProgramListUCDataContext.SelectedPlayList is { } model
+    private JtPlayListData SelectedJtPlayList => IsJT && LocalProgramListUCDataContext.SelectedPlayList is { } model
         ? NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(model.Uuid) as JtPlayListData
         : null;
 
