@@ -1,9 +1,11 @@
 using System.Collections;
 using System.Windows;
+using System.Windows.Controls;
 using Base.MessageCenter;
 using Brireria.Base.FrameRouter.Views;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Common.ViewModel;
+using Brireria.UI.Device.ViewModel.List;
 using Brireria.UI.Program.ViewModel;
 
 namespace Brireria.UI.Program.View;
@@ -24,7 +26,13 @@ public partial class ProgramPage : RouterPage
         MessageCenter.Instance.Subscribe(UiDeviceSelectedViewModel.SelectDeviceTreeItemKey, OnSelectDeviceTreeItem);
     }
 
-    private void OnLoaded(object sender, RoutedEventArgs e) => _viewModel.ActivateDevice(_device, false);
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // 发布时设备未登录：用设备树的登录（登录树上选中的设备）
+        if ((Window.GetWindow(this)?.FindName("DeviceTreeHost") as ContentControl)?.Content is FrameworkElement { DataContext: AbsDeviceListViewModel tree })
+            _viewModel.SetAction(() => tree.BatchLoginCommand.Execute(null));
+        _viewModel.ActivateDevice(_device, false);
+    }
 
     private void OnUnloaded(object sender, RoutedEventArgs e) => _viewModel.OnUnLoad();
 
