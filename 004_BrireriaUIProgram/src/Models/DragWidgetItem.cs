@@ -1,7 +1,9 @@
+using Brireria.Base.Uitls.Models;
+
 namespace Brireria.UI.Program.Models;
 
 /// <summary>
-/// 底部页签（媒体、组件）中可拖到画布上的一项
+/// 底部标签的种类（拖到画布的条目来自哪里）
 /// </summary>
 public enum WidgetTabType
 {
@@ -27,20 +29,33 @@ public enum MediaType
 }
 
 /// <summary>
-/// 拖动项的公共部分（所在页签）
+/// 可拖到画布上的列表条目，可选中
 /// </summary>
-public abstract class AbsDragWidgetItem
+public abstract class AbsDragWidgetItem : ViewModelBase
 {
+    private bool _isChecked;
+
     protected AbsDragWidgetItem(WidgetTabType tabType)
     {
         TabType = tabType;
     }
 
     public WidgetTabType TabType { get; }
+
+    public bool IsChecked
+    {
+        get => _isChecked;
+        set => SetProperty(ref _isChecked, value);
+    }
+
+    /// <summary>
+    /// 拖放时交给画布的数据
+    /// </summary>
+    public abstract object? DragData { get; }
 }
 
 /// <summary>
-/// 拖动项，ItemData 为媒体库文件（WidgetMediaStore）或组件（DragItemData）
+/// 带数据的条目：媒体库中的一个文件（WidgetMediaStore）或组件页签中的一个组件（DragItemData）
 /// </summary>
 public class DragWidgetItem<T> : AbsDragWidgetItem
 {
@@ -50,6 +65,8 @@ public class DragWidgetItem<T> : AbsDragWidgetItem
     }
 
     public T ItemData { get; }
+
+    public override object? DragData => ItemData;
 }
 
 /// <summary>

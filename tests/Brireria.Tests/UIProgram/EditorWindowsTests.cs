@@ -104,9 +104,9 @@ public class EditorWindowsTests
         resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
         resize.BeginSuppressCanvasEditHide();
         resize.OnCanvasEdited();
-        Assert.True(resize.IsCapsuleVisible);
+        Assert.True(resize.IsButtonVisible);
         resize.OnCanvasEdited(true);
-        Assert.False(resize.IsCapsuleVisible);
+        Assert.False(resize.IsButtonVisible);
 
         resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
         string resized = null;
@@ -114,6 +114,6 @@ public class EditorWindowsTests
         resize.RunCommand.Execute(null);
         var child = JObject.Parse(resized).SelectToken("pages[0].children[0]");
         Assert.Equal((60.0, 0.0, 50.0, 20.0), ((double)child["x"], (double)child["y"], (double)child["width"], (double)child["fontSize"]));
-        Assert.False(resize.IsCapsuleVisible);
+        Assert.False(resize.IsButtonVisible);
     }
 }

@@ -82,6 +82,12 @@ namespace Brireria.Core.Program.Model.Data
         public int Id { get; set; }
 
         /// <summary>
+        /// 组件的标识（uuid 文本），本地文件按它命名
+        /// </summary>
+        [JsonIgnore]
+        public string widgetId => Uuid.ToString();
+
+        /// <summary>
         /// 下发文件名（md5 + 扩展名）
         /// </summary>
         [JsonProperty("dataSource")]
@@ -152,6 +158,24 @@ namespace Brireria.Core.Program.Model.Data
         /// </summary>
         [JsonProperty("fold")]
         public FoldModel Fold { get; set; }
+
+        /// <summary>
+        /// 单行文本
+        /// </summary>
+        [JsonProperty("singleLine")]
+        public bool singleLine { get; set; }
+
+        /// <summary>
+        /// 替换素材后的真实类型（如 "video"）
+        /// </summary>
+        [JsonProperty("realType")]
+        public string RealType { get; set; }
+
+        /// <summary>
+        /// 上次拖放结束时的宽高，用来判断只是移动还是改了大小；只在本地使用
+        /// </summary>
+        [JsonIgnore]
+        public Layout OldLayout { get; set; } = new Layout();
 
         /// <summary>
         /// 视频切分后的片段，非空时代替源视频下发
