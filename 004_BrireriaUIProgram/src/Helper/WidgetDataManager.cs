@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.Program.Models.JsonModel;
+using Brireria.Core.Program.Models.JsonModel.RichText;
+using Brireria.Core.Program.Models.JsonModel.Table;
 using Brireria.UI.Program.Models;
-using Newtonsoft.Json.Linq;
 
 namespace Brireria.UI.Program.Helper
 {
@@ -47,7 +49,7 @@ namespace Brireria.UI.Program.Helper
         }
 
         /// <summary>
-        /// 组件页签的组件拖到画布：minSide 为画布短边，height 为组件高度（文字字号取其一半，不超过短边的十分之一）
+        /// 组件页签的组件拖到画布：minSide 为画布短边，height 为组件高度（文字字号取其一半，不超过短边的十分之一，至少 1）
         /// </summary>
         public WidgetData CreateWidgetData(DragWidgetItem<DragItemData> item, int minSide, ProgramType programType, int height)
         {
@@ -65,12 +67,14 @@ namespace Brireria.UI.Program.Helper
             };
             if (type == MediaTypeEnum.RICH_TEXT || type == MediaTypeEnum.COLORFUL_TEXT)
             {
-                widget.Metadata = new JObject
-                {
-                    ["text"] = item.ItemData.Name,
-                    ["fontSize"] = Math.Max(1, Math.Min(height / 2, Math.Max(minSide / 10, 1))),
-                    ["singleLine"] = item.ItemData.MediaType != MediaType.Text || programType == ProgramType.JtProgram,
-                };
+                // 跑马灯类文字与交通屏文字为单行
+                widget.singleLine = item.ItemData.MediaType != MediaType.Text || programType == ProgramType.JtProgram;
+                var attribute = new TextAttribute { HorizontalAlignment = "LEFT", VertialAlignment = "TOP", TextInfo = new TextStyleInfo() };
+                attribute.TextInfo.Font.Size = Math.Max(1, Math.Min(height / 2, Math.Max(minSide / 10, 1)));
+                var info = new RichTextInfo();
+                info.Content.TextAttributes.Add(attribute);
+                info.Content.Lines.Add(new Line { Segs = { new Seg { Content = item.ItemData.Name, AttributeKey = attribute.Key } } });
+                widget.Metadata = info;
             }
             return Register(widget);
         }
@@ -81,21 +85,20 @@ namespace Brireria.UI.Program.Helper
         }
 
         /// <summary>
-        /// 组件所在区域变化后，元数据里的宽高随区域（像素）更新
+        /// 组件放进区域后：文字的字号不超过区域的高度（像素）
         /// </summary>
         public void UpdateMetaData(WidgetData widget, Layout layout)
         {
-            if (widget?.Metadata is not JObject metadata || layout == null)
+            int height = (int)(layout?.heightNum ?? 0);
+            bool isText = widget?.Type == nameof(MediaTypeEnum.RICH_TEXT) || widget?.Type == nameof(MediaTypeEnum.COLORFUL_TEXT);
+            var info = !isText || widget.Metadata == null || height <= 0 ? null : widget.GetMetadata<RichTextInfo>();
+            if (info == null)
             {
                 return;
             }
-            if (metadata["width"] != null)
+            foreach (var font in info.Content.TextAttributes.Select(a => a.TextInfo?.Font).Where(f => f != null && f.Size > height))
             {
-                metadata["width"] = (int)layout.widthNum;
-            }
-            if (metadata["height"] != null)
-            {
-                metadata["height"] = (int)layout.heightNum;
+                font.Size = height;
             }
         }
 

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 
 namespace Brireria.UI.Program.View
 {
@@ -12,11 +13,12 @@ namespace Brireria.UI.Program.View
     public partial class TextEditControl : UserControl
     {
         private readonly DispatcherTimer _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        private Action<string> _onConfirm;
+        private Action<RichTextInfo> _onConfirm;
+        private RichTextInfo _textInfo;
         private string _confirmedText = string.Empty;
         private bool _loading;
-        private VerticalAlignment _verticalAliment;
-        private HorizontalAlignment _horizontalAliment;
+        private string _verticalAliment = "TOP";
+        private string _horizontalAliment = "LEFT";
 
         public TextEditControl()
         {
@@ -38,21 +40,27 @@ namespace Brireria.UI.Program.View
         /// <summary>防抖保存之后调用</summary>
         public Action AiResizeSuppressAfterDebounceSave { get; set; }
 
-        public Action<VerticalAlignment> VerticalAlimentAction { get; set; }
+        /// <summary>对齐改变时交给文字属性面板（值为 TOP/CENTER/BOTTOM、LEFT/CENTER/RIGHT）</summary>
+        public Action<string> VerticalAlimentAction { get; set; }
 
-        public Action<HorizontalAlignment> HorizontalAlimentAction { get; set; }
+        public Action<string> HorizontalAlimentAction { get; set; }
 
-        public VerticalAlignment VerticalAliment
+        public string VerticalAliment
         {
             get => _verticalAliment;
             set
             {
                 _verticalAliment = value;
-                EditBox.VerticalContentAlignment = value;
+                EditBox.VerticalContentAlignment = value switch
+                {
+                    "CENTER" => VerticalAlignment.Center,
+                    "BOTTOM" => VerticalAlignment.Bottom,
+                    _ => VerticalAlignment.Top,
+                };
             }
         }
 
-        public HorizontalAlignment HorizontalAliment
+        public string HorizontalAliment
         {
             get => _horizontalAliment;
             set
@@ -60,22 +68,23 @@ namespace Brireria.UI.Program.View
                 _horizontalAliment = value;
                 EditBox.TextAlignment = value switch
                 {
-                    HorizontalAlignment.Center => TextAlignment.Center,
-                    HorizontalAlignment.Right => TextAlignment.Right,
+                    "CENTER" => TextAlignment.Center,
+                    "RIGHT" => TextAlignment.Right,
                     _ => TextAlignment.Left,
                 };
             }
         }
 
         /// <summary>
-        /// 绑定到一个文字组件：owner 为其属性面板，text 为当前文字，单行（及交通屏）时不接受回车
+        /// 绑定到一个文字组件：owner 为其属性面板，textInfo 为其文字（逐行），单行（及交通屏）时不接受回车
         /// </summary>
-        public void InitTextEditControl(object owner, string text, bool singleLine, bool isJt, Brush foreground, Action<string> onConfirm)
+        public void InitTextEditControl(object owner, RichTextInfo textInfo, bool singleLine, bool isJt, Brush foreground, Action<RichTextInfo> onConfirm)
         {
             _loading = true;
             EditOwner = owner;
             _onConfirm = onConfirm;
-            _confirmedText = text ?? string.Empty;
+            _textInfo = textInfo ?? new RichTextInfo();
+            _confirmedText = string.Join("\n", _textInfo.Content.Lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content))));
             // 交通屏的文字在协议中占一行
             EditBox.AcceptsReturn = !singleLine && !isJt;
             EditBox.TextWrapping = EditBox.AcceptsReturn ? TextWrapping.Wrap : TextWrapping.NoWrap;
@@ -94,6 +103,7 @@ namespace Brireria.UI.Program.View
             Commit();
             EditOwner = null;
             _onConfirm = null;
+            _textInfo = null;
         }
 
         private void Commit()
@@ -103,7 +113,12 @@ namespace Brireria.UI.Program.View
                 return;
             }
             _confirmedText = EditBox.Text;
-            _onConfirm(_confirmedText);
+            // 每行一段，用第一个文字属性
+            int key = _textInfo.Content.TextAttributes.FirstOrDefault()?.Key ?? 0;
+            _textInfo.Content.Lines = _confirmedText.Replace("\r\n", "\n").Split('\n')
+                .Select(text => new Line { Segs = { new Seg { Content = text, AttributeKey = key } } })
+                .ToList();
+            _onConfirm(_textInfo);
         }
 
         private void EditBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -125,13 +140,13 @@ namespace Brireria.UI.Program.View
 
         private void Horizontal_Click(object sender, RoutedEventArgs e)
         {
-            HorizontalAliment = Enum.Parse<HorizontalAlignment>((string)((Button)sender).Tag);
+            HorizontalAliment = (string)((Button)sender).Tag;
             HorizontalAlimentAction?.Invoke(HorizontalAliment);
         }
 
         private void Vertical_Click(object sender, RoutedEventArgs e)
         {
-            VerticalAliment = Enum.Parse<VerticalAlignment>((string)((Button)sender).Tag);
+            VerticalAliment = (string)((Button)sender).Tag;
             VerticalAlimentAction?.Invoke(VerticalAliment);
         }
     }

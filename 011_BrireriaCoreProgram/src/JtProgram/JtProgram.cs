@@ -1,7 +1,7 @@
 using Brireria.Core.Program.JtProgram.MediaWidget;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
-using Newtonsoft.Json.Linq;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 
 namespace Brireria.Core.Program.JtProgram
 {
@@ -97,8 +97,9 @@ namespace Brireria.Core.Program.JtProgram
                 case MediaTypeEnum.RICH_TEXT:
                 case MediaTypeEnum.ARCH_TEXT:
                 case MediaTypeEnum.COLORFUL_TEXT:
-                    string text = widget.Metadata == null ? null : (string)JToken.FromObject(widget.Metadata).SelectToken("$..text");
-                    return new JtTextWidget { Text = text ?? widget.Name ?? "" };
+                    // 多行文字以协议分隔符相连
+                    var lines = widget.GetMetadata<RichTextInfo>()?.Content?.Lines;
+                    return new JtTextWidget { Text = lines?.Count > 0 ? string.Join(Separator, lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content)))) : widget.Name ?? "" };
                 default:
                     return null;
             }
@@ -151,7 +152,7 @@ namespace Brireria.Core.Program.JtProgram
     }
 
     /// <summary>
-    /// 文字组件：一行 txt=x,y,宽,高,文字（文字中的换行保留为协议分隔符）
+    /// 文字组件：txt=x,y,宽,高,文字（多行文字以协议分隔符相连）
     /// </summary>
     public class JtTextWidget : JtWidgetContainer
     {

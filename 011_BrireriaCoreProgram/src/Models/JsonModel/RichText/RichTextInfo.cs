@@ -46,6 +46,11 @@ public class RichTextContent
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
 
     /// <summary>
+    /// 文字内容，逐行，每行若干段（Seg.AttributeKey 指向所用的文字属性）
+    /// </summary>
+    public List<Line> Lines { get; set; } = new List<Line>();
+
+    /// <summary>
     /// 背景音乐，Duration 编辑时为秒
     /// </summary>
     public BackgroundMusic BackgroundMusic { get; set; }
