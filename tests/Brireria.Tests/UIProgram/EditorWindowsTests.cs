@@ -7,7 +7,11 @@ using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.Tests.DeviceServices;
+using Brireria.Base.Utils.Models.Enum;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.UI.Cloud.AIAgent;
+using Brireria.UI.Program.Helper;
+using Brireria.UI.Program.Models;
 using Brireria.UI.Program.ViewModel.AiResize;
 using Config;
 using DeviceStandIn;
@@ -115,5 +119,22 @@ public class EditorWindowsTests
         var child = JObject.Parse(resized).SelectToken("pages[0].children[0]");
         Assert.Equal((60.0, 0.0, 50.0, 20.0), ((double)child["x"], (double)child["y"], (double)child["width"], (double)child["fontSize"]));
         Assert.False(resize.IsButtonVisible);
+    }
+
+    [Fact]
+    public void AddMediaAndWidget_WidgetDataManagerMakesAndKeepsThem_TextFontFitsItsArea()
+    {
+        var manager = WidgetDataManager.Instance;
+        var store = new WidgetMediaStore { FilePath = "C:\\media\\a.mp4", Md5 = "abc", FileSize = 5, FileExtendType = MediaStoreType.Video };
+        var video = manager.CreateWidgetData(new DragWidgetItem<WidgetMediaStore>(WidgetTabType.Media, store));
+        Assert.Equal(("abc.mp4", MediaTypeEnum.VIDEO.ToString()), (video.DataSource, video.Type));
+        Assert.Same(video, manager.GetWidgetData(video.Uuid.ToString()));
+
+        var item = new DragWidgetItem<DragItemData>(WidgetTabType.Widget, new DragItemData { MediaType = MediaType.TextLink, Name = "hello" });
+        var size = manager.GetWidgetWidthAndHeight(MediaType.TextLink, 1920, 1080);
+        var text = manager.CreateWidgetData(item, 1080, ProgramType.PLAYLIST, size.Item2);
+        Assert.Equal(((1920, 216), true, 108), (size, text.singleLine, text.GetMetadata<RichTextInfo>().Content.TextAttributes[0].TextInfo.Font.Size));
+        manager.UpdateMetaData(text, new Layout { height = "40" });
+        Assert.Equal(40, text.GetMetadata<RichTextInfo>().Content.TextAttributes[0].TextInfo.Font.Size);
     }
 }
