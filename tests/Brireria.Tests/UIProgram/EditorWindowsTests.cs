@@ -15,7 +15,6 @@ using Brireria.UI.Program.Models;
 using Brireria.UI.Program.ViewModel.AiResize;
 using Config;
 using DeviceStandIn;
-using Newtonsoft.Json.Linq;
 using StbImageSharp;
 using Xunit;
 
@@ -104,21 +103,18 @@ public class EditorWindowsTests
     {
         var resize = new AiResizeViewModel();
         resize.AttachUi();
-        string template = "{\"width\":100,\"height\":100,\"pages\":[{\"children\":[{\"x\":10,\"y\":0,\"width\":50,\"height\":100,\"fontSize\":20}]}]}";
-        resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
+        resize.OnTemplateApplied(0, 100, 100, 200, 100, "{}");
         resize.BeginSuppressCanvasEditHide();
         resize.OnCanvasEdited();
         Assert.True(resize.IsButtonVisible);
         resize.OnCanvasEdited(true);
         Assert.False(resize.IsButtonVisible);
 
-        resize.OnTemplateApplied(0, 100, 100, 200, 100, template);
-        string resized = null;
-        resize.Resized += (_, json) => resized = json;
-        resize.RunCommand.Execute(null);
-        var child = JObject.Parse(resized).SelectToken("pages[0].children[0]");
-        Assert.Equal((60.0, 0.0, 50.0, 20.0), ((double)child["x"], (double)child["y"], (double)child["width"], (double)child["fontSize"]));
-        Assert.False(resize.IsButtonVisible);
+        var template = new WidgetData { Layout = new Layout { x = "0%", y = "0%", width = "100%", height = "100%" } };
+        var scene = new SceneData { Page = new PageData() };
+        scene.Page.Widgets.Add(template);
+        AiResizeViewModel.FitPage(scene, 100, 100, 200, 100);
+        Assert.Equal(("50", "0", "100", "100"), (template.Layout.x, template.Layout.y, template.Layout.width, template.Layout.height));
     }
 
     [Fact]

@@ -1,15 +1,15 @@
 using System.Windows.Input;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls.Models;
+using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Program.AiCommon;
 using Brireria.UI.Program.Interfaces;
 using Microsoft.Practices.Composite.Presentation.Commands;
-using Newtonsoft.Json.Linq;
 
 namespace Brireria.UI.Program.ViewModel.AiResize
 {
     /// <summary>
-    /// AI 适配胶囊：套用的模板设计尺寸与画布不同时出现；执行时把模板的 Polotno 页面等比缩放并居中到画布尺寸。
+    /// AI 适配胶囊：套用的模板设计尺寸与画布不同时出现；执行时把该页从拉伸改为等比缩放并居中，保存并刷新画布。
     /// 画布被编辑或节目发布后消失；选中切换等流程内可暂时抑制“编辑即消失”。
     /// </summary>
     public class AiResizeViewModel : ViewModelBase
@@ -31,17 +31,12 @@ namespace Brireria.UI.Program.ViewModel.AiResize
 
         public bool IsButtonVisible => _isUiAttached && _pending != null;
 
-        /// <summary>
-        /// 适配完成：页序号与缩放后的 Polotno JSON
-        /// </summary>
-        public event Action<int, string> Resized;
-
         public void OnTemplateApplied(int sceneIndex, int designWidth, int designHeight, int width, int height, string templatePolotnoJson)
         {
             bool differs = designWidth > 0 && designHeight > 0 && width > 0 && height > 0
                 && (designWidth != width || designHeight != height);
             SetPending(differs && !string.IsNullOrEmpty(templatePolotnoJson)
-                ? new PendingTemplate(sceneIndex, designWidth, designHeight, width, height, templatePolotnoJson)
+                ? new PendingTemplate(sceneIndex, designWidth, designHeight, width, height)
                 : null);
         }
 
@@ -118,10 +113,14 @@ namespace Brireria.UI.Program.ViewModel.AiResize
             }
             try
             {
-                string json = ResizePolotno(pending.Json, pending.DesignWidth, pending.DesignHeight, pending.Width, pending.Height);
                 SetPending(null);
                 NLogHelper.LogInfo(LogModuleType.AI, $"AI适配 page={pending.SceneIndex} {pending.DesignWidth}x{pending.DesignHeight} -> {pending.Width}x{pending.Height}");
-                Resized?.Invoke(pending.SceneIndex, json);
+                if (_host is IPlayListCanvasHost canvas && canvas.PlayList?.SceneItems.ElementAtOrDefault(pending.SceneIndex) is SceneData scene)
+                {
+                    FitPage(scene, pending.DesignWidth, pending.DesignHeight, pending.Width, pending.Height);
+                    canvas.SavePlayList();
+                    _ = canvas.RefreshCanvasIfCurrentAsync(pending.SceneIndex);
+                }
             }
             finally
             {
@@ -130,33 +129,30 @@ namespace Brireria.UI.Program.ViewModel.AiResize
         }
 
         /// <summary>
-        /// 把设计尺寸的 Polotno 页面等比缩放到目标尺寸，留白平均分在两边
+        /// 套用时模板被拉伸到画布；改为按设计尺寸等比缩放，留白平均分在两边。页面上各区域与组件的布局（像素）随之换算。
         /// </summary>
-        public static string ResizePolotno(string json, int designWidth, int designHeight, int width, int height)
+        public static void FitPage(SceneData scene, int designWidth, int designHeight, int width, int height)
         {
-            var design = JObject.Parse(json);
             double scale = Math.Min((double)width / designWidth, (double)height / designHeight);
             double offsetX = (width - designWidth * scale) / 2, offsetY = (height - designHeight * scale) / 2;
-            design["width"] = width;
-            design["height"] = height;
-            foreach (var child in design.SelectTokens("pages[*].children[*]").OfType<JObject>())
+            // 拉伸后的坐标先还原到设计尺寸，再等比缩放
+            double kx = designWidth * scale / width, ky = designHeight * scale / height;
+            var page = scene.Page;
+            var layouts = (page?.WidgetContainers ?? Enumerable.Empty<WidgetContainerData>())
+                .SelectMany(c => new[] { c.Layout }.Concat(c.Contents?.Widgets.Select(w => w.Layout) ?? Enumerable.Empty<Layout>()))
+                .Concat(page?.Widgets.Select(w => w.Layout) ?? Enumerable.Empty<Layout>())
+                .Where(l => l != null)
+                .Distinct(ReferenceEqualityComparer.Instance)
+                .Cast<Layout>()
+                .ToList();
+            foreach (var layout in layouts)
             {
-                Scale(child, "x", scale, offsetX);
-                Scale(child, "y", scale, offsetY);
-                Scale(child, "width", scale, 0);
-                Scale(child, "height", scale, 0);
-                Scale(child, "fontSize", scale, 0);
+                var pixels = new Layout { x = layout.x, y = layout.y, width = layout.width, height = layout.height, screenWidth = width, screenHeight = height };
+                layout.Setxyzwh(Pixels(pixels.xNum * kx + offsetX), Pixels(pixels.yNum * ky + offsetY), Pixels(pixels.widthNum * kx), Pixels(pixels.heightNum * ky));
             }
-            return design.ToString(Newtonsoft.Json.Formatting.None);
         }
 
-        private static void Scale(JObject node, string name, double scale, double offset)
-        {
-            if (node[name]?.Type is JTokenType.Integer or JTokenType.Float)
-            {
-                node[name] = Math.Round((double)node[name] * scale + offset, 2);
-            }
-        }
+        private static string Pixels(double value) => Math.Round(value).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         private void SetPending(PendingTemplate pending)
         {
@@ -164,6 +160,6 @@ namespace Brireria.UI.Program.ViewModel.AiResize
             RaisePropertyChanged(nameof(IsButtonVisible));
         }
 
-        private sealed record PendingTemplate(int SceneIndex, int DesignWidth, int DesignHeight, int Width, int Height, string Json);
+        private sealed record PendingTemplate(int SceneIndex, int DesignWidth, int DesignHeight, int Width, int Height);
     }
 }
