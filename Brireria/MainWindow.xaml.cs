@@ -16,6 +16,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Dictionary<AppWorkModel, Type> ModulePages = new()
     {
+        [AppWorkModel.Program] = typeof(Brireria.UI.Program.View.ProgramPage),
         [AppWorkModel.Schedule] = typeof(Brireria.UI.Schedule.View.SchedulePage),
         [AppWorkModel.Device] = typeof(Brireria.UI.MonitorControl.View.DeviceControlPage),
     };

@@ -40,6 +40,7 @@ public enum LogModuleType
     PerformanceMonitor,
     PlayList,
     PlayListEditViewModel,
+    PlayListEditWindow,
     PlayScreen,
     Program,
     ProgramEdit,
@@ -60,5 +61,6 @@ public enum LogModuleType
     UI_Player,
     Utils,
     Video,
+    编辑页,
     VideoSplit,
 }

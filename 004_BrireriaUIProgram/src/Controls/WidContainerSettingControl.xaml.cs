@@ -1,15 +1,11 @@
-using Microsoft.Xaml.Behaviors;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
-using Brireria.Common;
-using Brireria.Common.UI.ViewModel;
 using Brireria.Core.Program;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.UI.Common.Component.Buttons;
-using Brireria.UI.Common.Converter;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Device.ViewModel;
@@ -24,7 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using UI.Common.Enum;
 using Config;
 using MessageBox = System.Windows.MessageBox;
 
@@ -353,7 +348,7 @@ namespace Brireria.UI.Program.Controls
         {
             try
             {
-                if ((sender as Border)?.DataContext is not PageInfo vm || _vm == null)
+                if ((sender as System.Windows.Controls.Border)?.DataContext is not PageInfo vm || _vm == null)
                 {
                     return;
                 }

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 
 namespace Brireria.UI.Program.View
 {
@@ -15,8 +16,8 @@ namespace Brireria.UI.Program.View
         private Action<string> _onConfirm;
         private string _confirmedText = string.Empty;
         private bool _loading;
-        private VerticalAlignment _verticalAliment;
-        private HorizontalAlignment _horizontalAliment;
+        private string _verticalAliment = "TOP";
+        private string _horizontalAliment = "LEFT";
 
         public TextEditControl()
         {
@@ -38,21 +39,28 @@ namespace Brireria.UI.Program.View
         /// <summary>防抖保存之后调用</summary>
         public Action AiResizeSuppressAfterDebounceSave { get; set; }
 
-        public Action<VerticalAlignment> VerticalAlimentAction { get; set; }
+        public Action<string> VerticalAlimentAction { get; set; }
 
-        public Action<HorizontalAlignment> HorizontalAlimentAction { get; set; }
+        public Action<string> HorizontalAlimentAction { get; set; }
 
-        public VerticalAlignment VerticalAliment
+        /// <summary>垂直对齐：TOP、CENTER、BOTTOM</summary>
+        public string VerticalAliment
         {
             get => _verticalAliment;
             set
             {
                 _verticalAliment = value;
-                EditBox.VerticalContentAlignment = value;
+                EditBox.VerticalContentAlignment = value switch
+                {
+                    "CENTER" => VerticalAlignment.Center,
+                    "BOTTOM" => VerticalAlignment.Bottom,
+                    _ => VerticalAlignment.Top,
+                };
             }
         }
 
-        public HorizontalAlignment HorizontalAliment
+        /// <summary>水平对齐：LEFT、CENTER、RIGHT</summary>
+        public string HorizontalAliment
         {
             get => _horizontalAliment;
             set
@@ -60,11 +68,32 @@ namespace Brireria.UI.Program.View
                 _horizontalAliment = value;
                 EditBox.TextAlignment = value switch
                 {
-                    HorizontalAlignment.Center => TextAlignment.Center,
-                    HorizontalAlignment.Right => TextAlignment.Right,
+                    "CENTER" => TextAlignment.Center,
+                    "RIGHT" => TextAlignment.Right,
                     _ => TextAlignment.Left,
                 };
             }
+        }
+
+        /// <summary>
+        /// 绑定到一个文字组件（Metadata 为 RichTextInfo）：编辑其各行文字，确认时写回各行后交给 onConfirm
+        /// </summary>
+        public void InitTextEditControl(object owner, RichTextInfo info, bool singleLine, bool isJt, Brush foreground, Action<RichTextInfo> onConfirm)
+        {
+            var lines = info?.Content?.Lines ?? new List<Line>();
+            string text = string.Join("\n", lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content))));
+            InitTextEditControl(owner, text, singleLine, isJt, foreground, edited =>
+            {
+                if (info == null)
+                {
+                    return;
+                }
+                int key = info.Content.TextAttributes.FirstOrDefault()?.Key ?? 0;
+                info.Content.Lines = edited.Split('\n')
+                    .Select(l => new Line { Segs = new List<Seg> { new Seg { Content = l.TrimEnd('\r'), AttributeKey = key } } })
+                    .ToList();
+                onConfirm?.Invoke(info);
+            });
         }
 
         /// <summary>
@@ -125,13 +154,13 @@ namespace Brireria.UI.Program.View
 
         private void Horizontal_Click(object sender, RoutedEventArgs e)
         {
-            HorizontalAliment = Enum.Parse<HorizontalAlignment>((string)((Button)sender).Tag);
+            HorizontalAliment = (string)((Button)sender).Tag;
             HorizontalAlimentAction?.Invoke(HorizontalAliment);
         }
 
         private void Vertical_Click(object sender, RoutedEventArgs e)
         {
-            VerticalAliment = Enum.Parse<VerticalAlignment>((string)((Button)sender).Tag);
+            VerticalAliment = (string)((Button)sender).Tag;
             VerticalAlimentAction?.Invoke(VerticalAliment);
         }
     }

@@ -65,6 +65,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Controls;
 using Brireria.Base.Threading;
 using Brireria.UI.Common.View;
+using Brireria.UI.Program.ViewModel.RightProperty.Office;
 
 namespace Brireria.UI.Program.ViewModel;
 

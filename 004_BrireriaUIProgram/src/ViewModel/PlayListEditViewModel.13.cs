@@ -33,6 +33,7 @@ using Brireria.UI.Program.Interfaces;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.Core.ProgramImport;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
+using Brireria.UI.Program.ViewModel.RightProperty.ColorText;
 
 namespace Brireria.UI.Program.ViewModel
 {

@@ -52,6 +52,7 @@ using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.TaskCenter;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
+using Brireria.UI.Program.ViewModel.RightProperty.ColorText;
 
 namespace Brireria.UI.Program.ViewModel
 {

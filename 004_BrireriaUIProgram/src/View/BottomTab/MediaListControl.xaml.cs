@@ -18,7 +18,7 @@ namespace Brireria.UI.Program.View.BottomTab;
 /// <summary>
 ///      列表控件
 /// </summary>
-public partial class MediaListControl : FileDragUserControl
+public partial class MediaListControl : TabWidgetListControl
 {
     #region Dependcy Properties
 

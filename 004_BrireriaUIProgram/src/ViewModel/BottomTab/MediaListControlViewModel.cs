@@ -17,7 +17,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab;
 /// 媒体库：导入过的图片、GIF、视频（MediaStore 表中仍存在的文件）。可选中、全选、删除，拖到画布。
 /// 导入后发 "RefreshMediaList"，打开的媒体库随之刷新。
 /// </summary>
-public class MediaListControlViewModel : ViewModelBase
+public class MediaListControlViewModel : AbsTabWidgetListControlViewModel
 {
     private static readonly string[] PictureExtensions = { ".jpg", ".jpeg", ".png", ".bmp" };
     private static readonly string[] VideoExtensions = { ".mp4", ".avi", ".mov", ".mkv", ".wmv", ".flv", ".ts" };
@@ -106,7 +106,7 @@ public class MediaListControlViewModel : ViewModelBase
     /// <summary>
     /// 从媒体库重新加载，保留仍在的条目的选中状态
     /// </summary>
-    public void OnRefreshList()
+    public override void OnRefreshList()
     {
         var checkedIds = MediaItems.Where(x => x.IsChecked).Select(x => x.ItemData.Uuid).ToHashSet();
         MediaItems.Clear();

@@ -15,6 +15,21 @@ public class AudioListData
     /// 下发的音乐组文件名
     /// </summary>
     public string AudioGroup { get; set; }
+
+    /// <summary>
+    /// 播放方式：ORDER 顺序，RANDOM 随机
+    /// </summary>
+    public string playPolicy { get; set; } = "ORDER";
+
+    /// <summary>
+    /// 全部音乐的总时长（毫秒），由 SetDurationTime 算出
+    /// </summary>
+    public long durationTime { get; set; }
+
+    public void SetDurationTime()
+    {
+        durationTime = audioList.Sum(x => (long)x.duration);
+    }
 }
 
 /// <summary>
@@ -26,6 +41,16 @@ public class AudioDetail
     public string dataSource { get; set; }
 
     public string originalDataSource { get; set; }
+
+    /// <summary>
+    /// 显示的名字（导入时的文件名）
+    /// </summary>
+    public string name { get; set; }
+
+    /// <summary>
+    /// 时长（毫秒）
+    /// </summary>
+    public int duration { get; set; }
 
     /// <summary>
     /// 在列表中的序号（从 1 起），只在本地显示

@@ -46,6 +46,11 @@ public class RichTextContent
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
 
     /// <summary>
+    /// 文字，按行分段（Seg.AttributeKey 对应 TextAttributes）
+    /// </summary>
+    public List<Line> Lines { get; set; } = new List<Line>();
+
+    /// <summary>
     /// 背景音乐，Duration 编辑时为秒
     /// </summary>
     public BackgroundMusic BackgroundMusic { get; set; }
