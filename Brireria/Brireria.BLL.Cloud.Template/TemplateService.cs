@@ -99,7 +99,7 @@ public class TemplateService : ITemplateService
 
             progress?.Report(new TemplateApplyProgress(80));
             cancellationToken.ThrowIfCancellationRequested();
-            var widget = WidgetDataOperationHelper.InitWidgetDataByFilePath(thumbnail, MediaTypeEnum.Picture);
+            var widget = WidgetDataOperationHelper.InitWidgetDataByFilePath(thumbnail, MediaTypeEnum.PICTURE);
             widget.Uuid = Guid.NewGuid();
             widget.Name = template.Name;
             widget.Layout = new Layout { x = "0%", y = "0%", width = "100%", height = "100%", screenWidth = canvasWidth, screenHeight = canvasHeight };

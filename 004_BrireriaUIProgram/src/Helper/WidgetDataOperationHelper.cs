@@ -1097,7 +1097,7 @@ namespace Brireria.UI.Program.Helper
             // leaves DataSource unset.
             switch (type)
             {
-                case MediaTypeEnum.Picture:
+                case MediaTypeEnum.PICTURE:
                     // DataSource is the result of FileManager.GetMD5WithFilePath plus the original
                     // extension, so the same file imported twice maps to the same name.
                     bw.DataSource = FileManager.GetMD5WithFilePath(filePath, true) + "." + extension; //文件md5
@@ -1107,13 +1107,13 @@ namespace Brireria.UI.Program.Helper
                     //文件拷贝到程序目录
                     FileManager.CopyFile(filePath, mediaFileFolder + "\\" + bw.DataSource);
                     break;
-                case MediaTypeEnum.Gif:
+                case MediaTypeEnum.GIF:
                     string md5 = FileManager.GetMD5WithFilePath(filePath, true);
                     bw.FileSize = FileManager.GetFileSizeByFilePath(filePath); //文件大小
                     bw.DataSource = md5 + "." + extension; //文件md5
                     bw.RepeatCount = 1;
                     break;
-                case MediaTypeEnum.Video:
+                case MediaTypeEnum.VIDEO:
                     bw.DataSource = FileManager.GetMD5WithFilePath(filePath, true) + "." + extension; //文件md5
                     bw.FileSize = FileManager.GetFileSizeByFilePath(filePath); //文件大小
                     bw.Duration = 10000;

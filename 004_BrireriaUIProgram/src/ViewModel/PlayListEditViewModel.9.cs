@@ -426,15 +426,15 @@ namespace Brireria.UI.Program.ViewModel
             Enum.TryParse(widget.Type, out MediaTypeEnum t);
             switch (t)
             {
-                case MediaTypeEnum.Picture:
+                case MediaTypeEnum.PICTURE:
                     wp = new PictureWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Video:
+                case MediaTypeEnum.VIDEO:
                     wp = new VideoThumbWidgetPreview(containerId, widget, isCreate);
                     break;
 
-                case MediaTypeEnum.Gif:
+                case MediaTypeEnum.GIF:
                     wp = new GifWidgetPreview(containerId, widget, isCreate);
                     break;
 

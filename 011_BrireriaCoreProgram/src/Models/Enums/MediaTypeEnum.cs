@@ -31,8 +31,4 @@ public enum MediaTypeEnum
     Live,
     GPS,
     Remote,
-
-    Video = VIDEO,
-    Picture = PICTURE,
-    Gif = GIF,
 }
