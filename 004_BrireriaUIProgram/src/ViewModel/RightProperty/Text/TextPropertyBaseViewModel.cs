@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Input;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel.RichText;
@@ -13,14 +14,14 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text;
 /// </summary>
 public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
 {
-    private RichTextInfo _textInfo = new RichTextInfo();
+    private RichTextInfo _richText = new RichTextInfo();
 
     public TextPropertyBaseViewModel()
     {
         EditTextCommand = new DelegateCommand<object>(_ => EditTextAction?.Invoke(this), _ => true);
         TextAttributes.PropertyChangedAction = () =>
         {
-            foreach (var attribute in TextInfo.Content.TextAttributes.Skip(1))
+            foreach (var attribute in RichText.Content.TextAttributes.Skip(1))
             {
                 attribute.TextInfo = TextAttributes.TextPropertyInfo;
             }
@@ -38,11 +39,16 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
     /// <summary>
     /// 组件的文字（Metadata）
     /// </summary>
-    public RichTextInfo TextInfo
+    public RichTextInfo RichText
     {
-        get => _textInfo;
-        private set => SetProperty(ref _textInfo, value);
+        get => _richText;
+        private set => SetProperty(ref _richText, value);
     }
+
+    /// <summary>
+    /// 文字内容：各行的文字段连起来，行间换行
+    /// </summary>
+    public string TextInfo => string.Join("\n", RichText.Content.Lines.Select(line => string.Concat(line.Segs.Select(seg => seg.Content))));
 
     /// <summary>
     /// 文字样式面板
@@ -50,46 +56,49 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
     public TextAttributesBaseViewModel TextAttributes { get; } = new TextAttributesBaseViewModel();
 
     /// <summary>
-    /// 水平对齐：LEFT、CENTER、RIGHT
+    /// 水平对齐（存为 LEFT、CENTER、RIGHT）
     /// </summary>
-    public string HorizontalAliment
+    public HorizontalAlignment HorizontalAliment
     {
-        get => FirstAttribute?.HorizontalAlignment ?? "LEFT";
-        set => SetAlignment(a => a.HorizontalAlignment = value, nameof(HorizontalAliment));
+        get => Enum.TryParse<HorizontalAlignment>(FirstAttribute?.HorizontalAlignment, true, out var value) ? value : HorizontalAlignment.Left;
+        set => SetAlignment(a => a.HorizontalAlignment = value.ToString().ToUpperInvariant(), nameof(HorizontalAliment));
     }
 
     /// <summary>
-    /// 垂直对齐：TOP、CENTER、BOTTOM
+    /// 垂直对齐（存为 TOP、CENTER、BOTTOM）
     /// </summary>
-    public string VerticalAliment
+    public VerticalAlignment VerticalAliment
     {
-        get => FirstAttribute?.VertialAlignment ?? "TOP";
-        set => SetAlignment(a => a.VertialAlignment = value, nameof(VerticalAliment));
+        get => Enum.TryParse<VerticalAlignment>(FirstAttribute?.VertialAlignment, true, out var value) ? value : VerticalAlignment.Top;
+        set => SetAlignment(a => a.VertialAlignment = value.ToString().ToUpperInvariant(), nameof(VerticalAliment));
     }
 
     /// <summary>
     /// 编辑框里改了水平对齐
     /// </summary>
-    public Action<string> HorAction => value => HorizontalAliment = value;
+    public Action<HorizontalAlignment> HorAction => value => HorizontalAliment = value;
 
     /// <summary>
     /// 编辑框里改了垂直对齐
     /// </summary>
-    public Action<string> VerAction => value => VerticalAliment = value;
+    public Action<VerticalAlignment> VerAction => value => VerticalAliment = value;
 
-    private TextAttribute? FirstAttribute => TextInfo.Content.TextAttributes.FirstOrDefault();
+    private TextAttribute? FirstAttribute => RichText.Content.TextAttributes.FirstOrDefault();
 
     /// <summary>
-    /// 编辑框确认时的处理：编辑后的文字写回组件并保存
+    /// 编辑框确认时的处理：编辑后的文字按行写回组件（用第一段文字的属性）并保存
     /// </summary>
-    public Action<RichTextInfo> OnConfirm() => info =>
+    public Action<string> OnConfirm() => text =>
     {
         if (SelectWidget == null)
         {
             return;
         }
-        SelectWidget.Metadata = info;
-        LoadTextInfo(info);
+        RichText.Content.Lines = text.Split('\n')
+            .Select(line => new Line { Segs = { new Seg { Content = line.TrimEnd('\r'), AttributeKey = FirstAttribute!.Key } } })
+            .ToList();
+        SelectWidget.Metadata = RichText;
+        RaisePropertyChanged(nameof(TextInfo));
         SaveWidgetData();
     };
 
@@ -119,20 +128,21 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
 
     private void LoadTextInfo(RichTextInfo info)
     {
-        TextInfo = info;
+        RichText = info;
         if (info.Content.TextAttributes.Count == 0)
         {
             info.Content.TextAttributes.Add(new TextAttribute { HorizontalAlignment = "LEFT", VertialAlignment = "TOP" });
         }
         TextAttributes.TextPropertyInfo = FirstAttribute!.TextInfo;
         FirstAttribute.TextInfo = TextAttributes.TextPropertyInfo;
+        RaisePropertyChanged(nameof(TextInfo));
         RaisePropertyChanged(nameof(HorizontalAliment));
         RaisePropertyChanged(nameof(VerticalAliment));
     }
 
     private void SetAlignment(Action<TextAttribute> set, string propertyName)
     {
-        foreach (var attribute in TextInfo.Content.TextAttributes)
+        foreach (var attribute in RichText.Content.TextAttributes)
         {
             set(attribute);
         }

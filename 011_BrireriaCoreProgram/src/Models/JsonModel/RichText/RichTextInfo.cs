@@ -41,6 +41,11 @@ public class RichTextContent
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
 
     /// <summary>
+    /// 按行的文字段
+    /// </summary>
+    public List<Line> Lines { get; set; } = new List<Line>();
+
+    /// <summary>
     /// 背景音乐，Duration 编辑时为秒
     /// </summary>
     public BackgroundMusic BackgroundMusic { get; set; }
