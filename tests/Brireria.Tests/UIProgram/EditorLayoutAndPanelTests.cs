@@ -1,6 +1,9 @@
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Models.JsonModel;
+using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.UI.Program.Models;
+using Brireria.UI.Program.ViewModel.RightProperty.Text;
 using Config;
 using Xunit;
 
@@ -41,5 +44,25 @@ public class LayoutAndBorderTests
         Assert.True(File.Exists(pattern.ImagePath));
         Assert.Equal(8, pattern.PatternBorderWidth);
         Assert.True(PatternBorderCatalog.TryGetByMvalue(8, out var meta) && meta.BorderWidth == 6);
+    }
+}
+
+/// <summary>
+/// The inline text edit box (TextEditControl, WPF) hands its text to the text panel's OnConfirm.
+/// </summary>
+public class TextPanelTests
+{
+    [Fact]
+    public void InlineTextEdit_ConfirmWritesLinesToWidgetAndSaves()
+    {
+        var widget = new WidgetData { Type = "RICH_TEXT", Metadata = new RichTextInfo() };
+        var panel = new TextPropertyBaseViewModel();
+        var saved = 0;
+        panel.ResisterSaveCallBack(() => saved++);
+        panel.SelectWidget = widget;
+        panel.OnConfirm()("第一行\r\n第二行");
+        Assert.Equal("第一行\n第二行", panel.TextInfo);
+        Assert.Equal(2, widget.GetMetadata<RichTextInfo>().Content.Lines.Count);
+        Assert.Equal(1, saved);
     }
 }
