@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows.Controls;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Model.Data;
@@ -17,25 +16,17 @@ namespace Brireria.UI.Program.ViewModel;
 
 /// <summary>
 /// 编辑器右侧的组件属性面板：按组件类型每类建一个面板（视图 + 面板视图模型）并复用。
-/// 取面板时把组件交给面板；面板上的修改触发节目实时检查。没有面板的类型返回 null（右侧清空）。
+/// 取面板时把组件交给面板；面板保存后做节目实时检查。没有面板的类型返回 null（右侧清空）。
 /// </summary>
 public class RightPropertyControlManager : NormalSingleton<RightPropertyControlManager>
 {
-    // 面板的这些属性是选中时设置的，不算修改
-    private static readonly string[] SelectionProperties =
-    {
-        nameof(WidgetPropertyBaseViewModel.SelectWidget), nameof(WidgetPropertyBaseViewModel.SelectWidgetContainer),
-        nameof(WidgetPropertyBaseViewModel.WidgetOrderName), nameof(WidgetPropertyBaseViewModel.IsJt),
-    };
-
     private readonly Dictionary<string, UserControl> _controls = new Dictionary<string, UserControl>();
-    private Action? _programRealTimeCheck;
 
     /// <summary>
     /// 取组件的属性面板，面板的 DataContext 为 WidgetPropertyBaseViewModel，其 SelectWidget 已是该组件
     /// </summary>
     /// <param name="widget">组件</param>
-    /// <param name="programRealTimeCheck">面板上有修改时的节目实时检查</param>
+    /// <param name="programRealTimeCheck">面板保存后的节目实时检查</param>
     /// <param name="isJt">是否 JT 节目</param>
     /// <param name="setTextAction">交给编辑器设置面板（文本面板的文字编辑）</param>
     public UserControl? GetOrCreatePropertyControl(WidgetData widget, Action programRealTimeCheck, bool isJt,
@@ -47,27 +38,18 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
             return null;
         }
 
-        _programRealTimeCheck = programRealTimeCheck;
         if (!_controls.TryGetValue(key, out var control))
         {
             control = CreateControl(key);
-            ((INotifyPropertyChanged)control.DataContext).PropertyChanged += OnPanelPropertyChanged;
             _controls[key] = control;
         }
 
         var viewModel = (WidgetPropertyBaseViewModel)control.DataContext;
         viewModel.IsJt = isJt;
+        viewModel.ProgramRealTimeCheckAction = programRealTimeCheck;
         viewModel.SelectWidget = widget;
         setTextAction?.Invoke(viewModel);
         return control;
-    }
-
-    private void OnPanelPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (!SelectionProperties.Contains(e.PropertyName))
-        {
-            _programRealTimeCheck?.Invoke();
-        }
     }
 
     // 文档组件按文档类型分面板

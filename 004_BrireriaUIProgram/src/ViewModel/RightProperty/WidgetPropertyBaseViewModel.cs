@@ -76,11 +76,17 @@ public class WidgetPropertyBaseViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 保存节目
+    /// 保存后的节目实时检查（RightPropertyControlManager 设置）
+    /// </summary>
+    public Action? ProgramRealTimeCheckAction { get; set; }
+
+    /// <summary>
+    /// 保存节目，然后检查节目
     /// </summary>
     public void SaveWidgetData()
     {
         _saveCallBack?.Invoke();
+        ProgramRealTimeCheckAction?.Invoke();
     }
 
     /// <summary>
