@@ -48,21 +48,25 @@ public class LayoutAndBorderTests
 }
 
 /// <summary>
-/// The inline text edit box (TextEditControl, WPF) hands its text to the text panel's OnConfirm.
+/// The inline text edit box (TextEditControl, WPF) writes the edited lines into the widget's
+/// RichTextInfo and hands it, and its alignment buttons, to the text panel.
 /// </summary>
 public class TextPanelTests
 {
     [Fact]
-    public void InlineTextEdit_ConfirmWritesLinesToWidgetAndSaves()
+    public void InlineTextEdit_ConfirmAndAlignmentReachWidgetAndSave()
     {
         var widget = new WidgetData { Type = "RICH_TEXT", Metadata = new RichTextInfo() };
         var panel = new TextPropertyBaseViewModel();
         var saved = 0;
         panel.ResisterSaveCallBack(() => saved++);
         panel.SelectWidget = widget;
-        panel.OnConfirm()("第一行\r\n第二行");
-        Assert.Equal("第一行\n第二行", panel.TextInfo);
-        Assert.Equal(2, widget.GetMetadata<RichTextInfo>().Content.Lines.Count);
-        Assert.Equal(1, saved);
+        var edited = new RichTextInfo();
+        edited.Content.Lines.Add(new Line { Segs = { new Seg { Content = "第一行" } } });
+        panel.OnConfirm()(edited);
+        panel.HorAction("CENTER");
+        Assert.Same(edited, widget.Metadata);
+        Assert.Equal("CENTER", Assert.Single(edited.Content.TextAttributes).HorizontalAlignment);
+        Assert.Equal(2, saved);
     }
 }

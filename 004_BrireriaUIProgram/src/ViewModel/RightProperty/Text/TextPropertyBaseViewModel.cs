@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Input;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel.RichText;
@@ -14,14 +13,14 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text;
 /// </summary>
 public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
 {
-    private RichTextInfo _richText = new RichTextInfo();
+    private RichTextInfo _textInfo = new RichTextInfo();
 
     public TextPropertyBaseViewModel()
     {
         EditTextCommand = new DelegateCommand<object>(_ => EditTextAction?.Invoke(this), _ => true);
         TextAttributes.PropertyChangedAction = () =>
         {
-            foreach (var attribute in RichText.Content.TextAttributes.Skip(1))
+            foreach (var attribute in TextInfo.Content.TextAttributes.Skip(1))
             {
                 attribute.TextInfo = TextAttributes.TextPropertyInfo;
             }
@@ -39,16 +38,11 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
     /// <summary>
     /// 组件的文字（Metadata）
     /// </summary>
-    public RichTextInfo RichText
+    public RichTextInfo TextInfo
     {
-        get => _richText;
-        private set => SetProperty(ref _richText, value);
+        get => _textInfo;
+        private set => SetProperty(ref _textInfo, value);
     }
-
-    /// <summary>
-    /// 文字内容：各行的文字段连起来，行间换行
-    /// </summary>
-    public string TextInfo => string.Join("\n", RichText.Content.Lines.Select(line => string.Concat(line.Segs.Select(seg => seg.Content))));
 
     /// <summary>
     /// 文字样式面板
@@ -56,49 +50,46 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
     public TextAttributesBaseViewModel TextAttributes { get; } = new TextAttributesBaseViewModel();
 
     /// <summary>
-    /// 水平对齐（存为 LEFT、CENTER、RIGHT）
+    /// 水平对齐：LEFT、CENTER、RIGHT
     /// </summary>
-    public HorizontalAlignment HorizontalAliment
+    public string HorizontalAliment
     {
-        get => Enum.TryParse<HorizontalAlignment>(FirstAttribute?.HorizontalAlignment, true, out var value) ? value : HorizontalAlignment.Left;
-        set => SetAlignment(a => a.HorizontalAlignment = value.ToString().ToUpperInvariant(), nameof(HorizontalAliment));
+        get => FirstAttribute?.HorizontalAlignment ?? "LEFT";
+        set => SetAlignment(a => a.HorizontalAlignment = value, nameof(HorizontalAliment));
     }
 
     /// <summary>
-    /// 垂直对齐（存为 TOP、CENTER、BOTTOM）
+    /// 垂直对齐：TOP、CENTER、BOTTOM
     /// </summary>
-    public VerticalAlignment VerticalAliment
+    public string VerticalAliment
     {
-        get => Enum.TryParse<VerticalAlignment>(FirstAttribute?.VertialAlignment, true, out var value) ? value : VerticalAlignment.Top;
-        set => SetAlignment(a => a.VertialAlignment = value.ToString().ToUpperInvariant(), nameof(VerticalAliment));
+        get => FirstAttribute?.VertialAlignment ?? "TOP";
+        set => SetAlignment(a => a.VertialAlignment = value, nameof(VerticalAliment));
     }
 
     /// <summary>
     /// 编辑框里改了水平对齐
     /// </summary>
-    public Action<HorizontalAlignment> HorAction => value => HorizontalAliment = value;
+    public Action<string> HorAction => value => HorizontalAliment = value;
 
     /// <summary>
     /// 编辑框里改了垂直对齐
     /// </summary>
-    public Action<VerticalAlignment> VerAction => value => VerticalAliment = value;
+    public Action<string> VerAction => value => VerticalAliment = value;
 
-    private TextAttribute? FirstAttribute => RichText.Content.TextAttributes.FirstOrDefault();
+    private TextAttribute? FirstAttribute => TextInfo.Content.TextAttributes.FirstOrDefault();
 
     /// <summary>
-    /// 编辑框确认时的处理：编辑后的文字按行写回组件（用第一段文字的属性）并保存
+    /// 编辑框确认时的处理：编辑后的文字写回组件并保存
     /// </summary>
-    public Action<string> OnConfirm() => text =>
+    public Action<RichTextInfo> OnConfirm() => info =>
     {
         if (SelectWidget == null)
         {
             return;
         }
-        RichText.Content.Lines = text.Split('\n')
-            .Select(line => new Line { Segs = { new Seg { Content = line.TrimEnd('\r'), AttributeKey = FirstAttribute!.Key } } })
-            .ToList();
-        SelectWidget.Metadata = RichText;
-        RaisePropertyChanged(nameof(TextInfo));
+        SelectWidget.Metadata = info;
+        LoadTextInfo(info);
         SaveWidgetData();
     };
 
@@ -128,21 +119,20 @@ public class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
 
     private void LoadTextInfo(RichTextInfo info)
     {
-        RichText = info;
+        TextInfo = info;
         if (info.Content.TextAttributes.Count == 0)
         {
             info.Content.TextAttributes.Add(new TextAttribute { HorizontalAlignment = "LEFT", VertialAlignment = "TOP" });
         }
         TextAttributes.TextPropertyInfo = FirstAttribute!.TextInfo;
         FirstAttribute.TextInfo = TextAttributes.TextPropertyInfo;
-        RaisePropertyChanged(nameof(TextInfo));
         RaisePropertyChanged(nameof(HorizontalAliment));
         RaisePropertyChanged(nameof(VerticalAliment));
     }
 
     private void SetAlignment(Action<TextAttribute> set, string propertyName)
     {
-        foreach (var attribute in RichText.Content.TextAttributes)
+        foreach (var attribute in TextInfo.Content.TextAttributes)
         {
             set(attribute);
         }
