@@ -37,7 +37,6 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
     private ProgramItemModel _selectedPlayList;
     private bool _isShowProgramNone;
     private bool _addButtonIsEnable = true;
-    private string _renamePlayListName;
 
     public LocalProgramListUCViewModel(bool isJT)
     {
@@ -234,7 +233,6 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
         IsShowProgramNone = false;
         SelectedPlayList = model;
         // 新节目进入行内重命名，被拒时还原默认名
-        _renamePlayListName = model.Name;
         model.IsEdit = true;
     }
 
@@ -255,10 +253,7 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
             case 2:
                 var model = PlayLists?.FirstOrDefault(x => x.Uuid == uuid);
                 if (model != null)
-                {
-                    _renamePlayListName = name;
                     model.IsEdit = true;
-                }
                 break;
             case 4:
                 _ = ExportPlayListAsync(uuid);
@@ -267,7 +262,7 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
     }
 
     /// <summary>
-    /// 行内重命名提交：名称未变时不做事；空名、不合规或已有的名称被拒并还原
+    /// 行内重命名提交：名称未变时不做事；空名、不合规或已有的名称被拒，列表里还原为存着的名称
     /// </summary>
     private void RenamePlayListName(string uuid, string newName)
     {
@@ -285,15 +280,16 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
             error = "Program_NameExists";
         if (error != null)
         {
-            model.Name = string.IsNullOrWhiteSpace(_renamePlayListName) ? playListData.Name : _renamePlayListName;
+            model.Name = playListData.Name;
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource(error), ResultType.Error);
             return;
         }
 
+        var oldName = playListData.Name;
         playListData.Name = newName;
         if (!NormalSingleton<PlayListService>.Instance.UpdatePlayList(playListData))
         {
-            model.Name = _renamePlayListName;
+            model.Name = oldName;
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RenameFailed"), ResultType.Error);
             return;
         }
