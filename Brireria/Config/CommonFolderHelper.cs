@@ -23,6 +23,11 @@ public static class CommonFolderHelper
     public static string DataBasePath => Path.Combine(ConfigFolder, "Brireria.db");
 
     /// <summary>
+    /// 节目编辑器中用户保存的自定义布局（LayoutBorderModel 列表的 JSON）
+    /// </summary>
+    public static string LayoutBorderPath => Path.Combine(ConfigFolder, "LayoutBorder.json");
+
+    /// <summary>
     /// 下载的设备升级包
     /// </summary>
     public static string UpgradePackageFolder => GetFolder("UpgradePackage");
@@ -96,6 +101,16 @@ public static class CommonFolderHelper
     /// Office/PDF 文档转出的页面图片缓存
     /// </summary>
     public static string OfficeImagesFolder => GetFolder("OfficeImages");
+
+    /// <summary>
+    /// 临时文件目录（如节目导出的中间文件）
+    /// </summary>
+    public static string TempFolder => GetFolder("Temp");
+
+    /// <summary>
+    /// AI 生成的图片与媒体的下载目录
+    /// </summary>
+    public static string AiDownloadFolder => GetFolder("AiDownload");
 
     private static string GetFolder(params string[] names) => EnsureFolder(Path.Combine([ConfigFolder, .. names]));
 

@@ -3,8 +3,9 @@
 // step further on each status query and then done, with a result built from the page it was given:
 // the same layers, placed by the chosen composition, image sources served back from here, text in
 // the chosen style's colour. Deleting a task drops it and its images. It also serves the style list
-// and, through StandInCloudSignIn, the sign-in, and through StandInTemplates the template gallery;
-// everything but sign-in and images needs its token.
+// and, through StandInCloudSignIn, the sign-in, through StandInTemplates the template gallery,
+// through StandInWeatherCities the weather city lookup and through StandInAiAgent the AI agent's
+// pictures; everything but sign-in, images and the city lookup needs its token.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -55,6 +56,10 @@ public sealed class StandInAiService : IAsyncDisposable
 
     public StandInTemplates Templates { get; } = new();
 
+    public StandInWeatherCities WeatherCities { get; } = new();
+
+    public StandInAiAgent Agent { get; } = new();
+
     /// <summary>http://address:port, the port as bound (port 0 picks a free one).</summary>
     public string BaseUrl { get; private set; }
 
@@ -81,6 +86,24 @@ public sealed class StandInAiService : IAsyncDisposable
         app.MapGet("/template/{id}/thumbnail.png", async context =>
         {
             var png = service.Templates.Thumbnail((string)context.Request.RouteValues["id"]);
+            context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
+            context.Response.ContentType = "image/png";
+            await context.Response.Body.WriteAsync(png ?? []);
+        });
+        app.MapGet("/weather/city/lookup", context =>
+        {
+            var q = context.Request.Query;
+            context.Response.ContentType = "application/json";
+            return context.Response.WriteAsync(service.WeatherCities.Lookup(q["location"], q["lang"], q["number"]).ToJsonString());
+        });
+        app.MapPost("/ai/agent/image", async context =>
+        {
+            var body = await ReadAsync(context);
+            await service.Authorized(context, () => service.Agent.Generate(body, BaseOf(context)));
+        });
+        app.MapGet("/ai/agent/image/{id:long}.png", async context =>
+        {
+            var png = service.Agent.Image(Id(context));
             context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
             context.Response.ContentType = "image/png";
             await context.Response.Body.WriteAsync(png ?? []);
