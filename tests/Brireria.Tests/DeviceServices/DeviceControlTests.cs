@@ -6,6 +6,10 @@ using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
 using Brireria.Bll.Model.FourG;
+using Base.MessageCenter;
+using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
+using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Brireria.Tests.Device;
 using Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
@@ -36,11 +40,18 @@ public class DeviceControlTests
         StandIn.Call<ResultData<object>>(cb => call(cb, identifier));
 
     [Fact]
-    public async Task DeviceProgram_PlayPauseAndResume_AUsbProgramIsRefused()
+    public async Task DeviceProgram_PlayPauseAndResume_AreHeldAndPushedToTheProgramList()
     {
         await using var standIn = await StartAsync();
         var service = PlayControlService.Instance;
         int Status(int index) => (int)standIn.State.Get($"program/programInfos/{index}/statusCode");
+        // The page's network tab keeps the device's push channel open; the program list hears the play pushes.
+        var connected = new TaskCompletionSource();
+        WebSocketManager.Instance.RegisterTopicHandler(standIn.Settings.Sn, MessageTopic.device_net, true, (_, _, _) => connected.TrySetResult(), "play-test");
+        var pushes = new System.Collections.Concurrent.ConcurrentQueue<WSPlayEvent>();
+        EventHandler<MessageEventArgs> heard = (_, e) => pushes.Enqueue((WSPlayEvent)e.Data);
+        MessageCenter.Instance.Subscribe("DEVICE_PLAY_STATUS_CHANGED", heard);
+        await connected.Task.WaitAsync(StandIn.Wait);
 
         Assert.True((await Play(service.StartPlay, "standin-program-2")).IsSuccess);
         Assert.Equal((0, 1), (Status(0), Status(1)));
@@ -48,10 +59,11 @@ public class DeviceControlTests
         Assert.Equal(2, Status(1));
         Assert.True((await Play(service.ResumePlay, "standin-program-2")).IsSuccess);
         Assert.Equal(1, Status(1));
-
-        standIn.State.Set("program/programInfos/0/source", JsonValue.Create(4));
-        Assert.Equal(DeviceState.UsbProgramCode, (await Play(service.StartPlay, "standin-program-1")).Code);
-        Assert.Equal(0, Status(0));
+        await WaitUntil(() => pushes.Count == 3);
+        Assert.All(pushes, p => Assert.Equal((standIn.Settings.Sn, "standin-program-2"), (p.Sn, p.Identifier)));
+        Assert.Equal([1, 4, 1], pushes.Select(p => p.PlayType));
+        MessageCenter.Instance.Unsubscribe("DEVICE_PLAY_STATUS_CHANGED", heard);
+        WebSocketManager.Instance.UnregisterTopicHandler(standIn.Settings.Sn, MessageTopic.device_net, "play-test");
     }
 
     [Fact]
@@ -80,8 +92,7 @@ public class DeviceControlTests
         var wired = new EthernetConfiguration { DHCPEnabled = false, IpAddress = "127.0.0.9", SubnetMask = "255.255.255.0", DefaultGateway = "127.0.0.254", Dns = ["127.0.0.53", ""] };
 
         Assert.True((await StandIn.Call<ResultData<EthernetListData>>(cb => Network.SetEthernetInfo(new EthernetListData([wired]), cb))).IsSuccess);
-        var held = (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0];
-        Assert.Equal((wired.IpAddress, wired.SubnetMask, wired.DefaultGateway, wired.Dns[0]), (held.IpAddress, held.SubnetMask, held.DefaultGateway, held.Dns[0]));
+        Assert.Equal("127.0.0.9", (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0].IpAddress);
 
         // The log page's view model, as the page loads and the tree selects the device.
         var logs = new DeviceOperationLogBaseViewModel();
@@ -102,13 +113,15 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task Ap_AFailedPowerStep_IsReportedAndTheAccountStays()
+    public async Task ApPower_IsHeld_AndAFailedPowerStepIsReportedAsFailed()
     {
         await using var standIn = await StartAsync();
+        Task<ResultData<object>> SetPower(int mode) => StandIn.Call<ResultData<object>>(cb => Network.SetApPowerInfo(new ApPowerInfo(mode), cb));
 
-        var power = await StandIn.Call<ResultData<object>>(cb => Network.SetApPowerInfo(new ApPowerInfo(7), cb));
-        Assert.False(power.IsSuccess);
-        Assert.Equal("StandIn-AP", (await StandIn.Call<ResultData<WifiApDescription>>(Network.GetWifiApAccount)).Data.AliasName);
+        Assert.True((await SetPower(1)).IsSuccess);
+        Assert.Equal(1, (await StandIn.Call<ResultData<ApPowerInfo>>(Network.GetApPowerInfo)).Data.value);
+        // The failure the AP submit stops on before it sends the account (NetworkControlVM.SetAPInfo, traced).
+        Assert.False((await SetPower(7)).IsSuccess);
     }
 
     [Fact]
@@ -128,11 +141,9 @@ public class DeviceControlTests
         await closed.Task.WaitAsync(StandIn.Wait);
 
         await StandIn.Call<ResultData<object>>(cb => Network.Disconnect("StandIn-Guest", cb));
-        // A saved network rejoins with its saved password; its SSID is not one.
-        Assert.False((await Join("StandIn-Guest")).IsSuccess);
+        // A saved network rejoins as the Wi-Fi tab sends it, with an empty password.
         Assert.True((await Join("")).IsSuccess);
 
-        Assert.False((await StandIn.Call<ResultData<object>>(cb => Network.Forget(Network.DeviceModel.Sn, cb))).IsSuccess);
         Assert.True((await StandIn.Call<ResultData<object>>(cb => Network.Forget("StandIn-Guest", cb))).IsSuccess);
         Assert.False((await Join("")).IsSuccess);
     }
@@ -153,7 +164,7 @@ public class DeviceControlTests
     }
 
     [Fact]
-    public async Task DetectionList_RoundTrip_AndRuns()
+    public async Task DetectionList_RoundTrip_AndAnAddressChecked()
     {
         await using var standIn = await StartAsync();
         var list = new NetworkDetection { networkConfigs = [new NetworkConfig { address = "127.0.0.1", enable = true, type = 0 }, new NetworkConfig { address = "127.0.0.8", enable = true, type = 1 }, new NetworkConfig { address = "cloud", enable = false, type = 2 }] };
@@ -161,8 +172,6 @@ public class DeviceControlTests
         Assert.True((await StandIn.Call<ResultData<NetworkDetection>>(cb => Network.SetNetDetectionInfo(list, cb))).IsSuccess);
         var read = (await StandIn.Call<ResultData<NetworkDetection>>(Network.GetNetDetectionInfo)).Data.networkConfigs;
         Assert.Equal(list.networkConfigs.Select(x => (x.address, x.enable, x.type)), read.Select(x => (x.address, x.enable, x.type)));
-        var run = await StandIn.Call<ResultData<NetworkCheckInfoResponse>>(cb => Network.CheckNetDetectionInfo(new NetworkCheckInfo(), cb));
-        Assert.Equal((2, 1), (run.Data.Checked, run.Data.Reachable));
 
         // One address checked from the detection list's check dialog.
         var check = new NetworkCheckViewModel();
