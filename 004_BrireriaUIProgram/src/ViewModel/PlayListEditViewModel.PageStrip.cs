@@ -24,11 +24,6 @@ namespace Brireria.UI.Program.ViewModel
         }
 
         /// <summary>
-        /// 选中页变化时由视图滚动页面条，使该页可见
-        /// </summary>
-        public Action<SceneData> EnsureSceneVisibleAction { get; set; }
-
-        /// <summary>
         /// 切页前先写回 HTML 编辑器，再保存当前页；节目已不在库里或已取消时返回 false
         /// </summary>
         public async Task<bool> SaveData(bool checkCurrentPage, bool recalculatePageDuration, CancellationToken cancellationToken)
@@ -44,16 +39,23 @@ namespace Brireria.UI.Program.ViewModel
         }
 
         /// <summary>
-        /// 切页或删页前关掉画布上正在播放的视频与音乐：销毁当前页的预览，新页由 InitSceneData 重建
+        /// 切页前关掉画布上正在播放的视频与音乐：销毁当前页的预览，新页由 InitSceneData 重建
         /// </summary>
         private void VoiceClosedUnifiedHandler()
         {
             PreviewManager.Instance.DisposeAll();
         }
 
+        /// <summary>
+        /// 删页前停下画布上正在播放的视频与音乐；当前页随即重建（删的是当前页时，页面条接着切到别的页）
+        /// </summary>
         private void StopMediaPlayAction()
         {
             VoiceClosedUnifiedHandler();
+            if (SelectedSceneListItem != null)
+            {
+                InitSceneData(SelectedSceneListItem);
+            }
         }
 
         /// <summary>
@@ -97,11 +99,20 @@ namespace Brireria.UI.Program.ViewModel
             EnsureSelectedSceneVisible();
         }
 
+        /// <summary>
+        /// 页面条里标出选中的页
+        /// </summary>
         private void EnsureSelectedSceneVisible()
         {
-            if (SelectedSceneListItem != null)
+            var pages = WidContainerSettingControlViewModel?.CurrentPages;
+            if (pages == null || SelectedSceneListItem == null)
             {
-                EnsureSceneVisibleAction?.Invoke(SelectedSceneListItem);
+                return;
+            }
+
+            foreach (var page in pages)
+            {
+                page.IsSelected = page.Uuid == SelectedSceneListItem.Uuid;
             }
         }
 
