@@ -23,7 +23,7 @@ using Brireria.Core.ProgramImport;
 
 namespace Brireria.UI.Program.ViewModel
 {
-    public partial class PlayListEditViewModel : Brireria.UI.Common.ViewModel.UiDeviceSelectedViewModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
+    public partial class PlayListEditViewModel : BaseModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
     {
         private void SaveDataCore(bool checkCurrentPage = true, bool recalculatePageDuration = true)
         {
