@@ -41,7 +41,7 @@ public class RichTextContent
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
 
     /// <summary>
-    /// 按行的文字段
+    /// 文字内容，逐行，每行若干段（Seg.AttributeKey 指向所用的文字属性）
     /// </summary>
     public List<Line> Lines { get; set; } = new List<Line>();
 
