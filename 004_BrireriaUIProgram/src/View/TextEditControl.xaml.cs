@@ -13,7 +13,8 @@ namespace Brireria.UI.Program.View
     public partial class TextEditControl : UserControl
     {
         private readonly DispatcherTimer _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        private Action<string> _onConfirm;
+        private Action<RichTextInfo> _onConfirm;
+        private RichTextInfo _textInfo;
         private string _confirmedText = string.Empty;
         private bool _loading;
         private string _verticalAliment = "TOP";
@@ -39,11 +40,11 @@ namespace Brireria.UI.Program.View
         /// <summary>防抖保存之后调用</summary>
         public Action AiResizeSuppressAfterDebounceSave { get; set; }
 
+        /// <summary>对齐改变时交给文字属性面板（值为 TOP/CENTER/BOTTOM、LEFT/CENTER/RIGHT）</summary>
         public Action<string> VerticalAlimentAction { get; set; }
 
         public Action<string> HorizontalAlimentAction { get; set; }
 
-        /// <summary>垂直对齐：TOP、CENTER、BOTTOM</summary>
         public string VerticalAliment
         {
             get => _verticalAliment;
@@ -59,7 +60,6 @@ namespace Brireria.UI.Program.View
             }
         }
 
-        /// <summary>水平对齐：LEFT、CENTER、RIGHT</summary>
         public string HorizontalAliment
         {
             get => _horizontalAliment;
@@ -76,35 +76,15 @@ namespace Brireria.UI.Program.View
         }
 
         /// <summary>
-        /// 绑定到一个文字组件（Metadata 为 RichTextInfo）：编辑其各行文字，确认时写回各行后交给 onConfirm
+        /// 绑定到一个文字组件：owner 为其属性面板，textInfo 为其文字（逐行），单行（及交通屏）时不接受回车
         /// </summary>
-        public void InitTextEditControl(object owner, RichTextInfo info, bool singleLine, bool isJt, Brush foreground, Action<RichTextInfo> onConfirm)
-        {
-            var lines = info?.Content?.Lines ?? new List<Line>();
-            string text = string.Join("\n", lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content))));
-            InitTextEditControl(owner, text, singleLine, isJt, foreground, edited =>
-            {
-                if (info == null)
-                {
-                    return;
-                }
-                int key = info.Content.TextAttributes.FirstOrDefault()?.Key ?? 0;
-                info.Content.Lines = edited.Split('\n')
-                    .Select(l => new Line { Segs = new List<Seg> { new Seg { Content = l.TrimEnd('\r'), AttributeKey = key } } })
-                    .ToList();
-                onConfirm?.Invoke(info);
-            });
-        }
-
-        /// <summary>
-        /// 绑定到一个文字组件：owner 为其属性面板，text 为当前文字，单行（及交通屏）时不接受回车
-        /// </summary>
-        public void InitTextEditControl(object owner, string text, bool singleLine, bool isJt, Brush foreground, Action<string> onConfirm)
+        public void InitTextEditControl(object owner, RichTextInfo textInfo, bool singleLine, bool isJt, Brush foreground, Action<RichTextInfo> onConfirm)
         {
             _loading = true;
             EditOwner = owner;
             _onConfirm = onConfirm;
-            _confirmedText = text ?? string.Empty;
+            _textInfo = textInfo ?? new RichTextInfo();
+            _confirmedText = string.Join("\n", _textInfo.Content.Lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content))));
             // 交通屏的文字在协议中占一行
             EditBox.AcceptsReturn = !singleLine && !isJt;
             EditBox.TextWrapping = EditBox.AcceptsReturn ? TextWrapping.Wrap : TextWrapping.NoWrap;
@@ -123,6 +103,7 @@ namespace Brireria.UI.Program.View
             Commit();
             EditOwner = null;
             _onConfirm = null;
+            _textInfo = null;
         }
 
         private void Commit()
@@ -132,7 +113,12 @@ namespace Brireria.UI.Program.View
                 return;
             }
             _confirmedText = EditBox.Text;
-            _onConfirm(_confirmedText);
+            // 每行一段，用第一个文字属性
+            int key = _textInfo.Content.TextAttributes.FirstOrDefault()?.Key ?? 0;
+            _textInfo.Content.Lines = _confirmedText.Replace("\r\n", "\n").Split('\n')
+                .Select(text => new Line { Segs = { new Seg { Content = text, AttributeKey = key } } })
+                .ToList();
+            _onConfirm(_textInfo);
         }
 
         private void EditBox_TextChanged(object sender, TextChangedEventArgs e)
