@@ -346,7 +346,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             var containerPreview = PreviewManager.Instance.GetContainerPreview(this.ContainerSelected?.Uuid.ToString());
             if (containerPreview != null)
             {
-                ContainerSelected.Border.Effects.MoveType = (action == "0") ? MoveType.CLOCK_WISE : MoveType.ANTI_CLOCK_WISE;
+                ContainerSelected.Border.Effects.MoveType = (action == "0") ? MoveType.CLOCK_WISE : MoveType.BOTTOM_TO_TOP;
                 if(containerPreview != null)
                 {
                     containerPreview.SetWidgetBorderDirection((action == "0") ? WingBorderDirection.WingBorderDirectionClockWisie : WingBorderDirection.WingBorderDirectionAntiClockWise);

@@ -20,9 +20,4 @@ public enum MoveType
     MARQUEE_UP,
     BOTTOM_TO_TOP = MARQUEE_UP,
     ScrollStatic = MARQUEE_UP,
-
-    /// <summary>
-    /// 逆时针（边框流水）
-    /// </summary>
-    ANTI_CLOCK_WISE,
 }
