@@ -18,4 +18,9 @@ public class MediaStoreEntity : DBBaseEntity
     public long FileSize { get; set; }
 
     public DateTime LastWriteTime { get; set; }
+
+    /// <summary>
+    /// AI 生成的媒体（发布时加 AI 水印）
+    /// </summary>
+    public bool IsAiGenerated { get; set; }
 }

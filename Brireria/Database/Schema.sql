@@ -79,6 +79,7 @@ CREATE TABLE IF NOT EXISTS MediaStore (
     Md5 TEXT,
     FileSize INTEGER,
     LastWriteTime TEXT,
+    IsAiGenerated INTEGER NOT NULL DEFAULT 0,
     State INTEGER NOT NULL DEFAULT 0,
     CreatedTime TEXT,
     UpdateTime TEXT

@@ -7,7 +7,7 @@ using Brireria.UI.Program.Models;
 namespace Brireria.UI.Program.Helper
 {
     /// <summary>
-    /// 媒体库中的文件：内存中按 Uuid 保存（含 AI 生成标记），文件 MD5 记入 MediaStore 表
+    /// 媒体库中的文件：按 Uuid 保存，文件 MD5 与 AI 生成标记记入 MediaStore 表
     /// </summary>
     public class MediaStoreManager
     {
@@ -41,6 +41,7 @@ namespace Brireria.UI.Program.Helper
                 Md5 = item.Md5,
                 FileSize = file.Length,
                 LastWriteTime = file.LastWriteTimeUtc,
+                IsAiGenerated = item.IsAiGenerated,
             });
         }
     }

@@ -7,11 +7,11 @@ using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.Tests.DeviceServices;
-using Brireria.Base.Utils.Models.Enum;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.UI.Cloud.AIAgent;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Models;
+using Brireria.UI.Program.ViewModel.BottomTab;
 using Brireria.UI.Program.ViewModel.AiResize;
 using Config;
 using DeviceStandIn;
@@ -118,12 +118,22 @@ public class EditorWindowsTests
     }
 
     [Fact]
-    public void AddMediaAndWidget_WidgetDataManagerMakesAndKeepsThem_TextFontFitsItsArea()
+    public void AddMediaAndWidget_WidgetDataManagerMakesAndKeepsThem_AiFlagKeptByTheLibrary_TextFontFitsItsArea()
     {
+        Brireria.Base.DB.DAL.DapperData.SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
+        File.WriteAllText(file, "video");
+        var imported = Assert.Single(MediaListControlViewModel.ImportFiles([file]));
+        imported.IsAiGenerated = true;
+        Assert.True(MediaStoreManager.GetInstance().UpdateMediaStore(imported));
+        var library = new MediaListControlViewModel();
+        library.OnRefreshList();
+        var store = library.MediaItems.Single(x => x.ItemData.Uuid == imported.Uuid).ItemData;
+        File.Delete(file);
+
         var manager = WidgetDataManager.Instance;
-        var store = new WidgetMediaStore { FilePath = "C:\\media\\a.mp4", Md5 = "abc", FileSize = 5, FileExtendType = MediaStoreType.Video };
         var video = manager.CreateWidgetData(new DragWidgetItem<WidgetMediaStore>(WidgetTabType.Media, store));
-        Assert.Equal(("abc.mp4", MediaTypeEnum.VIDEO.ToString()), (video.DataSource, video.Type));
+        Assert.Equal((MediaTypeEnum.VIDEO.ToString(), true), (video.Type, video.AiGenerated));
         Assert.Same(video, manager.GetWidgetData(video.Uuid.ToString()));
 
         var item = new DragWidgetItem<DragItemData>(WidgetTabType.Widget, new DragItemData { MediaType = MediaType.TextLink, Name = "hello" });

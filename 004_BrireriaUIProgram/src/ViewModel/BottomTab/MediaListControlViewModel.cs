@@ -182,5 +182,6 @@ public class MediaListControlViewModel : AbsTabWidgetListControlViewModel
         FileSize = entity.FileSize,
         FileExtendType = type,
         ThumbnailPath = type == MediaStoreType.Video ? string.Empty : entity.FilePath,
+        IsAiGenerated = entity.IsAiGenerated,
     };
 }
