@@ -12,6 +12,7 @@ using Brireria.UI.Cloud.AIAgent;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.ViewModel.BottomTab;
+using Brireria.UI.Program.ViewModel.PartialUpdate;
 using Brireria.UI.Program.ViewModel.AiResize;
 using Config;
 using DeviceStandIn;
@@ -142,5 +143,24 @@ public class EditorWindowsTests
         Assert.Equal(((1920, 216), true, 108), (size, text.singleLine, text.GetMetadata<RichTextInfo>().Content.TextAttributes[0].TextInfo.Font.Size));
         manager.UpdateMetaData(text, new Layout { height = "40" });
         Assert.Equal(40, text.GetMetadata<RichTextInfo>().Content.TextAttributes[0].TextInfo.Font.Size);
+    }
+
+    [Fact]
+    public async Task PartialUpdate_ListsTheSelectedDevicesFiles_CountsTheChecked()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        standIn.State.Set("traffic/partialupdate/fileNames", System.Text.Json.Nodes.JsonNode.Parse("""["part-1.zip", "part-2.zip"]"""));
+        PlayListService.Instance.SetDeviceModel(StandIn.Device(settings));
+        var dialog = new PartialUpdateViewModel();
+        var deadline = DateTime.UtcNow + StandIn.Wait;
+        while (dialog.Items.Count < 2 && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(50);
+        }
+        PlayListService.Instance.DeviceModel = null;
+        Assert.Equal(["part-1.zip", "part-2.zip"], dialog.Items.Select(i => i.Name));
+        dialog.Items[1].IsChecked = true;
+        Assert.Equal(1, dialog.GetCheckedCount());
     }
 }
