@@ -1143,7 +1143,7 @@ namespace Brireria.UI.Program.Helper
             WidgetData bw = new WidgetData();
             bw.Name = fileName; //文件名称
             bw.OriginalDataSource = filePath; //原始路径
-            bw.Type = Enum.Parse<MediaTypeEnum>(type.ToString()).ToString(); //文件类型（协议写法，如 PICTURE）
+            bw.Type = Enum.Parse<MediaTypeEnum>(type.ToString(), true).ToString(); //文件类型（协议写法，如 PICTURE）
             bw.AiGenerated = item.IsAiGenerated;
             switch (type)
             {
