@@ -9,6 +9,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
+using Brireria.UI.Program.AiCommon;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
@@ -47,6 +48,7 @@ public partial class PlayListEdit : Page
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("CloudServer_AddFail"), ResultType.Warn);
         // 导入素材库：AI 生成的图片/视频先入库再放上画布
         vm.ImportFileAction = path => Task.Run(() => MediaListControlViewModel.ImportFiles(new[] { path }).FirstOrDefault());
+        vm.AiOverlayMountRequested = () => AiOverlayHost.Content ??= new AiCommonOverlayView { DataContext = vm.AiOverlayState };
         vm.TextEdit ??= new TextEditControl();
         TextEditHost.Content = vm.TextEdit;
     }
