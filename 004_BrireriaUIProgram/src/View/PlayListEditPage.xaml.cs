@@ -28,6 +28,7 @@ public partial class PlayListEdit : Page
 {
     private static PlayListEditViewModel _shellViewModel;
     private WidgetLayout _pressedLayout;
+    private readonly MediaListControlViewModel _mediaListViewModel = new MediaListControlViewModel();
 
     /// <summary>
     /// 编辑页的视图模型，首次取用时创建
@@ -44,10 +45,19 @@ public partial class PlayListEdit : Page
         vm.InitQtAction = RefreshCanvas;
         vm.OnWidgetChangedCallback = _ => RefreshCanvas();
         vm.PopupPublishAction = RefreshCanvas;
+        vm.MediaAddedToScreenAction = RefreshCanvas;
+        vm.OnInitPreviewAction = _ => RefreshCanvas();
         vm.NoSupportMediaFileAction = () =>
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("CloudServer_AddFail"), ResultType.Warn);
+        MediaList.DataContext = _mediaListViewModel;
+        TemplateList.DataContext = new TemplateListControlViewModel { CanvasHost = vm };
         // 导入素材库：AI 生成的图片/视频先入库再放上画布
-        vm.ImportFileAction = path => Task.Run(() => MediaListControlViewModel.ImportFiles(new[] { path }).FirstOrDefault());
+        vm.ImportFileAction = async path =>
+        {
+            var media = await Task.Run(() => MediaListControlViewModel.ImportFiles(new[] { path }).FirstOrDefault());
+            _mediaListViewModel.OnRefreshList();
+            return media;
+        };
         vm.AiOverlayMountRequested = () => AiOverlayHost.Content ??= new AiCommonOverlayView { DataContext = vm.AiOverlayState };
         vm.TextEdit ??= new TextEditControl();
         TextEditHost.Content = vm.TextEdit;
@@ -149,6 +159,18 @@ public partial class PlayListEdit : Page
         {
             id = id, x = (float)released.X, y = (float)released.Y, width = (float)released.Width, height = (float)released.Height, isDrag = true,
         }));
+    }
+
+    /// <summary>
+    /// 选文件导入素材库
+    /// </summary>
+    private void OnImportMediaClick(object sender, RoutedEventArgs e)
+    {
+        var dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog { Multiselect = true };
+        if (dlg.ShowDialog() != Microsoft.WindowsAPICodePack.Dialogs.CommonFileDialogResult.Ok)
+            return;
+        MediaListControlViewModel.ImportFiles(dlg.FileNames);
+        _mediaListViewModel.OnRefreshList();
     }
 
     private void OnCustomLayoutClick(object sender, RoutedEventArgs e) =>
