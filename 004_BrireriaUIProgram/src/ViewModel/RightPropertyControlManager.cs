@@ -11,6 +11,7 @@ using Brireria.UI.Program.ViewModel.RightProperty.DigitalClock;
 using Brireria.UI.Program.ViewModel.RightProperty.Office;
 using Brireria.UI.Program.ViewModel.RightProperty.Table;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
+using Brireria.UI.Program.ViewModel.RightProperty.Weather;
 
 namespace Brireria.UI.Program.ViewModel;
 
@@ -62,7 +63,8 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
         return type switch
         {
             MediaTypeEnum.RICH_TEXT or MediaTypeEnum.ARCH_TEXT => nameof(MediaTypeEnum.RICH_TEXT),
-            MediaTypeEnum.COLORFUL_TEXT or MediaTypeEnum.DATABASE or MediaTypeEnum.DIGITAL_CLOCK or MediaTypeEnum.TABLE => type.ToString(),
+            MediaTypeEnum.COLORFUL_TEXT or MediaTypeEnum.DATABASE or MediaTypeEnum.DIGITAL_CLOCK or MediaTypeEnum.TABLE
+                or MediaTypeEnum.SIMPLE_WEATHER => type.ToString(),
             MediaTypeEnum.OfficeControl when widget.GetMetadata<OfficeData>() is { } office => $"{type}.{office.OfficeType}",
             _ => null,
         };
@@ -74,6 +76,7 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
         nameof(MediaTypeEnum.COLORFUL_TEXT) => new ColorTextPropertyControl { DataContext = new ColorTextPropertyControlViewModel() },
         nameof(MediaTypeEnum.DATABASE) => new DataBasePropertyControl { DataContext = new DataBasePropertyControlViewModel() },
         nameof(MediaTypeEnum.TABLE) => new TablePropertyControl { DataContext = new TablePropertyControlViewModel() },
+        nameof(MediaTypeEnum.SIMPLE_WEATHER) => new WeatherPropertyControl { DataContext = new WeatherPropertyControlViewModel() },
         nameof(MediaTypeEnum.DIGITAL_CLOCK) => new DigitalClockPropertyControl { DataContext = new DigitalClockPropertBaseViewModel() },
         "OfficeControl.Word" => new OfficePropertyControl { DataContext = new WordPropertyControlViewModel() },
         "OfficeControl.Excel" => new OfficePropertyControl { DataContext = new ExcelPropertyControlViewModel() },
