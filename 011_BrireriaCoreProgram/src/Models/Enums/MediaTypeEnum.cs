@@ -29,8 +29,6 @@ public enum MediaTypeEnum
     HTML,
     Android,
     Live,
-
-    Video = VIDEO,
-    Picture = PICTURE,
-    Gif = GIF,
+    GPS,
+    Remote,
 }

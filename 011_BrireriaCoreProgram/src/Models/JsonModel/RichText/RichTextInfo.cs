@@ -28,6 +28,11 @@ public class RichTextInfo
     /// 锐利化：开启时设备自己绘制文字
     /// </summary>
     public bool TextAntialiasing { get; set; }
+
+    /// <summary>
+    /// 单行文本随区域高度自动定字号
+    /// </summary>
+    public bool IsAutoFontSize { get; set; }
 }
 
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
@@ -41,9 +46,19 @@ public class RichTextContent
     public List<TextAttribute> TextAttributes { get; set; } = new List<TextAttribute>();
 
     /// <summary>
+    /// 文字内容，逐行，每行若干段（Seg.AttributeKey 指向所用的文字属性）
+    /// </summary>
+    public List<Line> Lines { get; set; } = new List<Line>();
+
+    /// <summary>
     /// 背景音乐，Duration 编辑时为秒
     /// </summary>
     public BackgroundMusic BackgroundMusic { get; set; }
+
+    /// <summary>
+    /// 文本朗读（开启时预览时长固定）
+    /// </summary>
+    public AudioAttribute AudioAttribute { get; set; }
 }
 
 /// <summary>
@@ -109,4 +124,10 @@ public class PageSwitchAttributes
     /// 每页的入场动画
     /// </summary>
     public Animation InAnimation { get; set; } = new Animation();
+}
+
+[JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+public class AudioAttribute
+{
+    public bool Enable { get; set; }
 }
