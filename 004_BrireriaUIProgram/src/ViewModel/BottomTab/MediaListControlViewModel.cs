@@ -100,6 +100,7 @@ public class MediaListControlViewModel : AbsTabWidgetListControlViewModel
         }
 
         MessageCenter.Instance.Publish(null, new MessageEventArgs("RefreshMediaList"));
+        MessageCenter.Instance.Publish(null, new MessageEventArgs("Program_MediaImported", imported.Count));
         return imported;
     }
 
