@@ -173,6 +173,8 @@ public partial class PlayListEdit : Page
         _mediaListViewModel.OnRefreshList();
     }
 
+    private void OnPageNameLostFocus(object sender, RoutedEventArgs e) => ViewModel.LostFocusCommand.Execute(sender);
+
     private void OnCustomLayoutClick(object sender, RoutedEventArgs e) =>
         ViewModel.AddMediaToEditArea.Execute("false,0," + ((LayoutBorderModel)((FrameworkElement)sender).DataContext).Name);
 
