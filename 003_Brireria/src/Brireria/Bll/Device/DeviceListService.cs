@@ -38,6 +38,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     private readonly ConcurrentDictionary<string, TreeGroupItemModel> _groupItems = new();
     private readonly ConcurrentDictionary<string, DeviceModel> _pendingPersist = new();
     private readonly object _treeLock = new();
+    private readonly object _persistLock = new();
     private int _persistScheduled;
     private CancellationTokenSource _initCts = new();
 
@@ -658,6 +659,15 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     private void PersistPending()
     {
         Interlocked.Exchange(ref _persistScheduled, 0);
+        // 延迟写与 Flush 一次一个：Flush 等正在进行的写落盘后再写余下的，写完才返回
+        lock (_persistLock)
+        {
+            WritePending();
+        }
+    }
+
+    private void WritePending()
+    {
         if (_pendingPersist.IsEmpty)
         {
             return;
@@ -696,7 +706,7 @@ public class DeviceListService : NormalSingleton<DeviceListService>
     }
 
     /// <summary>
-    /// 立即写入尚未落盘的设备，最多等 timeout
+    /// 立即写入尚未落盘的设备（先等正在进行的延迟写落盘），最多等 timeout
     /// </summary>
     public Task FlushPendingDevicePersistAsync(TimeSpan timeout)
     {
