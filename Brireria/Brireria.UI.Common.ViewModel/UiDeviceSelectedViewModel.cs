@@ -14,6 +14,11 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
 {
     public const string SelectDeviceTreeItemKey = "SelectDeviceTreeItem";
 
+    /// <summary>
+    /// 设备树在选中设备的状态变化（如登录）时发布，数据为树中的该设备
+    /// </summary>
+    public const string DeviceStateChangedKey = "DeviceStateChanged";
+
     private readonly bool _isAsync;
     private TreeDeviceItemModel? _selectedTreeItemModel;
     private EventHandler<AppThemeType>? _themeChangedHandler;
@@ -41,6 +46,8 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     {
         MessageCenter.Instance.Unsubscribe(SelectDeviceTreeItemKey, OnSelectDeviceTreeItemMessage);
         MessageCenter.Instance.Subscribe(SelectDeviceTreeItemKey, OnSelectDeviceTreeItemMessage);
+        MessageCenter.Instance.Unsubscribe(DeviceStateChangedKey, OnDeviceStateChangedMessage);
+        MessageCenter.Instance.Subscribe(DeviceStateChangedKey, OnDeviceStateChangedMessage);
     }
 
     public override void OnLoaded()
@@ -61,6 +68,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
         {
             CommonAppConfig.AppThemeTypeChanged -= _themeChangedHandler;
         }
+        MessageCenter.Instance.Unsubscribe(DeviceStateChangedKey, OnDeviceStateChangedMessage);
         base.OnUnLoad();
     }
 
@@ -119,5 +127,14 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
             UiDispatcherProvider.Post(Handle);
         else
             UiDispatcherProvider.Invoke(Handle);
+    }
+
+    /// <summary>
+    /// 持有的设备状态变化：当作该设备的一次新选中，交给 OnTreeItemSelectChanged（消息已在 UI 线程上发布）
+    /// </summary>
+    private void OnDeviceStateChangedMessage(object? sender, MessageEventArgs e)
+    {
+        if (e.Data is TreeDeviceItemModel device && SelectedTreeItemModel != null && device.SN == SelectedTreeItemModel.SN)
+            OnSelectDeviceTreeItem(device, true);
     }
 }

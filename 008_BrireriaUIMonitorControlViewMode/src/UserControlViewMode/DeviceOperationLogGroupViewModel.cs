@@ -148,7 +148,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             if (treeDeviceModelList != null && treeDeviceModelList.Count > 0)
             {
                 ListExtensions.TryAddAll(this.ViewModel.DeviceList, treeDeviceModelList);
+                // The first device may be the one already shown; the setter then skips the
+                // reload, so the cleared log is reloaded here.
+                var sameDevice = Equals(this.ViewModel.SelectDeviceModel, this.ViewModel.DeviceList[0]);
                 this.ViewModel.SelectDeviceModel = this.ViewModel.DeviceList[0];
+                if (sameDevice)
+                {
+                    this.ViewModel.RefreshSelectedDeviceIfCanLoad();
+                }
             }
             else
             {
