@@ -6,6 +6,7 @@ using Brireria.Base.FrameRouter.Navigation;
 using Brireria.Base.FrameRouter.Views;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.MonitorControl.ViewModel.Home;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 
 namespace Brireria.UI.MonitorControl.View;
 
@@ -33,6 +34,25 @@ public partial class DeviceControlPage : RouterPage
     }
 
     private DeviceControlViewModel ViewModel => (DeviceControlViewModel)DataContext;
+
+    private DeviceOperationLogGroupViewModel LogViewModel => _logRouter?.GetCurrentPage()?.DataContext as DeviceOperationLogGroupViewModel;
+
+    /// <summary>
+    /// 离开设备控制模块：日志页的视图模型随模块卸载，其他模块里点设备树不再读日志
+    /// </summary>
+    public override void OnNavigatedAway() => LogViewModel?.OnUnLoad();
+
+    /// <summary>
+    /// 回到设备控制模块：日志页重新跟随设备树并重读（首次进入时日志页尚未导航完成，由它自己加载）
+    /// </summary>
+    public override void OnNavigatedTo(Dictionary<string, object> parameter = null)
+    {
+        if (LogViewModel is { } log)
+        {
+            log.OnLoaded();
+            log.OnNavigatedTo();
+        }
+    }
 
     private void OpenLog(int index)
     {
