@@ -413,6 +413,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         {
             LoadNetworkDetectInfo();
         }
+        /// <summary>
+        /// 网络检测行的应用
+        /// </summary>
+        public ICommand ApplyND =>
+            new DelegateCommand<object>(OnApplyND);
         private void OnApplyND(object obj)
         {
             SetNetDetectionInfo();

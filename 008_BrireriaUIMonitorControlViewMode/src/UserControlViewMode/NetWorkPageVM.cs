@@ -37,7 +37,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
     /// </summary>
     public class NetWorkPageVM : UiDeviceSelectedViewModel
     {
-        /// <summary>GPS WebSocket 订阅标记（卸载/切换时反注册）。</summary>
+        /// <summary>GPS 与联网方式（device_net）的 WebSocket 订阅标记（卸载/切换时反注册）。</summary>
         private const string GpsWebSocketTag = "NetWorkPageVM";
 
         /// <summary>
@@ -108,7 +108,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             {
                 DeviceModel = deviceModel;
                 NetWorkService.Instance.SetDeviceModel(deviceModel.DeviceModel);
+                // The previous device's link states are cleared until this device reports.
+                IsWireConnected = false;
+                Is4GConnected = false;
                 LoadData();
+                SubscribeNetState(deviceModel.DeviceModel.Sn);
             }
             else
             {
@@ -153,6 +157,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                 sn,
                 MessageTopic.gps_message,
                 GpsWebSocketTag);
+            WebSocketManager.Instance.UnregisterTopicHandler(sn, MessageTopic.device_net, GpsWebSocketTag);
         }
 
         #region 选择wifi
@@ -1951,6 +1956,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             if (DeviceModel is TreeDeviceItemModel configModel && configModel.DeviceModel.SFConfig != null)
             {
                 IsShow4G = configModel.DeviceModel.SFConfig.ConfigInfo.Network.Mobile;
+                if (IsShow4G)
+                {
+                    // 4G 页签的内容只在显示时读取
+                    FourGVM.LoadedCommand.Execute(null);
+                }
             }
             else
             {
@@ -1966,6 +1976,41 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             get { return _isShow4G; }
             set { SetProperty(ref _isShow4G, value); }
         }
+
+        /// <summary>
+        /// 4G 页签：模块、SIM 与配置
+        /// </summary>
+        public FourGViewModel FourGVM { get; } = new FourGViewModel();
+
+        /// <summary>
+        /// 当前页签（0 有线，1 Wi-Fi，2 4G，3 AP）
+        /// </summary>
+        public int SelectTabIndex { get; set; }
+
+        private bool _isWireConnected;
+        /// <summary>
+        /// 有线已连接（device_net 推送）
+        /// </summary>
+        public bool IsWireConnected
+        {
+            get => _isWireConnected;
+            set => SetProperty(ref _isWireConnected, value);
+        }
+
+        private bool _is4GConnected;
+        /// <summary>
+        /// 4G 已连接（device_net 推送）
+        /// </summary>
+        public bool Is4GConnected
+        {
+            get => _is4GConnected;
+            set => SetProperty(ref _is4GConnected, value);
+        }
+
+        /// <summary>
+        /// Wi-Fi 已连接：已连接列表不为空
+        /// </summary>
+        public bool IsWifiConnected => !IsWifiListConnectEmpty;
 
         #endregion
 
@@ -2138,6 +2183,30 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                 },
                 GpsWebSocketTag);
         }
+
+        /// <summary>
+        /// 设备当前的联网方式（device_net 推送），网络检测窗口打开时转给它
+        /// </summary>
+        private int _currentStatus = -1;
+        private Action<int> _currentStatusAction;
+
+        /// <summary>
+        /// 订阅设备的联网方式推送：NetworkType 0 有线无外网，1 有线，3 移动数据
+        /// </summary>
+        private void SubscribeNetState(string sn)
+        {
+            WebSocketManager.Instance.RegisterTopicHandler(sn, MessageTopic.device_net, true, (_, _, data) =>
+            {
+                WSNetworkState state = iJsonConvert.DeserializeObject<WSMessage<WSNetworkState>>(Encoding.UTF8.GetString(data.Span))?.data;
+                if (state != null)
+                {
+                    IsWireConnected = state.NetworkType == 1;
+                    Is4GConnected = state.NetworkType == 3;
+                    _currentStatus = state.NetworkType;
+                    _currentStatusAction?.Invoke(_currentStatus);
+                }
+            }, GpsWebSocketTag);
+        }
         #endregion
 
         #region WIFI
@@ -2269,7 +2338,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         public bool IsWifiListConnectEmpty
         {
             get { return _iswifilistConnectempty; }
-            set { SetProperty(ref _iswifilistConnectempty, value); }
+            set
+            {
+                SetProperty(ref _iswifilistConnectempty, value);
+                RaisePropertyChanged(nameof(IsWifiConnected));
+            }
         }
 
         private ObservableCollection<WifiConfigInfo> _wifiListConnect;
@@ -3385,6 +3458,30 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         private void OnApplyND(Object obj)
         {
             SetNetDetectionInfo();
+        }
+        /// <summary>
+        /// 检测一个地址：检测窗口显示设备当前的联网方式，并检测设备能否连通该地址
+        /// </summary>
+        public ICommand CheckUrl
+        {
+            get
+            {
+                return new DelegateCommand<Object>(OnCheckUrl);
+            }
+        }
+        private void OnCheckUrl(Object obj)
+        {
+            if (obj is NetworkDetectInfo info)
+            {
+                var networkCheckView = new NetworkCheckView();
+                if (networkCheckView.DataContext is NetworkCheckViewModel check)
+                {
+                    _currentStatusAction = check.CurrentStatusAction;
+                    check.SetStatus(_currentStatus);
+                    check.SetNetworkCheckInfo((int)info.Type, info.Address);
+                }
+                networkCheckView.ShowDialog();
+            }
         }
         /// <summary>
         /// 删除网络检测信息 
