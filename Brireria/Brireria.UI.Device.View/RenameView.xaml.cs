@@ -15,6 +15,8 @@ public partial class RenameView : Window
         var viewModel = new RenameViewModel(deviceModel);
         DataContext = viewModel;
         Loaded += (_, _) => viewModel.Loaded.Execute(null);
+        // 关闭后不再跟随设备树的选中
+        Closed += (_, _) => viewModel.OnUnLoad();
     }
 
     /// <summary>

@@ -1259,14 +1259,7 @@ namespace Brireria.UI.Device.ViewModel.List
             }
 
             // 显示确认弹窗
-            var vm = new DialogWindow(true);
-            var dialogVm = (DialogBoxViewModel)vm.DataContext;
-            dialogVm.SetDialogType(DialogType.DeleteConfirm);
-            dialogVm.Content = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutTipTitle");
-            dialogVm.ContentTip = ResourceDictionaryManager.GetResource("Device_BatchLogoutTip");
-            dialogVm.TipsVisibility = Visibility.Visible;
-            dialogVm.RightButtomText = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutButton");
-            dialogVm.ConfirmCallback = () =>
+            ShowLogoutConfirm(() =>
             {
 
                 // Statuses are read again at confirm time from the snapshot taken before the
@@ -1277,7 +1270,22 @@ namespace Brireria.UI.Device.ViewModel.List
                     .ToList();
                 NLogHelper.LogInfo($"批量退出登录：选中 {selectedDevices.Count} 个设备，其中 {onlineAndLoggedInDevices.Count} 个在线已登录");
                 OnBatchLogoutImpl(onlineAndLoggedInDevices);
-            };
+            });
+        }
+
+        /// <summary>
+        /// 退出登录的确认弹窗，确认后执行 confirmCallback（批量与单台设备的退出登录共用）
+        /// </summary>
+        protected void ShowLogoutConfirm(Action confirmCallback)
+        {
+            var vm = new DialogWindow(true);
+            var dialogVm = (DialogBoxViewModel)vm.DataContext;
+            dialogVm.SetDialogType(DialogType.DeleteConfirm);
+            dialogVm.Content = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutTipTitle");
+            dialogVm.ContentTip = ResourceDictionaryManager.GetResource("Device_BatchLogoutTip");
+            dialogVm.TipsVisibility = Visibility.Visible;
+            dialogVm.RightButtomText = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutButton");
+            dialogVm.ConfirmCallback = confirmCallback;
             vm.Show();
         }
 

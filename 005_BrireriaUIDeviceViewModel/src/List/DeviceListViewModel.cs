@@ -128,7 +128,7 @@ namespace Brireria.UI.Device.ViewModel.List
             if (itemModel.Status == DeviceStatus.Online)
             {
                 contextMenu.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Text_Device_ChangePassword"), new DelegateCommand<object>(_ => OnBatchChangePasswordImpl(devices)), null, "RightItemChangePwdDrawingImage", null));
-                contextMenu.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemLoginOut"), new DelegateCommand<object>(_ => OnBatchLogoutImpl(devices)), null, "RightItemLoginOutDrawingImage", null));
+                contextMenu.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemLoginOut"), new DelegateCommand<object>(_ => ShowLogoutConfirm(() => OnBatchLogoutImpl(devices))), null, "RightItemLoginOutDrawingImage", null));
             }
 
             contextMenu.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemDelete"), DeviceDeleteCommand, itemModel, "RightItemDeleteDrawingImage", null));

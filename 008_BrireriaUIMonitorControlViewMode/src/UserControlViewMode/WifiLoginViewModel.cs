@@ -64,7 +64,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         public bool IsConnecting
         {
             get => _isConnecting;
-            set => SetProperty(ref _isConnecting, value);
+            set
+            {
+                // 连接中时连接按钮不可用
+                if (SetProperty(ref _isConnecting, value))
+                {
+                    ((DelegateCommand<object>)ConnectCommand).RaiseCanExecuteChanged();
+                }
+            }
         }
 
         /// <summary>
