@@ -2,8 +2,10 @@ using System.Collections.Concurrent;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
+using Brireria.Core.Program.Models.JsonModel.DigitalClockMedia;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.Core.Program.Models.JsonModel.Table;
+using Brireria.Core.Program.Models.JsonModel.WeatherMedia;
 using Brireria.UI.Program.Models;
 
 namespace Brireria.UI.Program.Helper
@@ -22,9 +24,9 @@ namespace Brireria.UI.Program.Helper
         /// <summary>组件页签的组件在协议中的类型</summary>
         private static readonly Dictionary<MediaType, MediaTypeEnum> WidgetTypes = new Dictionary<MediaType, MediaTypeEnum>
         {
-            [MediaType.Text] = MediaTypeEnum.RICH_TEXT,
-            [MediaType.TextLink] = MediaTypeEnum.RICH_TEXT,
-            [MediaType.TextQueue] = MediaTypeEnum.RICH_TEXT,
+            [MediaType.Text] = MediaTypeEnum.ARCH_TEXT,
+            [MediaType.TextLink] = MediaTypeEnum.ARCH_TEXT,
+            [MediaType.TextQueue] = MediaTypeEnum.ARCH_TEXT,
             [MediaType.ColorfulText] = MediaTypeEnum.COLORFUL_TEXT,
             [MediaType.DigitalClock] = MediaTypeEnum.DIGITAL_CLOCK,
             [MediaType.AnalogClock] = MediaTypeEnum.ANALOG_CLOCK,
@@ -65,7 +67,7 @@ namespace Brireria.UI.Program.Helper
                 Duration = 10000,
                 RepeatCount = 1,
             };
-            if (type == MediaTypeEnum.RICH_TEXT || type == MediaTypeEnum.COLORFUL_TEXT)
+            if (type == MediaTypeEnum.ARCH_TEXT || type == MediaTypeEnum.COLORFUL_TEXT)
             {
                 // 跑马灯类文字与交通屏文字为单行
                 widget.singleLine = item.ItemData.MediaType != MediaType.Text || programType == ProgramType.JtProgram;
@@ -76,6 +78,13 @@ namespace Brireria.UI.Program.Helper
                 info.Content.Lines.Add(new Line { Segs = { new Seg { Content = item.ItemData.Name, AttributeKey = attribute.Key } } });
                 widget.Metadata = info;
             }
+            // 时钟、天气的属性面板按元数据加载：新组件带默认元数据
+            widget.Metadata ??= type switch
+            {
+                MediaTypeEnum.DIGITAL_CLOCK => new DigitalClock(),
+                MediaTypeEnum.SIMPLE_WEATHER => new WeatherMediaInfo(),
+                _ => null,
+            };
             return Register(widget);
         }
 
@@ -90,7 +99,7 @@ namespace Brireria.UI.Program.Helper
         public void UpdateMetaData(WidgetData widget, Layout layout)
         {
             int height = (int)(layout?.heightNum ?? 0);
-            bool isText = widget?.Type == nameof(MediaTypeEnum.RICH_TEXT) || widget?.Type == nameof(MediaTypeEnum.COLORFUL_TEXT);
+            bool isText = widget?.Type == nameof(MediaTypeEnum.ARCH_TEXT) || widget?.Type == nameof(MediaTypeEnum.COLORFUL_TEXT);
             var info = !isText || widget.Metadata == null || height <= 0 ? null : widget.GetMetadata<RichTextInfo>();
             if (info == null)
             {

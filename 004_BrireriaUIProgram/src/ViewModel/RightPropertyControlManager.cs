@@ -62,7 +62,7 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
         }
         return type switch
         {
-            MediaTypeEnum.RICH_TEXT or MediaTypeEnum.ARCH_TEXT => nameof(MediaTypeEnum.RICH_TEXT),
+            MediaTypeEnum.RICH_TEXT or MediaTypeEnum.ARCH_TEXT => nameof(MediaTypeEnum.ARCH_TEXT),
             MediaTypeEnum.COLORFUL_TEXT or MediaTypeEnum.DATABASE or MediaTypeEnum.DIGITAL_CLOCK or MediaTypeEnum.TABLE
                 or MediaTypeEnum.SIMPLE_WEATHER => type.ToString(),
             MediaTypeEnum.OfficeControl when widget.GetMetadata<OfficeData>() is { } office => $"{type}.{office.OfficeType}",
@@ -72,7 +72,7 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
 
     private static UserControl CreateControl(string key) => key switch
     {
-        nameof(MediaTypeEnum.RICH_TEXT) => new TextPropertyControl { DataContext = new TextPropertyBaseViewModel() },
+        nameof(MediaTypeEnum.ARCH_TEXT) => new TextPropertyControl { DataContext = new TextPropertyBaseViewModel() },
         nameof(MediaTypeEnum.COLORFUL_TEXT) => new ColorTextPropertyControl { DataContext = new ColorTextPropertyControlViewModel() },
         nameof(MediaTypeEnum.DATABASE) => new DataBasePropertyControl { DataContext = new DataBasePropertyControlViewModel() },
         nameof(MediaTypeEnum.TABLE) => new TablePropertyControl { DataContext = new TablePropertyControlViewModel() },
