@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -9,7 +10,10 @@ namespace Brireria.Core.Program.Models.JsonModel;
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
 public class AudioListData
 {
-    public List<AudioDetail> audioList { get; set; } = new List<AudioDetail>();
+    /// <summary>
+    /// 页面音乐列表显示其增删
+    /// </summary>
+    public ObservableCollection<AudioDetail> audioList { get; set; } = new ObservableCollection<AudioDetail>();
 
     /// <summary>
     /// 下发的音乐组文件名
