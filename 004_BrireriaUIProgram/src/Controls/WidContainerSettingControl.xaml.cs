@@ -329,6 +329,11 @@ namespace Brireria.UI.Program.Controls
             }
         }
 
+        /// <summary>
+        /// 页面时长改完：交给编辑页的 DurationChangedCommand
+        /// </summary>
+        private void duration_LostFocus(object sender, RoutedEventArgs e) => _vm?.DurationChangedCommand.Execute(sender);
+
         private void durationSet_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_vm == null || _vm.SelectedSceneListItem == null)

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using Base.MessageCenter;
 using Brireria.UI.Program.Models;
 using GongSolutions.Wpf.DragDrop;
 
@@ -34,7 +35,8 @@ namespace Brireria.UI.Program.Helper
     }
 
     /// <summary>
-    /// 媒体库列表的放置目标：列表内拖动排序（显示的列表与全部文件同步移动）
+    /// 媒体库列表的放置目标：列表内拖动排序（显示的列表与全部文件同步移动）；
+    /// 画布上（非列表）放下媒体库文件或组件页签的组件时发 AddMediaToScreenMessage，由编辑页放进选中窗口或新窗口
     /// </summary>
     public class MediumDropHandler : IDropTarget
     {
@@ -42,6 +44,11 @@ namespace Brireria.UI.Program.Helper
 
         public void DragOver(IDropInfo dropInfo)
         {
+            if (dropInfo.VisualTarget is not System.Windows.Controls.ItemsControl)
+            {
+                dropInfo.Effects = dropInfo.Data is WidgetMediaStore or DragWidgetItem<DragItemData> ? DragDropEffects.Copy : DragDropEffects.None;
+                return;
+            }
             dropInfo.Effects = dropInfo.Data is WidgetMediaStore ? DragDropEffects.Move : DragDropEffects.None;
         }
 
@@ -51,6 +58,11 @@ namespace Brireria.UI.Program.Helper
 
         public void Drop(IDropInfo dropInfo)
         {
+            if (dropInfo.VisualTarget is not System.Windows.Controls.ItemsControl)
+            {
+                MessageCenter.Instance.Publish(this, new MessageEventArgs("AddMediaToScreenMessage", dropInfo.Data));
+                return;
+            }
             if (dropInfo.Data is not WidgetMediaStore item || dropInfo.VisualTarget is not System.Windows.Controls.ItemsControl itemsControl)
             {
                 return;

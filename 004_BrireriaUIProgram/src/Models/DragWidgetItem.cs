@@ -49,7 +49,7 @@ public abstract class AbsDragWidgetItem : ViewModelBase
     }
 
     /// <summary>
-    /// 拖放时交给画布的数据
+    /// 拖放时交给画布的数据：媒体为 WidgetMediaStore，组件为条目本身（画布按 DragWidgetItem&lt;DragItemData&gt; 建组件）
     /// </summary>
     public abstract object? DragData { get; }
 }
@@ -66,7 +66,7 @@ public class DragWidgetItem<T> : AbsDragWidgetItem
 
     public T ItemData { get; }
 
-    public override object? DragData => ItemData;
+    public override object? DragData => TabType == WidgetTabType.Widget ? this : ItemData;
 }
 
 /// <summary>

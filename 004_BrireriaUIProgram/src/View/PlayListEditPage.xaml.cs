@@ -45,11 +45,18 @@ public partial class PlayListEdit : Page
         vm.InitQtAction = RefreshCanvas;
         vm.OnWidgetChangedCallback = _ => RefreshCanvas();
         vm.PopupPublishAction = RefreshCanvas;
-        vm.MediaAddedToScreenAction = RefreshCanvas;
+        // 新窗口放进素材或组件后选中它（同点选），属性面板随之打开
+        vm.MediaAddedToScreenAction = () =>
+        {
+            RefreshCanvas();
+            if (vm.ContainerSelected != null)
+                SelectContainer(vm.ContainerSelected);
+        };
         vm.OnInitPreviewAction = _ => RefreshCanvas();
         vm.NoSupportMediaFileAction = () =>
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("CloudServer_AddFail"), ResultType.Warn);
         MediaList.DataContext = _mediaListViewModel;
+        WidgetTab.DataContext = new WidgetListControlViewModel();
         TemplateList.DataContext = new TemplateListControlViewModel { CanvasHost = vm };
         // 导入素材库：AI 生成的图片/视频先入库再放上画布
         vm.ImportFileAction = async path =>
@@ -115,9 +122,11 @@ public partial class PlayListEdit : Page
     /// <summary>
     /// 点选窗口：选中其第一个组件（空窗口时只选窗口）
     /// </summary>
-    private void OnContainerMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnContainerMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) =>
+        SelectContainer((WidgetContainerData)((FrameworkElement)sender).DataContext);
+
+    private void SelectContainer(WidgetContainerData container)
     {
-        var container = (WidgetContainerData)((FrameworkElement)sender).DataContext;
         OnPreviewEvent("select", JsonConvert.SerializeObject(new
         {
             containerId = container.Uuid.ToString(),
@@ -171,6 +180,21 @@ public partial class PlayListEdit : Page
             return;
         MediaListControlViewModel.ImportFiles(dlg.FileNames);
         _mediaListViewModel.OnRefreshList();
+    }
+
+    /// <summary>
+    /// 删除组件、拆分组件：命令执行前（Click 先于 Command）把选中组件的列表项交给命令
+    /// </summary>
+    private void OnWidgetCommandClick(object sender, RoutedEventArgs e) =>
+        ((Button)sender).CommandParameter = WidgetList.ItemContainerGenerator.ContainerFromItem(WidgetList.SelectedItem);
+
+    /// <summary>
+    /// 底部页签切换（不含页签内列表的选择变化）交给 TabSelectionChangedCommand
+    /// </summary>
+    private void OnBottomTabSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (ReferenceEquals(e.OriginalSource, sender))
+            ViewModel.TabSelectionChangedCommand.Execute(sender);
     }
 
     private void OnPageNameLostFocus(object sender, RoutedEventArgs e) => ViewModel.LostFocusCommand.Execute(sender);
