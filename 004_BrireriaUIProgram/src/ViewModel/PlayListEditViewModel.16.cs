@@ -383,6 +383,7 @@ namespace Brireria.UI.Program.ViewModel
             this.ProgramListUCDataContext.LocalProgramListUCDataContext?.OnLoaded(deviceItemModel);
 
             var editVm = this.PlaylistEditorDataContext;
+            editVm.ActivateDevice(deviceItemModel);
             var leftListViewModel = this.ProgramListUCDataContext.LocalProgramListUCDataContext;
             if (leftListViewModel != null)
             {

@@ -555,6 +555,11 @@ namespace Brireria.UI.Program.ViewModel
             }
         }
 
+        /// <summary>
+        /// 设备树当前选中的设备交给编辑器：编辑器在选中消息分发中才创建、或卸载期间已退订时，收不到那次选中
+        /// </summary>
+        public void ActivateDevice(TreeDeviceItemModel deviceItemModel) => OnSelectDeviceTreeItem(deviceItemModel);
+
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
             if (!(model is TreeDeviceItemModel dvModel))
@@ -588,6 +593,7 @@ namespace Brireria.UI.Program.ViewModel
             try
             {
                 this._deviceModel = dvModel.DeviceModel;
+                RaisePropertyChanged(nameof(HasDeviceModel));
                 if (DeviceModelExtension.GetIsSupportProtocolDebugging(dvModel.DeviceModel))
                 {
                     IsJT = true;

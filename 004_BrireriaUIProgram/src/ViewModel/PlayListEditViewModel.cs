@@ -63,6 +63,11 @@ namespace Brireria.UI.Program.ViewModel
         /// </summary>
         protected DeviceModel DeviceModel => _deviceModel;
 
+        /// <summary>
+        /// 编辑器已有设备：发布与局部更新按钮此时才可用
+        /// </summary>
+        public bool HasDeviceModel => _deviceModel != null;
+
         #region 埋点上报
 
         /// <summary>
