@@ -72,19 +72,28 @@ public static class PreviewWidgets
         return Nodes.TryRemove(id, out _) ? 0 : 1;
     }
 
-    /// <summary>The open HTML editor window: its session and the page it shows, or null.</summary>
-    public static (string SessionId, string PageUuid)? CefEditor { get; private set; }
+    /// <summary>The open HTML editor window: its session, the page it shows and the page's size, or null.</summary>
+    public static (string SessionId, string PageUuid, int Width, int Height)? CefEditor { get; private set; }
 
     /// <summary>The editor window's callbacks, one JSON object each ({"requestId","event","success"}).</summary>
     public static event Action<string>? CefEditorEvent;
 
-    public static void OpenCefWebEditor(string sessionId, string pageUuid) => CefEditor = (sessionId, pageUuid);
+    /// <summary>
+    /// Opens the editor window on a page's beautify result ({"sessionId","pageUuid","htmlPath","width","height"})
+    /// in place of the open one; a request that names no page size gets 16×9.
+    /// </summary>
+    public static void OpenCefWebEditor(string bodyJson)
+    {
+        var body = JsonNode.Parse(bodyJson);
+        CefEditor = (body?["sessionId"]?.GetValue<string>() ?? "", body?["pageUuid"]?.GetValue<string>() ?? "",
+            body?["width"]?.GetValue<int>() ?? 16, body?["height"]?.GetValue<int>() ?? 9);
+    }
 
     public static void CloseCefWebEditor() => CefEditor = null;
 
     /// <summary>
-    /// Exports the open editor ({"requestId","sessionId","pngPath",...}) as a PNG at pngPath and
-    /// answers with an "export" callback. 0 when accepted; 1 when no editor of that session is open.
+    /// Exports the open editor ({"requestId","sessionId","pngPath",...}) as a blank white PNG of the
+    /// page's size at pngPath and answers with an "export" callback. 0 when accepted; 1 when no editor of that session is open.
     /// </summary>
     public static int ExportCefWebEditor(string bodyJson)
     {
@@ -95,7 +104,7 @@ public static class PreviewWidgets
         {
             return 1;
         }
-        var renderedPage = new JsonObject { ["width"] = 16, ["height"] = 9, ["backgroundColor"] = "#FFFFFFFF" };
+        var renderedPage = new JsonObject { ["width"] = editor.Width, ["height"] = editor.Height, ["backgroundColor"] = "#FFFFFFFF" };
         var success = PreviewRenderer.GrabText(renderedPage.ToJsonString(), pngPath, Array.Empty<string>()) == 0;
         CefEditorEvent?.Invoke(new JsonObject
         {

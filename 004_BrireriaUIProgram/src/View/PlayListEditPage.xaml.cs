@@ -9,6 +9,9 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
+using Brireria.Bll.Impl.AiBeautify;
+using Brireria.Core.AiBeautify.Model;
+using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
@@ -27,6 +30,8 @@ namespace Brireria.UI.Program.View;
 public partial class PlayListEdit : Page
 {
     private static PlayListEditViewModel _shellViewModel;
+    // 渲染器里的美化编辑器（HTML），随全局一份的视图模型
+    private static readonly AiBeautifyHtmlEditorHost HtmlEditor = new AiBeautifyHtmlEditorHost();
     private WidgetLayout _pressedLayout;
     private readonly MediaListControlViewModel _mediaListViewModel = new MediaListControlViewModel();
 
@@ -59,11 +64,40 @@ public partial class PlayListEdit : Page
             return media;
         };
         vm.AiOverlayMountRequested = () => AiOverlayHost.Content ??= new AiCommonOverlayView { DataContext = vm.AiOverlayState };
+        // AI 美化结果：美化完成（及显示美化完成的页）时在美化编辑器里打开该页；写回时截成页图存入；丢弃时关掉
+        vm.AiBeautifyReadyAsync = (ready, _) => Dispatcher.InvokeAsync(() => OpenHtmlEditor(vm, ready.PlayListUuid, ready.PageUuid)).Task;
+        vm.AiBeautifyPageActivatedAsync = (page, _) =>
+        {
+            if (AiBeautifyServices.PageQuery?.GetPage(vm.PlayListModel.Uuid, page.Uuid.ToString())?.BeautifyStatus == BeautifyStatus.Ready)
+                OpenHtmlEditor(vm, vm.PlayListModel.Uuid, page.Uuid.ToString());
+            else
+                CloseHtmlEditor(vm);
+            return Task.CompletedTask;
+        };
+        vm.PersistHtmlEditorAsync = (_, ct) => Task.Run(() => HtmlEditor.Persist(ct), ct);
+        vm.IsHtmlEditorDirtyFunc = () => HtmlEditor.IsDirty;
+        vm.DiscardHtmlEditorAsync = _ =>
+        {
+            CloseHtmlEditor(vm);
+            return Task.FromResult(true);
+        };
         vm.TextEdit ??= new TextEditControl();
         TextEditHost.Content = vm.TextEdit;
     }
 
     private PlayListEditViewModel ViewModel => (PlayListEditViewModel)DataContext;
+
+    private static void OpenHtmlEditor(PlayListEditViewModel vm, string playListUuid, string pageUuid)
+    {
+        HtmlEditor.Open(playListUuid, pageUuid, (int)vm.PlayListModel.Width, (int)vm.PlayListModel.Height);
+        vm.SetAiBeautifyEditorPanelMode(true);
+    }
+
+    private static void CloseHtmlEditor(PlayListEditViewModel vm)
+    {
+        HtmlEditor.Close();
+        vm.SetAiBeautifyEditorPanelMode(false);
+    }
 
     private void OnLoaded(object sender, RoutedEventArgs e) => ViewModel.OnLoaded();
 

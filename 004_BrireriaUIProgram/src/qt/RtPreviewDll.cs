@@ -20,6 +20,11 @@ namespace Brireria.UI.Program.qt
             return 0;
         }
 
+        /// <summary>美化编辑器（HTML）打开一页的美化结果：会话、页、结果 HTML 与页的大小</summary>
+        public static void OpenCefWebEditor(string openBody) => PreviewWidgets.OpenCefWebEditor(openBody);
+
+        public static void CloseCefWebEditor() => PreviewWidgets.CloseCefWebEditor();
+
         /// <summary>美化编辑器（HTML）导出当前页：0 为已受理，结果经编辑器回调（event="export"）送回</summary>
         public static int ExportCefWebEditor(string exportBody) => PreviewWidgets.ExportCefWebEditor(exportBody);
 

@@ -15,6 +15,7 @@ using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
 using Brireria.UI.Program.AiBeautify;
+using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.TaskCenter;
 using DeviceStandIn;
 using Newtonsoft.Json;
@@ -170,10 +171,40 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         string md5 = new AiBeautifyAssetStore().WritePageImageFromFile(png);
         program.SceneItems[0].Duration = 5000;
         new AiBeautifyPageRepository().Upsert(new AiBeautifyPageEntity { PlayListUuid = program.Uuid, PageUuid = program.SceneItems[0].Uuid.ToString(), BeautifyStatus = BeautifyStatus.Ready, PageImageMd5 = md5 });
+        RegisterAiExecutors();
+        return md5;
+    }
+
+    private static void RegisterAiExecutors()
+    {
         var rasterizer = new AiBeautifyRasterizer();
         PublichTaskManager.GetInstance().RegisterExecutors(new AiBeautifyPublishExecutor(new PublishPlayListExecutor(), rasterizer),
             new AiBeautifyPublishScheduleExecutor(new PublishScheduleTaskExecutor(), rasterizer));
-        return md5;
+    }
+
+    /// <summary>The editor page opens a Ready page in the renderer's HTML editor; the publish gate persists it as the page image.</summary>
+    [Fact]
+    public async Task HtmlEditorPersist_OfAReadyPage_StoresItsCaptureAsThePageImage_ThatPublishSends()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var (program, pictureMd5) = PictureProgram("ai-edited-show");
+        string page = program.SceneItems[0].Uuid.ToString();
+        program.SceneItems[0].Duration = 5000;
+        var pages = new AiBeautifyPageRepository();
+        pages.Upsert(new AiBeautifyPageEntity { PlayListUuid = program.Uuid, PageUuid = page, BeautifyStatus = BeautifyStatus.Ready });
+        RegisterAiExecutors();
+        using var editor = new AiBeautifyHtmlEditorHost();
+
+        editor.Open(program.Uuid, page, (int)program.Width, (int)program.Height);
+        Assert.True(editor.Persist(CancellationToken.None).Success);
+        editor.Close();
+        string md5 = pages.Get(program.Uuid, page)!.PageImageMd5;
+        var (task, _) = await PublishAndWait(Device(settings), program);
+
+        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
+        Assert.Equal(md5, (string)standIn.State.Get($"program/files/{md5}.png/md5"));
+        Assert.Null(standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
     }
 
     [Fact]

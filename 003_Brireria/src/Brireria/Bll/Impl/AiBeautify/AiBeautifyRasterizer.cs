@@ -120,12 +120,7 @@ namespace Brireria.Bll.Impl.AiBeautify
             var md5 = dto.PageImageMd5;
             if (string.IsNullOrWhiteSpace(md5) || !File.Exists(_resolvePageImagePath(md5)))
             {
-                if (_capturePngPath == null)
-                {
-                    return null;
-                }
-                var captured = _capturePngPath(dto.PlayListUuid, dto.PageUuid, cancellationToken);
-                if (!_upsertPageImage(dto.PlayListUuid, dto.PageUuid, captured))
+                if (!CapturePageImage(dto.PlayListUuid, dto.PageUuid, cancellationToken))
                 {
                     return null;
                 }
@@ -133,6 +128,10 @@ namespace Brireria.Bll.Impl.AiBeautify
             }
             return string.IsNullOrWhiteSpace(md5) ? null : _resolvePageImagePath(md5);
         }
+
+        /// <summary>经截图委托截下该页，存为它的页图（HTML 编辑器写回时也走这里）；没有截图委托或页记录时为 false。</summary>
+        public bool CapturePageImage(string playListUuid, string pageUuid, CancellationToken cancellationToken) =>
+            _capturePngPath != null && _upsertPageImage(playListUuid, pageUuid, _capturePngPath(playListUuid, pageUuid, cancellationToken));
 
         /// <summary>页内容换成一张铺满画布的图片，页按图片模式计时。</summary>
         private static void ReplaceWithPicture(JObject scene, string pngPath)
