@@ -13,6 +13,7 @@ namespace Brireria.Core.ProgramImport;
 /// </summary>
 public class ProgramImportFromDeviceTaskManager
 {
+    private const int ProgramListPageSize = 20;
     private readonly object _lock = new object();
     private readonly List<ProgramImportFromDeviceTask> _tasks = new List<ProgramImportFromDeviceTask>();
     private readonly Dictionary<string, EventHandler<ProgramImportFromDeviceTask>> _handlers = new Dictionary<string, EventHandler<ProgramImportFromDeviceTask>>();
@@ -78,12 +79,23 @@ public class ProgramImportFromDeviceTaskManager
     {
         SetStatus(task, ProgramImportFromDeviceTaskStatus.RUNNING, null);
         var token = task.Cancellation.Token;
-        var list = new TaskCompletionSource<ResultData<DevicePlayListData>>();
-        new DeviceProgramRepository(task.Device).GetDeviceProgramList(list.SetResult, new Dictionary<string, string>());
+        ProgramInfo program = null;
         ResultData<DevicePlayListData> result;
         try
         {
-            result = await list.Task.WaitAsync(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+            // 逐页查找，满页说明后面可能还有
+            for (int page = 1; ; page++)
+            {
+                var list = new TaskCompletionSource<ResultData<DevicePlayListData>>();
+                var request = new GetDeviceProgramRequest { Page = page, PageSize = ProgramListPageSize };
+                new DeviceProgramRepository(task.Device).GetDeviceProgramList(list.SetResult, GetDeviceProgramRequest.ToDictionary(request));
+                result = await list.Task.WaitAsync(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+                program = result?.Data?.programInfos.FirstOrDefault(p => p.identifier == task.DeviceProgramId);
+                if (program != null || result?.Data == null || result.Data.programInfos.Count < ProgramListPageSize)
+                {
+                    break;
+                }
+            }
         }
         catch (OperationCanceledException)
         {
@@ -106,7 +118,6 @@ public class ProgramImportFromDeviceTaskManager
             Fail(task, ProgramImportFromDeviceFailCode.DeviceUnreachable);
             return;
         }
-        var program = result.Data.programInfos.FirstOrDefault(p => p.identifier == task.DeviceProgramId);
         if (program == null)
         {
             Fail(task, ProgramImportFromDeviceFailCode.ProgramNotFound);

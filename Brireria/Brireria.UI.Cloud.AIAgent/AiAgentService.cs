@@ -47,6 +47,12 @@ public class AiAgentService
             }
             return new AiAgentImageResult { Url = envelope["data"]?.Value<string>("url") ?? "" };
         }
+        catch (OperationCanceledException ex)
+        {
+            // 关窗取消或超时：静默结束
+            NLogHelper.LogInfo(LogModuleType.AI, $"AI智能体生图已取消 {ex.Message}");
+            return new AiAgentImageResult { ErrorMessage = ex.Message };
+        }
         catch (Exception ex) when (ex is HttpRequestException or Newtonsoft.Json.JsonException)
         {
             NLogHelper.LogError(LogModuleType.AI, "AI智能体生图请求失败", ex);

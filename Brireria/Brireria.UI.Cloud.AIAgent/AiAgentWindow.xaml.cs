@@ -45,6 +45,10 @@ public partial class AiAgentWindow : Window
         AddButton.IsEnabled = false;
         StatusText.Text = ResourceDictionaryManager.GetResource("AiAgent_Generating");
         var result = await _service.GenerateImageAsync(prompt, _width, _height, _cts.Token);
+        if (_cts.IsCancellationRequested)
+        {
+            return;
+        }
         GenerateButton.IsEnabled = true;
         if (!result.IsSuccess)
         {

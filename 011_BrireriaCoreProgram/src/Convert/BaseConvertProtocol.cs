@@ -60,9 +60,10 @@ namespace Brireria.Core.Program.Convert
         {
             try
             {
-                // A null device returns before the model is touched. A missing thumbnail list is
+                // A null device returns before the model is touched, except for an export, which
+                // like a schedule's converts without a device. A missing thumbnail list is
                 // replaced by a local one, so additions to it do not reach the caller.
-                if (deviceModel == null) return null;
+                if (deviceModel == null && !isExport) return null;
                 if (pageThumbnailList == null) { pageThumbnailList = new List<brireria.Core.Device.Model.Publish.FileInfo>(); }
                 List<AudioListData> audioDataList = new List<AudioListData>();
                 // Forcing Id 0 makes the converted playlist serialize as "playlist0.json", the
