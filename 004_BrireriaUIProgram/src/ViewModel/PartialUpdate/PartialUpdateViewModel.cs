@@ -16,10 +16,12 @@ namespace Brireria.UI.Program.ViewModel.PartialUpdate
         {
             // 节目模块当前选中的设备
             var device = NormalSingleton<PlayListService>.Instance.DeviceModel;
-            if (device != null)
+            if (device == null)
             {
-                PartialUpdateService.Instance.SetDeviceModel(device);
+                // 没有设备时不列出（单例里仍是上一台设备）
+                return;
             }
+            PartialUpdateService.Instance.SetDeviceModel(device);
             PartialUpdateService.Instance.GetPartialUpdate(result =>
             {
                 var names = result?.Data?.IsSuccess == true ? result.Data.FileNames ?? Array.Empty<string>() : Array.Empty<string>();
