@@ -97,9 +97,9 @@ namespace Brireria.Core.Program.JtProgram
                 case MediaTypeEnum.RICH_TEXT:
                 case MediaTypeEnum.ARCH_TEXT:
                 case MediaTypeEnum.COLORFUL_TEXT:
-                    // 多行文字以协议分隔符相连
+                    // 多行文字连成一行，同编辑器协议表所示
                     var lines = widget.GetMetadata<RichTextInfo>()?.Content?.Lines;
-                    return new JtTextWidget { Text = lines?.Count > 0 ? string.Join(Separator, lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content)))) : widget.Name ?? "" };
+                    return new JtTextWidget { Text = lines?.Count > 0 ? string.Concat(lines.Select(l => string.Concat(l.Segs.Select(seg => seg.Content)))) : widget.Name ?? "" };
                 default:
                     return null;
             }
