@@ -29,6 +29,11 @@ public class TemplateItem
     public int Width { get; set; }
     public int Height { get; set; }
     public string ThumbnailUrl { get; set; } = "";
+
+    /// <summary>
+    /// 模版页面图（设计宽高），详情里才有
+    /// </summary>
+    public string PageImageUrl { get; set; } = "";
 }
 
 /// <summary>

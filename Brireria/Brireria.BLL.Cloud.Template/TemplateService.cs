@@ -56,18 +56,21 @@ public class TemplateService : ITemplateService
         };
     }
 
-    public async Task<string?> DownloadThumbnailAsync(TemplateItem item, CancellationToken cancellationToken)
+    public Task<string?> DownloadThumbnailAsync(TemplateItem item, CancellationToken cancellationToken)
+        => DownloadAsync(item.ThumbnailUrl, item.Id, "TemplateThumbnail", cancellationToken);
+
+    private static async Task<string?> DownloadAsync(string url, string id, string folder, CancellationToken cancellationToken)
     {
         try
         {
-            var bytes = await Http.GetByteArrayAsync(item.ThumbnailUrl, cancellationToken).ConfigureAwait(false);
-            string path = CommonFolderHelper.GetConfigPath($"{item.Id}.png", "TemplateThumbnail");
+            var bytes = await Http.GetByteArrayAsync(url, cancellationToken).ConfigureAwait(false);
+            string path = CommonFolderHelper.GetConfigPath($"{id}.png", folder);
             await File.WriteAllBytesAsync(path, bytes, cancellationToken).ConfigureAwait(false);
             return path;
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
-            NLogHelper.LogWarn(LogModuleType.Template, $"模版缩略图下载失败 id={item.Id}: {ex.Message}");
+            NLogHelper.LogWarn(LogModuleType.Template, $"模版图片下载失败 id={id} {folder}: {ex.Message}");
             return null;
         }
     }
@@ -91,15 +94,15 @@ public class TemplateService : ITemplateService
 
             progress?.Report(new TemplateApplyProgress(30));
             var template = data.ToObject<TemplateItem>()!;
-            var thumbnail = await DownloadThumbnailAsync(template, cancellationToken).ConfigureAwait(false);
-            if (thumbnail == null)
+            var pageImage = await DownloadAsync(template.PageImageUrl, template.Id, "TemplatePage", cancellationToken).ConfigureAwait(false);
+            if (pageImage == null)
             {
-                return new TemplateApplyResult { ErrorMessage = "thumbnail download failed" };
+                return new TemplateApplyResult { ErrorMessage = "page image download failed" };
             }
 
             progress?.Report(new TemplateApplyProgress(80));
             cancellationToken.ThrowIfCancellationRequested();
-            var widget = WidgetDataOperationHelper.InitWidgetDataByFilePath(thumbnail, MediaTypeEnum.PICTURE);
+            var widget = WidgetDataOperationHelper.InitWidgetDataByFilePath(pageImage, MediaTypeEnum.PICTURE);
             widget.Uuid = Guid.NewGuid();
             widget.Name = template.Name;
             widget.Layout = new Layout { x = "0%", y = "0%", width = "100%", height = "100%", screenWidth = canvasWidth, screenHeight = canvasHeight };

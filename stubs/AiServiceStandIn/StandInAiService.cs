@@ -83,9 +83,9 @@ public sealed class StandInAiService : IAsyncDisposable
         app.MapGet("/template/list", context => service.Authorized(context, () => service.Templates.List(
             context.Request.Query.ToDictionary(q => q.Key, q => (string)q.Value), BaseOf(context))));
         app.MapGet("/template/{id}", context => service.Authorized(context, () => service.Templates.Detail((string)context.Request.RouteValues["id"], BaseOf(context))));
-        app.MapGet("/template/{id}/thumbnail.png", async context =>
+        app.MapGet("/template/{id}/{image}.png", async context =>
         {
-            var png = service.Templates.Thumbnail((string)context.Request.RouteValues["id"]);
+            var png = service.Templates.Image((string)context.Request.RouteValues["id"], (string)context.Request.RouteValues["image"] == "page" ? 1 : 10);
             context.Response.StatusCode = png == null ? StatusCodes.Status404NotFound : StatusCodes.Status200OK;
             context.Response.ContentType = "image/png";
             await context.Response.Body.WriteAsync(png ?? []);

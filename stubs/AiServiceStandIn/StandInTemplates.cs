@@ -1,6 +1,6 @@
 // Stand-in for the cloud template gallery (a server), not the real one: a few templates made here
-// (a Polotno page with the template's name on its background colour, and a thumbnail PNG drawn in
-// that colour), listed by orientation and region and paged as asked.
+// (a Polotno page with the template's name on its background colour, and a page PNG at the design
+// size and a thumbnail PNG drawn in that colour), listed by orientation and region and paged as asked.
 using System.Text.Json.Nodes;
 using StbImageWriteSharp;
 
@@ -44,6 +44,7 @@ public sealed class StandInTemplates
             return (404, "no such template", null);
         }
         var item = Item(t, baseUrl);
+        item["pageImageUrl"] = $"{baseUrl}/template/{t.Id}/page.png";
         item["polotno"] = new JsonObject
         {
             ["width"] = t.Width,
@@ -62,15 +63,15 @@ public sealed class StandInTemplates
         return (0, "ok", item);
     }
 
-    /// <summary>The thumbnail: a PNG of a tenth of the template's size in its colour; null for an unknown id.</summary>
-    public byte[] Thumbnail(string id)
+    /// <summary>A PNG of the template's size divided by scale (1 the page, 10 the thumbnail) in its colour; null for an unknown id.</summary>
+    public byte[] Image(string id, int scale)
     {
         var t = Templates.FirstOrDefault(x => x.Id == id);
         if (t.Id == null)
         {
             return null;
         }
-        int width = t.Width / 10, height = t.Height / 10;
+        int width = t.Width / scale, height = t.Height / scale;
         var rgb = Convert.FromHexString(t.Color[1..]);
         var pixels = new byte[width * height * 3];
         for (int i = 0; i < pixels.Length; i++)

@@ -60,5 +60,7 @@ public class TemplateGalleryTests : IAsyncLifetime
         var widget = Assert.Single(scene.Page.Widgets);
         Assert.Equal("PICTURE", widget.Type);
         Assert.EndsWith(".png", widget.DataSource);
+        var image = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(widget.OriginalDataSource));
+        Assert.Equal((all[1].Width, all[1].Height), (image.Width, image.Height));
     }
 }
