@@ -22,6 +22,8 @@ using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Threading;
+using Base.MessageCenter;
+using Brireria.Core.TaskCenter;
 using BLL.Program;
 using Brireria.Bll.ProgramScheduleCommon;
 using Brireria.Bll.Model.Device;
@@ -69,6 +71,8 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
         // replace it through this protected field.
         _onTreeItemSelectChangedAction = LoadScheduleListFromDB;
         _scheduleDataChangedHandler = OnScheduleDataChanged;
+        MessageCenter.Instance.Subscribe("TaskCenter_TaskStatusChanged", OnTaskCenter_TaskStatusChanged, false,
+            DispatcherPriority.DataBind, MessageDispatchMode.UI);
 
         // Setting the list to null and then back to the same instance raises two change
         // notifications. That forces the bound list to rebuild its items with the new theme
@@ -2772,6 +2776,58 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
     }
 
     #endregion 添加排期
+
+    #region 发布排期
+
+    private ICommand _publishScheduleCommand;
+
+    /// <summary>
+    /// 发布列表项（ScheduleModel）的排期到设备树选中的设备
+    /// </summary>
+    public ICommand PublishScheduleCommand
+    {
+        get
+        {
+            return _publishScheduleCommand ?? (_publishScheduleCommand =
+                new DelegateCommand<object>(PublishSchedule, arg => { return true; }));
+        }
+    }
+
+    /// <summary>
+    /// 本列表发起的发布任务组
+    /// </summary>
+    private readonly HashSet<string> _publishTransactionIds = new HashSet<string>();
+
+    private void PublishSchedule(object obj)
+    {
+        if (obj is not ScheduleModel model)
+            return;
+        var transactionId = Guid.NewGuid().ToString();
+        _publishTransactionIds.Add(transactionId);
+        if (!Brireria.Core.Program.Publish.Publish.StartPublishSchedule(_deviceModel,
+                NormalSingleton<ScheduleListService>.Instance.GetScheduleDataByUuid(model.Uuid), transactionId))
+        {
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("BatchPublish_PleaseSelectScreen"), ResultType.Warn);
+        }
+    }
+
+    /// <summary>
+    /// 本列表发起的发布任务结束时提示结果：成功，或任务的出错信息
+    /// </summary>
+    private void OnTaskCenter_TaskStatusChanged(object? sender, MessageEventArgs message)
+    {
+        if (message.Data is not TaskMetadata task || !_publishTransactionIds.Contains(task.TransactionId))
+            return;
+        if (task.TaskStatus == CustomTaskStatus.Completed)
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("TaskCenter_PublishSuccess_Static"), ResultType.Success);
+        else if (task.TaskStatus == CustomTaskStatus.Failed)
+            ResultBox.Instance.ShowResult(task.Message, ResultType.Error);
+        else
+            return;
+        _publishTransactionIds.Remove(task.TransactionId);
+    }
+
+    #endregion 发布排期
 
     #endregion 节目列表底部按钮
 

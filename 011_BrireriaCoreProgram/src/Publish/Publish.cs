@@ -20,11 +20,29 @@ public static class Publish
     /// </summary>
     public static void StartPublish(DeviceModel deviceModel, PlayListData playListData, string transactionId)
     {
+        StartTask(deviceModel, playListData.Name, JsonConvert.SerializeObject(playListData), transactionId, PublichTaskManager.GetInstance().PlayListExecutor);
+    }
+
+    /// <summary>
+    /// 把排期（含节目约束）同样存为发布任务，由排期执行器发布；没有设备时不建任务，返回 false。
+    /// </summary>
+    public static bool StartPublishSchedule(DeviceModel? deviceModel, ScheduleData scheduleData, string transactionId)
+    {
+        if (deviceModel == null)
+        {
+            return false;
+        }
+        StartTask(deviceModel, scheduleData.Name, JsonConvert.SerializeObject(scheduleData), transactionId, PublichTaskManager.GetInstance().ScheduleExecutor);
+        return true;
+    }
+
+    private static void StartTask(DeviceModel deviceModel, string name, string content, string transactionId, ITaskExecutor executor)
+    {
         var task = new TaskMetadata
         {
             TaskId = Guid.NewGuid().ToString(),
             TransactionId = transactionId,
-            TaskName = playListData.Name,
+            TaskName = name,
             DeviceSn = deviceModel.Sn,
             DeviceModel = deviceModel,
             Cts = new CancellationTokenSource(),
@@ -34,8 +52,8 @@ public static class Publish
             TaskId = task.TaskId,
             TaskName = task.TaskName,
             DeviceSn = task.DeviceSn,
-            TaskContent = JsonConvert.SerializeObject(playListData),
+            TaskContent = content,
         });
-        PublichTaskManager.GetInstance().AddTask(task, PublichTaskManager.GetInstance().PlayListExecutor);
+        PublichTaskManager.GetInstance().AddTask(task, executor);
     }
 }

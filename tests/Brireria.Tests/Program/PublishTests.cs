@@ -65,20 +65,23 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
     }
 
     /// <summary>StartPublish, then the task's end as the task centre reports it, and the group progress on the way.</summary>
-    private static async Task<(TaskMetadata Task, List<int> Progress)> PublishAndWait(DeviceModel device, PlayListData program)
+    private static Task<(TaskMetadata Task, List<int> Progress)> PublishAndWait(DeviceModel device, PlayListData program) =>
+        StartAndWait(program.Name, () => Publish.StartPublish(device, program, Guid.NewGuid().ToString()));
+
+    private static async Task<(TaskMetadata Task, List<int> Progress)> StartAndWait(string name, Action start)
     {
         var progress = new List<int>();
         var ended = new TaskCompletionSource<TaskMetadata>();
         EventHandler<MessageEventArgs> onProgress = (_, e) =>
         {
-            if (e.Data is TaskGroupProgressInfo info && info.TaskName == program.Name)
+            if (e.Data is TaskGroupProgressInfo info && info.TaskName == name)
             {
                 progress.Add(info.TotalProgress);
             }
         };
         EventHandler<MessageEventArgs> onStatus = (_, e) =>
         {
-            if (e.Data is TaskMetadata task && task.TaskName == program.Name && task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
+            if (e.Data is TaskMetadata task && task.TaskName == name && task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
             {
                 ended.TrySetResult(task);
             }
@@ -87,7 +90,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         MessageCenter.Instance.Subscribe("TaskCenter_TaskStatusChanged", onStatus);
         try
         {
-            Publish.StartPublish(device, program, Guid.NewGuid().ToString());
+            start();
             return (await ended.Task.WaitAsync(Wait), progress);
         }
         finally
@@ -160,6 +163,40 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         Assert.NotNull((string)standIn.State.Get("program/files/schedule_constraint0.json/md5"));
         var listed = await ListedProgram(device, schedule.Uuid);
         Assert.Equal((schedule.Name, DeviceProgramType.Schedule), (listed.name, listed.programType));
+    }
+
+    /// <summary>
+    /// The schedule list's publish (PublishScheduleCommand) hands the stored schedule and the tree's device to
+    /// StartPublishSchedule; the list's result message and the no-device message (ResultBox) are WPF: traced.
+    /// </summary>
+    [Fact]
+    public async Task PublishSchedule_FromTheList_TwoProgramsArriveAndPlay_NoDeviceOrNoProgramsDoNotThrow()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = Device(settings);
+        var (first, pictureMd5) = PictureProgram("list-show-1");
+        var programs = new[] { first, PictureProgram("list-show-2").Program };
+        var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "list-week" };
+        foreach (var program in programs)
+        {
+            new PlayListManager().AddPlayList(program);
+            schedule.RelationList.Add(new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid });
+        }
+
+        Assert.False(Publish.StartPublishSchedule(null, schedule, Guid.NewGuid().ToString()));
+        var (task, _) = await StartAndWait(schedule.Name, () => Assert.True(Publish.StartPublishSchedule(device, schedule, Guid.NewGuid().ToString())));
+
+        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
+        Assert.Equal(pictureMd5, (string)standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
+        Assert.All(new[] { "playlist0.json", "playlist1.json", "schedule_constraint0.json" },
+            name => Assert.NotNull((string)standIn.State.Get($"program/files/{name}/md5")));
+        var listed = await ListedProgram(device, schedule.Uuid);
+        Assert.Equal((schedule.Name, 1, DeviceProgramType.Schedule), (listed.name, listed.statusCode, listed.programType));
+
+        var empty = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "empty-week" };
+        var (failed, _) = await StartAndWait(empty.Name, () => Publish.StartPublishSchedule(device, empty, Guid.NewGuid().ToString()));
+        Assert.Equal(CustomTaskStatus.Failed, failed.TaskStatus);
     }
 
     /// <summary>The program's first page beautified (Ready, with its page image), and the AI executors registered as App does.</summary>
