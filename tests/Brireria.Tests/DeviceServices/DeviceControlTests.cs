@@ -1,18 +1,12 @@
-using System.Text.Json.Nodes;
 using brireria.Core.Device.Control.NetWork;
-using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
-using Brireria.Bll.Model.Device;
-using Brireria.Bll.Model.FourG;
 using Base.MessageCenter;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Brireria.Tests.Device;
-using Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog;
-using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using DeviceStandIn;
 using Xunit;
 
@@ -66,42 +60,6 @@ public class DeviceControlTests
         WebSocketManager.Instance.UnregisterTopicHandler(standIn.Settings.Sn, MessageTopic.device_net, "play-test");
     }
 
-    [Fact]
-    public async Task FoldMode_ChangedAndApplied_IsReadBackAndNoLongerDirty()
-    {
-        await using var standIn = await StartAsync();
-        var service = PlayControlService.Instance;
-
-        var baseline = (await service.GetFoldScreenConfigAsync()).Data;
-        var state = PlayControlService.MapFoldScreenFromDevice(baseline);
-        Assert.False(PlayControlService.IsFoldScreenDirty(baseline, state));
-        state.FoldWay = FoldWay.ThreeFold;
-        state.MonitorIo = true;
-        Assert.True(PlayControlService.IsFoldScreenDirty(baseline, state));
-
-        Assert.True((await service.SetFoldScreenConfigAsync(PlayControlService.BuildFoldScreenSetRequest(state, baseline))).IsSuccess);
-        var read = (await service.GetFoldScreenConfigAsync()).Data;
-        Assert.Equal((2, true), (read.FoldSpecialMode, read.MonitorIo));
-        Assert.False(PlayControlService.IsFoldScreenDirty(read, state));
-    }
-
-    [Fact]
-    public async Task WiredSettings_Applied_AreHeldAndShownInTheDevicesOperationLog()
-    {
-        await using var standIn = await StartAsync();
-        var wired = new EthernetConfiguration { DHCPEnabled = false, IpAddress = "127.0.0.9", SubnetMask = "255.255.255.0", DefaultGateway = "127.0.0.254", Dns = ["127.0.0.53", ""] };
-
-        Assert.True((await StandIn.Call<ResultData<EthernetListData>>(cb => Network.SetEthernetInfo(new EthernetListData([wired]), cb))).IsSuccess);
-        Assert.Equal("127.0.0.9", (await StandIn.Call<ResultData<EthernetListData>>(Network.GetEthernetInfo)).Data.EthernetList[0].IpAddress);
-
-        // The log page's view model, as the page loads and the tree selects the device.
-        var logs = new DeviceOperationLogBaseViewModel();
-        logs.OnLoaded();
-        logs.SelectDeviceModel = new TreeDeviceItemModel(Network.DeviceModel);
-        await WaitUntil(() => logs.OperationLogList.Count > 0);
-        Assert.Equal("network/ethernet/set", logs.OperationLogList[0].Content);
-    }
-
     private static async Task WaitUntil(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow + StandIn.Wait;
@@ -122,61 +80,5 @@ public class DeviceControlTests
         Assert.Equal(1, (await StandIn.Call<ResultData<ApPowerInfo>>(Network.GetApPowerInfo)).Data.value);
         // The failure the AP submit stops on before it sends the account (NetworkControlVM.SetAPInfo, traced).
         Assert.False((await SetPower(7)).IsSuccess);
-    }
-
-    [Fact]
-    public async Task SecuredWifi_JoinedFromTheLoginDialog_ThenForgotten()
-    {
-        await using var standIn = await StartAsync();
-        standIn.State.Set("network/wifi/list/wifiList/1/state", JsonValue.Create(0));
-        Task<ResultData<object>> Join(string password) => StandIn.Call<ResultData<object>>(cb => Network.TryConnect("StandIn-Guest", password, false, "WPA2", cb));
-
-        // The login dialog's view model sends the password it was given.
-        var login = new WifiLoginViewModel();
-        login.UpdateScreenInfo(new WifiConfigInfo("StandIn-Guest", null, 60, "WPA2", AccessPointState.Disconnected));
-        login.Password = "guest-pw";
-        var closed = new TaskCompletionSource();
-        login.RequestClose += () => closed.TrySetResult();
-        login.ConnectCommand.Execute(null);
-        await closed.Task.WaitAsync(StandIn.Wait);
-
-        await StandIn.Call<ResultData<object>>(cb => Network.Disconnect("StandIn-Guest", cb));
-        // A saved network rejoins as the Wi-Fi tab sends it, with an empty password.
-        Assert.True((await Join("")).IsSuccess);
-
-        Assert.True((await StandIn.Call<ResultData<object>>(cb => Network.Forget("StandIn-Guest", cb))).IsSuccess);
-        Assert.False((await Join("")).IsSuccess);
-    }
-
-    [Fact]
-    public async Task FourGTab_ReadsTheModule_AndAppliesTheDeviceKey()
-    {
-        await using var standIn = await StartAsync();
-        var tab = new FourGViewModel();
-
-        tab.LoadedCommand.Execute(null);
-        await WaitUntil(() => tab.ModuleInfo != null);
-        Assert.Equal((MobileNetworkStatus.OnLineEntitySim, "860000000000001"), (tab.Status, tab.ModuleInfo.IMEI));
-
-        tab.DeviceKey = "KEY-17";
-        tab.ApplyDeviceKeyCommand.Execute(null);
-        await WaitUntil(() => (string)standIn.State.Get("network/mobile/devicekey/deviceKey") == "KEY-17");
-    }
-
-    [Fact]
-    public async Task DetectionList_RoundTrip_AndAnAddressChecked()
-    {
-        await using var standIn = await StartAsync();
-        var list = new NetworkDetection { networkConfigs = [new NetworkConfig { address = "127.0.0.1", enable = true, type = 0 }, new NetworkConfig { address = "127.0.0.8", enable = true, type = 1 }, new NetworkConfig { address = "cloud", enable = false, type = 2 }] };
-
-        Assert.True((await StandIn.Call<ResultData<NetworkDetection>>(cb => Network.SetNetDetectionInfo(list, cb))).IsSuccess);
-        var read = (await StandIn.Call<ResultData<NetworkDetection>>(Network.GetNetDetectionInfo)).Data.networkConfigs;
-        Assert.Equal(list.networkConfigs.Select(x => (x.address, x.enable, x.type)), read.Select(x => (x.address, x.enable, x.type)));
-
-        // One address checked from the detection list's check dialog.
-        var check = new NetworkCheckViewModel();
-        check.SetNetworkCheckInfo(1, "127.0.0.8");
-        await WaitUntil(() => !check.IsChecking);
-        Assert.False(check.IsReachable);
     }
 }

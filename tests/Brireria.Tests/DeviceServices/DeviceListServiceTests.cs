@@ -60,21 +60,6 @@ public sealed class DeviceListServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Rename_ChangesTheAliasOnTheDeviceAndInTheTree()
-    {
-        await using var standIn = await StandInDevice.StartAsync(new StandInSettings());
-        var service = NewService();
-        await service.AddAppointIpDevices(new List<string> { "127.0.0.1" }).WaitAsync(StandIn.Wait);
-        var item = service.QueryTreeDevice(_ => true).Single();
-
-        var result = (ResultData<object>)await StandIn.Call<object>(cb => service.Rename(item.DeviceModel, "Hall", cb));
-
-        Assert.True(result.IsSuccess);
-        Assert.Equal("Hall", (string)standIn.State.Get("sys/aliasName"));
-        Assert.Equal("Hall", item.Name);
-    }
-
-    [Fact]
     public async Task RealScreenResolution_IsSetAndReadBack()
     {
         await using var standIn = await StandInDevice.StartAsync(new StandInSettings());

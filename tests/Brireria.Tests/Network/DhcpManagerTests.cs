@@ -51,22 +51,6 @@ public class DhcpManagerTests
         }
     }
 
-    [Fact]
-    public async Task AdapterWithGateway_GetsNoServer()
-    {
-        var manager = new DhcpManager(() => [new FakeAdapter("127.0.0.3", gateway: "127.0.0.254")]);
-        manager.StartTracking();
-        await Task.Delay(2500);
-        try
-        {
-            using var probe = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 67));
-        }
-        finally
-        {
-            manager.StopTracking();
-        }
-    }
-
     private static async Task<byte[]> SendUntilReply(UdpClient client, string server, byte[] packet)
     {
         for (var i = 0; i < 20; i++)

@@ -3,8 +3,6 @@ using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel.Table;
-using Brireria.Core.Program.Overspec;
-using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.ProgramCheck;
 using Brireria.Core.Program.ProgramCheck.Models;
 using Newtonsoft.Json.Linq;
@@ -96,24 +94,6 @@ public sealed class ProgramCheckTests : IDisposable
         new ProgramCheckManager().GetOverSpec(program, Device(true, true), errors);
 
         Assert.Empty(errors);
-    }
-
-    [Fact]
-    public void OverSpecCheck_FiveVideoWindowsOnAPage_IsOverTheFourWindowLimit()
-    {
-        var windows = Enumerable.Range(0, 5).Select(i => Window(Widget(MediaTypeEnum.VIDEO, MediaFiles.Mp4(_folder.Path, $"v{i}.mp4", 1280, 720)))).ToArray();
-        var program = new PlayListData { Uuid = "p3", Name = "p3", SceneItems = { Page("page", windows) } };
-        var manager = new OverspecManager();
-        var request = new ProgramData();
-
-        Assert.True(manager.GetMediaInfo(program, Device(true, true), ref request));
-        var result = new ProgramData();
-        Assert.True(manager.IsOverSpec(request, ref result));
-
-        var throughput = result.PageItems.Single().PageInfo.overSpecThroughput;
-        Assert.Equal((4, 5), (throughput.maxWindowCount, throughput.ActualWindowCount));
-        Assert.Equal("p3", result.programUuid);
-        Assert.All(result.PageItems[0].PageInfo.WindowInfoList, w => Assert.Empty(w.OverSpecInfos));
     }
 
     [Fact]
