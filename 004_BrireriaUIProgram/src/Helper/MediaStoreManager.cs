@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO;
 using Brireria.Base.DB.DAL.DBModels;
 using Brireria.Core.Program.DbAccess.Media;
@@ -13,7 +12,6 @@ namespace Brireria.UI.Program.Helper
     {
         private static MediaStoreManager _instance;
 
-        private readonly ConcurrentDictionary<string, WidgetMediaStore> _items = new ConcurrentDictionary<string, WidgetMediaStore>();
         private readonly MediaStoreDataAccess _dataAccess = new MediaStoreDataAccess();
 
         public static MediaStoreManager GetInstance()
@@ -21,14 +19,8 @@ namespace Brireria.UI.Program.Helper
             return _instance ??= new MediaStoreManager();
         }
 
-        public WidgetMediaStore GetMediaStore(string uuid)
-        {
-            return _items.TryGetValue(uuid, out var item) ? item : null;
-        }
-
         public bool UpdateMediaStore(WidgetMediaStore item)
         {
-            _items[item.Uuid] = item;
             if (!File.Exists(item.FilePath) || string.IsNullOrEmpty(item.Md5))
             {
                 return false;

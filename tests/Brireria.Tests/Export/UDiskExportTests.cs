@@ -246,24 +246,4 @@ public sealed class UDiskExportTests : IDisposable
         }
         Assert.Single(all, s => s.Name == schedule.Name);
     }
-
-    [Fact]
-    public void ExportedProgram_ImportsBackAsANewProgramWithItsMedia_AndASecondImportRenames()
-    {
-        var program = AddProgram("clip-" + Guid.NewGuid().ToString("N")[..6]);
-        var export = Path.Combine(_folder, "usb");
-        Assert.True(PlayListExportBLL.ExportPlayList(program, Device, export, false, null, CancellationToken.None));
-        var progress = new List<ProgressStatus>();
-
-        Assert.True(PlayListImportBLL.ImportPlayList(export, ProgramNames(), (s, _, _) => progress.Add(s), CancellationToken.None));
-        Assert.True(PlayListImportBLL.ImportPlayList(Path.Combine(export, "program"), ProgramNames(), null, CancellationToken.None));
-
-        Assert.Equal(ProgressStatus.Finish, progress.Last());
-        var imported = PlayListService.Instance.GetPlayListDatas().Where(p => p.Name.StartsWith(program.Name + "(")).OrderBy(p => p.Name).ToList();
-        Assert.Equal(new[] { program.Name + "(1)", program.Name + "(2)" }, imported.Select(p => p.Name));
-        Assert.NotEqual(program.Uuid, imported[0].Uuid);
-        var widget = imported[0].SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0];
-        Assert.Equal(CommonFolderHelper.GetConfigPath(widget.DataSource, "Media"), widget.OriginalDataSource);
-        Assert.True(File.Exists(widget.OriginalDataSource));
-    }
 }

@@ -21,7 +21,7 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 namespace Brireria.UI.Program.ViewModel.LeftProgramList;
 
 /// <summary>
-/// 本地节目列表：新建、重命名（空名与已有名称不收）、复制、删除、导出到 U 盘、导入；选中的节目在编辑页打开。
+/// 本地节目列表：新建、重命名（空名与已有名称不收）、复制、删除、导出到 U 盘；选中的节目在编辑页打开。
 /// 编辑页的钩子由 ProgramPageViewModel 接上。
 /// </summary>
 public class LocalProgramListUCViewModel : LifecycleViewModelBase
@@ -384,14 +384,10 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
 
     #endregion
 
-    #region 导出到 U 盘 / 导入
-
-    private ICommand _importCommand;
-
-    public ICommand ImportCommand => _importCommand ??= new DelegateCommand<object>(_ => ImportPlayList(), _ => true);
+    #region 导出到 U 盘
 
     /// <summary>
-    /// 选文件夹（导入与导出共用上次的位置），没选时为 null
+    /// 选文件夹（从上次导出的位置开始），没选时为 null
     /// </summary>
     private static string PickFolder(string titleKey)
     {
@@ -412,10 +408,10 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
     }
 
     /// <summary>
-    /// 在后台跑导入或导出，进度窗可取消；结束后关窗并提示
+    /// 在后台跑导出，进度窗可取消；结束后关窗并提示
     /// </summary>
     private static void RunWithProgress(string titleKey, string runningKey, string successKey,
-        Func<Action<ProgressStatus, int, string>, CancellationToken, bool> work, Action onSuccess = null)
+        Func<Action<ProgressStatus, int, string>, CancellationToken, bool> work)
     {
         var cts = new CancellationTokenSource();
         var progressWindow = new ProgressWindow
@@ -442,8 +438,6 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
                     progressWindow.Close();
                 var success = task.IsCompletedSuccessfully && task.Result;
                 if (success)
-                    onSuccess?.Invoke();
-                if (success)
                     ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource(successKey));
                 else if (!cts.IsCancellationRequested)
                     ResultBox.Instance.ShowResult(error ?? ResourceDictionaryManager.GetResource("Program_Export_Failed"), ResultType.Error);
@@ -464,17 +458,6 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
         var device = _deviceModel;
         RunWithProgress("Program_EditExport", "Program_Export_Running", "Program_Export_SuccessTip",
             (updateProgress, token) => PlayListExportBLL.ExportPlayList(playListData, device, selectedPath, false, updateProgress, token));
-    }
-
-    private void ImportPlayList()
-    {
-        var selectedPath = PickFolder("Program_EditImport");
-        if (selectedPath == null)
-            return;
-        var programNames = PlayLists?.Select(x => x.Name).ToList() ?? [];
-        RunWithProgress("Program_EditImport", "Program_Import_Running", "Program_Import_SuccessTip",
-            (updateProgress, token) => PlayListImportBLL.ImportPlayList(selectedPath, programNames, updateProgress, token),
-            LoadPlayListFromDB);
     }
 
     #endregion
