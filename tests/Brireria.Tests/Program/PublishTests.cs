@@ -2,6 +2,7 @@ using System.IO;
 using Base.MessageCenter;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
+using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.AiBeautify.Asset;
@@ -16,6 +17,7 @@ using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.TaskCenter;
+using Config;
 using DeviceStandIn;
 using Newtonsoft.Json;
 using Xunit;
@@ -24,16 +26,21 @@ namespace Brireria.Tests.Program;
 
 /// <summary>
 /// Publishing a program or schedule to DeviceStandIn on 127.0.0.1 (device ports 16674/16675). The
-/// DataFolder collection runs apart from all others, so the stand-in's ports are free. The tests
-/// share one data folder: the task centre's TaskCenterDB singleton keeps the first one it sees.
+/// DataDir collection runs apart from all others, so the stand-in's ports are free. The task centre's
+/// TaskCenterDB and the schedule executor's PlayListManager are singletons that keep the data folder
+/// of their first use, so these tests use the DataDir collection's one folder, as the services' tests do.
 /// </summary>
-[Collection(DataFolderCollection.Name)]
-public sealed class PublishTests : IClassFixture<TempDataFolder>
+[Collection(DataDirCollection.Name)]
+public sealed class PublishTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
-    private readonly TempDataFolder _folder;
+    private readonly string _folder;
 
-    public PublishTests(TempDataFolder folder) => _folder = folder;
+    public PublishTests(DataDirFixture dataDir)
+    {
+        _folder = dataDir.Folder;
+        SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+    }
 
     private static DeviceModel Device(StandInSettings settings) => new()
     {
@@ -48,7 +55,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
     /// <summary>A one-page program whose picture is a bit over 1 MB, so it goes up in two chunks.</summary>
     private (PlayListData Program, string PictureMd5) PictureProgram(string name)
     {
-        string picture = Path.Combine(_folder.Path, name + ".png");
+        string picture = Path.Combine(_folder, name + ".png");
         File.WriteAllBytes(picture, Enumerable.Range(0, 1_200_000).Select(i => (byte)(i * 7)).ToArray());
         string md5 = FileManager.GetMD5WithFilePath(picture);
         var page = new PageData { Name = "page" };
@@ -202,7 +209,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
     /// <summary>The program's first page beautified (Ready, with its page image), and the AI executors registered as App does.</summary>
     private string Beautified(PlayListData program)
     {
-        string png = Path.Combine(_folder.Path, program.Name + "-page.png");
+        string png = Path.Combine(_folder, program.Name + "-page.png");
         File.WriteAllBytes(png, System.Text.Encoding.UTF8.GetBytes("page image of " + program.Name));
         string md5 = new AiBeautifyAssetStore().WritePageImageFromFile(png);
         program.SceneItems[0].Duration = 5000;
