@@ -2,6 +2,7 @@ using System.IO;
 using Base.MessageCenter;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
+using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.AiBeautify.Asset;
@@ -17,6 +18,7 @@ using Brireria.Core.TaskCenter;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.TaskCenter;
+using Config;
 using DeviceStandIn;
 using Newtonsoft.Json;
 using Xunit;
@@ -25,16 +27,21 @@ namespace Brireria.Tests.Program;
 
 /// <summary>
 /// Publishing a program or schedule to DeviceStandIn on 127.0.0.1 (device ports 16674/16675). The
-/// DataFolder collection runs apart from all others, so the stand-in's ports are free. The tests
-/// share one data folder: the task centre's TaskCenterDB singleton keeps the first one it sees.
+/// DataDir collection runs apart from all others, so the stand-in's ports are free. The task centre's
+/// TaskCenterDB and the schedule executor's PlayListManager are singletons that keep the data folder
+/// of their first use, so these tests use the DataDir collection's one folder, as the services' tests do.
 /// </summary>
-[Collection(DataFolderCollection.Name)]
-public sealed class PublishTests : IClassFixture<TempDataFolder>
+[Collection(DataDirCollection.Name)]
+public sealed class PublishTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
-    private readonly TempDataFolder _folder;
+    private readonly string _folder;
 
-    public PublishTests(TempDataFolder folder) => _folder = folder;
+    public PublishTests(DataDirFixture dataDir)
+    {
+        _folder = dataDir.Folder;
+        SqliteDataBase.CreateSchema(CommonFolderHelper.DataBasePath);
+    }
 
     private static DeviceModel Device(StandInSettings settings) => new()
     {
@@ -49,7 +56,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
     /// <summary>A one-page program whose picture is a bit over 1 MB, so it goes up in two chunks.</summary>
     private (PlayListData Program, string PictureMd5) PictureProgram(string name)
     {
-        string picture = Path.Combine(_folder.Path, name + ".png");
+        string picture = Path.Combine(_folder, name + ".png");
         File.WriteAllBytes(picture, Enumerable.Range(0, 1_200_000).Select(i => (byte)(i * 7)).ToArray());
         string md5 = FileManager.GetMD5WithFilePath(picture);
         var page = new PageData { Name = "page" };
@@ -66,20 +73,23 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
     }
 
     /// <summary>StartPublish, then the task's end as the task centre reports it, and the group progress on the way.</summary>
-    private static async Task<(TaskMetadata Task, List<int> Progress)> PublishAndWait(DeviceModel device, PlayListData program)
+    private static Task<(TaskMetadata Task, List<int> Progress)> PublishAndWait(DeviceModel device, PlayListData program) =>
+        StartAndWait(program.Name, () => Publish.StartPublish(device, program, Guid.NewGuid().ToString()));
+
+    private static async Task<(TaskMetadata Task, List<int> Progress)> StartAndWait(string name, Action start)
     {
         var progress = new List<int>();
         var ended = new TaskCompletionSource<TaskMetadata>();
         EventHandler<MessageEventArgs> onProgress = (_, e) =>
         {
-            if (e.Data is TaskGroupProgressInfo info && info.TaskName == program.Name)
+            if (e.Data is TaskGroupProgressInfo info && info.TaskName == name)
             {
                 progress.Add(info.TotalProgress);
             }
         };
         EventHandler<MessageEventArgs> onStatus = (_, e) =>
         {
-            if (e.Data is TaskMetadata task && task.TaskName == program.Name && task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
+            if (e.Data is TaskMetadata task && task.TaskName == name && task.TaskStatus is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
             {
                 ended.TrySetResult(task);
             }
@@ -88,7 +98,7 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         MessageCenter.Instance.Subscribe("TaskCenter_TaskStatusChanged", onStatus);
         try
         {
-            Publish.StartPublish(device, program, Guid.NewGuid().ToString());
+            start();
             return (await ended.Task.WaitAsync(Wait), progress);
         }
         finally
@@ -163,10 +173,44 @@ public sealed class PublishTests : IClassFixture<TempDataFolder>
         Assert.Equal((schedule.Name, DeviceProgramType.Schedule), (listed.name, listed.programType));
     }
 
+    /// <summary>
+    /// The schedule list's publish (PublishScheduleCommand) hands the stored schedule and the tree's device to
+    /// StartPublishSchedule; the list's result message and the no-device message (ResultBox) are WPF: traced.
+    /// </summary>
+    [Fact]
+    public async Task PublishSchedule_FromTheList_TwoProgramsArriveAndPlay_NoDeviceOrNoProgramsDoNotThrow()
+    {
+        var settings = new StandInSettings();
+        await using var standIn = await StandInDevice.StartAsync(settings);
+        var device = Device(settings);
+        var (first, pictureMd5) = PictureProgram("list-show-1");
+        var programs = new[] { first, PictureProgram("list-show-2").Program };
+        var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "list-week" };
+        foreach (var program in programs)
+        {
+            new PlayListManager().AddPlayList(program);
+            schedule.RelationList.Add(new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid });
+        }
+
+        Assert.False(Publish.StartPublishSchedule(null, schedule, Guid.NewGuid().ToString()));
+        var (task, _) = await StartAndWait(schedule.Name, () => Assert.True(Publish.StartPublishSchedule(device, schedule, Guid.NewGuid().ToString())));
+
+        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
+        Assert.Equal(pictureMd5, (string)standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
+        Assert.All(new[] { "playlist0.json", "playlist1.json", "schedule_constraint0.json" },
+            name => Assert.NotNull((string)standIn.State.Get($"program/files/{name}/md5")));
+        var listed = await ListedProgram(device, schedule.Uuid);
+        Assert.Equal((schedule.Name, 1, DeviceProgramType.Schedule), (listed.name, listed.statusCode, listed.programType));
+
+        var empty = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "empty-week" };
+        var (failed, _) = await StartAndWait(empty.Name, () => Publish.StartPublishSchedule(device, empty, Guid.NewGuid().ToString()));
+        Assert.Equal(CustomTaskStatus.Failed, failed.TaskStatus);
+    }
+
     /// <summary>The program's first page beautified (Ready, with its page image), and the AI executors registered as App does.</summary>
     private string Beautified(PlayListData program)
     {
-        string png = Path.Combine(_folder.Path, program.Name + "-page.png");
+        string png = Path.Combine(_folder, program.Name + "-page.png");
         File.WriteAllBytes(png, System.Text.Encoding.UTF8.GetBytes("page image of " + program.Name));
         string md5 = new AiBeautifyAssetStore().WritePageImageFromFile(png);
         program.SceneItems[0].Duration = 5000;
