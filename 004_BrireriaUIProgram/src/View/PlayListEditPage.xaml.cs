@@ -223,12 +223,13 @@ public partial class PlayListEdit : Page
         ((Button)sender).CommandParameter = WidgetList.ItemContainerGenerator.ContainerFromItem(WidgetList.SelectedItem);
 
     /// <summary>
-    /// 底部页签切换（不含页签内列表的选择变化）交给 TabSelectionChangedCommand
+    /// 底部页签切换（不含页签内列表的选择变化）交给 TabSelectionChangedCommand；
+    /// TabControl 在本事件之后才更新 SelectedContent，故稍后再交
     /// </summary>
     private void OnBottomTabSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (ReferenceEquals(e.OriginalSource, sender))
-            ViewModel.TabSelectionChangedCommand.Execute(sender);
+            Dispatcher.BeginInvoke(() => ViewModel.TabSelectionChangedCommand.Execute(sender));
     }
 
     private void OnPageNameLostFocus(object sender, RoutedEventArgs e) => ViewModel.LostFocusCommand.Execute(sender);
