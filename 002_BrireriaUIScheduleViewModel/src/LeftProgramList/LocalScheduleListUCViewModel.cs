@@ -2807,6 +2807,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
         if (!Brireria.Core.Program.Publish.Publish.StartPublishSchedule(_deviceModel,
                 NormalSingleton<ScheduleListService>.Instance.GetScheduleDataByUuid(model.Uuid), transactionId))
         {
+            _publishTransactionIds.Remove(transactionId);
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("BatchPublish_PleaseSelectScreen"), ResultType.Warn);
         }
     }

@@ -175,7 +175,8 @@ public sealed class PublishTests
 
     /// <summary>
     /// The schedule list's publish (PublishScheduleCommand) hands the stored schedule and the tree's device to
-    /// StartPublishSchedule; the list's result message and the no-device message (ResultBox) are WPF: traced.
+    /// StartPublishSchedule, whose task runs on the schedule executor that App registers; the list's result
+    /// message and the no-device message (ResultBox) are WPF: traced.
     /// </summary>
     [Fact]
     public async Task PublishSchedule_FromTheList_TwoProgramsArriveAndPlay_NoDeviceOrNoProgramsDoNotThrow()
@@ -186,6 +187,7 @@ public sealed class PublishTests
         var (first, pictureMd5) = PictureProgram("list-show-1");
         var programs = new[] { first, PictureProgram("list-show-2").Program };
         var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "list-week" };
+        RegisterAiExecutors();
         foreach (var program in programs)
         {
             new PlayListManager().AddPlayList(program);

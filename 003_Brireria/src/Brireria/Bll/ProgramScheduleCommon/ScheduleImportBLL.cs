@@ -122,7 +122,7 @@ public static class ScheduleImportBLL
     /// <summary>
     /// 读一个节目文件，素材拷入本机、换新 uuid、重名改名后存入数据库；失败时为 null
     /// </summary>
-    internal static PlayListData? ImportPlaylist(string importPath, string playlistFile, List<string> programNames, CancellationToken cancellationToken)
+    private static PlayListData? ImportPlaylist(string importPath, string playlistFile, List<string> programNames, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var playlist = iJsonConvert.DeserializeObject<PlayListData>(File.ReadAllText(playlistFile));
@@ -175,7 +175,7 @@ public static class ScheduleImportBLL
         return unique;
     }
 
-    internal static bool Fail(Action<ProgressStatus, int, string> updateProgress, CancellationToken cancellationToken)
+    private static bool Fail(Action<ProgressStatus, int, string> updateProgress, CancellationToken cancellationToken)
     {
         if (!cancellationToken.IsCancellationRequested)
         {
