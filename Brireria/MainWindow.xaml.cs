@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         var module = (AppWorkModel)((FrameworkElement)sender).Tag;
         var deviceTree = (DeviceTreeHost.Content as FrameworkElement)?.DataContext as Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel;
         // 设备树在进入设备模式时加载。它在每个模块都显示，离开设备模式时不卸载：进行中的搜索照常加入设备，
-        // 关闭窗口（DeviceListView 卸载）时才取消并落盘
+        // 程序退出时才取消并等落盘
         if (deviceTree != null)
         {
             if (module == AppWorkModel.Device)

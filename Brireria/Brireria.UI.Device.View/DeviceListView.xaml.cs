@@ -24,7 +24,8 @@ public partial class DeviceListView : UserControl
         InitializeComponent();
         DataContext = new DeviceListViewModel();
         Loaded += (_, _) => ViewModel.OnLoaded();
-        Unloaded += (_, _) => ViewModel.UnloadForWorkModelSwitch();
+        // 程序退出时（此时不再发 Unloaded）取消搜索，等尚未落盘的设备写完
+        Dispatcher.ShutdownStarted += (_, _) => ViewModel.UnloadForWorkModelSwitch().Wait();
     }
 
     private DeviceListViewModel ViewModel => (DeviceListViewModel)DataContext;

@@ -456,12 +456,12 @@ namespace Brireria.UI.Device.ViewModel.List
         /// <summary>
         /// 离开设备工作模式前冲掉尚未落盘的设备持久化缓冲。
         /// </summary>
-        public virtual void UnloadForWorkModelSwitch()
+        public virtual Task UnloadForWorkModelSwitch()
         {
             _deviceListService.CancelPendingInit();
-            // Not awaited, so leaving the mode does not wait for the flush. The flush is bounded
+            // Returned, not awaited here: the caller decides whether to wait. The flush is bounded
             // by PendingDevicePersistFlushTimeout, and its failures are only logged.
-            FlushPendingDevicePersistOnUnloadAsync();
+            return FlushPendingDevicePersistOnUnloadAsync();
         }
 
         private async Task FlushPendingDevicePersistOnUnloadAsync()
