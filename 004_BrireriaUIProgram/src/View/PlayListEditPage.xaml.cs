@@ -71,8 +71,12 @@ public partial class PlayListEdit : Page
             return media;
         };
         vm.AiOverlayMountRequested = () => AiOverlayHost.Content ??= new AiCommonOverlayView { DataContext = vm.AiOverlayState };
-        // AI 美化结果：美化完成（及显示美化完成的页）时在美化编辑器里打开该页；写回时截成页图存入；丢弃时关掉
-        vm.AiBeautifyReadyAsync = (ready, _) => Dispatcher.InvokeAsync(() => OpenHtmlEditor(vm, ready.PlayListUuid, ready.PageUuid)).Task;
+        // AI 美化结果：美化完成时（编辑器正显示该页）及切到美化完成的页时在美化编辑器里打开该页；写回时截成页图存入；丢弃时关掉
+        vm.AiBeautifyReadyAsync = (ready, _) => Dispatcher.InvokeAsync(() =>
+        {
+            if (ready.PlayListUuid == vm.PlayListModel?.Uuid && ready.PageUuid == vm.SelectedSceneListItem?.Uuid.ToString())
+                OpenHtmlEditor(vm, ready.PlayListUuid, ready.PageUuid);
+        }).Task;
         vm.AiBeautifyPageActivatedAsync = (page, _) =>
         {
             if (AiBeautifyServices.PageQuery?.GetPage(vm.PlayListModel.Uuid, page.Uuid.ToString())?.BeautifyStatus == BeautifyStatus.Ready)

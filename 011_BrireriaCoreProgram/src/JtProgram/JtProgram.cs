@@ -152,7 +152,7 @@ namespace Brireria.Core.Program.JtProgram
     }
 
     /// <summary>
-    /// 文字组件：txt=x,y,宽,高,文字（多行文字以协议分隔符相连）
+    /// 文字组件：txt=x,y,宽,高,文字（多行文字连成一行）
     /// </summary>
     public class JtTextWidget : JtWidgetContainer
     {

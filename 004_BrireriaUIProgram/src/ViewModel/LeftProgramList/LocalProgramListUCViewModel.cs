@@ -122,6 +122,8 @@ public class LocalProgramListUCViewModel : LifecycleViewModelBase
         _deviceModel = deviceItemModel?.DeviceModel;
         if (_deviceModel != null)
             NormalSingleton<PlayListService>.Instance.SetDeviceModel(_deviceModel);
+        else
+            NormalSingleton<PlayListService>.Instance.DeviceModel = null; // 设备已清除：局部更新不再列上一台设备的文件
         var sn = _deviceModel?.Sn ?? "";
         if (_loadedSn == sn && PlayLists != null)
             return;
