@@ -557,8 +557,10 @@ namespace Brireria.UI.Program.ViewModel
 
         /// <summary>
         /// 设备树当前选中的设备交给编辑器：编辑器在选中消息分发中才创建、或卸载期间已退订时，收不到那次选中
+        /// （也收不到该设备的状态变化，如离线时选中、离开期间上线：编辑器尚未持有该设备时重新处理）
         /// </summary>
-        public void ActivateDevice(TreeDeviceItemModel deviceItemModel) => OnSelectDeviceTreeItem(deviceItemModel);
+        public void ActivateDevice(TreeDeviceItemModel deviceItemModel) =>
+            OnSelectDeviceTreeItem(deviceItemModel, deviceItemModel?.DeviceModel != _deviceModel);
 
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
