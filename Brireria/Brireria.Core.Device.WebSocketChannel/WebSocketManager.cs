@@ -29,6 +29,7 @@ public class WebSocketManager
     private readonly ConcurrentDictionary<string, DeviceModel> _devices = new();
     private readonly Dictionary<string, CancellationTokenSource> _connections = new();
     private readonly List<TopicHandler> _handlers = new();
+    private readonly Dictionary<(string Sn, MessageTopic Topic), byte[]> _lastMessages = new();
     private readonly object _lock = new();
 
     private sealed record TopicHandler(string Sn, MessageTopic Topic, Action<string, string, ReadOnlyMemory<byte>> Handler, string Tag);
@@ -45,7 +46,8 @@ public class WebSocketManager
     }
 
     /// <summary>
-    /// 注册设备某主题的处理者；autoConnect 为 true 时设备尚无连接则建立连接
+    /// 注册设备某主题的处理者；autoConnect 为 true 时设备尚无连接则建立连接。
+    /// 连接已在时设备不会重发当前状态，新的处理者先收到该主题的最后一条报文
     /// </summary>
     public void RegisterTopicHandler(string sn, MessageTopic topic, bool autoConnect, Action<string, string, ReadOnlyMemory<byte>> handler, string tag)
     {
@@ -54,15 +56,25 @@ public class WebSocketManager
             return;
         }
 
+        byte[]? last = null;
         lock (_lock)
         {
             _handlers.Add(new TopicHandler(sn, topic, handler, tag));
-            if (autoConnect && !_connections.ContainsKey(sn) && _devices.TryGetValue(sn, out var deviceModel))
+            if (_connections.ContainsKey(sn))
+            {
+                _lastMessages.TryGetValue((sn, topic), out last);
+            }
+            else if (autoConnect && _devices.TryGetValue(sn, out var deviceModel))
             {
                 var cts = new CancellationTokenSource();
                 _connections[sn] = cts;
                 _ = RunConnectionAsync(deviceModel, cts.Token);
             }
+        }
+
+        if (last != null)
+        {
+            handler(topic.ToString(), sn, last);
         }
     }
 
@@ -77,6 +89,10 @@ public class WebSocketManager
             if (!_handlers.Any(x => x.Sn == sn) && _connections.Remove(sn, out var cts))
             {
                 cts.Cancel();
+                foreach (var key in _lastMessages.Keys.Where(x => x.Sn == sn).ToList())
+                {
+                    _lastMessages.Remove(key);
+                }
             }
         }
     }
@@ -164,6 +180,7 @@ public class WebSocketManager
         List<TopicHandler> handlers;
         lock (_lock)
         {
+            _lastMessages[(sn, topic)] = data;
             handlers = _handlers.Where(x => x.Sn == sn && x.Topic == topic).ToList();
         }
 

@@ -21,6 +21,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
 
     private readonly bool _isAsync;
     private TreeDeviceItemModel? _selectedTreeItemModel;
+    private bool _isMultiSelected;
     private EventHandler<AppThemeType>? _themeChangedHandler;
 
     /// <param name="isAsync">为 true 时选中消息投递到 UI 线程后不等待，为 false 时在 UI 线程上同步处理</param>
@@ -117,6 +118,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     {
         void Handle()
         {
+            _isMultiSelected = e.Data is List<TreeDeviceItemModel>;
             if (e.Data is List<TreeDeviceItemModel> devices)
                 OnTreeDeviceItemListSelectChanged(devices);
             else
@@ -130,11 +132,12 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     }
 
     /// <summary>
-    /// 持有的设备状态变化：当作该设备的一次新选中，交给 OnTreeItemSelectChanged（消息已在 UI 线程上发布）
+    /// 持有的设备状态变化：当作该设备的一次新选中，交给 OnTreeItemSelectChanged（消息已在 UI 线程上发布）；
+    /// 多选期间不处理，选中仍是多台设备
     /// </summary>
     private void OnDeviceStateChangedMessage(object? sender, MessageEventArgs e)
     {
-        if (e.Data is TreeDeviceItemModel device && SelectedTreeItemModel != null && device.SN == SelectedTreeItemModel.SN)
+        if (!_isMultiSelected && e.Data is TreeDeviceItemModel device && SelectedTreeItemModel != null && device.SN == SelectedTreeItemModel.SN)
             OnSelectDeviceTreeItem(device, true);
     }
 }

@@ -110,6 +110,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                 NetWorkService.Instance.SetDeviceModel(deviceModel.DeviceModel);
                 // The previous device's link states are cleared until this device reports.
                 IsWireConnected = false;
+                IsWifiConnected = false;
                 Is4GConnected = false;
                 LoadData();
                 SubscribeNetState(deviceModel.DeviceModel.Sn);
@@ -1966,6 +1967,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             {
                 IsShow4G = false;
             }
+            // 4G 页签隐藏时回到有线页签
+            if (SelectTabIndex == 2 && !IsShow4G)
+            {
+                SelectTabIndex = 0;
+            }
         }
         private bool _isShow4G = false;
         /// <summary>
@@ -1985,7 +1991,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         /// <summary>
         /// 当前页签（0 有线，1 Wi-Fi，2 4G，3 AP）
         /// </summary>
-        public int SelectTabIndex { get; set; }
+        public int SelectTabIndex
+        {
+            get => _selectTabIndex;
+            set => SetProperty(ref _selectTabIndex, value);
+        }
+        private int _selectTabIndex;
 
         private bool _isWireConnected;
         /// <summary>
@@ -2007,10 +2018,15 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             set => SetProperty(ref _is4GConnected, value);
         }
 
+        private bool _isWifiConnected;
         /// <summary>
-        /// Wi-Fi 已连接：已连接列表不为空
+        /// Wi-Fi 已连接：设备最近一次的 WiFi 列表中有已连接的网络
         /// </summary>
-        public bool IsWifiConnected => !IsWifiListConnectEmpty;
+        public bool IsWifiConnected
+        {
+            get => _isWifiConnected;
+            set => SetProperty(ref _isWifiConnected, value);
+        }
 
         #endregion
 
@@ -2338,11 +2354,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         public bool IsWifiListConnectEmpty
         {
             get { return _iswifilistConnectempty; }
-            set
-            {
-                SetProperty(ref _iswifilistConnectempty, value);
-                RaisePropertyChanged(nameof(IsWifiConnected));
-            }
+            set { SetProperty(ref _iswifilistConnectempty, value); }
         }
 
         private ObservableCollection<WifiConfigInfo> _wifiListConnect;
@@ -2623,6 +2635,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
 
                 // Subscribers get the full sorted list, before any filter is applied.
                 WifiListChanged?.Invoke(null, dataOuter);
+                IsWifiConnected = wifiList2.Count > 0;
                 if (wifiList2.Count > 0)
                 {
                     if (string.IsNullOrEmpty(WIFIFilter))

@@ -60,6 +60,19 @@ public class DeviceLogPageTests
         await WaitForLines(page, 1);
     });
 
+    /// <summary>While two devices are selected, the first one logging in keeps the multi-selection: the page does not follow it as a single selection.</summary>
+    [Fact]
+    public Task MultiSelection_FirstDeviceLoggedIn_StaysAMultiSelection() => Run(DeviceStatus.Idle, (page, device) =>
+    {
+        var other = new TreeDeviceItemModel(new DeviceModel { Sn = "OTHER", Status = DeviceStatus.Offline });
+        Publish(UiDeviceSelectedViewModel.SelectDeviceTreeItemKey, new List<TreeDeviceItemModel> { device, other });
+
+        device.DeviceModel.Status = DeviceStatus.Online;
+        Publish(UiDeviceSelectedViewModel.DeviceStateChangedKey, device);
+        Assert.False(page.ViewModel.IsLoading);
+        return Task.CompletedTask;
+    });
+
     /// <summary>A Ctrl-click whose first device is the one shown clears the log, then reads it again.</summary>
     [Fact]
     public Task CtrlClick_FirstDeviceAlreadyShown_ReloadsTheLog() => Run(DeviceStatus.Online, async (page, device) =>
