@@ -18,7 +18,7 @@ public class Border
 
     public string BackgroundColor { get; set; }
 
-    public ScrollEffect Effects { get; set; }
+    public ScrollEffect Effects { get; set; } = new ScrollEffect();
 
     /// <summary>
     /// 边框样式：大于 5 为图片边框，发布时改为 102 并以 md5 文件名下发
