@@ -334,6 +334,12 @@ namespace Brireria.UI.Program.Controls
         /// </summary>
         private void duration_LostFocus(object sender, RoutedEventArgs e) => _vm?.DurationChangedCommand.Execute(sender);
 
+        /// <summary>
+        /// 页面条自己改的选中（方向键、拖动、点条目边缘、被拒的切页）退回画布当前页：切页只走 SelectPageAsync
+        /// </summary>
+        private void pageList_SelectionChanged(object sender, SelectionChangedEventArgs e) =>
+            ((ListBox)sender).GetBindingExpression(ListBox.SelectedItemProperty)?.UpdateTarget();
+
         private void durationSet_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_vm == null || _vm.SelectedSceneListItem == null)
