@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Brireria.Base.Uitls.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -40,7 +41,7 @@ public class AudioListData
 /// 一首背景音乐：dataSource 为音频目录下的文件名，originalDataSource 为导入时的源文件
 /// </summary>
 [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
-public class AudioDetail
+public class AudioDetail : ViewModelBase
 {
     public string dataSource { get; set; }
 
@@ -56,9 +57,11 @@ public class AudioDetail
     /// </summary>
     public int duration { get; set; }
 
+    private int _index;
+
     /// <summary>
     /// 在列表中的序号（从 1 起），只在本地显示
     /// </summary>
     [JsonIgnore]
-    public int Index { get; set; }
+    public int Index { get => _index; set => SetProperty(ref _index, value); }
 }
