@@ -2804,7 +2804,7 @@ public class LocalScheduleListUCViewModel : UiDeviceSelectedViewModel
             return;
         var transactionId = Guid.NewGuid().ToString();
         _publishTransactionIds.Add(transactionId);
-        if (!Brireria.Core.Program.Publish.Publish.StartPublishSchedule(_deviceModel,
+        if (!Brireria.Core.Program.Publish.Publish.StartPublishSchedule(SelectedTreeItemModel?.DeviceModel,
                 NormalSingleton<ScheduleListService>.Instance.GetScheduleDataByUuid(model.Uuid), transactionId))
         {
             _publishTransactionIds.Remove(transactionId);
