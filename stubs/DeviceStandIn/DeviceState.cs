@@ -338,10 +338,24 @@ public sealed partial class DeviceState
             ["statusCode"] = 1,
             ["source"] = 0,
             ["programType"] = (int)body["programType"],
-            ["programBaseInfo"] = new JsonObject { ["duration"] = 0 },
+            ["programBaseInfo"] = new JsonObject { ["duration"] = ProgramDuration(body["files"].AsArray()) },
         });
         return Reply.Ok(null);
     }
+
+    /// <summary>
+    /// The program's length in milliseconds, read from its playlist files as a device plays them: a
+    /// page under the DURATION rule plays for its duration, any other page for its longest widget or
+    /// window (a window's widgets play one after another) times its repeat count.
+    /// </summary>
+    private long ProgramDuration(JsonArray files) => files.Select(x => (string)x)
+        .Where(name => name.StartsWith("playlist") && name.EndsWith(".json"))
+        .SelectMany(name => JsonNode.Parse(_fileData[name].ToArray())["sceneItems"].AsArray())
+        .Sum(scene => string.Equals((string)scene["rules"], "DURATION", StringComparison.OrdinalIgnoreCase)
+            ? (long?)scene["duration"] ?? 0
+            : scene["page"]["widgets"].AsArray().Select(widget => (long)widget["duration"])
+                .Concat(scene["page"]["widgetContainers"].AsArray().Select(window => window["contents"]["widgets"].AsArray().Sum(widget => (long)widget["duration"])))
+                .DefaultIfEmpty().Max() * (int)scene["repeatCount"]);
 
     private Reply SetAndAnswerTrue(string path, JsonNode value)
     {
