@@ -1,5 +1,6 @@
-// Stand-in for the cloud AI beautify service and the cloud sign-in (servers), not the services
-// themselves. Settings (command line, environment with prefix AISERVICESTANDIN_): Address, Port.
+// Stand-in for the cloud AI beautify service, sign-in, template gallery, weather city lookup and AI
+// agent pictures (servers), not the services themselves. Settings (command line, environment with
+// prefix AISERVICESTANDIN_): Address, Port.
 using AiServiceStandIn;
 using Microsoft.Extensions.Configuration;
 

@@ -1,6 +1,7 @@
 // Stand-in for an LED controller (a device), not the device's software: it plays one controller on
-// 127.0.0.1 so the program and the tests can talk to it. Settings (command line, environment with
-// prefix DEVICESTANDIN_): Address, HttpsPort, WebSocketPort, Sn, UpgradeStepMs, RestartMs.
+// the loopback address set as Address so the program and the tests can talk to it. Settings
+// (command line, environment with prefix DEVICESTANDIN_): Address, HttpsPort, WebSocketPort, Sn,
+// UpgradeStepMs, RestartMs.
 using DeviceStandIn;
 using Microsoft.Extensions.Configuration;
 

@@ -1,7 +1,7 @@
 // Stand-in for the editing canvas of the native preview renderer (apppreviewcore.dll): the window
 // containers of a page and the widgets in them. It keeps each one's properties as they are set
-// (position, size, z-order, selection, borders, music, duration, content) and answers from them;
-// it draws nothing. It also keeps the one HTML editor window (CEF) that the renderer opens for an
+// (position, size, z-order, selection, borders, music, duration, content) and draws
+// nothing. It also keeps the one HTML editor window (CEF) that the renderer opens for an
 // AI-beautified page, and exports it as a PNG when asked.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -27,9 +27,6 @@ public static class PreviewWidgets
     /// <summary>Fonts added by file: family name → font file.</summary>
     public static ConcurrentDictionary<string, string> SystemFonts { get; } = new();
 
-    /// <summary>Creates a container from its default content ({"layout":{x,y,width,height},"zOrder",...}); returns its id.</summary>
-    public static string CreateContainer(string contentJson) => Add(null, contentJson);
-
     /// <summary>Creates a widget in a container; returns its id, or null when the container is unknown or full.</summary>
     public static string? CreateWidget(string containerId, string contentJson)
     {
@@ -53,11 +50,6 @@ public static class PreviewWidgets
         node.Properties[property] = value;
         return 0;
     }
-
-    public static object? Get(string id, string property) =>
-        Nodes.TryGetValue(id, out var node) && node.Properties.TryGetValue(property, out var value) ? value : null;
-
-    public static bool Exists(string id) => Nodes.ContainsKey(id);
 
     public static IReadOnlyList<string> WidgetsOf(string containerId) =>
         Nodes.Where(n => n.Value.ParentId == containerId).Select(n => n.Key).ToList();

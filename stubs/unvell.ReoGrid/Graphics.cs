@@ -5,7 +5,6 @@ public readonly struct SolidColor : IEquatable<SolidColor>
 {
     public static readonly SolidColor Transparent = new(0, 0, 0, 0);
     public static readonly SolidColor Black = new(255, 0, 0, 0);
-    public static readonly SolidColor White = new(255, 255, 255, 255);
     public static readonly SolidColor Red = new(255, 255, 0, 0);
 
     public SolidColor(byte a, byte r, byte g, byte b)
