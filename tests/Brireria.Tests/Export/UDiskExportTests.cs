@@ -246,4 +246,27 @@ public sealed class UDiskExportTests : IDisposable
         }
         Assert.Single(all, s => s.Name == schedule.Name);
     }
+
+    [Fact]
+    public void BatchExportOfTwoSchedules_WritesBothToOneFolder_AndBatchImportBringsBothBack()
+    {
+        var (first, second) = (Schedule(), Schedule());
+        var export = Path.Combine(_folder, "usb");
+        var progress = new List<(int Completed, int Total, int Percent)>();
+
+        var exported = BatchScheduleExportBLL.Export([first, second], Device, export, (c, t, p) => progress.Add((c, t, p)), CancellationToken.None);
+
+        Assert.Equal((BatchImportExportOutcome.Success, 2, null), (exported.Outcome, exported.CompletedCount, exported.FailedItem));
+        Assert.Equal((2, 2, 100), progress.Last());
+        Assert.Equal(progress.Select(p => p.Percent).Order(), progress.Select(p => p.Percent));
+        var command = FileManager.ObjectFromFileByBase64<USBProgramJsonModel>(Path.Combine(export, "command.json"));
+        Assert.Equal(new[] { first.Name, second.Name }, command.ProgramInfos.Select(p => p.Name));
+
+        var imported = BatchScheduleImportBLL.Import(export, ScheduleNames(), ProgramNames(), null, CancellationToken.None);
+        Assert.Equal((BatchImportExportOutcome.Success, 2), (imported.Outcome, imported.CompletedCount));
+        Assert.Equal(Relations(second), Relations(ScheduleListService.Instance.GetScheduleDatas().Single(s => s.Name == second.Name + "(1)")));
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        Assert.Equal(BatchImportExportOutcome.Canceled, BatchScheduleImportBLL.Import(export, [], [], null, cts.Token).Outcome);
+    }
 }

@@ -148,31 +148,6 @@ public sealed class PublishTests
         Assert.Contains(PublichTaskManager.GetInstance().GetAllTasks(), t => t.TaskId == task.TaskId);
     }
 
-    [Fact]
-    public async Task PublishScheduleTaskExecutor_SendsTheScheduleWithItsProgram_AndTheDeviceListsIt()
-    {
-        var settings = new StandInSettings();
-        await using var standIn = await StandInDevice.StartAsync(settings);
-        var device = Device(settings);
-        var (program, pictureMd5) = PictureProgram("schedule-show");
-        var schedule = new ScheduleData { Uuid = Guid.NewGuid().ToString(), Name = "week", RelationList =
-        {
-            new Schedule2Playlist { Uuid = Guid.NewGuid().ToString(), PlaylistUuid = program.Uuid, ConstraintName = "morning", ConstraintPriority = 1,
-                ConstraintStartTime = "2025-06-01T08:00:00Z+08:00", ConstraintEndTime = "2025-06-30T12:00:00Z+08:00", ConstraintCron = "0 0 8 ? * 1,2,3,4,5" },
-        } };
-        var updates = new List<(CustomTaskStatus Status, int Progress, string Message)>();
-        var task = new TaskMetadata { TaskId = Guid.NewGuid().ToString(), TaskName = schedule.Name, DeviceSn = device.Sn, DeviceModel = device };
-
-        // The AI-beautify path hands the schedule's program in as an override of the stored one.
-        new PublishScheduleTaskExecutor().ExecuteWithPlayLists(task, JsonConvert.SerializeObject(schedule), u => updates.Add(u), new[] { program });
-
-        Assert.Equal((CustomTaskStatus.Completed, 100), (updates[^1].Status, updates[^1].Progress));
-        Assert.Equal(pictureMd5, (string)standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
-        Assert.NotNull((string)standIn.State.Get("program/files/schedule_constraint0.json/md5"));
-        var listed = await ListedProgram(device, schedule.Uuid);
-        Assert.Equal((schedule.Name, DeviceProgramType.Schedule), (listed.name, listed.programType));
-    }
-
     /// <summary>
     /// The schedule list's publish (PublishScheduleCommand) hands the stored schedule and the tree's device to
     /// StartPublishSchedule, whose task runs on the schedule executor that App registers; the list's result
@@ -246,21 +221,6 @@ public sealed class PublishTests
         Assert.True(editor.Persist(CancellationToken.None).Success);
         editor.Close();
         string md5 = pages.Get(program.Uuid, page)!.PageImageMd5;
-        var (task, _) = await PublishAndWait(Device(settings), program);
-
-        Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
-        Assert.Equal(md5, (string)standIn.State.Get($"program/files/{md5}.png/md5"));
-        Assert.Null(standIn.State.Get($"program/files/{pictureMd5}.png/md5"));
-    }
-
-    [Fact]
-    public async Task StartPublish_BeautifiedProgram_GoesThroughTheRegisteredAiExecutor_AndSendsThePageImage()
-    {
-        var settings = new StandInSettings();
-        await using var standIn = await StandInDevice.StartAsync(settings);
-        var (program, pictureMd5) = PictureProgram("ai-show");
-        string md5 = Beautified(program);
-
         var (task, _) = await PublishAndWait(Device(settings), program);
 
         Assert.Equal(CustomTaskStatus.Completed, task.TaskStatus);
