@@ -1,8 +1,12 @@
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Threading;
 using Base.MessageCenter;
 using Brireria.Bll.Model.Device;
 using Brireria.Base.FrameRouter.Navigation;
 using Brireria.Base.FrameRouter.Views;
+using Brireria.UI.Common.Enum;
+using Brireria.UI.Common.View;
 using Config;
 
 namespace Brireria;
@@ -23,6 +27,7 @@ public partial class MainWindow : Window
 
     private readonly NavigationRouter _router;
     private bool _republishTreeSelection;
+    private bool _editorExitStepsDone;
 
     public MainWindow()
     {
@@ -35,7 +40,7 @@ public partial class MainWindow : Window
         }
         _router.SetHomeRoute(HomeRoute);
         Closed += (_, _) => _router.Dispose();
-        // 模块页面可能在设备树发布选中之后才创建：导航完成后把树当前的选中再发一次
+        // 模块页面可能在设备树发布选中之后才创建，缓存的页面在 Loaded 时才重新订阅：页面加载后把树当前的选中再发一次
         MainFrame.Navigated += (_, _) =>
         {
             if (!_republishTreeSelection || (DeviceTreeHost.Content as FrameworkElement)?.DataContext is not Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel tree)
@@ -43,8 +48,35 @@ public partial class MainWindow : Window
             _republishTreeSelection = false;
             MessageCenter.Instance.Publish(this, tree.SelectedDevices.Count >= 2
                 ? new MessageEventArgs("SelectDeviceTreeItem", tree.SelectedDevices.ToList())
-                : new MessageEventArgs("SelectDeviceTreeItem", new List<TreeItemModel> { tree.SelectedTreeItemModel }));
+                : new MessageEventArgs("SelectDeviceTreeItem", new List<TreeItemModel> { tree.SelectedTreeItemModel }), DispatcherPriority.Background);
         };
+    }
+
+    /// <summary>
+    /// 关软：节目编辑器在用时，有未完成的 AI 任务先问（否则不关），再写回 HTML 编辑器的内容，然后关闭
+    /// </summary>
+    protected override async void OnClosing(CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        var editor = Brireria.UI.Program.View.PlayListEdit.ShellViewModel;
+        if (e.Cancel || _editorExitStepsDone || editor == null)
+            return;
+        e.Cancel = true;
+        if (editor.HasUnfinishedAiWork())
+        {
+            var confirmed = false;
+            var dialogWindow = new DialogWindow(true);
+            var dialogBoxViewModel = (DialogBoxViewModel)dialogWindow.DataContext;
+            dialogBoxViewModel.SetDialogType(DialogType.Confirm, editor.GetUnfinishedAiExitMessage());
+            dialogBoxViewModel.ConfirmCallback = () => confirmed = true;
+            dialogWindow.ShowDialog();
+            if (!confirmed)
+                return;
+            editor.CancelUnfinishedAiWorkOnExit();
+        }
+        await editor.PersistHtmlEditorOnCloseAsync();
+        _editorExitStepsDone = true;
+        Close();
     }
 
     /// <summary>

@@ -40,6 +40,11 @@ public partial class PlayListEdit : Page
     /// </summary>
     public static PlayListEditViewModel GetOrCreateShellViewModel() => _shellViewModel ??= new PlayListEditViewModel();
 
+    /// <summary>
+    /// 编辑页的视图模型，未创建时为 null
+    /// </summary>
+    public static PlayListEditViewModel ShellViewModel => _shellViewModel;
+
     public PlayListEdit()
     {
         InitializeComponent();
@@ -235,6 +240,8 @@ public partial class PlayListEdit : Page
         if (ReferenceEquals(e.OriginalSource, sender))
             Dispatcher.BeginInvoke(() => ViewModel.TabSelectionChangedCommand.Execute(sender));
     }
+
+    private void OnTextEditCloseClick(object sender, RoutedEventArgs e) => ViewModel.SetExitTextAction();
 
     private void OnPageNameLostFocus(object sender, RoutedEventArgs e) => ViewModel.LostFocusCommand.Execute(sender);
 

@@ -59,11 +59,22 @@ namespace Brireria.UI.Program.ViewModel
         }
 
         /// <summary>
-        /// 页面条切到 page：把节目里对应的页放到画布上
+        /// 页面条切到 page：把节目里对应的页放到画布上；节目里还没有（复制出的页）时从库里取来插到库里的位置
         /// </summary>
         private void PlaySceneDataFromPage(PageInfo page)
         {
             var scene = PlayListModel?.SceneItems.FirstOrDefault(item => item.Uuid == page.Uuid);
+            if (scene == null && PlayListModel != null)
+            {
+                var storedScenes = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(PlayListModel.Uuid)?.SceneItems.ToList();
+                var position = storedScenes?.FindIndex(item => item.Uuid == page.Uuid) ?? -1;
+                if (position >= 0)
+                {
+                    scene = storedScenes[position];
+                    PlayListModel.SceneItems.Insert(Math.Min(position, PlayListModel.SceneItems.Count), scene);
+                }
+            }
+
             if (scene == null)
             {
                 return;
