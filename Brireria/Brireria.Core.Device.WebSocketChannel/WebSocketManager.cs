@@ -47,7 +47,7 @@ public class WebSocketManager
 
     /// <summary>
     /// 注册设备某主题的处理者；autoConnect 为 true 时设备尚无连接则建立连接。
-    /// 连接已在时设备不会重发当前状态，新的处理者先收到该主题的最后一条报文
+    /// 连接已在时设备不会重发当前状态，新的处理者先收到该主题在这条连接上的最后一条报文
     /// </summary>
     public void RegisterTopicHandler(string sn, MessageTopic topic, bool autoConnect, Action<string, string, ReadOnlyMemory<byte>> handler, string tag)
     {
@@ -89,10 +89,21 @@ public class WebSocketManager
             if (!_handlers.Any(x => x.Sn == sn) && _connections.Remove(sn, out var cts))
             {
                 cts.Cancel();
-                foreach (var key in _lastMessages.Keys.Where(x => x.Sn == sn).ToList())
-                {
-                    _lastMessages.Remove(key);
-                }
+                DropLastMessages(sn);
+            }
+        }
+    }
+
+    /// <summary>
+    /// 设备的连接已断或已关：它的最后报文不再是当前状态
+    /// </summary>
+    private void DropLastMessages(string sn)
+    {
+        lock (_lock)
+        {
+            foreach (var key in _lastMessages.Keys.Where(x => x.Sn == sn).ToList())
+            {
+                _lastMessages.Remove(key);
             }
         }
     }
@@ -117,6 +128,8 @@ public class WebSocketManager
             {
                 NLogHelper.LogWarn(LogModuleType.Device, $"{deviceModel.Sn} WebSocket 连接中断 {uri}: {e.Message}");
             }
+
+            DropLastMessages(deviceModel.Sn);
 
             try
             {

@@ -77,6 +77,11 @@ public sealed class StandInDevice : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _logClient?.Dispose();
+        // A controller that stops drops its push sockets at once.
+        lock (_sockets)
+        {
+            _sockets.ForEach(socket => socket.Abort());
+        }
         await _app.StopAsync();
         await _app.DisposeAsync();
     }

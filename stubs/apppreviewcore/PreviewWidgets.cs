@@ -1,6 +1,6 @@
 // Stand-in for the editing canvas of the native preview renderer (apppreviewcore.dll): the window
-// containers of a page and the widgets in them. It keeps each one's properties as they are set
-// (position, size, z-order, selection, borders, music, duration, content) and draws
+// containers of a page and the widgets in them. It keeps each one by id, a widget with its
+// container, answers a property set on a known id with 0 and on an unknown one with 1, and draws
 // nothing. It also keeps the one HTML editor window (CEF) that the renderer opens for an
 // AI-beautified page, and exports it as a PNG when asked.
 using System.Collections.Concurrent;
@@ -13,7 +13,6 @@ public static class PreviewWidgets
     private sealed class Node
     {
         public string? ParentId { get; init; }
-        public ConcurrentDictionary<string, object?> Properties { get; } = new();
     }
 
     private static readonly ConcurrentDictionary<string, Node> Nodes = new();
@@ -34,22 +33,14 @@ public static class PreviewWidgets
         {
             return null;
         }
-        return Add(containerId, contentJson);
+        return Add(containerId);
     }
 
     /// <summary>Keeps an existing container or widget (one the caller already holds) under its id.</summary>
     public static void Attach(string id, string? parentId = null) => Nodes.TryAdd(id, new Node { ParentId = parentId });
 
     /// <summary>Sets one property; 0, or 1 when the id is unknown.</summary>
-    public static int Set(string id, string property, object? value)
-    {
-        if (!Nodes.TryGetValue(id, out var node))
-        {
-            return 1;
-        }
-        node.Properties[property] = value;
-        return 0;
-    }
+    public static int Set(string id, string property, object? value) => Nodes.ContainsKey(id) ? 0 : 1;
 
     public static IReadOnlyList<string> WidgetsOf(string containerId) =>
         Nodes.Where(n => n.Value.ParentId == containerId).Select(n => n.Key).ToList();
@@ -107,18 +98,10 @@ public static class PreviewWidgets
         return 0;
     }
 
-    private static string Add(string? parentId, string contentJson)
+    private static string Add(string? parentId)
     {
         var id = Guid.NewGuid().ToString();
-        var node = new Node { ParentId = parentId };
-        if (JsonNode.Parse(contentJson) is JsonObject content)
-        {
-            foreach (var (key, value) in content)
-            {
-                node.Properties[key] = value?.ToJsonString();
-            }
-        }
-        Nodes[id] = node;
+        Nodes[id] = new Node { ParentId = parentId };
         return id;
     }
 }

@@ -28,7 +28,7 @@ public class PublishPlayListExecutor : ITaskExecutor
     public void ExecuteWithContent(TaskMetadata task, string playListContentJson, Action<(CustomTaskStatus, int, string?)>? onUpdateStatusProgress)
     {
         var playList = JsonConvert.DeserializeObject<PlayListData>(playListContentJson);
-        PublishSender.Send(task, new List<PlayListData> { playList }, playList.Uuid, DeviceProgramType.PlayList, (converter, thumbnails) =>
+        PublishSender.Send(task, new List<PlayListData> { playList }, playList.Uuid, DeviceProgramType.Normal, (converter, thumbnails) =>
         {
             var mediaList = new List<DesUnit>();
             return converter.ToJson(playList, task.DeviceModel, ref mediaList, null, thumbnails);

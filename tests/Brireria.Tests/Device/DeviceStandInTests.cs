@@ -72,11 +72,15 @@ public class DeviceStandInTests
         Assert.Equal(GatewayProtocol.NoResponseCode, answer.Code);
     }
 
+    /// <summary>
+    /// A handler registered on an open connection first gets its topic's last push; once the
+    /// device's socket has dropped, a new one gets nothing.
+    /// </summary>
     [Fact]
     public async Task Pushes_ReachTheHandlersOfTheirTopic_UnderEachSpellingOfIt()
     {
         var settings = new StandInSettings();
-        await using var standIn = await StandInDevice.StartAsync(settings);
+        var standIn = await StandInDevice.StartAsync(settings);
         var device = StandInDeviceModel(settings);
         var repositories = new DeviceControlRepositories(device);
         var gps = new TaskCompletionSource<string>();
@@ -92,11 +96,30 @@ public class DeviceStandInTests
 
             Assert.Equal(device.Sn, await gps.Task.WaitAsync(Wait));
             Assert.Contains("\"networkType\":1", await net.Task.WaitAsync(Wait));
+
+            string replayed = null;
+            manager.RegisterTopicHandler(device.Sn, MessageTopic.device_net, false, (_, _, data) => replayed = Encoding.UTF8.GetString(data.Span), "test");
+            Assert.Contains("\"networkType\":1", replayed);
+
+            await standIn.DisposeAsync();
+            standIn = null;
+            var stale = true;
+            for (var deadline = DateTime.UtcNow + Wait; stale && DateTime.UtcNow < deadline; await Task.Delay(100))
+            {
+                stale = false;
+                manager.RegisterTopicHandler(device.Sn, MessageTopic.device_net, false, (_, _, _) => stale = true, "offline");
+                manager.UnregisterTopicHandler(device.Sn, MessageTopic.device_net, "offline");
+            }
+            Assert.False(stale);
         }
         finally
         {
             manager.UnregisterTopicHandler(device.Sn, MessageTopic.gps, "test");
             manager.UnregisterTopicHandler(device.Sn, MessageTopic.device_net, "test");
+            if (standIn != null)
+            {
+                await standIn.DisposeAsync();
+            }
         }
     }
 }

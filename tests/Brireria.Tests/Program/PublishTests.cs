@@ -132,7 +132,7 @@ public sealed class PublishTests
         Assert.DoesNotContain(PublichTaskManager.GetInstance().GetAllTasks(), t => t.TaskName == program.Name);
 
         var listed = await ListedProgram(device, program.Uuid);
-        Assert.Equal((program.Name, 1, DeviceProgramType.PlayList), (listed.name, listed.statusCode, listed.programType));
+        Assert.Equal((program.Name, 1, DeviceProgramType.Normal), (listed.name, listed.statusCode, listed.programType));
     }
 
     [Fact]

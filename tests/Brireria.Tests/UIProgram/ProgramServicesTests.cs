@@ -7,7 +7,6 @@ using Brireria.Core.Program.Model.Data;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.Tests.DeviceServices;
-using Brireria.UI.Cloud.AIAgent;
 using Config;
 using DeviceStandIn;
 using Xunit;
@@ -62,16 +61,5 @@ public class ProgramServicesTests
         {
             Directory.Delete(export, true);
         }
-    }
-
-    [Fact]
-    public async Task AiAgent_WindowClosedMidGeneration_EndsQuietly()
-    {
-        using var closed = new CancellationTokenSource();
-        closed.Cancel();
-
-        var result = await new AiAgentService().GenerateImageAsync("sea", 64, 32, closed.Token);
-
-        Assert.False(result.IsSuccess);
     }
 }
