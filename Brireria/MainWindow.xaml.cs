@@ -76,7 +76,8 @@ public partial class MainWindow : Window
         }
         await editor.PersistHtmlEditorOnCloseAsync();
         _editorExitStepsDone = true;
-        Close();
+        // 关闭事件返回后再关：写回可能同步完成，关闭中的窗口不能再 Close
+        Dispatcher.BeginInvoke(Close);
     }
 
     /// <summary>

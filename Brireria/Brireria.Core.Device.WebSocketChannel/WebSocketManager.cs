@@ -129,7 +129,16 @@ public class WebSocketManager
                 NLogHelper.LogWarn(LogModuleType.Device, $"{deviceModel.Sn} WebSocket 连接中断 {uri}: {e.Message}");
             }
 
-            DropLastMessages(deviceModel.Sn);
+            // 已取消时退订已清掉缓存，新连接可能已缓存了推送，不再清
+            lock (_lock)
+            {
+                if (token.IsCancellationRequested)
+                {
+                    break;
+                }
+
+                DropLastMessages(deviceModel.Sn);
+            }
 
             try
             {

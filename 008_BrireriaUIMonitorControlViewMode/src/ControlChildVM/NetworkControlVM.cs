@@ -314,6 +314,7 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         // reports.
         IsWifiConnected = false;//连接上新的设备后置成false
         IsWireConnected = false;
+        Is4GConnected = false;
         ResetWifiModuleInstallState();
         NLogHelper.LogDebug($"选中变更了，网络控制，当前选中是:{model?.Name}");
         if (model is TreeDeviceItemModel deviceItem)

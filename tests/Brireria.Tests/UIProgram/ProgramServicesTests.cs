@@ -15,8 +15,8 @@ namespace Brireria.Tests.UIProgram;
 
 /// <summary>
 /// The Program module's services below their WPF views: the import from a device that lists its
-/// programs a page at a time, the program list's export with no device selected (the BLL that its
-/// view model runs in the background) and the AI agent window's request when the window closes.
+/// programs a page at a time and the program list's export with no device selected (the BLL that
+/// its view model runs in the background).
 /// </summary>
 [Collection(DataDirCollection.Name)]
 public class ProgramServicesTests
