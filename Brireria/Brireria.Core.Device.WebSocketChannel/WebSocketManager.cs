@@ -95,16 +95,13 @@ public class WebSocketManager
     }
 
     /// <summary>
-    /// 设备的连接已断或已关：它的最后报文不再是当前状态
+    /// 设备的连接已断或已关：它的最后报文不再是当前状态（调用方持有 _lock）
     /// </summary>
     private void DropLastMessages(string sn)
     {
-        lock (_lock)
+        foreach (var key in _lastMessages.Keys.Where(x => x.Sn == sn).ToList())
         {
-            foreach (var key in _lastMessages.Keys.Where(x => x.Sn == sn).ToList())
-            {
-                _lastMessages.Remove(key);
-            }
+            _lastMessages.Remove(key);
         }
     }
 
