@@ -408,6 +408,7 @@ namespace BLL.Program
             //遍历组件
             foreach (WidgetContainerData item in newSceneData.Page.WidgetContainers)
             {
+                item.Uuid = Guid.NewGuid();
                 foreach (WidgetData item1 in item.Contents.Widgets)
                 {
                     //组件id重新生成
