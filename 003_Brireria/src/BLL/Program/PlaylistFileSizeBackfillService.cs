@@ -3,6 +3,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Model.Data;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace BLL.Program
@@ -55,6 +56,7 @@ namespace BLL.Program
             var batchIndex = 0;
             var totalUpdated = 0;
             var totalSkipped = 0;
+            var skippedUuids = new HashSet<string>();
             try
             {
                 while (true)
@@ -62,7 +64,7 @@ namespace BLL.Program
                     // The loop relies on this fetch returning only rows still pending. A row
                     // leaves that set only through UpdateOwnFileSize, so skipped rows come back in
                     // later batches.
-                    var batch = _dataAccess.FetchPendingOwnFileSizeBatch(BatchSize);
+                    var batch = _dataAccess.FetchPendingOwnFileSizeBatch(BatchSize + skippedUuids.Count);
                     if (batch.Count == 0)
                     {
                         break;
@@ -75,8 +77,14 @@ namespace BLL.Program
 
                     foreach (var row in batch)
                     {
+                        if (skippedUuids.Contains(row.Uuid))
+                        {
+                            continue;
+                        }
+
                         if (!TryComputeOwnFileSize(row.PlaylistJson, out var ownFileSize))
                         {
+                            skippedUuids.Add(row.Uuid);
                             skippedInBatch++;
                             totalSkipped++;
                             NLogHelper.LogWarn(LogModuleType.Database,
@@ -98,8 +106,9 @@ namespace BLL.Program
 
                     // Without this exit, a batch where no row could be computed or written would
                     // be fetched again unchanged, and the loop would never end. Skipped rows keep
-                    // reappearing, so they eventually fill a batch and reach this exit too.
-                    if (updatedInBatch == 0)
+                    // reappearing, so the fetch is widened by their count and they are not retried;
+                    // once only they remain, no batch makes progress and this exit is reached.
+                    if (updatedInBatch == 0 && skippedInBatch == 0)
                     {
                         NLogHelper.LogError(LogModuleType.Database,
                             $"Playlist ownfilesize backfill stalled: batch={batchIndex} had {batch.Count} pending rows but none updated");
