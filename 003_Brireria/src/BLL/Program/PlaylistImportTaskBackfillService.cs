@@ -3,6 +3,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Model.Data;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace BLL.Program
@@ -58,12 +59,13 @@ namespace BLL.Program
             var batchIndex = 0;
             var totalUpdated = 0;
             var totalSkipped = 0;
+            var skippedUuids = new HashSet<string>();
             try
             {
                 while (true)
                 {
                     // Skipped rows keep the -1 marker, so later fetches return them again.
-                    var batch = _dataAccess.FetchPendingImportTaskBatch(BatchSize);
+                    var batch = _dataAccess.FetchPendingImportTaskBatch(BatchSize + skippedUuids.Count);
                     if (batch.Count == 0)
                     {
                         break;
@@ -76,11 +78,17 @@ namespace BLL.Program
 
                     foreach (var row in batch)
                     {
+                        if (skippedUuids.Contains($"{row.Uuid}"))
+                        {
+                            continue;
+                        }
+
                         if (!TryExtractImportTaskColumns(row.PlaylistJson,
                             out var importBySn,
                             out var importTaskStatus,
                             out var importTaskFailCode))
                         {
+                            skippedUuids.Add($"{row.Uuid}");
                             skippedInBatch++;
                             totalSkipped++;
                             NLogHelper.LogWarn(LogModuleType.Database,
@@ -102,8 +110,8 @@ namespace BLL.Program
 
                     // Without this exit, a batch where no row could be extracted or written would
                     // be fetched again unchanged, and the loop would never end. Skipped rows keep
-                    // reappearing, so they eventually fill a batch and reach this exit too.
-                    if (updatedInBatch == 0)
+                    // reappearing, so the fetch is enlarged past them and they are not counted twice.
+                    if (updatedInBatch == 0 && skippedInBatch == 0)
                     {
                         NLogHelper.LogError(LogModuleType.Database,
                             $"Playlist import-task backfill stalled: batch={batchIndex} had {batch.Count} pending rows but none updated");
