@@ -181,6 +181,7 @@ namespace Brireria.Bll.Device.Maintenance
             if (timeOutProgress == timeoutSeconds)
             {
                 //超时
+                Unsubscribe();
                 upgradeCallback(UpgradeState.UpgradeFailed,null);
             }
         }
