@@ -491,9 +491,13 @@ namespace Brireria.Bll.Impl.AiBeautify
                         StepIndex = 0,
                         Kind = AiBeautifyTaskProgressKind.Cancelled,
                     });
-                    // A cancelled resume deletes the row and page directory instead of leaving a
-                    // Running row behind.
-                    DeletePageRowToFirstPaint(playListUuid, pageUuid);
+                    // A resume cancelled from inside the process deletes the row and page
+                    // directory. When the caller's token was cancelled, the row is kept for a later
+                    // resume.
+                    if (!cancellationToken.IsCancellationRequested)
+                    {
+                        DeletePageRowToFirstPaint(playListUuid, pageUuid);
+                    }
                     return false;
                 }
                 catch (Exception ex)
