@@ -1233,7 +1233,17 @@ namespace Brireria.UI.Program.AiBeautify
                 }
                 else
                 {
-                    await RetryAsync().ConfigureAwait(true);
+                    try
+                    {
+                        await RetryAsync().ConfigureAwait(true);
+                    }
+                    catch (Exception ex)
+                    {
+                        NLogHelper.LogError(LogModuleType.Program, "【AiBeautify】Retry failed", ex);
+                        _errorPresenter.PresentBusinessCode(-999);
+                        HideOverlayAndClearSessionLock();
+                        _refreshCapsule();
+                    }
                 }
             });
             _overlay.RetrySecondaryCommand = new Microsoft.Practices.Composite.Presentation.Commands.DelegateCommand<object?>(_ => RevertToOriginalActive());
