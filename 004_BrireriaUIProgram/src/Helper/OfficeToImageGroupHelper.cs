@@ -326,12 +326,13 @@ namespace Brireria.UI.Program.Helper
             NLogHelper.LogDebug("cacheFolder:" + cacheFolder, nameof(ExcelToImageGroupSync));
 
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
+            string markerPath = Path.Combine(outPath, ".complete");
 
             try
             {
                 // A cache hit before the gate skips the second generation check. Staleness is then
                 // caught by the guard in the result callback.
-                if (GetCacheOfficeResult(outPath, out var cached))
+                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
                 {
                     return BuildExcelConvertResult(OfficeHelperResultCode.Success, cached, conversionParameters);
                 }
@@ -359,7 +360,7 @@ namespace Brireria.UI.Program.Helper
                     // Another conversion holding the gate may have filled the same cache folder
                     // while this thread waited, so the cache is checked again before Office is
                     // started.
-                    if (GetCacheOfficeResult(outPath, out cached))
+                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("ExcelToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(ExcelToImageGroupSync));
                         return BuildExcelConvertResult(OfficeHelperResultCode.Success, cached, conversionParameters);
@@ -367,6 +368,11 @@ namespace Brireria.UI.Program.Helper
 
                     // Excel has no WPS attempt; only Office Interop converts it.
                     var excelResult = ((IOfficeHelper)new ExcelHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
+                    if (excelResult == OfficeHelperResultCode.Success)
+                    {
+                        File.WriteAllText(markerPath, string.Empty);
+                    }
+
                     return BuildExcelConvertResult(excelResult, outputImages, conversionParameters);
                 }
                 finally
@@ -436,10 +442,11 @@ namespace Brireria.UI.Program.Helper
                                  $"-{conversionParameters.Width}-{conversionParameters.Height}" +
                                  $"-{conversionParameters.IsAutomaticTypesetting}-{conversionParameters.IsHasMargin}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
+            string markerPath = Path.Combine(outPath, ".complete");
 
             try
             {
-                if (GetCacheOfficeResult(outPath, out var cached))
+                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
                 {
                     return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
                 }
@@ -459,7 +466,7 @@ namespace Brireria.UI.Program.Helper
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(), "");
                     }
 
-                    if (GetCacheOfficeResult(outPath, out cached))
+                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("WordToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(WordToImageGroupSync));
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
@@ -470,6 +477,7 @@ namespace Brireria.UI.Program.Helper
                         var wpsResult = ((IOfficeHelper)new WordHelperByWps()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
                         if (wpsResult == OfficeHelperResultCode.Success)
                         {
+                            File.WriteAllText(markerPath, string.Empty);
                             return new OfficeConvertImageGroupResult(wpsResult, outputImages, "");
                         }
 
@@ -489,6 +497,11 @@ namespace Brireria.UI.Program.Helper
                     try
                     {
                         var interopResult = ((IOfficeHelper)new WordHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
+                        if (interopResult == OfficeHelperResultCode.Success)
+                        {
+                            File.WriteAllText(markerPath, string.Empty);
+                        }
+
                         return new OfficeConvertImageGroupResult(interopResult, outputImages, "");
                     }
                     catch (Exception e)
@@ -529,10 +542,11 @@ namespace Brireria.UI.Program.Helper
             // reuses one folder and another file of the same name gets its own.
             string cacheFolder = $"{Path.GetFileName(widgetData.DataSource)}-{FileManager.GetMD5WithFilePath(widgetData.OriginalDataSource, false)}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
+            string markerPath = Path.Combine(outPath, ".complete");
 
             try
             {
-                if (GetCacheOfficeResult(outPath, out var cached))
+                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
                 {
                     return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
                 }
@@ -552,7 +566,7 @@ namespace Brireria.UI.Program.Helper
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(), "");
                     }
 
-                    if (GetCacheOfficeResult(outPath, out cached))
+                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("PptToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(PptToImageGroupSync));
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
@@ -563,6 +577,7 @@ namespace Brireria.UI.Program.Helper
                         var wpsResult = ((IOfficeHelper)new PptHelperByWps()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
                         if (wpsResult == OfficeHelperResultCode.Success)
                         {
+                            File.WriteAllText(markerPath, string.Empty);
                             return new OfficeConvertImageGroupResult(wpsResult, outputImages, "");
                         }
 
@@ -581,6 +596,11 @@ namespace Brireria.UI.Program.Helper
                     try
                     {
                         var interopResult = ((IOfficeHelper)new PptHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
+                        if (interopResult == OfficeHelperResultCode.Success)
+                        {
+                            File.WriteAllText(markerPath, string.Empty);
+                        }
+
                         return new OfficeConvertImageGroupResult(interopResult, outputImages, "");
                     }
                     catch (Exception e)
@@ -774,7 +794,7 @@ namespace Brireria.UI.Program.Helper
                 string imagePath = images[i];
                 string fileName = Path.GetFileName(imagePath);
                 // Cropped and temporary files are skipped, and only .jpg and .png are kept, so the
-                // PDF ".complete" marker is never listed.
+                // ".complete" marker is never listed.
                 if (fileName.EndsWith("_cropped.png", StringComparison.OrdinalIgnoreCase)
                     || fileName.Contains("temp.", StringComparison.OrdinalIgnoreCase))
                 {
