@@ -877,11 +877,20 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             await FetchAlignedPagesAsync(reset: true, ct).ConfigureAwait(false);
             // A cancelled reload does not record the query key, so the next OnActivated or context
             // change reloads. This point is also reached after a failed or unauthorized fetch. In
-            // that case OnActivated skips later activations until the key changes, while
-            // RefreshCommand still reloads.
+            // that case the recorded key is cleared, so the next OnActivated reloads.
             if (!ct.IsCancellationRequested)
             {
-                RememberLoadedQueryKey();
+                if (ShowLoadFailed || ShowLoginPrompt)
+                {
+                    _loadedOrientation = string.Empty;
+                    _loadedLanguage = string.Empty;
+                    _loadedRegionCode = string.Empty;
+                }
+                else
+                {
+                    RememberLoadedQueryKey();
+                }
+
                 _hasCompletedLoad = true;
             }
         }
