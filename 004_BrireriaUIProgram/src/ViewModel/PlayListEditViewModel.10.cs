@@ -94,6 +94,9 @@ namespace Brireria.UI.Program.ViewModel
         public ICommand DeleteWidgetCommand { get; set; }
         public ICommand DivideWidgetCommand { get; set; }
 
+        // Set while a widget moves to another container, so its media and conversion are kept.
+        private bool _keepWidgetMediaOnDelete;
+
         private void BindingCommand()
         {
             AddMediaToEditArea = new Microsoft.Practices.Composite.Presentation.Commands.DelegateCommand<object>(obj => OnAddMediaToEditArea(obj), arg =>
@@ -181,7 +184,15 @@ namespace Brireria.UI.Program.ViewModel
             // removes the widget from ContainerSelected and disposes its preview under the old
             // container id. If the reassignment came first, the widget would be removed from the
             // new container.
-            DeleteWidget(obj);
+            _keepWidgetMediaOnDelete = true;
+            try
+            {
+                DeleteWidget(obj);
+            }
+            finally
+            {
+                _keepWidgetMediaOnDelete = false;
+            }
 
             // This runs after the old preview is disposed, so the widget's preview is built for
             // the new container.
@@ -363,9 +374,9 @@ namespace Brireria.UI.Program.ViewModel
                 return;
             }
 
-            // A pending office or PDF conversion for the widget is cancelled before its preview
-            // and data are removed.
-            if (Guid.TryParse(uuid, out var officeWidgetGuid))
+            // Unless the widget is moving to another container, a pending office or PDF
+            // conversion for it is cancelled before its preview and data are removed.
+            if (!_keepWidgetMediaOnDelete && Guid.TryParse(uuid, out var officeWidgetGuid))
             {
                 OfficeToImageGroupHelper.CancelPdfConversion(officeWidgetGuid);
                 OfficeToImageGroupHelper.ClearOfficeConversionGeneration(officeWidgetGuid);
@@ -382,7 +393,10 @@ namespace Brireria.UI.Program.ViewModel
                     HideTextEdit();
                 }
 
-                DeleteTableMedia(widgetItem);
+                if (!_keepWidgetMediaOnDelete)
+                {
+                    DeleteTableMedia(widgetItem);
+                }
                 widgetContainer.Contents?.Widgets?.Remove(widgetItem);
             }
 
