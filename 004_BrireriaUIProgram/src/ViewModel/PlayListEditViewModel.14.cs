@@ -165,17 +165,17 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     {
         layout.screenHeight = height;
         layout.screenWidth = width;
-        // The limits use the new screen size together with x, y, width and height as they stand
-        // before Setxyzwh rescales them below. For example, screenWidth 1080 with width 960 gives
-        // XMax 120.
+        // The limits use the new screen size together with x, y, width and height rescaled the
+        // same way Setxyzwh rescales them below. For example, screenWidth 1080 with width 960 at
+        // ratio 0.5625 gives XMax 540.
         layout.XMax =
-            Convert.ToInt32(Math.Ceiling((double)layout.screenWidth - Convert.ToDouble(layout.width)));
+            Convert.ToInt32(Math.Ceiling((double)layout.screenWidth - Convert.ToInt32(Convert.ToDouble(layout.width) * offsetw)));
         layout.YMax =
-            Convert.ToInt32(Math.Ceiling((double)layout.screenHeight - Convert.ToDouble(layout.height)));
+            Convert.ToInt32(Math.Ceiling((double)layout.screenHeight - Convert.ToInt32(Convert.ToDouble(layout.height) * offseth)));
         layout.WMax =
-            Convert.ToInt32(Math.Ceiling((double)layout.screenWidth - Convert.ToDouble(layout.x)));
+            Convert.ToInt32(Math.Ceiling((double)layout.screenWidth - Convert.ToInt32(Convert.ToDouble(layout.x) * offsetw)));
         layout.HMax =
-            Convert.ToInt32(Math.Ceiling((double)layout.screenHeight - Convert.ToDouble(layout.y)));
+            Convert.ToInt32(Math.Ceiling((double)layout.screenHeight - Convert.ToInt32(Convert.ToDouble(layout.y) * offseth)));
         // Convert.ToInt32 rounds to the nearest integer, with halves going to the even neighbour.
         // For example, x 1001 at ratio 0.5 becomes 500, and width 960 at 0.5625 becomes 540.
         layout.Setxyzwh(
