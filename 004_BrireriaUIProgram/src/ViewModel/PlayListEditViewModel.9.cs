@@ -809,7 +809,7 @@ namespace Brireria.UI.Program.ViewModel
         {
             // A device that is not logged in, or that failed authentication, opens the login flow
             // instead of publishing.
-            if (_deviceModel.Status == DeviceStatus.NotLoggedIn || DeviceModel.Status == DeviceStatus.AuthenticationFailed)
+            if (_deviceModel?.Status == DeviceStatus.NotLoggedIn || DeviceModel?.Status == DeviceStatus.AuthenticationFailed)
             {
                 LoginAction?.Invoke();
                 return;
