@@ -513,13 +513,13 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.DigitalClock
             // "$yyyy/$MM/$dd&#160;$E&#160;$HH:$mm".
             var result = dateRegular;
 
-            if (result != "")
+            if (result != "" && weekRegular != "")
             {
                 result += seKey;
             }
 
             result += weekRegular;
-            if (result != "")
+            if (result != "" && timeRegular != "")
             {
                 result += seKey;
             }
