@@ -546,21 +546,22 @@ public class TablePropertyControlViewModel : WidgetPropertyBaseViewModel
         }
 
         // 编辑表格回调
+        var editWidget = SelectWidget;
         TableEditWindow tableEdit = TableEditWindow.GetInstance(Convert.ToInt32(SelectWidgetContainer.Layout.width), Convert.ToInt32(SelectWidgetContainer.Layout.height), filePath, filePath =>
         {
             // The callback's filePath is the path the editor saved to. When it differs from
             // OriginalDataSource, the file OriginalDataSource points at is deleted before the
             // widget is updated from the new path.
-            if (filePath != SelectWidget.OriginalDataSource)
+            if (filePath != editWidget.OriginalDataSource)
             {
                 // 保存成功后，把旧的删除
-                if (File.Exists(SelectWidget.OriginalDataSource))
+                if (File.Exists(editWidget.OriginalDataSource))
                 {
-                    FileHelper.TryDeleteFile(SelectWidget.OriginalDataSource);
+                    FileHelper.TryDeleteFile(editWidget.OriginalDataSource);
                 }
             }
             // 保存文件路径到元素中,并更新到表格属性直接中
-            UpdateWidgetDataByFile(SelectWidget, filePath);
+            UpdateWidgetDataByFile(editWidget, filePath);
         });
         // 设置JT标记，供编辑窗口的PropertyViewer使用
         tableEdit.IsJt = IsJt;
@@ -890,19 +891,25 @@ public class TablePropertyControlViewModel : WidgetPropertyBaseViewModel
         {
             TabMediaInfoData.Content.DisplayStyle.ScrollAttributes.Effect = new Core.Program.Models.JsonModel.ScrollEffect();
         }
-        // Only the flag matching the stored type is set to true here. The other flags keep their
-        // previous values.
+        // Only the flag matching the stored type is set to true here. The other flags are
+        // cleared.
         if (TabMediaInfoData.Content.DisplayStyle.Type == Core.Program.Models.Enums.SwitchingType.Switch)
         {
             // 翻页动画
+            IsPageStatic = false;
+            IsScroll = false;
             IsPageSwitch = true;
         }
         else if (TabMediaInfoData.Content.DisplayStyle.Type == Core.Program.Models.Enums.SwitchingType.Scroll)
         {
+            IsPageStatic = false;
+            IsPageSwitch = false;
             IsScroll = true;
         }
         else
         {
+            IsPageSwitch = false;
+            IsScroll = false;
             IsPageStatic = true;
         }
 
