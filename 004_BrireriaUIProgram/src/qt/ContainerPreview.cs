@@ -167,8 +167,8 @@ namespace Brireria.UI.Program.qt
                 "zOrder",
                 containerData.ZOrder);
             // 空白提示文本
-            double width = containerData.Layout.screenWidth;
-            double height = containerData.Layout.screenHeight;
+            double width = containerData.Layout?.screenWidth ?? double.NaN;
+            double height = containerData.Layout?.screenHeight ?? double.NaN;
             if (double.IsNaN(width)) 
                 width = 100;
             if (double.IsNaN(height))
