@@ -2289,7 +2289,8 @@ namespace Brireria.UI.Device.ViewModel.List
 
             if (rangeAnchor is TreeDeviceItemModel anchorDevice)
             {
-                anchorStartIndex = allVisibleDevices.IndexOf(anchorDevice);
+                var anchorDeviceIndex = allVisibleDevices.IndexOf(anchorDevice);
+                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : (int?)null;
                 anchorEndIndex = anchorStartIndex;
             }
             else if (rangeAnchor is TreeGroupItemModel anchorGroup)
@@ -2575,7 +2576,8 @@ namespace Brireria.UI.Device.ViewModel.List
 
             if (rangeAnchor is TreeDeviceItemModel anchorDevice)
             {
-                anchorStartIndex = allVisibleDevices.IndexOf(anchorDevice);
+                var anchorDeviceIndex = allVisibleDevices.IndexOf(anchorDevice);
+                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : (int?)null;
                 anchorEndIndex = anchorStartIndex;
             }
             else if (rangeAnchor is TreeGroupItemModel anchorGroup)
