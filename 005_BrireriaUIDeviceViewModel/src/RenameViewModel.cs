@@ -103,6 +103,7 @@ namespace Brireria.UI.Device.ViewModel
                 // again for bound controls to re-read it.
                 NotifyPropertyChanged("IsConfirm");
                 NotifyPropertyChanged("ConfirmCmd");
+                (ConfirmCmd as DelegateCommand<object>)?.RaiseCanExecuteChanged();
             }
         }
 
