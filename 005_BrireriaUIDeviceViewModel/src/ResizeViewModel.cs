@@ -417,6 +417,8 @@ namespace Brireria.UI.Device.ViewModel
                 ScreenControlService.Instance.SetDeviceModel(_deviceModel);
                 ScreenControlService.Instance.SetRealScreenResolution(ScreenWidth, ScreenHeight, result =>
                 {
+                    UiDispatcherProvider.Post(() =>
+                    {
                     // A null result counts as a failure with an empty reason.
                     var success = result != null && result.IsSuccess;
                     var reason = result?.OriginalMessage ?? string.Empty;
@@ -448,6 +450,7 @@ namespace Brireria.UI.Device.ViewModel
                             success,
                             reason,
                             _deviceModel.ModelId.ToString()));
+                    }, UiDispatchPriority.Background);
                 });
             }
             else
