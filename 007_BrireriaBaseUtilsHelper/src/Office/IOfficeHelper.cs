@@ -756,13 +756,18 @@ namespace Brireria.Base.Utils.Helper.Office
                         combinedGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         combinedGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                         var pageCount = document.PageCount;
-                        // Every page is drawn into a slot of first-page height stacked from the
+                        // Every page is drawn into a slot of its own scaled height stacked from the
                         // top, while the canvas height uses the sum of all page heights. Math.Min
                         // trims the last slot to the canvas.
+                        var pageY = 0;
                         for (int i = 0; i < pageCount; i++)
                         {
-                            var imageStream = document.Render(i, width, onePageHeight, level, level, true);
-                            combinedGraphics.DrawImage(imageStream, 0, i * onePageHeight, width, Math.Min(onePageHeight, height - i * onePageHeight));
+                            var pageRenderHeight = (int)((int)document.PageSizes[i].Height * width / pageWidth);
+                            using (var imageStream = document.Render(i, width, pageRenderHeight, level, level, true))
+                            {
+                                combinedGraphics.DrawImage(imageStream, 0, pageY, width, Math.Min(pageRenderHeight, height - pageY));
+                            }
+                            pageY += pageRenderHeight;
                         }
                     }
 
