@@ -1,5 +1,5 @@
 // Stand-in for the Word COM interop assembly. Word is a host program that can't run here, so
-// creating ApplicationClass or Document fails the way it does on a machine without Office:
+// creating ApplicationClass fails the way it does on a machine without Office:
 // COMException 0x80040154 (class not registered), which WordHelperByOfficeInterop reports as
 // OfflineAndWpsNotInstalled. The other types only carry the members the helper calls, with the
 // ref and by-value parameters exactly as it passes them.
@@ -24,8 +24,6 @@ public class ApplicationClass
 
 public class Document
 {
-    public Document() => throw ApplicationClass.NotInstalled();
-
     public PageSetup PageSetup { get; }
     public Range Content { get; }
     public Window ActiveWindow { get; }
@@ -83,6 +81,11 @@ public interface Range
     void CopyAsPicture();
     Range GoToNext(WdGoToItem What);
     object Delete(ref object Unit, ref object Count);
+}
+
+public enum WdSaveOptions
+{
+    wdDoNotSaveChanges = 0
 }
 
 public enum WdGoToItem

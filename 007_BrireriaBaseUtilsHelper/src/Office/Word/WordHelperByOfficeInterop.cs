@@ -55,7 +55,7 @@ namespace Brireria.Base.Utils.Helper.Office.Word
                     {
                         wordApplicationClass = new Microsoft.Office.Interop.Word.ApplicationClass();
                         wordApplicationClass.Visible = false;
-                        document = new Microsoft.Office.Interop.Word.Document();
+                        document = null;
                         InitDocument(ref document, wordApplicationClass, ref wordConversionParameters, tempFilePath);
                         GenerateImages(ref document, outputPath, ref outputImagesItem);
                     }
@@ -206,7 +206,8 @@ namespace Brireria.Base.Utils.Helper.Office.Word
             // hidden Word process can end. The copied file is deleted only after that.
             if (null != document)
             {
-                document.Close(ref missing, ref missing, ref missing);
+                object saveChanges = WdSaveOptions.wdDoNotSaveChanges;
+                document.Close(ref saveChanges, ref missing, ref missing);
                 Marshal.ReleaseComObject(document);
             }
             if (null != wordApplicationClass)
