@@ -79,8 +79,11 @@ public static class StringHelper
         // 将版本号部分转换为整数
         for (var i = 0; i < 3; i++)
         {
-            int v1 = int.Parse(version1Parts[i]);
-            int v2 = int.Parse(version2Parts[i]);
+            if (!int.TryParse(version1Parts[i], out var v1) || !int.TryParse(version2Parts[i], out var v2))
+            {
+                NLogHelper.LogError($"Invalid version version1={version1} version2={version2}");
+                return false;
+            }
 
             if (v1 > v2)
                 return true;
