@@ -686,7 +686,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                         // "Lab" matches "lab-2G".
                         WifiListConnect = new ObservableCollection<WifiConfigInfo>(tempWifiListConnected.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
-                };
+                }
+                else
+                {
+                    WifiListConnect = tempWifiListConnected;
+                }
                 // The list counts as empty when it is null or has no entries.
                 IsWifiListConnectEmpty = WifiListConnect == null || WifiListConnect.Count <= 0;
                 NLogHelper.LogDebug("WIFI已连接是否为空>>>:" + IsWifiListConnectEmpty) ;
@@ -701,7 +705,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                     {
                         WifiList = new ObservableCollection<WifiConfigInfo>(tempWifiListAll.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
-                };
+                }
+                else
+                {
+                    WifiList = tempWifiListAll;
+                }
                 IsWifiListEmpty = WifiList == null || WifiList.Count <= 0;
             });
         }
