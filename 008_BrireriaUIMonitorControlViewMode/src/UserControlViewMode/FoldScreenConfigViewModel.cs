@@ -185,6 +185,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     _monitorIo = false;
                     RaisePropertyChanged(nameof(MonitorIo));
                 }
+                else if (IsIoConfigSupported && !IsManualConfigSupported && !_monitorIo)
+                {
+                    // A locked switch in a fold mode shows the forced i/o monitoring
+                    _monitorIo = true;
+                    RaisePropertyChanged(nameof(MonitorIo));
+                }
 
                 RaisePropertyChanged(nameof(SelectedFoldWayItem));
                 RaisePropertyChanged(nameof(IsMonitorIoVisible));
