@@ -2649,6 +2649,10 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                         WifiListConnect = new ObservableCollection<WifiConfigInfo>(wifiList2.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
                 }
+                else
+                {
+                    WifiListConnect = wifiList2;
+                }
 
                 IsWifiListConnectEmpty = (WifiListConnect == null || WifiListConnect.Count <= 0);
                 NLogHelper.LogDebug("WIFI已连接是否为空>>>:" + IsWifiListConnectEmpty);
@@ -2662,6 +2666,10 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     {
                         WifiList = new ObservableCollection<WifiConfigInfo>(wifiList.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
+                }
+                else
+                {
+                    WifiList = wifiList;
                 }
 
                 IsWifiListEmpty = (WifiList == null || WifiList.Count <= 0);
