@@ -593,10 +593,10 @@ public class NavigationRouter : IDisposable
         _clearJournalAfterNextNavigate = true;
         try
         {
-            await NavigateTo(routeName);
-            // When the frame is not on the home page (for example, access was denied), the flag is
-            // dropped so that an unrelated later navigation cannot clear the journal.
-            if (!_routes.TryGetValue(routeName, out var routeModel) || _frame.Content?.GetType() != routeModel.PageType)
+            var page = await NavigateTo(routeName);
+            // When no navigation to the home page was started (for example, access was denied), the
+            // flag is dropped so that an unrelated later navigation cannot clear the journal.
+            if (!_routes.TryGetValue(routeName, out var routeModel) || page?.GetType() != routeModel.PageType)
             {
                 _clearJournalAfterNextNavigate = false;
             }
