@@ -1867,6 +1867,7 @@ namespace Brireria.Core.Program.Convert
                     if (tableInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration >= 1000)
                     {
                         tableInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration = tableInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration / 1000;
+                        item.Metadata = tableInfo;
                         NLogHelper.LogDebug(LogModuleType.UI, $"表格窗口 {item.Name} (UUID: {item.Uuid}) 每页播放时长单位转换：{originalRemainDuration}毫秒 -> {tableInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration}秒，媒体播放时长: {item.Duration}毫秒", "UpdateRemainDuration");
                     }
                     else
@@ -1897,6 +1898,7 @@ namespace Brireria.Core.Program.Convert
                     {
                         // 秒转毫秒
                         richTextInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration = richTextInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration * 1000;
+                        item.Metadata = richTextInfo;
                         NLogHelper.LogDebug(LogModuleType.UI, $"文本窗口 {item.Name} (UUID: {item.Uuid}) 每页播放时长单位转换：{originalRemainDuration}秒 -> {richTextInfo.Content.DisplayStyle.PageSwitchAttributes.RemainDuration}毫秒，媒体播放时长: {item.Duration}毫秒", "UpdateRemainDuration");
                     }
                     else
