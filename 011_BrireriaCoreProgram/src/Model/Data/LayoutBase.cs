@@ -17,6 +17,7 @@ namespace Brireria.Core.Program.Model.Data
         public Action PropertyChangedAction = null;
         public LayoutBase()
         {
+            PropertyChanged += Border_PropertyChanged;
         }
 
         /// <summary>
