@@ -1593,6 +1593,9 @@ namespace Brireria.Core.Program.Overspec
                         else
                         {
                             NLogHelper.LogError(LogModuleType.Overspec, $"超规格视频转码产物搬运失败，fileName={videoFile.TemporiginalDataSource}, tempPath={oldFilePath}, tempExists={File.Exists(oldFilePath)}, dstPath={newFilePath}, dstExists={File.Exists(newFilePath)}");
+                            overSpecCode = OverSpecCode.Error_TransCodeFailed;
+                            FileHelper.DeleteVideoConvertTempFile(videoFile.TemporiginalDataSource);
+                            break;
                         }
                     }
                     else
