@@ -78,7 +78,7 @@ namespace BLL.Program
 
                     foreach (var row in batch)
                     {
-                        if (skippedUuids.Contains($"{row.Uuid}"))
+                        if (skippedUuids.Contains(row.Uuid))
                         {
                             continue;
                         }
@@ -88,7 +88,7 @@ namespace BLL.Program
                             out var importTaskStatus,
                             out var importTaskFailCode))
                         {
-                            skippedUuids.Add($"{row.Uuid}");
+                            skippedUuids.Add(row.Uuid);
                             skippedInBatch++;
                             totalSkipped++;
                             NLogHelper.LogWarn(LogModuleType.Database,
@@ -110,7 +110,8 @@ namespace BLL.Program
 
                     // Without this exit, a batch where no row could be extracted or written would
                     // be fetched again unchanged, and the loop would never end. Skipped rows keep
-                    // reappearing, so the fetch is enlarged past them and they are not counted twice.
+                    // reappearing, so the fetch is widened by their count and they are not retried;
+                    // once only they remain, no batch makes progress and this exit is reached.
                     if (updatedInBatch == 0 && skippedInBatch == 0)
                     {
                         NLogHelper.LogError(LogModuleType.Database,
