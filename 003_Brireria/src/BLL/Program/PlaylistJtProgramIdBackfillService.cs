@@ -3,6 +3,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Models;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace BLL.Program
@@ -55,11 +56,12 @@ namespace BLL.Program
             var batchIndex = 0;
             var totalUpdated = 0;
             var totalSkipped = 0;
+            var skippedUuids = new HashSet<string>();
             try
             {
                 while (true)
                 {
-                    var batch = _dataAccess.FetchPendingJtProgramIdBatch(BatchSize);
+                    var batch = _dataAccess.FetchPendingJtProgramIdBatch(BatchSize + skippedUuids.Count);
                     if (batch.Count == 0)
                     {
                         break;
@@ -72,10 +74,16 @@ namespace BLL.Program
 
                     foreach (var row in batch)
                     {
+                        if (skippedUuids.Contains(row.Uuid))
+                        {
+                            continue;
+                        }
+
                         // Only a deserialization exception returns false; every other case writes
                         // a value of at least 1.
                         if (!TryExtractJtProgramId(row.PlaylistJson, out var jtProgramId))
                         {
+                            skippedUuids.Add(row.Uuid);
                             skippedInBatch++;
                             totalSkipped++;
                             NLogHelper.LogWarn(LogModuleType.Database,
@@ -97,8 +105,9 @@ namespace BLL.Program
 
                     // Without this exit, a batch where no row could be parsed or written would be
                     // fetched again unchanged, and the loop would never end. Rows with malformed
-                    // JSON keep reappearing and eventually reach this exit.
-                    if (updatedInBatch == 0)
+                    // JSON keep reappearing, so the fetch is widened by their count and they are not
+                    // retried; once only they remain, no batch makes progress and this exit is reached.
+                    if (updatedInBatch == 0 && skippedInBatch == 0)
                     {
                         NLogHelper.LogError(LogModuleType.Database,
                             $"Playlist JTProgramId backfill stalled: batch={batchIndex} had {batch.Count} pending rows but none updated");
