@@ -33,6 +33,10 @@ public class OfficeConversionTests
         var cached = Path.Combine(CommonFolderHelper.OfficeImagesFolder, $"deck.pptx-{FileManager.GetMD5WithFilePath(a, false)}");
         Directory.CreateDirectory(cached);
         File.WriteAllText(Path.Combine(cached, "0.png"), "");
+        File.WriteAllText(Path.Combine(cached, ".complete"), "");
+        // A conversion of b.pptx that stopped part way left a page but no completion marker.
+        var partial = Directory.CreateDirectory(Path.Combine(CommonFolderHelper.OfficeImagesFolder, $"deck.pptx-{FileManager.GetMD5WithFilePath(b, false)}")).FullName;
+        File.WriteAllText(Path.Combine(partial, "0.png"), "");
 
         OfficeConvertImageGroupResult Convert(string source)
         {
@@ -42,7 +46,8 @@ public class OfficeConversionTests
         }
 
         Assert.Equal(OfficeHelperResultCode.Success, Convert(a).Code);
-        // Another file of the same name is not served a's pages; without Office or WPS it fails.
+        // Another file of the same name is not served a's pages, nor its own unfinished ones;
+        // without Office or WPS it fails.
         var other = Convert(b);
         Assert.Equal(OfficeHelperResultCode.OfflineAndWpsNotInstalled, other.Code);
         Assert.Empty(other.ImagePaths);
