@@ -50,4 +50,24 @@ public class PlaylistBackfillTests
         Assert.False(services.Item2.ShouldStartBackfillWithoutDbCount());
         Assert.False(services.Item3.ShouldStartBackfillWithoutDbCount());
     }
+
+    [Fact]
+    public void Backfill_RowsThatCannotBeRead_DoNotHoldBackTheRowsBehindThem()
+    {
+        var access = new PlaylistDataAccess();
+        for (var i = 0; i < PlaylistFileSizeBackfillService.BatchSize; i++)
+        {
+            access.Insert(new PlaylistEntity { Uuid = Guid.NewGuid().ToString(), ProgramType = ProgramType.Normal, PlaylistJson = "not json" });
+        }
+        var valid = Guid.NewGuid().ToString();
+        access.Insert(new PlaylistEntity { Uuid = valid, ProgramType = ProgramType.Normal, PlaylistJson = JsonConvert.SerializeObject(new JtPlayListData { JTProgramId = 9, ImportBySn = "SN-2" }) });
+
+        PlaylistFileSizeBackfillService.Instance.Run();
+        PlaylistImportTaskBackfillService.Instance.Run();
+        PlaylistJtProgramIdBackfillService.Instance.Run();
+
+        var row = access.SelectByPrimaryKey(valid);
+        access.Delete(x => x.PlaylistJson == "not json");
+        Assert.Equal((5120L, "SN-2", 9), (row.OwnFileSize.Value, row.ImportBySn, row.JTProgramId));
+    }
 }
