@@ -67,6 +67,7 @@ public class PlayListServiceTests
         Assert.Equal(new[] { "A", "B", "C", "A2" }, stored.SceneItems.Select(x => x.Page.Name));
         Assert.Equal(pageUuid, copy.Uuid);
         Assert.NotEqual(a.Uuid, copy.Uuid);
+        Assert.NotEqual(a.Page.WidgetContainers[0].Uuid, copy.Page.WidgetContainers[0].Uuid);
         Assert.NotEqual(a.Page.WidgetContainers[0].Contents.Widgets[0].Uuid, copy.Page.WidgetContainers[0].Contents.Widgets[0].Uuid);
 
         Assert.True(Service.UpdatePageName(program.Uuid, pageUuid, "A2", "D"));
