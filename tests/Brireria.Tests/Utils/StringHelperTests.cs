@@ -18,6 +18,7 @@ public class StringHelperTests
         Assert.False("1.0.3.8".IsVersionGreater("1.0.3.2"));
         Assert.False("1.0".IsVersionGreater("0.9.9"));
         Assert.False("".IsVersionGreater("1.0.0"));
+        Assert.False("1.6.beta".IsVersionGreater("1.6.0"));
     }
 
     [Fact]
