@@ -51,7 +51,7 @@ public sealed class ConvertTests : IDisposable
         var text = new WidgetData
         {
             Uuid = Guid.NewGuid(), Name = "text", Type = nameof(MediaTypeEnum.ARCH_TEXT), Duration = 8000, RepeatCount = 1,
-            Metadata = new RichTextInfo { Content = { DisplayStyle = { Type = SwitchingType.STATIC } } },
+            Metadata = new RichTextInfo { Content = { DisplayStyle = { Type = SwitchingType.STATIC, PageSwitchAttributes = new PageSwitchAttributes { RemainDuration = 3 } } } },
         };
         var june = new List<Constraints> { new() { StartTime = "2025-06-01T08:00:00Z+08:00", EndTime = "2025-06-30T23:59:00Z+08:00", isNotForever = true, Cron = new List<string> { "0 0 0 ? * 1,2,3,4,5,6,7" } } };
         var program = new PlayListData { Uuid = Guid.NewGuid().ToString(), Name = "show", Width = 1920, Height = 1080, SceneItems = { Page(image), Page(text, june) } };
@@ -75,6 +75,8 @@ public sealed class ConvertTests : IDisposable
         // A page without constraints plays always; a dated page ends at 23:59:59 of its last day.
         Assert.Equal(("1970-01-01T00:00:00Z+08:00", "4012-01-01T23:59:59Z+08:00"), ((string)imagePage["constraints"][0]["startTime"], (string)imagePage["constraints"][0]["endTime"]));
         Assert.Null(imagePage["constraints"][0]["isNotForever"]);
+        // The text's page time goes out in milliseconds.
+        Assert.Equal(3000, (int)textPage["page"]["widgetContainers"][0]["contents"]["widgets"][0]["metadata"]["content"]["displayStyle"]["pageSwitchAttributes"]["remainDuration"]);
         Assert.Equal(("2025-06-01T08:00:00Z+08:00", "2025-06-30T23:59:59Z+08:00"), ((string)textPage["constraints"][0]["startTime"], (string)textPage["constraints"][0]["endTime"]));
     }
 
