@@ -222,4 +222,14 @@ public class AiBeautifyFlowTests : IAsyncLifetime
         Assert.Equal((BeautifyStatus.Ready, AiNotifyState.SucceededUnread), (Row()!.BeautifyStatus, Row()!.AiNotifyState));
         Assert.True(File.Exists(Assets().IndexHtmlPath(PlayList, Page)));
     }
+
+    [Fact]
+    public async Task Resume_StoppedByItsCaller_KeepsTheRunningRowForTheNextStart()
+    {
+        PutRow(BeautifyStatus.Running, await CloudTaskAsync(finished: false));
+
+        Assert.False(await AiBeautifyServices.Task!.ResumeByTaskIdAsync(PlayList, Page, new CancellationToken(true)));
+
+        Assert.Equal(BeautifyStatus.Running, Row()!.BeautifyStatus);
+    }
 }
