@@ -120,7 +120,8 @@ namespace Brireria.Core.Program
             {
                 foreach (var container in item.Page.WidgetContainers)
                 {
-                    // A group without Contents adds no entry; a group with an empty list adds 0.
+                    // A group without Contents or a widget list adds no entry; a group with an
+                    // empty list adds 0.
                     if (container?.Contents?.Widgets != null)
                     {
                         // 每个容器的时长 = 容器内Widgets的Duration之和
