@@ -30,6 +30,7 @@ public class DurationTests
     {
         var times = Page("TIMES", 2, 10000, Widget(10000), Widget(20000));
         times.Page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents { Widgets = { Widget(5000), Widget(8000) } } });
+        times.Page.WidgetContainers.Add(new WidgetContainerData { Contents = new Contents { Widgets = null } });
         var duration = Page("DURATION", 3, 30000, Widget(90000));
         var program = new PlayListData { SceneItems = { times, duration } };
 
