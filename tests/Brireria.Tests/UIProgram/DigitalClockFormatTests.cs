@@ -1,4 +1,5 @@
 using System.Reflection;
+using Brireria.Base.Utils.Helper;
 using Brireria.UI.Program.ViewModel.RightProperty.DigitalClock;
 using Xunit;
 
@@ -31,5 +32,23 @@ public class DigitalClockFormatTests
         Assert.Equal(new DateTimeOffset(new DateTime(2026, 3, 1, 8, 30, 5, DateTimeKind.Local)).ToUnixTimeMilliseconds(),
             Call(null, "GetCustomClockTimeMs", date, "08:30:05"));
         Assert.Equal(0L, Call(null, "GetCustomClockTimeMs", date, "25:00:00"));
+    }
+
+    [Fact]
+    public void ClockFormat_PutsOneSeparatorBetweenThePartsThatAreOn()
+    {
+        var panel = new DigitalClockPropertBaseViewModel
+        {
+            DigitalClockInfo = new(), IsSingleRowChecked = true,
+            DateIsEnable = true, IsYearChecked = true, IsMonthChecked = true, IsDayChecked = true,
+            TimeIsEnable = true, IsHourChecked = true, Is24HChecked = true, IsMinuteChecked = true,
+            SelectedDateRegular = new MemberValue { Svalue = "$yyyy/$MM/$dd" }, SelectedTimeRegular = new MemberValue { Svalue = "$HH:$mm" },
+        };
+
+        Call(panel, "UpdateRegular");
+        Assert.Equal("$yyyy/$MM/$dd&#160;$HH:$mm", panel.DigitalClockInfo!.Regular);
+        (panel.WeekIsEnable, panel.TimeIsEnable) = (true, false);
+        Call(panel, "UpdateRegular");
+        Assert.Equal("$yyyy/$MM/$dd&#160;$E", panel.DigitalClockInfo.Regular);
     }
 }
