@@ -8,10 +8,10 @@ using Xunit;
 namespace Brireria.Tests.UIProgram;
 
 /// <summary>
-/// The editor's custom layouts (PlayListEditViewModel.6: AddToLayoutBorders, DeleteFromLayoutBorders,
+/// The editor's custom layouts (PlayListEditViewModel.Layouts: AddToLayoutBorders, DeleteFromLayoutBorders,
 /// InitCustomLayoutBorder: CommonFolderHelper.LayoutBorderPath, through TaskAsyncHelper.Run and the
 /// name prompt) are traced. The dynamic border takes its styles from the shipped pattern images
-/// (PlayListEditViewModel.14: SetPatternBorder).
+/// (PlayListEditViewModel.Borders: SetPatternBorder).
 /// </summary>
 [Collection(DataDirCollection.Name)]
 public class LayoutAndBorderTests
