@@ -249,7 +249,7 @@ namespace Brireria.UI.Program.ViewModel
 
     public class ProgramPageViewModel : LifecycleViewModelBase
     {
-        private const string PLAYLISTEDITPAGEXAMLPATH = "/Brireria;component/PlayListEditPage.xaml";
+        private const string PLAYLISTEDITPAGEXAMLPATH = "/Brireria;component/Brireria.UI.Program/View/PlayListEditPage.xaml";
 
         /// <summary>
         /// This records which editor instance currently has the list's ProgramChanged handler
