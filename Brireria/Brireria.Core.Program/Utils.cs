@@ -596,11 +596,11 @@ namespace Brireria.Core.Program
                 }
                 if (!IsTimesRule(item.Rules))
                 {
-                    return (long)item.Duration.Value;
+                    return item.Duration.Value;
                 }
                 // Under a TIMES rule the count is clamped to at least 1. So 600000 with
                 // RepeatCount 0 still gives 600000, and with RepeatCount 3 gives 1800000.
-                return (long)item.Duration.Value * Math.Max(1L, item.RepeatCount);
+                return item.Duration.Value * Math.Max(1L, item.RepeatCount);
             }
 
             List<long> widgetDurations = new List<long>();
@@ -649,8 +649,8 @@ namespace Brireria.Core.Program
                     {
                         // Under a non-TIMES rule an empty page keeps its own positive Duration.
                         // Without one, the total stays 0 and CalculatedDuration is left as it was.
-                        totalDuration = (long)item.Duration.Value;
-                        item.CalculatedDuration = (long)item.Duration.Value;
+                        totalDuration = item.Duration.Value;
+                        item.CalculatedDuration = item.Duration.Value;
                     }
                 }
             }
@@ -842,7 +842,7 @@ namespace Brireria.Core.Program
                 if (durationChanged)
                 {
                     // 覆盖 Duration 字段
-                    item.Duration = (long)calculatedDuration;
+                    item.Duration = calculatedDuration;
 
                     NLogHelper.LogInfo($"播放时长（模式B）：已覆盖Duration - 页面: {pageName} (UUID: {uuid}), Duration: {oldDuration}ms -> {calculatedDuration}ms, CalculatedDuration: {oldCalcDuration}ms -> {calculatedDuration}ms");
                 }

@@ -2290,7 +2290,7 @@ namespace Brireria.UI.Device.ViewModel.List
             if (rangeAnchor is TreeDeviceItemModel anchorDevice)
             {
                 var anchorDeviceIndex = allVisibleDevices.IndexOf(anchorDevice);
-                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : (int?)null;
+                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : null;
                 anchorEndIndex = anchorStartIndex;
             }
             else if (rangeAnchor is TreeGroupItemModel anchorGroup)
@@ -2577,7 +2577,7 @@ namespace Brireria.UI.Device.ViewModel.List
             if (rangeAnchor is TreeDeviceItemModel anchorDevice)
             {
                 var anchorDeviceIndex = allVisibleDevices.IndexOf(anchorDevice);
-                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : (int?)null;
+                anchorStartIndex = anchorDeviceIndex >= 0 ? anchorDeviceIndex : null;
                 anchorEndIndex = anchorStartIndex;
             }
             else if (rangeAnchor is TreeGroupItemModel anchorGroup)

@@ -367,7 +367,7 @@ namespace Brireria.UI.Program.Helper
                     }
 
                     // Excel has no WPS attempt; only Office Interop converts it.
-                    var excelResult = ((IOfficeHelper)new ExcelHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
+                    var excelResult = new ExcelHelperByOfficeInterop().GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
                     if (excelResult == OfficeHelperResultCode.Success)
                     {
                         File.WriteAllText(markerPath, string.Empty);
@@ -474,7 +474,7 @@ namespace Brireria.UI.Program.Helper
 
                     try
                     {
-                        var wpsResult = ((IOfficeHelper)new WordHelperByWps()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
+                        var wpsResult = new WordHelperByWps().GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
                         if (wpsResult == OfficeHelperResultCode.Success)
                         {
                             File.WriteAllText(markerPath, string.Empty);
@@ -496,7 +496,7 @@ namespace Brireria.UI.Program.Helper
 
                     try
                     {
-                        var interopResult = ((IOfficeHelper)new WordHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
+                        var interopResult = new WordHelperByOfficeInterop().GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, conversionParameters);
                         if (interopResult == OfficeHelperResultCode.Success)
                         {
                             File.WriteAllText(markerPath, string.Empty);
@@ -574,7 +574,7 @@ namespace Brireria.UI.Program.Helper
 
                     try
                     {
-                        var wpsResult = ((IOfficeHelper)new PptHelperByWps()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
+                        var wpsResult = new PptHelperByWps().GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
                         if (wpsResult == OfficeHelperResultCode.Success)
                         {
                             File.WriteAllText(markerPath, string.Empty);
@@ -595,7 +595,7 @@ namespace Brireria.UI.Program.Helper
 
                     try
                     {
-                        var interopResult = ((IOfficeHelper)new PptHelperByOfficeInterop()).GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
+                        var interopResult = new PptHelperByOfficeInterop().GetImages(widgetData.OriginalDataSource, outPath, out var outputImages, new PptConversionParameters());
                         if (interopResult == OfficeHelperResultCode.Success)
                         {
                             File.WriteAllText(markerPath, string.Empty);

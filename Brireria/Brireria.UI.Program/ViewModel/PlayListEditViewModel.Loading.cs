@@ -105,7 +105,7 @@ namespace Brireria.UI.Program.ViewModel
                         {
                             // The programme is read again after the delay. If the service no
                             // longer returns it, the load is abandoned and nothing is loaded.
-                            var latestAfterDelay = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(data.Uuid) as PlayListData;
+                            var latestAfterDelay = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(data.Uuid);
                             if (latestAfterDelay == null)
                             {
                                 string msg = $"LoadParamsAsync 缩略图慢路径中止：Delay 后 GetPlayListDataByUuid 为 null Uuid={data.Uuid} loadSeq={loadSequence}";
@@ -230,7 +230,7 @@ namespace Brireria.UI.Program.ViewModel
                 // *** 关键接入点: 合并数据库中最新的分辨率数据 ***
                 // 避免 playListModel 中的过窄分辨率数据覆盖 DB 中存储的正确值
                 this.ProgramType = this.PlayListModel.ProgramType;
-                var latestPlayList = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(this.PlayListModel.Uuid) as PlayListData;
+                var latestPlayList = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(this.PlayListModel.Uuid);
                 if (latestPlayList != null)
                 {
                     // Resolutions within 0.01 count as equal, so 1920 and 1920.005 match. The

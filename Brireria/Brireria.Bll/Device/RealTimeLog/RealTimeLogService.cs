@@ -417,7 +417,7 @@ public class RealTimeLogService
             var timeToken = jsonObject["time"];
             // A missing, null or zero time drops the message. A non-numeric value throws and is
             // logged by the outer catch.
-            var time = (long?)(timeToken?.Value<long>()) ?? 0;
+            var time = timeToken?.Value<long>() ?? 0;
             if (time == 0)
             {
                 return;
@@ -433,7 +433,7 @@ public class RealTimeLogService
             var typeToken = jsonObject["type"];
             // A negative or missing type drops the message. Values outside the enum are still cast
             // and fall to the default string branch.
-            var type = (int?)(typeToken?.Value<int>()) ?? -1;
+            var type = typeToken?.Value<int>() ?? -1;
             if (type < 0)
             {
                 return;
@@ -448,7 +448,7 @@ public class RealTimeLogService
                 case LogType.TCP:
                 {
                     var logIp = jsonObject["ip"]?.ToString() ?? string.Empty;
-                    var direct = (int?)(jsonObject["direct"]?.Value<int>()) ?? 0;
+                    var direct = jsonObject["direct"]?.Value<int>() ?? 0;
                     // A direction of 0 or an absent one means send; any other value means receive.
                     var directText = direct == 0 ? "发送指令" : "接收指令";
                     dateStr += $"ip:{logIp} {directText} ";
@@ -458,7 +458,7 @@ public class RealTimeLogService
                 case LogType.UDP:
                 {
                     var logIp = jsonObject["ip"]?.ToString() ?? string.Empty;
-                    var direct = (int?)(jsonObject["direct"]?.Value<int>()) ?? 0;
+                    var direct = jsonObject["direct"]?.Value<int>() ?? 0;
                     var directText = direct == 0 ? "发送指令" : "接收指令";
                     dateStr += $"ip:{logIp} {directText} ";
                     dateStr += ReadUdpLog(jsonObject);
