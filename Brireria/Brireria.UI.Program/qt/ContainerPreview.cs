@@ -162,7 +162,6 @@ namespace Brireria.UI.Program.qt
             }
 
             // zIndex
-            _ = containerData.ZOrder;
             content.Add(
                 "zOrder",
                 containerData.ZOrder);
