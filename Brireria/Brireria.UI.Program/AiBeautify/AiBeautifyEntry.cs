@@ -8,6 +8,7 @@ using Brireria.Bll.Interface.AiBeautify;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Threading;
 using Brireria.Core.AiBeautify.Model;
+using Brireria.Core.AiCommon.Error;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Base.Log;
 using Brireria.UI.Program.AiCommon;
@@ -230,14 +231,14 @@ namespace Brireria.UI.Program.AiBeautify
                 ClearProgressSnapshot();
                 WireOverlayCommands(svc);
                 ShowRunningOverlayFresh();
-                // Nodes are built after the overlay is up. With zero nodes, code -999 is shown,
-                // the same code the rebeautify failure path uses. The overlay and list lock are
-                // then dropped before any submit.
+                // Nodes are built after the overlay is up. With zero nodes, the unknown-error code
+                // is shown, the same code the rebeautify failure path uses. The overlay and list
+                // lock are then dropped before any submit.
                 var nodes = AiBeautifyPolotnoNodeBuilder.BuildNodes(scene);
                 if (nodes.Count == 0)
                 {
                     NLogHelper.LogInfo(LogModuleType.Program, "【AiBeautify】Entry stopped: empty nodes");
-                    _errorPresenter.PresentBusinessCode(-999);
+                    _errorPresenter.PresentBusinessCode(AiCommonError.UnknownCode);
                     HideOverlayAndClearSessionLock();
                     return false;
                 }
@@ -403,7 +404,7 @@ namespace Brireria.UI.Program.AiBeautify
                 if (nodes.Count == 0)
                 {
                     NLogHelper.LogInfo(LogModuleType.Program, "【AiBeautify】Rebeautify stopped: empty layers/nodes");
-                    _errorPresenter.PresentBusinessCode(-999);
+                    _errorPresenter.PresentBusinessCode(AiCommonError.UnknownCode);
                     HideOverlayAndClearSessionLock();
                     return;
                 }
@@ -427,7 +428,7 @@ namespace Brireria.UI.Program.AiBeautify
             catch (Exception ex)
             {
                 NLogHelper.LogError(LogModuleType.Program, "【AiBeautify】Rebeautify failed", ex);
-                _errorPresenter.PresentBusinessCode(-999);
+                _errorPresenter.PresentBusinessCode(AiCommonError.UnknownCode);
                 HideOverlayAndClearSessionLock();
                 _refreshCapsule();
             }
@@ -1240,7 +1241,7 @@ namespace Brireria.UI.Program.AiBeautify
                     catch (Exception ex)
                     {
                         NLogHelper.LogError(LogModuleType.Program, "【AiBeautify】Retry failed", ex);
-                        _errorPresenter.PresentBusinessCode(-999);
+                        _errorPresenter.PresentBusinessCode(AiCommonError.UnknownCode);
                         HideOverlayAndClearSessionLock();
                         _refreshCapsule();
                     }
