@@ -419,37 +419,37 @@ namespace Brireria.UI.Device.ViewModel
                 {
                     UiDispatcherProvider.Post(() =>
                     {
-                    // A null result counts as a failure with an empty reason.
-                    var success = result != null && result.IsSuccess;
-                    var reason = result?.OriginalMessage ?? string.Empty;
-                    if (success)
-                    {
-                        NLogHelper.LogDebug(
-                            $"[ScreenResolution] 设置{_deviceModel.Sn}成功,更新分辨率:{ScreenWidth}-{ScreenHeight}");
-                        DeviceListService.Instance.ResetScreenSize(_deviceModel, ScreenWidth, ScreenHeight);
-                        PublishResolutionChangedMessage();
-                        // The dialog closes only on success; on failure it stays open with the
-                        // entered values.
-                        _onCloseAction?.Invoke();
-                    }
-                    else
-                    {
-                        NLogHelper.LogDebug("[ScreenResolution] 设置" + _deviceModel.Sn + "分辨率失败");
-                        ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Control_SetFailedTip"),
-                            ResultType.Error, 3);
-                    }
-                    // In this branch the device type is never SLedDecoder, so the terminal type is
-                    // always Cms.
-                    TrackingPointManager.Instance.TryTrackTerminalControl(TerminalControlOperationType.ScreenResolution, () =>
-                        TrackingPointBuilder.BuildScreenResolutionProperties(
-                            ControlPageName.DeviceList,
-                            _deviceModel.DeviceType == DeviceType.SLedDecoder ? OperationTypeConverter.ToTerminalTypeString(TerminalType.Mcu) : OperationTypeConverter.ToTerminalTypeString(TerminalType.Cms),
-                            _deviceModel.Sn ?? string.Empty,
-                            ScreenWidth,
-                            ScreenHeight,
-                            success,
-                            reason,
-                            _deviceModel.ModelId.ToString()));
+                        // A null result counts as a failure with an empty reason.
+                        var success = result != null && result.IsSuccess;
+                        var reason = result?.OriginalMessage ?? string.Empty;
+                        if (success)
+                        {
+                            NLogHelper.LogDebug(
+                                $"[ScreenResolution] 设置{_deviceModel.Sn}成功,更新分辨率:{ScreenWidth}-{ScreenHeight}");
+                            DeviceListService.Instance.ResetScreenSize(_deviceModel, ScreenWidth, ScreenHeight);
+                            PublishResolutionChangedMessage();
+                            // The dialog closes only on success; on failure it stays open with the
+                            // entered values.
+                            _onCloseAction?.Invoke();
+                        }
+                        else
+                        {
+                            NLogHelper.LogDebug("[ScreenResolution] 设置" + _deviceModel.Sn + "分辨率失败");
+                            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Control_SetFailedTip"),
+                                ResultType.Error, 3);
+                        }
+                        // In this branch the device type is never SLedDecoder, so the terminal type is
+                        // always Cms.
+                        TrackingPointManager.Instance.TryTrackTerminalControl(TerminalControlOperationType.ScreenResolution, () =>
+                            TrackingPointBuilder.BuildScreenResolutionProperties(
+                                ControlPageName.DeviceList,
+                                _deviceModel.DeviceType == DeviceType.SLedDecoder ? OperationTypeConverter.ToTerminalTypeString(TerminalType.Mcu) : OperationTypeConverter.ToTerminalTypeString(TerminalType.Cms),
+                                _deviceModel.Sn ?? string.Empty,
+                                ScreenWidth,
+                                ScreenHeight,
+                                success,
+                                reason,
+                                _deviceModel.ModelId.ToString()));
                     }, UiDispatchPriority.Background);
                 });
             }
