@@ -734,13 +734,12 @@ namespace Brireria.Base.Utils.Helper.Office
                 }
 
                 // A width of 0 renders at the first page's width in points. Example: with
-                // pageWidth 595 and width 1190, level is 600, and an 842-high first page gives
-                // onePageHeight 1684.
+                // pageWidth 595 and width 1190, level is 600, and an 842-high page is rendered
+                // 1684 high.
                 if (width == 0) width = (int)pageWidth;
                 //MAx 的大小是 32767 当超过这个大小时：就会创建不成功
                 var level = (int)(300 * width / pageWidth);//dpi
                 var height = (int)(pdfHeight * width / pageWidth);//pdf需要显示的总高
-                var onePageHeight = (int)(pageHeight * width / pageWidth);//一页的高度
 
                 NLogHelper.LogInfo($"GetImagesByPdf-Width:{width},Height:{height},pageWidth:{pageWidth},pdfHeight:{pdfHeight}");
                 // A width or height of zero passes this check, and the Bitmap constructor then

@@ -55,7 +55,6 @@ namespace Brireria.Base.Utils.Helper.Office.Word
                     {
                         wordApplicationClass = new Microsoft.Office.Interop.Word.ApplicationClass();
                         wordApplicationClass.Visible = false;
-                        document = null;
                         InitDocument(ref document, wordApplicationClass, ref wordConversionParameters, tempFilePath);
                         GenerateImages(ref document, outputPath, ref outputImagesItem);
                     }
