@@ -29,6 +29,11 @@ namespace Brireria.UI.Program.Helper
         private static readonly ConcurrentDictionary<Guid, CancellationTokenSource> PdfConversionTokens =
             new ConcurrentDictionary<Guid, CancellationTokenSource>();
 
+        /// <summary>
+        /// Written into a page folder once its conversion has finished.
+        /// </summary>
+        private const string CompleteMarkerFileName = ".complete";
+
         private static readonly object OfficeConversionGate = new object();
         /// <summary>
         /// A waiting thread gives up after this long and reports Cancelled.
@@ -326,13 +331,13 @@ namespace Brireria.UI.Program.Helper
             NLogHelper.LogDebug("cacheFolder:" + cacheFolder, nameof(ExcelToImageGroupSync));
 
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
-            string markerPath = Path.Combine(outPath, ".complete");
+            string markerPath = Path.Combine(outPath, CompleteMarkerFileName);
 
             try
             {
                 // A cache hit before the gate skips the second generation check. Staleness is then
                 // caught by the guard in the result callback.
-                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
+                if (GetCacheOfficeResult(outPath, out var cached))
                 {
                     return BuildExcelConvertResult(OfficeHelperResultCode.Success, cached, conversionParameters);
                 }
@@ -360,7 +365,7 @@ namespace Brireria.UI.Program.Helper
                     // Another conversion holding the gate may have filled the same cache folder
                     // while this thread waited, so the cache is checked again before Office is
                     // started.
-                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
+                    if (GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("ExcelToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(ExcelToImageGroupSync));
                         return BuildExcelConvertResult(OfficeHelperResultCode.Success, cached, conversionParameters);
@@ -442,11 +447,11 @@ namespace Brireria.UI.Program.Helper
                                  $"-{conversionParameters.Width}-{conversionParameters.Height}" +
                                  $"-{conversionParameters.IsAutomaticTypesetting}-{conversionParameters.IsHasMargin}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
-            string markerPath = Path.Combine(outPath, ".complete");
+            string markerPath = Path.Combine(outPath, CompleteMarkerFileName);
 
             try
             {
-                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
+                if (GetCacheOfficeResult(outPath, out var cached))
                 {
                     return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
                 }
@@ -466,7 +471,7 @@ namespace Brireria.UI.Program.Helper
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(), "");
                     }
 
-                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
+                    if (GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("WordToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(WordToImageGroupSync));
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
@@ -542,11 +547,11 @@ namespace Brireria.UI.Program.Helper
             // reuses one folder and another file of the same name gets its own.
             string cacheFolder = $"{Path.GetFileName(widgetData.DataSource)}-{FileManager.GetMD5WithFilePath(widgetData.OriginalDataSource, false)}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
-            string markerPath = Path.Combine(outPath, ".complete");
+            string markerPath = Path.Combine(outPath, CompleteMarkerFileName);
 
             try
             {
-                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out var cached))
+                if (GetCacheOfficeResult(outPath, out var cached))
                 {
                     return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
                 }
@@ -566,7 +571,7 @@ namespace Brireria.UI.Program.Helper
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(), "");
                     }
 
-                    if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out cached))
+                    if (GetCacheOfficeResult(outPath, out cached))
                     {
                         NLogHelper.LogDebug("PptToImageGroup 命中串行后缓存 cacheFolder:" + cacheFolder, nameof(PptToImageGroupSync));
                         return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, cached, "");
@@ -685,14 +690,14 @@ namespace Brireria.UI.Program.Helper
                                  $"-{conversionParameters.Width}-{conversionParameters.Height}" +
                                  $"-{ScreenDpiHelper.GetDpi()}";
             string outPath = Path.Combine(CommonFolderHelper.OfficeImagesFolder, cacheFolder);
-            string markerPath = Path.Combine(outPath, ".complete");
+            string markerPath = Path.Combine(outPath, CompleteMarkerFileName);
             string stagingPath = $"{outPath}.tmp-{Guid.NewGuid():N}";
             List<string> outputImages = default!;
 
             try
             {
                 // 最终目录以显式完成标记判定，避免缓存命中或取消遗留的残缺页面。
-                if (File.Exists(markerPath) && GetCacheOfficeResult(outPath, out outputImages))
+                if (GetCacheOfficeResult(outPath, out outputImages))
                 {
                     return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Success, outputImages, "");
                 }
@@ -757,7 +762,8 @@ namespace Brireria.UI.Program.Helper
         internal static bool GetCacheOfficeResult(string outPath, out List<string> outputImages)
         {
             outputImages = new List<string>();
-            if (!Directory.Exists(outPath) || Directory.GetFiles(outPath).Length == 0)
+            // Only a folder whose conversion finished, and so left its marker, is served.
+            if (!File.Exists(Path.Combine(outPath, CompleteMarkerFileName)))
             {
                 return false;
             }
