@@ -1662,9 +1662,9 @@ namespace Brireria.UI.Schedule.ViewModel
             // the box was drawn. ClearPreviewBorders resets that row to -1 after every drop or
             // leave, and then the raw pointer row is snapped down to a multiple of SmallDragUnit
             // instead. The clamps keep the item inside the day: with a span of 240, any start past
-            // 1199 is pulled back to 1199.
-            if (snappedRow < 0) snappedRow = 0;
+            // 1199 is pulled back to 1199, and a whole-day span of 1440 starts at row 0.
             if (snappedRow + sourceRowSpan > 1439) snappedRow = 1439 - sourceRowSpan;
+            if (snappedRow < 0) snappedRow = 0;
             // All-day items keep their drawn row, but their start and end times below are still
             // rewritten from snappedRow.
             if (!sourceCtrl.RelData.ConstraintIsCheckAllDay)
