@@ -402,14 +402,14 @@ namespace Brireria.UI.Schedule.ViewModel
                 isEditing = false;
                 if (hideGridDuringRebuild && EditGrid != null)
                 {
-                    // A saved value other than 1 means this rebuild began while an earlier one
-                    // still had the grid hidden. That saved value is restored anyway.
+                    // A saved value of 0 means this rebuild began while an earlier one still had
+                    // the grid hidden, so the grid is shown again instead of staying hidden.
                     if (gridOpacityBeforeHide != 1)
                     {
                         NLogHelper.LogWarn(
                             $"排期周历门闩恢复值异常({gridOpacityBeforeHide}),发生过重绘交叠,疑似存0污染(PJLZ2-467348)");
                     }
-                    EditGrid.Opacity = gridOpacityBeforeHide;
+                    EditGrid.Opacity = gridOpacityBeforeHide == 0 ? 1 : gridOpacityBeforeHide;
                 }
             }
         }
