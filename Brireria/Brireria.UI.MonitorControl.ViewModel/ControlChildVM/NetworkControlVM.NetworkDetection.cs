@@ -267,19 +267,34 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             set
             {
                 // Runs only when a different collection instance is assigned; assigning the same
-                // one does not re-subscribe.
+                // one does not re-subscribe. The old list and its rows are unhooked, the new ones
+                // hooked.
+                var oldList = _networkDetectInfoList;
                 if (SetProperty(ref _networkDetectInfoList, value))
                 {
-                    ClearNetworkDetectInfoListHandlers();
-                    _networkDetectInfoList.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
+                    ClearNetworkDetectInfoListHandlers(oldList);
+                    if (value == null)
+                    {
+                        return;
+                    }
+                    value.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
+                    foreach (var network in value)
+                    {
+                        network.PropertyChanged += NetworkDetectInfo_PropertyChanged;
+                    }
                     CheckBtnEnable();
                 }
             }
         }
 
-        private void ClearNetworkDetectInfoListHandlers()
+        private void ClearNetworkDetectInfoListHandlers(ObservableCollection<NetworkDetectInfo>? list)
         {
-            foreach (var network in _networkDetectInfoList)
+            if (list == null)
+            {
+                return;
+            }
+            list.CollectionChanged -= NetworkDetectInfoList_CollectionChanged;
+            foreach (var network in list)
             {
                 network.PropertyChanged -= NetworkDetectInfo_PropertyChanged;
             }

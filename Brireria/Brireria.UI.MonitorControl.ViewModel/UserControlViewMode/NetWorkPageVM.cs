@@ -3278,18 +3278,32 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             get { return _networkDetectInfoList; }
             set
             {
+                var oldList = _networkDetectInfoList;
                 if (SetProperty(ref _networkDetectInfoList, value))
                 {
-                    ClearNetworkDetectInfoListHandlers(); // 先清理旧的事件
-                    _networkDetectInfoList.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
+                    ClearNetworkDetectInfoListHandlers(oldList); // 先清理旧的事件
+                    if (value == null)
+                    {
+                        return;
+                    }
+                    value.CollectionChanged += NetworkDetectInfoList_CollectionChanged;
+                    foreach (var item in value)
+                    {
+                        item.PropertyChanged += NetworkDetectInfo_PropertyChanged;
+                    }
                     CheckBtnEnable();
                 }
             }
         }
 
-        private void ClearNetworkDetectInfoListHandlers()
+        private void ClearNetworkDetectInfoListHandlers(ObservableCollection<NetworkDetectInfo> list)
         {
-            foreach (var item in _networkDetectInfoList)
+            if (list == null)
+            {
+                return;
+            }
+            list.CollectionChanged -= NetworkDetectInfoList_CollectionChanged;
+            foreach (var item in list)
             {
                 item.PropertyChanged -= NetworkDetectInfo_PropertyChanged;
             }
