@@ -97,6 +97,18 @@ public class ProgramDataTests : IDisposable
     }
 
     [Fact]
+    public void ImportTaskColumnsFromDatabase_FillTheFallbacks_AndTheValuesInMemoryWin()
+    {
+        var program = new PlayListData { ImportBySn = "SN-memory", ImportTaskStatus = 3 };
+        program.ApplyImportTaskColumnsFromDatabase("SN-db", 2, 5);
+        Assert.Equal(("SN-memory", 3), (program.ImportBySn, program.ImportTaskStatus));
+
+        var bare = new PlayListData();
+        bare.ApplyImportTaskColumnsFromDatabase("SN-db", 2, 5);
+        Assert.Equal(("SN-db", 2, 5), (bare.ImportBySn, bare.ImportTaskStatus, bare.ImportTaskFailCode));
+    }
+
+    [Fact]
     public void QueryScheduleFileSizeSum_AddsLinkedPlaylistSizes_AndIsZeroForEmptySchedule()
     {
         var playlists = new PlaylistDataAccess();

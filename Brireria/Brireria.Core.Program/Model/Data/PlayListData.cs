@@ -787,19 +787,19 @@ public class PlayListData : ViewModelBase
 	/// </summary>
 	public void ApplyImportTaskColumnsFromDatabase(string importBySn, int importTaskStatus, int importTaskFailCode)
 	{
-		// Values go through the public setters, which reset the FromDb fields, so they become the
-		// in-memory values. An empty SN or a negative status leaves current values unchanged. The
-		// fail code is applied only together with a valid status.
+		// Values fill the FromDb fallbacks, so a value already set in memory still wins. An empty
+		// SN or a negative status leaves current values unchanged. The fail code is applied only
+		// together with a valid status.
 		if (!string.IsNullOrEmpty(importBySn))
 		{
-			ImportBySn = importBySn;
+			ImportBySnFromDb = importBySn;
 		}
 		if (importTaskStatus >= 0)
 		{
-			ImportTaskStatus = importTaskStatus;
+			ImportTaskStatusFromDb = importTaskStatus;
 			if (importTaskFailCode >= 0)
 			{
-				ImportTaskFailCode = importTaskFailCode;
+				ImportTaskFailCodeFromDb = importTaskFailCode;
 			}
 		}
 	}
