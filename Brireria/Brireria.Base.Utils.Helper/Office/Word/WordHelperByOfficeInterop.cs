@@ -103,7 +103,7 @@ namespace Brireria.Base.Utils.Helper.Office.Word
                             ref missing, ref missing, ref missing, ref missing,
                             ref missing, ref missing, ref missing);
             // In automatic typesetting, IsHasMargin is not consulted. Margins are always zeroed
-            // and the page size comes from the parameters.
+            // and the page size comes from the parameters; a height of -1 keeps the page's shape.
             if (conversionParameters.IsAutomaticTypesetting)
             {
                 //设置边框
@@ -111,8 +111,10 @@ namespace Brireria.Base.Utils.Helper.Office.Word
                 document.PageSetup.RightMargin = 0;
                 document.PageSetup.BottomMargin = 0;
                 document.PageSetup.TopMargin = 0;
-                //设置页面大小
-                document.PageSetup.PageHeight = conversionParameters.Height;
+                //设置页面大小；高度 -1 时按原始宽高比由宽度缩放
+                document.PageSetup.PageHeight = conversionParameters.Height == -1
+                    ? document.PageSetup.PageHeight * conversionParameters.Width / document.PageSetup.PageWidth
+                    : conversionParameters.Height;
                 document.PageSetup.PageWidth = conversionParameters.Width;
             }
             else
