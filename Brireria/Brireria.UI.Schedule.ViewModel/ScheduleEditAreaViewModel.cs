@@ -1512,15 +1512,15 @@ namespace Brireria.UI.Schedule.ViewModel
 
 
 
-            if (Are3ControlsOverlapping(dragBorder, row))
+            if (Are3ControlsOverlapping(dragBorder, col))
             {
                 // The overlap checks run last, so they refuse the drop even when the time is
-                // allowed.
+                // allowed. They look at the items starting on the box's minute row.
                 dragBorder.BorderBrush = Brushes.Red;
                 dropInfo.Effects = DragDropEffects.None;
             }
 
-            if (Are3ControlsOverlapping(dragBorderDay, row))
+            if (Are3ControlsOverlapping(dragBorderDay, col))
             {
                 dragBorderDay.BorderBrush = Brushes.Red;
                 dropInfo.Effects = DragDropEffects.None;
